@@ -1,0 +1,142 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using BrivaNex.Backtest;
+using BrivaNex.Models;
+using static BrivaNex.Backtest.IndicatorCalculator;
+using Skender.Stock.Indicators;
+
+namespace BrivaNex.Backtest
+{
+    /// <summary>
+    /// Trades upward RSI crosses: long through support, short through resistance. A long closes on
+    /// a downward cross of resistance, a short on a downward cross of support.
+    /// </summary>
+    public class RSISupportResistanceStrategy : StrategyBase
+    {
+        private readonly int _rsiLength;
+        private readonly double _supportLevel;
+        private readonly double _resistanceLevel;
+        private readonly int _lsb; // 0=both, 1=long only, -1=short only
+        private readonly TradeSignalsStopLoss? _sl;
+        private List<double>? _rsiValues;
+
+        public RSISupportResistanceStrategy(int RSILength, double SupportLevel, double ResistanceLevel, int LSB, double StopLossPercent)
+        {
+            _rsiLength = RSILength;
+            _supportLevel = SupportLevel;
+            _resistanceLevel = ResistanceLevel;
+            _lsb = LSB;
+            // A stop percent of zero or less leaves _sl null, which turns off stop checks and
+            // makes GetStopLoss return null.
+            _sl = StopLossPercent > 0 ? new TradeSignalsStopLoss(StopLossType.Percentage, StopLossMethod.CloseOnly, StopLossPercent, 0) : null;
+        }
+
+        public override bool EntryAtClose => false;
+        public override bool ExitAtClose => false;
+        public override bool RescheduleOnExitAtClose => false;
+
+        public override int MinimumHoldBars => 0; // Support/resistance crosses - fastest possible
+
+        [Obsolete("Use InitializeMetadata instead")]
+        public override void Initialize(List<MarketData> fullData)
+        {
+            // Keep existing data conversion for editor compatibility
+            var quotes = fullData.Select(bar => new Quote
+            {
+                Date = bar.DateTime,
+                Open = (decimal)bar.Open,
+                High = (decimal)bar.High,
+                Low = (decimal)bar.Low,
+                Close = (decimal)bar.Close,
+                Volume = (decimal)bar.Volume
+            }).ToList();
+
+            var closes = fullData.Select(d => d.Close).ToList();
+            var rsiResult = IndicatorCalculator.CalculateRSI_prev(closes, _rsiLength);
+
+            // Align with quotes (pad at start with NaN for the warm-up period)
+            _rsiValues = new List<double>();
+            // Padding with _rsiLength NaNs puts the first RSI value at index _rsiLength, so index
+            // i lines up with bar i. NaN slots block signals.
+            for (int i = 0; i < _rsiLength; i++)
+                _rsiValues.Add(double.NaN);
+            _rsiValues.AddRange(rsiResult);
+        }
+
+        public override void InitializeMetadata(string symbol, DateTime startDate, DateTime endDate, int barCount)
+        {
+            // Clear optimization lists (editor compatibility)
+            _rsiValues?.Clear();
+            // With the series null, every entry and RSI exit returns false until Initialize runs
+            // again.
+            _rsiValues = null;
+        }
+
+        private bool TryGetRSIValues(int i, out double rsi0, out double rsi1)
+        {
+            rsi0 = rsi1 = 0;
+            if (_rsiValues == null) return false;
+            if (i < 1 || i >= _rsiValues.Count) return false;
+
+            rsi0 = _rsiValues[i];
+            rsi1 = _rsiValues[i - 1];
+            return !double.IsNaN(rsi0) && !double.IsNaN(rsi1);
+        }
+
+        public override bool EnterLong(List<MarketData> history, MarketData currentBar)
+        {
+            if (!ShouldAllowLong(_lsb)) return false;
+
+            int i = history.Count - 1;
+            if (!TryGetRSIValues(i, out double rsi0, out double rsi1)) return false;
+
+            // Optional filter check first
+            if (!CheckLongFilter(i)) return false;
+
+            // With support 30, readings of 29 then 31 enter. So do 30 then 31, since the prior bar
+            // may sit on the level.
+            return rsi1 <= _supportLevel && rsi0 > _supportLevel;
+        }
+
+        public override bool EnterShort(List<MarketData> history, MarketData currentBar)
+        {
+            if (!ShouldAllowShort(_lsb)) return false;
+
+            int i = history.Count - 1;
+            if (!TryGetRSIValues(i, out double rsi0, out double rsi1)) return false;
+
+            // Optional filter check first
+            if (!CheckShortFilter(i)) return false;
+
+            // Same upward-cross rule as the long entry, applied to the resistance level.
+            return rsi1 <= _resistanceLevel && rsi0 > _resistanceLevel;
+        }
+
+        public override bool ExitLong(List<MarketData> history, MarketData currentBar, Trade openTrade)
+        {
+            // 1) SL first
+            if (_sl?.IsStopLossTriggered(history, currentBar, openTrade) == true) return true;
+
+            // 2) Opposite signal
+            int i = history.Count - 1;
+            if (!TryGetRSIValues(i, out double rsi0, out double rsi1)) return false;
+
+            // E.g. 71 then 69 with resistance 70 closes the long.
+            return rsi1 >= _resistanceLevel && rsi0 < _resistanceLevel;
+        }
+
+        public override bool ExitShort(List<MarketData> history, MarketData currentBar, Trade openTrade)
+        {    
+             if (_sl?.IsStopLossTriggered(history, currentBar, openTrade) == true) return true;
+
+            int i = history.Count - 1;
+            if (!TryGetRSIValues(i, out double rsi0, out double rsi1)) return false;
+
+            return rsi1 >= _supportLevel && rsi0 < _supportLevel;
+        }
+
+        public override double? GetStopLoss(MarketData bar, PositionType pos)
+            => _sl?.GetInitialStopLoss(bar, pos);
+    }
+}

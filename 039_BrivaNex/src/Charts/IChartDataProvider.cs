@@ -1,0 +1,8 @@
+using System.Windows;
+using BrivaNex.Charts;
+using BrivaNex.Models;
+using SciChart.Charting.Model.ChartSeries;
+
+namespace BrivaNex.Charts
+{
+} 

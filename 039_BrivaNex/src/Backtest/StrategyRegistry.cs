@@ -93,6 +93,7 @@ public static class StrategyRegistry
             // Any work done in this block must come before this assignment. Threads that see true
             // at the unlocked check return at once without taking the lock, so they would
             // otherwise read state still being built.
+            StrategyPluginLoader.LoadPlugins();
             _pluginsLoaded = true;
         }
     }
@@ -112,7 +113,8 @@ public static class StrategyRegistry
             // first read of AllStrategies, or of GetAllStrategyTypes, which reads AllStrategies.
             EnsurePluginsLoaded();
             // The order of the result is fixed: legacy entries in declaration order, then
-            // GetNewStrategies in yield order, then GetClassicStrategies. Nothing removes
+            // GetNewStrategies in yield order, then GetClassicStrategies, then the plug-ins in
+            // registration order. Nothing removes
             // duplicates. A key defined in two sources would appear twice, and a lookup that takes
             // the first match would get the earlier source.
             var all = new List<StrategyDefinition>();
@@ -122,6 +124,7 @@ public static class StrategyRegistry
                 all.AddRange(newFormatStrategies);
             var classic = GetClassicStrategies();
             if (classic != null) all.AddRange(classic);
+            all.AddRange(_pluginStrategies);
             return all;
         }
     }

@@ -600,7 +600,7 @@ namespace BrivaNex
                     // Get strategy name - use the stored value
                     string strategyName = !string.IsNullOrEmpty(_strategyName) ? _strategyName : "Unknown Strategy";
 
-                    ResultsWindowHelper.ShowBacktestResults(
+                    EnhancedResultsWindowHelper.ShowEnhancedBacktestResults(
                         this,
                         _backtestResult,
                         CurrentSymbol ?? "Unknown",
@@ -608,9 +608,10 @@ namespace BrivaNex
                         strategyName,
                         testStartDate,
                         testEndDate,
-                        false,  // isOptimalConfig
-                        false,  // isSegmented
-                        0       // segmentCount
+                        activeDataList,
+                        false,  // autoDisplayedOnChart
+                        false,  // compressionApplied
+                        0       // compressionInterval
                     );
                 }
                 catch (Exception ex)

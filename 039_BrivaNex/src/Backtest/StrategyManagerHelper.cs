@@ -75,7 +75,7 @@ namespace BrivaNex.Backtest
                 }
 
                 // Create and run backtest engine
-                var engine = new BacktestEngine(strategy, data, enableDebugLogging: true);
+                var engine = new BacktestEngine(strategy, data) { Verbose = true };
                 engine.Run();
 
                 // Get current state

@@ -33,6 +33,13 @@ namespace BrivaNex.Backtest
         public int? HoldingBars { get; set; }
 
         /// <summary>
+        /// Set on the segments that AlgoSetup's TradeFilter splits from a carried-over trade: the
+        /// segment's trading-day distance from the entry day, and whether it was closed at session end.
+        /// </summary>
+        public int ChainIndex { get; set; }
+        public bool IsTruncatedAtSessionEnd { get; set; }
+
+        /// <summary>
         /// Open-ness depends only on ExitTime. Setting ExitPrice alone does not close the trade.
         /// </summary>
         public bool IsOpen => ExitTime == null;

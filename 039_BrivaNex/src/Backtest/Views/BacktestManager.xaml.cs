@@ -1087,7 +1087,7 @@ namespace BrivaNex.Backtest.Views
                     _lastBacktestResult = result;
 
                     // Show results using the helper method
-                    ResultsWindowHelper.ShowBacktestResults(
+                    EnhancedResultsWindowHelper.ShowEnhancedBacktestResults(
                         this,
                         _lastBacktestResult,
                         SelectedSymbol,
@@ -1095,6 +1095,7 @@ namespace BrivaNex.Backtest.Views
                         SelectedStrategy?.DisplayName ?? "Unknown Strategy",
                         _lastBacktestResult.FirstCandleTime,
                         _lastBacktestResult.LastCandleTime,
+                        data,
                         chartSignalsDisplayed,
                         CompressionApplied,
                         CompressionInterval);

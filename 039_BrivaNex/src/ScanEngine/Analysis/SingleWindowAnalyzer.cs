@@ -22,7 +22,7 @@ public class SingleWindowAnalyzer
             strategy.Quantity = 1;
 
             // Create and run backtest engine (no limit orders in scan)
-            var backtestEngine = new BacktestEngine(strategy, marketData, enableLimitOrders: false);
+            var backtestEngine = new BacktestEngine(strategy, marketData, false);
             var backtestResult = backtestEngine.RunWithResult();
 
             // Check for close-only behavior

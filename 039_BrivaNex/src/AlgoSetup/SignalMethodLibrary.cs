@@ -16,10 +16,10 @@ public static class SignalMethodLibrary
     public static readonly Dictionary<string, ISignalMethod> All =
         new Dictionary<string, ISignalMethod>
         {
-            { "ZeroCross", new ZeroCrossMethod("ZeroCross", ruleOnly: true, requiresParameters: true) },
-            { "OBOS", new OBOSMethod("OBOS", ruleOnly: true, requiresParameters: true) },
-            { "Direction", new DirectionMethod("Direction", ruleOnly: true, requiresParameters: true, isOverlay: false) },
-            { "Sustain", new SustainMethod("Sustain", ruleOnly: true, requiresParameters: true) },
+            { "ZeroCross", new ZeroCrossMethod("ZeroCross", true, true) },
+            { "OBOS", new OBOSMethod("OBOS", true, true) },
+            { "Direction", new DirectionMethod("Direction", true, true, isOverlay: false) },
+            { "Sustain", new SustainMethod("Sustain", true, true) },
         };
 
     /// <summary>All multi-series methods.</summary>
@@ -50,7 +50,7 @@ public static class SignalMethodLibrary
         // The overlay variant needs a different constructor flag from the shared entry, so a new
         // instance is built on each call. Other rules ignore isOverlay.
         if (isOverlay && ruleName == "Direction")
-            return new DirectionMethod("Direction", ruleOnly: true, requiresParameters: true, isOverlay: true);
+            return new DirectionMethod("Direction", true, true, isOverlay: true);
 
         return rule;
     }

@@ -267,11 +267,11 @@ public class SignalMonitor
         // Unknown names give null.
         return methodName switch
         {
-            "Direction" => new DirectionMethod("Direction", ruleOnly: true, requiresParameters: true, isOverlay: isOverlay),
-            "ZeroCross" => new ZeroCrossMethod("ZeroCross", ruleOnly: true, requiresParameters: true),
-            "OBOS" => new OBOSMethod("OBOS", ruleOnly: true, requiresParameters: true),
-            "Sustain" => new SustainMethod("Sustain", ruleOnly: true, requiresParameters: true),
-            "TwoLineCross" => new ZeroCrossMethod("ZeroCross", ruleOnly: true, requiresParameters: true),
+            "Direction" => new DirectionMethod("Direction", true, true, isOverlay: isOverlay),
+            "ZeroCross" => new ZeroCrossMethod("ZeroCross", true, true),
+            "OBOS" => new OBOSMethod("OBOS", true, true),
+            "Sustain" => new SustainMethod("Sustain", true, true),
+            "TwoLineCross" => new ZeroCrossMethod("ZeroCross", true, true),
             _ => null,
         };
     }

@@ -20,7 +20,7 @@ namespace BrivaNex.Backtest
             double StopLossPercent = 0.0,
             bool EnableDebug       = false)
             : base(
-                signalMethod: new CMOIndicatorRule(),
+                indicatorRule: new CMOIndicatorRule(),
                 config: new WfoConfiguration(InSample, EntryTimeStr, ExitTimeStr,
                                              LastTradeTimeStr, EndTradeTimeStr,
                                              LSB, StopLossPercent)

@@ -40,7 +40,7 @@ namespace BrivaNex.Backtest
             _optimizeEveryNBars = optimizeEveryNBars;
             _lsb = lsb;
             // A stopLossPercent of zero or less disables stops, leaving _sl null.
-            _sl = stopLossPercent > 0.0 ? new TradeSignalsStopLoss(StopLossType.Percentage, StopLossMethod.IntraBar, stopLossPercent) : null;
+            _sl = stopLossPercent > 0.0 ? new TradeSignalsStopLoss(StopLossType.Percentage, StopLossMethod.IntraBar, stopLossPercent, 0) : null;
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace BrivaNex.Backtest
             _stopLossPercent = StopLossPercent;
             // A stop object exists only for a positive percentage. With zero or a negative value,
             // there is no stop check and GetStopLoss returns null.
-            _sl = StopLossPercent > 0 ? new TradeSignalsStopLoss(BrivaNex.Backtest.StopLossType.Percentage, StopLossMethod.CloseOnly, StopLossPercent) : null;
+            _sl = StopLossPercent > 0 ? new TradeSignalsStopLoss(BrivaNex.Backtest.StopLossType.Percentage, StopLossMethod.CloseOnly, StopLossPercent, 0) : null;
         }
 
         public override int LSB => _lsb;

@@ -61,7 +61,7 @@ namespace BrivaNex.Backtest
 
             // Close mode tests only the closing price. The other mode tests the bar's low or high,
             // so it can trigger on a wick that closes back past the stop.
-            if (StopLossMethod == StopLossMethod.Close)
+            if (StopLossMethod == StopLossMethod.CloseOnly)
             {
                 if (openTrade.PositionType == PositionType.Long)
                     return currentBar.Close <= stopLossPrice.Value;

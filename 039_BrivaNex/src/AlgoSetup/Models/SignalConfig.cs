@@ -51,7 +51,7 @@ namespace BrivaNex.AlgoSetup.Models
         public string Symbol { get; set; }
         public int Quantity { get; set; }
         public TradeDirection Direction { get; set; }
-        public OrderType OrderType { get; set; }
+        public BrivaNex.BrokerLink.Models.OrderType OrderType { get; set; }
         public string ApiToken { get; set; }
         public DateTime ArmedAt { get; set; } = DateTime.Now;
         public Guid? SourceAlertId { get; set; }

@@ -29,7 +29,7 @@ namespace BrivaNex.Backtest.WFO
             _config = config;
             // Null when stop-loss is disabled; every use goes through ?. so that no stop is
             // checked or reported.
-            _stopLoss = config.EnableStopLoss ? new TradeSignalsStopLoss(BrivaNex.Backtest.StopLossType.Percentage, StopLossMethod.IntraBar, config.StopLossPercent) : null;
+            _stopLoss = config.EnableStopLoss ? new TradeSignalsStopLoss(BrivaNex.Backtest.StopLossType.Percentage, StopLossMethod.IntraBar, config.StopLossPercent, 0) : null;
         }
 
         #region StrategyBase Implementation

@@ -101,9 +101,9 @@ namespace BrivaNex.Backtest.WFO.Examples
             // constructor set.
             return new WfoConfiguration(
                 anchorType: WfoAnchorType.BarBased,
-                inSampleBars: 750,
-                inSampleStart: "09:30",
-                inSampleEnd: "15:00"
+                inSample: 750,
+                entryTime: "09:30",
+                exitTime: "15:00"
             )
             {
                 // Custom 10-bar reoptimization
@@ -158,9 +158,9 @@ namespace BrivaNex.Backtest.WFO.Examples
         {
             return new WfoConfiguration(
                 anchorType: WfoAnchorType.BarBased,
-                inSampleBars: 50,
-                inSampleStart: "09:30",
-                inSampleEnd: "16:00"
+                inSample: 50,
+                entryTime: "09:30",
+                exitTime: "16:00"
             )
             {
                 // Reoptimize every 3 bars for scalping

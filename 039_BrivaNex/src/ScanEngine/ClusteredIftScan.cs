@@ -78,7 +78,7 @@ namespace BrivaNex.ScanEngine
             }
         }
 
-        public string Name => _showAllSymbols ? "IFT Clustered Analysis (All)" : "IFT Clustered Signals";
+        public virtual string Name => _showAllSymbols ? "IFT Clustered Analysis (All)" : "IFT Clustered Signals";
 
         public List<string> OutputColumns => new List<string>
         {
@@ -611,11 +611,7 @@ namespace BrivaNex.ScanEngine
         /// </summary>
         public ClusteredIftOversoldScan() : base(buyThreshold: -0.7, sellThreshold: 0.7, showAllSymbols: false) { }
 
-        /// <summary>
-        /// Declared with new, so this name is seen only through a reference of this class. Through
-        /// IScan or the base class, the base Name is returned.
-        /// </summary>
-        public new string Name => "IFT Clustered Oversold";
+        public override string Name => "IFT Clustered Oversold";
     }
 
     /// <summary>
@@ -628,9 +624,6 @@ namespace BrivaNex.ScanEngine
         /// </summary>
         public ClusteredIftOverboughtScan() : base(buyThreshold: -0.3, sellThreshold: 0.3, showAllSymbols: false) { }
 
-        /// <summary>
-        /// Declared with new, so through IScan or the base class the base Name is returned.
-        /// </summary>
-        public new string Name => "IFT Clustered Overbought";
+        public override string Name => "IFT Clustered Overbought";
     }
 }

@@ -7,15 +7,6 @@ using BrivaNex.Models;
 
 namespace BrivaNex.ScanEngine
 {
-    public enum ScanStatus
-    {
-        Pending,
-        Running,
-        Completed,
-        Cancelled,
-        Failed
-    }
-
     /// <summary>
     /// Only the Update* methods and Cancel raise PropertyChanged. Assigning the properties directly
     /// does not refresh bound windows.

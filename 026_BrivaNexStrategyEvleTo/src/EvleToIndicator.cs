@@ -56,10 +56,10 @@ namespace BrivaNex.Strategy.EvleTo
             var atrValues = atr.Select(r => r.Atr.HasValue ? (double)r.Atr.Value : double.NaN).ToList();
 
             // 2. Calculate EMAs of Highs and Lows
-            var highQuotes = history.Select(h => new Quote { Timestamp = h.DateTime, Open = (decimal)h.High, High = (decimal)h.High, Low = (decimal)h.High, Close = (decimal)h.High, Volume = (decimal)h.Volume }).ToList();
+            var highQuotes = history.Select(h => new Quote { Date = h.DateTime, Open = (decimal)h.High, High = (decimal)h.High, Low = (decimal)h.High, Close = (decimal)h.High, Volume = (decimal)h.Volume }).ToList();
             // The quotes are flat (open, high, low and close all set to the low), so the EMA of
             // their close is an EMA of the lows; the same holds for highs above.
-            var lowQuotes = history.Select(h => new Quote { Timestamp = h.DateTime, Open = (decimal)h.Low, High = (decimal)h.Low, Low = (decimal)h.Low, Close = (decimal)h.Low, Volume = (decimal)h.Volume }).ToList();
+            var lowQuotes = history.Select(h => new Quote { Date = h.DateTime, Open = (decimal)h.Low, High = (decimal)h.Low, Low = (decimal)h.Low, Close = (decimal)h.Low, Volume = (decimal)h.Volume }).ToList();
 
             var emaHigh = highQuotes.GetEma(_lookback).Select(r => r.Ema.HasValue ? (double)r.Ema.Value : double.NaN).ToList();
             var emaLow = lowQuotes.GetEma(_lookback).Select(r => r.Ema.HasValue ? (double)r.Ema.Value : double.NaN).ToList();

@@ -49,7 +49,7 @@ namespace BrivaNex.Strategy.CCISmoothedDirection
             // A null CCI (warm-up bars) becomes a close of 0. A row is dropped only when its close
             // is zero and no CCI value exists anywhere in the series.
             var cciQuotes = _cci
-                .Select(c => new Quote { Date = c.Timestamp, Close = (decimal)(c.Cci ?? 0) })
+                .Select(c => new Quote { Date = c.Date, Close = (decimal)(c.Cci ?? 0) })
                 .Where(q => q.Close != 0 || _cci.Any(x => x.Cci.HasValue))
                 .ToList();
 
@@ -67,9 +67,9 @@ namespace BrivaNex.Strategy.CCISmoothedDirection
             return maType switch
             {
                 1 => [.. quotes.GetSma(period)],
-                2 => [.. quotes.GetEma(period).Select(e => new SmaResult(e.Timestamp, e.Ema))],
-                3 => [.. quotes.GetWma(period).Select(w => new SmaResult(w.Timestamp, w.Wma))],
-                4 => [.. quotes.GetHma(period).Select(h => new SmaResult(h.Timestamp, h.Hma))],
+                2 => [.. quotes.GetEma(period).Select(e => new SmaResult { Date = e.Date, Sma = e.Ema })],
+                3 => [.. quotes.GetWma(period).Select(w => new SmaResult { Date = w.Date, Sma = w.Wma })],
+                4 => [.. quotes.GetHma(period).Select(h => new SmaResult { Date = h.Date, Sma = h.Hma })],
                 _ => [.. quotes.GetSma(period)]
             };
         }

@@ -308,7 +308,7 @@ namespace BrivaNex
                 double value = double.IsNaN(values[i]) ? 0 : values[i];
                 quotes.Add(new Quote
                 {
-                    Timestamp = today.AddDays(-(values.Count - i)),
+                    Date = today.AddDays(-(values.Count - i)),
                     Open = (decimal)value,
                     High = (decimal)value,
                     Low = (decimal)value,

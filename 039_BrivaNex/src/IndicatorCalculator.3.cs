@@ -389,7 +389,7 @@ namespace BrivaNex
         public static List<double> CalculateHullMA(IEnumerable<Quote> quotes, int lookbackPeriods)
         {
             // Warm-up bars with no HMA value become 0 rather than NaN, so they plot at zero.
-            return Indicator.GetHma(quotes, lookbackPeriods)
+            return Skender.Stock.Indicators.Indicator.GetHma(quotes, lookbackPeriods)
                         .Select(r => r.Hma.GetValueOrDefault())
                         .ToList();
         }

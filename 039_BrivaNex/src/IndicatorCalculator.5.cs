@@ -23,7 +23,7 @@ namespace BrivaNex
             {
                 // Null MFI values (the warm-up bars) become 0 rather than NaN, so the start of the
                 // series plots as real zeros instead of gaps. The list keeps one entry per quote.
-                var mfiResults = Indicator.GetMfi(quotes, period).Select(r => r.Mfi ?? 0).ToList();
+                var mfiResults = Skender.Stock.Indicators.Indicator.GetMfi(quotes, period).Select(r => r.Mfi ?? 0).ToList();
                 if (mfiResults == null || mfiResults.Count == 0)
                 {
                     return new Dictionary<string, List<double>>();
@@ -191,7 +191,7 @@ namespace BrivaNex
                     double val = double.IsNaN(values[i]) ? 0 : values[i];
                     quotes.Add(new Quote
                     {
-                        Timestamp = startDate.AddDays(i),
+                        Date = startDate.AddDays(i),
                         Open = (decimal)val,
                         High = (decimal)val,
                         Low = (decimal)val,
@@ -200,7 +200,7 @@ namespace BrivaNex
                     });
                 }
                 
-                var hmaResults = Indicator.GetHma(quotes, period).ToList();
+                var hmaResults = Skender.Stock.Indicators.Indicator.GetHma(quotes, period).ToList();
                 var result = new List<double>();
                 foreach (var hmaResult in hmaResults)
                 {
@@ -238,7 +238,7 @@ namespace BrivaNex
         public static Dictionary<string, List<double>> CalculateParabolicSAR_Prev(IEnumerable<Quote> quotes, double accelerationStep, double maxAccelerationFactor)
         {
             // Single series calculation (mixed uptrend/downtrend dots)
-            var sarResults = Indicator.GetParabolicSar(quotes, accelerationStep, maxAccelerationFactor);
+            var sarResults = Skender.Stock.Indicators.Indicator.GetParabolicSar(quotes, accelerationStep, maxAccelerationFactor);
             var sarValues = new List<double>();
             foreach (var sar in sarResults)
             {
@@ -257,7 +257,7 @@ namespace BrivaNex
         // Parabolic SAR: Returns separate uptrend and downtrend series
         public static Dictionary<string, List<double>> CalculateParabolicSAR(IEnumerable<Quote> quotes, double accelerationStep, double maxAccelerationFactor)
         {
-            var sarResults = Indicator.GetParabolicSar(quotes, accelerationStep, maxAccelerationFactor).ToList();
+            var sarResults = Skender.Stock.Indicators.Indicator.GetParabolicSar(quotes, accelerationStep, maxAccelerationFactor).ToList();
             var quotesList = quotes.ToList();
             
             var uptrendSarValues = new List<double>();
@@ -529,7 +529,7 @@ namespace BrivaNex
                 {
                     quotes.Add(new Quote
                     {
-                        Timestamp = startDate.AddDays(i),
+                        Date = startDate.AddDays(i),
                         Open = (decimal)prices[i],
                         High = (decimal)prices[i],
                         Low = (decimal)prices[i],
@@ -537,7 +537,7 @@ namespace BrivaNex
                         Volume = 1000
                     });
                 }
-                var rsiResults = Indicator.GetRsi(quotes, period).ToList();
+                var rsiResults = Skender.Stock.Indicators.Indicator.GetRsi(quotes, period).ToList();
                 var rsiValues = new List<double>();
                 foreach (var rsiResult in rsiResults)
                 {
@@ -649,7 +649,7 @@ namespace BrivaNex
             }
 
             // Get HTTrendline dominant cycle periods for adaptive period detection
-            var htResults = Indicator.GetHtTrendline(bars).ToList();
+            var htResults = Skender.Stock.Indicators.Indicator.GetHtTrendline(bars).ToList();
 
             var stcValues = new List<double>();
             var macdLine = new List<double>();

@@ -344,7 +344,7 @@ namespace BrivaNex
                     ConvertersCandlePart libraryCp = ConvertToLibraryCandlePart(cp);
 
                     // Generate the specific price data using library's function
-                    inputData = Indicator.Use(quotes, libraryCp);
+                    inputData = Skender.Stock.Indicators.Indicator.Use(quotes, libraryCp);
                 }
             }
 
@@ -733,7 +733,7 @@ namespace BrivaNex
                     ConvertersCandlePart libraryCp = ConvertToLibraryCandlePart(cp);
 
                     // Generate the specific price data using library's function
-                    inputData = Indicator.Use(quotes, libraryCp);
+                    inputData = Skender.Stock.Indicators.Indicator.Use(quotes, libraryCp);
                 }
             }
 

@@ -715,7 +715,7 @@ namespace BrivaNex.Backtest
         private double ComputeAdx(List<MarketData> hist)
         {
             var quotes = _mdSvc.ApplyCompression(hist, 30).ToQuote();
-            var adx = Indicator.GetAdx(quotes, 14)
+            var adx = Skender.Stock.Indicators.Indicator.GetAdx(quotes, 14)
                 .LastOrDefault(r => r.Adx.HasValue)?.Adx;
             return adx ?? 0.0;
         }
@@ -723,7 +723,7 @@ namespace BrivaNex.Backtest
         private double ComputeAtr(List<MarketData> hist)
         {
             var quotes = _mdSvc.ApplyCompression(hist, 0).ToQuote();
-            var atr = Indicator.GetAtr(quotes, 20)
+            var atr = Skender.Stock.Indicators.Indicator.GetAtr(quotes, 20)
                 .LastOrDefault(r => r.Atr.HasValue)?.Atr;
             return atr ?? 0.0;
         }

@@ -42,8 +42,8 @@ namespace BrivaNex.Backtest
         public override void Initialize(List<MarketData> fullData)
         {
             var quotes = fullData.ToQuote();
-            _emaFast = Indicator.GetEma(quotes, _fastPeriod).ToList();
-            _emaSlow = Indicator.GetEma(quotes, _slowPeriod).ToList();
+            _emaFast = Skender.Stock.Indicators.Indicator.GetEma(quotes, _fastPeriod).ToList();
+            _emaSlow = Skender.Stock.Indicators.Indicator.GetEma(quotes, _slowPeriod).ToList();
         }
 
         public override SignalPacket GenerateSignals(List<MarketData> history, MarketData currentBar, Trade openTrade)

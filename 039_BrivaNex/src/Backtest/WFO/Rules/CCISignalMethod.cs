@@ -68,7 +68,7 @@ namespace BrivaNex.Backtest.WFO.Rules
 
                 foreach (int p in periodParams.ValueList.Cast<int>())
                 {
-                    var cciResults = Indicator.GetCci(quotes, p);
+                    var cciResults = Skender.Stock.Indicators.Indicator.GetCci(quotes, p);
                     // Each list stays as long as the quotes: p leading nulls, then the results
                     // from index p on. With Period 14, indices 0 to 13 are null and the first
                     // value sits at index 14.

@@ -69,7 +69,7 @@ namespace BrivaNex.Backtest.WFO.Rules
 
                 foreach (int p in periodParams.ValueList.Cast<int>())
                 {
-                    var cmoResults = Indicator.GetCmo(quotes, p);
+                    var cmoResults = Skender.Stock.Indicators.Indicator.GetCmo(quotes, p);
                     // p nulls followed by the results after index p keep the list the same length
                     // as the data. With Period 10, the first CMO value is at index 10.
                     var cmoValues = new List<double?>();

@@ -78,7 +78,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             }).ToList();
 
             // Get MACD results
-            var macdResults = Indicator.GetMacd(quotes, fastPeriod, slowPeriod, signalPeriod);
+            var macdResults = Skender.Stock.Indicators.Indicator.GetMacd(quotes, fastPeriod, slowPeriod, signalPeriod);
 
             // Extract values into lists
             var macdValues = new List<double?>();

@@ -35,7 +35,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using IndicLib;
 
 
 namespace BrivaNex

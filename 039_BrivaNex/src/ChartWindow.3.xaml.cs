@@ -28,7 +28,6 @@ using BrivaNex.Services;
 using BrivaNex.AlgoSetup.Rendering;
 using BrivaNex.AlgoSetup.Models;
 using BrivaNex.AlgoSetup.Services;
-using IndicLib;
 using System.Windows.Controls.Primitives;
 
 namespace BrivaNex

@@ -34,7 +34,6 @@ using BrivaNex.Models;
 using BrivaNex.Services;
 using StockRotation.Contracts;
 using StockRotation.Core;
-using IndicLib;
 using BrivaNex.Services.Apis;
 using BrivaNex.Helpers;
 using static System.Collections.Specialized.BitVector32;

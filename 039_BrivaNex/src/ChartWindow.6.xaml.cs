@@ -1,4 +1,3 @@
-using IndicLib;
 using Microsoft.Extensions.DependencyInjection;
 using BrivaNex.Backtest;
 using BrivaNex.Charting.Services;

@@ -1,4 +1,3 @@
-using IndicLib;
 using SciChart.Charting.ChartModifiers;
 using SciChart.Charting.Common.Extensions;
 using SciChart.Charting.Model.DataSeries;

@@ -6,7 +6,6 @@ using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.PaletteProviders;
 using SciChart.Charting.Visuals.RenderableSeries;
 using BrivaNex.Models;
-using IndicLib;
 using System.Text.Json;
 using System.Linq;
 

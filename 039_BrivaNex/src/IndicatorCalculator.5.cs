@@ -5,12 +5,9 @@ using Skender.Stock.Indicators;
 using OoplesFinance.StockIndicators;
 using OoplesFinance.StockIndicators.Models;
 using OoplesFinance.StockIndicators.Enums;
-using IndicLib.Indicators;
 using StockRotation.Contracts;
 using BrivaNex.Models;
 using BrivaNex.Services;
-using IndicLib.Models;
-using IndicLib;
 using Parabolic_SAR;
 namespace BrivaNex
 {

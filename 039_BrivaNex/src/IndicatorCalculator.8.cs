@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using System.Net.Http;
 using BrivaNex.Models;
 using BrivaNex.Services;
-using IndicLib;
 using IndicatorInputs = System.Collections.Generic.Dictionary<string, object>;
 
 // Alias for indicator parameter dictionaries

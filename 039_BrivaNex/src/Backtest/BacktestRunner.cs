@@ -1,4 +1,3 @@
-using IndicLib;
 using Microsoft.Win32;
 using BrivaNex.Helpers;
 using BrivaNex.Models;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using IndicLib;
 using Skender.Stock.Indicators;
 using BrivaNex.Models;
 

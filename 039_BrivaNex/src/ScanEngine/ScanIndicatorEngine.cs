@@ -6,8 +6,6 @@ using BrivaNex.Helpers;
 using BrivaNex.Models;
 using BrivaNex.Services;
 using BrivaNex.ViewModels;
-using IndicLib;
-using IndicLib.Settings;
 using System.Windows.Controls;
 using System.Data;
 using System.Windows;

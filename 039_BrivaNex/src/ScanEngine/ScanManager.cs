@@ -9,8 +9,6 @@ using BrivaNex.Services;
 using BrivaNex.ViewModels;
 using SciChart.Charting.Model.DataSeries;
 using Newtonsoft.Json;
-using IndicLib;
-using IndicLib.Settings;
 using System.Windows.Controls;
 using BrivaNex.ScanEngine;
 using BrivaNex.Scans;

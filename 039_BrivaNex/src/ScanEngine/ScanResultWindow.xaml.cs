@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using BrivaNex.Configuration;
 using BrivaNex.Models;
 using BrivaNex.ViewModels;
-using IndicLib.Models;
-using IndicLib.Services;
 using System.Collections.Generic;
 using SciChart.Core.Extensions;
 

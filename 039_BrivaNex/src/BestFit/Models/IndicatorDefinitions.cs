@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IndicLib;
 
 namespace BrivaNex.BestFit.Models
 {

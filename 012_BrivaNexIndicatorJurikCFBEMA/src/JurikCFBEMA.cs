@@ -11,7 +11,7 @@ namespace BrivaNex.Indicator.JurikCFBEMA
         public static IndicatorFinalObject GetDefinition()
         {
             var definition = new IndicatorFinalObject(
-                shortName: "JC CFB Adaptive EMA"
+                name: "JC CFB Adaptive EMA"
             )
             {
                 Description = "JC Composite Fractal Behavior (CFB) Adaptive EMA - An exponential moving average with a period that dynamically adjusts based on market fractal complexity. Uses JC smoothing for the CFB calculation. Supports both line display and bar coloring modes.",
@@ -75,9 +75,9 @@ namespace BrivaNex.Indicator.JurikCFBEMA
             {
                 new IndicatorFinalPlot(
                     name: "JCFB_EMA",
-                    lineWidth: 3,
-                    plotStyle: 0,
-                    defaultColor: "Main"
+                    lineThickness: 3,
+                    themeColorIndex: 0,
+                    panel: "Main"
                 )
                 {
                     DisplayName = "JC CFB EMA",

@@ -47,18 +47,18 @@ namespace BrivaNex.Indicator.MLPattern.BullishHS
                 UsesLibrary = false, // Uses embedded templates
                 Plots = new List<IndicatorFinalPlot>
                 {
-           new IndicatorFinalPlot("BarsAgo", 2.0, PlotStyle.Line, "MLPattern") {
+           new IndicatorFinalPlot("BarsAgo", 2.0, 0, "MLPattern") {
            DisplayName = "Bars Since Pattern",
            ColorMode = PlotColorMode.ThemeCycle,
            ThemeColorIndex = 0
                     },
-           new IndicatorFinalPlot("RecentLine", 1.0, PlotStyle.DashedLine, "MLPattern") {
+           new IndicatorFinalPlot("RecentLine", 1.0, 0, "MLPattern") { LineStyle = "Dashed",
            DisplayName = "Recent (10)",
            ColorMode = PlotColorMode.Custom,
            CustomColor = Colors.Green,
             ShowInTooltip = false
                     },
-           new IndicatorFinalPlot("MaxLine", 1.0, PlotStyle.DottedLine, "MLPattern") {
+           new IndicatorFinalPlot("MaxLine", 1.0, 0, "MLPattern") { LineStyle = "Dotted",
            DisplayName = "Max (100)",
            ColorMode = PlotColorMode.Custom,
            CustomColor = Colors.Gray,

@@ -48,7 +48,7 @@ public class RSIJurikIndicator
         };
 
         // Add the RSI plot
-        var rsiPlot = new IndicatorFinalPlot("RSX", lineWidth: 2, inputIndex: 0, indicatorName: "RSI JC")
+        var rsiPlot = new IndicatorFinalPlot("RSX", lineThickness: 2, themeColorIndex: 0, panel: "RSI JC")
         {
             DisplayName = "RSI JC",
             ColorMode = PlotColorMode.Dynamic,
@@ -59,7 +59,7 @@ public class RSIJurikIndicator
         indicator.Plots.Add(rsiPlot);
 
         // Add dynamic upper zone boundary plot
-        var upperZonePlot = new IndicatorFinalPlot("UpperBand", lineWidth: 1, inputIndex: 1, indicatorName: "RSI JC")
+        var upperZonePlot = new IndicatorFinalPlot("UpperBand", lineThickness: 1, themeColorIndex: 1, panel: "RSI JC")
         {
             DisplayName = "Upper Band",
             ColorMode = PlotColorMode.Custom,
@@ -69,7 +69,7 @@ public class RSIJurikIndicator
         indicator.Plots.Add(upperZonePlot);
 
         // Add dynamic lower zone boundary plot
-        var lowerZonePlot = new IndicatorFinalPlot("LowerBand", lineWidth: 1, inputIndex: 2, indicatorName: "RSI JC")
+        var lowerZonePlot = new IndicatorFinalPlot("LowerBand", lineThickness: 1, themeColorIndex: 2, panel: "RSI JC")
         {
             DisplayName = "Lower Band",
             ColorMode = PlotColorMode.Custom,

@@ -41,7 +41,7 @@ namespace BrivaNex.Charts
             double? previousYValue = null;
 
             // Get previous value for conditional comparison
-            if (index > 0 && _colorConfig.ColorType == ColorType.Conditional)
+            if (index > 0 && _colorConfig.ColorType == ConditionalColorType.RisingFalling)
             {
                 previousYValue = _dataSeries.YValues[index - 1];
             }

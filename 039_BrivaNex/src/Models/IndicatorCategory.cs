@@ -43,6 +43,21 @@ namespace BrivaNex.Models
         /// <summary>
         /// Other indicators that don't fit other categories (gaps, breakouts, Smart_Alerts, etc.)
         /// </summary>
-        Other
+        Other,
+
+        /// <summary>
+        /// Categories named by the indicator plug-ins
+        /// </summary>
+        Advanced,
+        Custom,
+        Indicator,
+        MLPattern,
+        Oscillator,
+        OscillatorMomentum,
+        Panel,
+        PriceBased,
+        RelativePerformance,
+        Trend,
+        TrendIndicator
     }
 }

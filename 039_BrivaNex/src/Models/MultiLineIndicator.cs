@@ -10,7 +10,20 @@ namespace BrivaNex.Models
         PositionSizing,
         SqueezeSetup,
         Confirmation,
-        MachineLearning
+        MachineLearning,
+        BB,
+        Chart,
+        Cycle,
+        LaguerreFamily,
+        Moving_Averages,
+        Oscillator,
+        Others,
+        ProprietaryIndicators,
+        Ranging,
+        Reversal,
+        Smoothing,
+        Utility,
+        Volatility
     }
 
     /// <summary>
@@ -30,6 +43,19 @@ namespace BrivaNex.Models
         ATR = 1 << 7,
         Volume = 1 << 8,
         Adaptive = 1 << 9,
-        Ichimoku = 1 << 10
+        Ichimoku = 1 << 10,
+        Cyclical = 1 << 11,
+        Directional = 1 << 12,
+        FIR = 1 << 13,
+        General = 1 << 14,
+        HistoricalVolatility = 1 << 15,
+        MA = 1 << 16,
+        MeanReversion = 1 << 17,
+        Oscillator = 1 << 18,
+        Price = 1 << 19,
+        SmoothingBased = 1 << 20,
+        Volatility = 1 << 21,
+        VolatilityBased = 1 << 22,
+        VolatilityIndicators = 1 << 23
     }
 }

@@ -69,7 +69,24 @@ namespace BrivaNex.Models
         ThemeBased,
         
         /// <summary>Colors changed based on conditions (e.g., rising/falling)</summary>
-        Conditional
+        Conditional,
+
+        /// <summary>Other names the indicator plug-ins use for the modes above</summary>
+        Custom = Fixed,
+        CustomColor = Fixed,
+        CustomFixed = Fixed,
+        Static = Fixed,
+        Theme = ThemeBased,
+        ThemeAuto = ThemeBased,
+        ThemeColor = ThemeBased,
+        ThemeColorIndex = ThemeBased,
+        ThemeCycle = ThemeBased,
+        ThemeDependent = ThemeBased,
+        ThemeWithFocus = ThemeBased,
+        Single = ThemeBased,
+        Dynamic = ThemeBased,
+        Directional = ThemeBased,
+        PaletteColor = ThemeBased
     }
 
     /// <summary>

@@ -9,10 +9,10 @@ public static class RandomSignal
     // HttpClient is thread-safe and should be reused throughout the application's lifetime
     private static readonly HttpClient httpClient = new HttpClient();
     /// <summary>
-    /// Order URLs build on this base. The history and position calls write their full URLs out
-    /// separately, so changing the host here does not change those two.
+    /// Order, history and position URLs all build on this base, read from the VELNOVEX_BASE_URL
+    /// environment variable and defaulting to the broker's address.
     /// </summary>
-    private static readonly string baseUrl = "https://restapi.velnovex.example/custom-trade";
+    private static readonly string baseUrl = Environment.GetEnvironmentVariable("VELNOVEX_BASE_URL") ?? "https://restapi.velnovex.example/custom-trade";
 
     // Logging configuration
     private static readonly string logFilePath = @"D:\MchartsDLL\VelnoVexTrades.log";
@@ -195,7 +195,7 @@ public static class RandomSignal
         // the log.
         try
         {
-            string url = $"https://restapi.velnovex.example/custom-trade/getcallhistory?token={token}";
+            string url = $"{baseUrl}/getcallhistory?token={token}";
             LogMessage($"Fetching call history [Token: {token?.Substring(0, 8)}...]...");
             LogMessage($"URL: {RedactToken(url, token)}");
 
@@ -228,7 +228,7 @@ public static class RandomSignal
         // 1.0 or 0.0.
         try
         {
-            string url = $"https://restapi.velnovex.example/custom-trade/getsymbolposition?token={token}";
+            string url = $"{baseUrl}/getsymbolposition?token={token}";
             LogMessage($"Fetching symbol positions [Token: {token?.Substring(0, 8)}...]...");
             LogMessage($"URL: {RedactToken(url, token)}");
 

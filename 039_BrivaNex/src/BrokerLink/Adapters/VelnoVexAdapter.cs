@@ -26,17 +26,15 @@ namespace BrivaNex.BrokerLink.Adapters
             string metadata     // JSON string with additional parameters
         );
 
-        [DllImport("RandomSignal.dll", EntryPoint = "PlaceStockOrder", CallingConvention = CallingConvention.StdCall)]
-        private static extern double PlaceStockOrder(
+        private static double PlaceStockOrder(
             string token,
             string exchange,
             string segment,
             string symbol,
             string callType     // BUY, SELL, BUY EXIT, SELL ADD, etc.
-        );
+        ) => RandomSignal.PlaceStockOrder(token, exchange, segment, symbol, callType);
 
-        [DllImport("RandomSignal.dll", EntryPoint = "PlaceFutureOrder", CallingConvention = CallingConvention.StdCall)]
-        private static extern double PlaceFutureOrder(
+        private static double PlaceFutureOrder(
             string token,
             string exchange,
             string segment,
@@ -44,10 +42,9 @@ namespace BrivaNex.BrokerLink.Adapters
             string contract,    // NIFTY, BANKNIFTY, FINNIFTY, SENSEX, RELIANCE, etc.
             string expiry,      // 30DEC, 23DEC, 24DEC, CURWEEK, NEXMNTH, etc.
             string callType     // BUY, SELL, BUY EXIT, SELL ADD, etc.
-        );
+        ) => RandomSignal.PlaceFutureOrder(token, exchange, segment, symbol, contract, expiry, callType);
 
-        [DllImport("RandomSignal.dll", EntryPoint = "PlaceOptionsOrder", CallingConvention = CallingConvention.StdCall)]
-        private static extern double PlaceOptionsOrder(
+        private static double PlaceOptionsOrder(
             string token,
             string exchange,
             string segment,
@@ -57,7 +54,7 @@ namespace BrivaNex.BrokerLink.Adapters
             string optionType,  // CE, PE, SSF
             string atm,         // 0, 2, 5, 10, -2, -5, -10
             string callType     // BUY, SELL, BUY EXIT, SELL ADD, etc.
-        );
+        ) => RandomSignal.PlaceOptionsOrder(token, exchange, segment, symbol, contract, expiry, optionType, atm, callType);
 
         public override string BrokerName => "VelnoVex";
         public override string Version => "1.0.0";
@@ -67,7 +64,7 @@ namespace BrivaNex.BrokerLink.Adapters
         {
             try
             {
-                // Only the token's presence is checked here; the native library is not loaded
+                // Only the token's presence is checked here; the library is not loaded
                 // until the first order call, so a missing DLL surfaces when sending, not when
                 // connecting.
                 if (string.IsNullOrEmpty(config.ApiKey))
@@ -250,7 +247,7 @@ namespace BrivaNex.BrokerLink.Adapters
             }
             catch (Exception ex)
             {
-                // Any exception during the bridge call, including a load failure of the native
+                // Any exception during the bridge call, including a load failure of the
                 // library, is reduced to false here and reported upward as a plain placement
                 // failure.
                 LogError($"Error sending specific order: {ex.Message}");

@@ -28,26 +28,23 @@ namespace BrivaNex.StrategyManagement.Services
             [MarshalAs(UnmanagedType.LPStr)] string timestamp,
             [MarshalAs(UnmanagedType.LPStr)] string metadata);
 
-        [DllImport("RandomSignal.dll", CallingConvention = CallingConvention.StdCall)]
-        private static extern double PlaceStockOrder(
+        private static double PlaceStockOrder(
             [MarshalAs(UnmanagedType.LPStr)] string token,
             [MarshalAs(UnmanagedType.LPStr)] string exchange,
             [MarshalAs(UnmanagedType.LPStr)] string segment,
             [MarshalAs(UnmanagedType.LPStr)] string symbol,
-            [MarshalAs(UnmanagedType.LPStr)] string callType);
+            [MarshalAs(UnmanagedType.LPStr)] string callType) => RandomSignal.PlaceStockOrder(token, exchange, segment, symbol, callType);
 
-        [DllImport("RandomSignal.dll", CallingConvention = CallingConvention.StdCall)]
-        private static extern double PlaceFutureOrder(
+        private static double PlaceFutureOrder(
             [MarshalAs(UnmanagedType.LPStr)] string token,
             [MarshalAs(UnmanagedType.LPStr)] string exchange,
             [MarshalAs(UnmanagedType.LPStr)] string segment,
             [MarshalAs(UnmanagedType.LPStr)] string symbol,
             [MarshalAs(UnmanagedType.LPStr)] string contract,
             [MarshalAs(UnmanagedType.LPStr)] string expiry,
-            [MarshalAs(UnmanagedType.LPStr)] string callType);
+            [MarshalAs(UnmanagedType.LPStr)] string callType) => RandomSignal.PlaceFutureOrder(token, exchange, segment, symbol, contract, expiry, callType);
 
-        [DllImport("RandomSignal.dll", CallingConvention = CallingConvention.StdCall)]
-        private static extern double PlaceOptionsOrder(
+        private static double PlaceOptionsOrder(
             [MarshalAs(UnmanagedType.LPStr)] string token,
             [MarshalAs(UnmanagedType.LPStr)] string exchange,
             [MarshalAs(UnmanagedType.LPStr)] string segment,
@@ -56,7 +53,7 @@ namespace BrivaNex.StrategyManagement.Services
             [MarshalAs(UnmanagedType.LPStr)] string expiry,
             [MarshalAs(UnmanagedType.LPStr)] string optionType,
             [MarshalAs(UnmanagedType.LPStr)] string atm,
-            [MarshalAs(UnmanagedType.LPStr)] string callType);
+            [MarshalAs(UnmanagedType.LPStr)] string callType) => RandomSignal.PlaceOptionsOrder(token, exchange, segment, symbol, contract, expiry, optionType, atm, callType);
 
         public APITradingBridge()
         {

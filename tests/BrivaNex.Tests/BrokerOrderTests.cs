@@ -1,0 +1,45 @@
+using BrivaNex.BrokerLink.Adapters;
+using BrivaNex.BrokerLink.Models;
+using BrivaNex.BrokerLink.Services;
+using Xunit;
+
+namespace BrivaNex.Tests;
+
+public class BrokerOrderTests : IClassFixture<VelnoVexServerProcess>
+{
+    private readonly VelnoVexServerProcess _server;
+
+    public BrokerOrderTests(VelnoVexServerProcess server) => _server = server;
+
+    [Fact]
+    public async Task VelnoVexAdapterSendsConfiguredOrderThatTheBrokerRecords()
+    {
+        // The router connects the active VelnoVex adapter with the signal's token, as the program's order buttons do.
+        var config = new APITradingConfiguration { ApiToken = "token-velnovex-01" };
+        config.BuyExitSignal.InstrumentConfig = new InstrumentConfiguration
+            { InstrumentType = "OPTIONS", Exchange = "NFO", Segment = "FO", Symbol = "BANKNIFTY", Contract = "BANKNIFTY", Expiry = "CURWEEK", OptionType = "PE" };
+        var router = new SignalRouter(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+        router.RegisterAdapter(new VelnoVexAdapter());
+        router.SetActiveAdapter("VelnoVex");
+        var signal = new SignalData { Symbol = "BANKNIFTY", Action = SignalAction.ExitLong, Quantity = 1, OrderType = OrderType.Market };
+        signal.CustomParameters["APIConfiguration"] = config;
+
+        var result = await router.RouteSignalAsync(signal);
+
+        Assert.True(result.Success, result.ErrorMessage);
+        string history = _server.Get("getcallhistory?token=token-velnovex-01");
+        // Exiting a long goes out as the SELL its configuration names, with the FO segment sent as OPT.
+        Assert.Contains("\"symbol\":\"BANKNIFTY\"", history);
+        Assert.Contains("\"callType\":\"SELL\"", history);
+        Assert.Contains("\"segment\":\"OPT\"", history);
+    }
+
+    [Fact]
+    public async Task VelnoVexAdapterRefusesConfigurationWithoutToken()
+    {
+        var adapter = new VelnoVexAdapter();
+
+        Assert.False(await adapter.ConnectAsync(new BrokerConfig { BrokerName = "VelnoVex", ApiKey = "" }));
+        Assert.False(adapter.IsConnected);
+    }
+}

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using StockRotation.Contracts.Abstractions;
+using BrivaNex.RotationEngine.Interfaces;
 
 namespace BrivaNex.RotationEngine.Adapters
 {

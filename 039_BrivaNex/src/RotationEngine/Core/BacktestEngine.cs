@@ -12,25 +12,30 @@ public class BacktestEngine
     private readonly BacktestConfiguration _config;
     private readonly IRebalancingStrategy _strategy;
     private readonly IAllocationStrategy _allocationStrategy;
-    private readonly IPortfolioManager _portfolio;
+    private readonly PortfolioManager _portfolio;
     private readonly IPerformanceTracker _performanceTracker;
     private readonly CsvDataLoader _dataLoader;
-    private readonly WebEODDataLoader _webDataLoader;
-    private readonly BrivaNex.Helpers.DataCompressor _dataCompressor;
+    private readonly ProviderDataLoader _webDataLoader;
+    private readonly IWebDataProvider _webDataProvider;
+    private readonly IDataCompressor _dataCompressor;
+    private List<PriceData>? _filterIndexData;
 
     public BacktestEngine(
         BacktestConfiguration config,
         IRebalancingStrategy strategy,
-        IAllocationStrategy allocationStrategy)
+        IAllocationStrategy allocationStrategy,
+        IWebDataProvider webDataProvider,
+        IDataCompressor dataCompressor)
     {
         _config = config ?? throw new ArgumentNullException(nameof(config));
         _strategy = strategy ?? throw new ArgumentNullException(nameof(strategy));
         _allocationStrategy = allocationStrategy ?? throw new ArgumentNullException(nameof(allocationStrategy));
-        _portfolio = new PortfolioManager(_config.InitialCash);
+        _portfolio = new PortfolioManager(_config.InitialCash, _config.TransactionCostPercent ?? 0);
         _performanceTracker = new PerformanceTracker();
         _dataLoader = new CsvDataLoader();
-        _webDataLoader = new WebEODDataLoader();
-        _dataCompressor = new BrivaNex.Helpers.DataCompressor();
+        _webDataProvider = webDataProvider ?? throw new ArgumentNullException(nameof(webDataProvider));
+        _webDataLoader = new ProviderDataLoader(webDataProvider);
+        _dataCompressor = dataCompressor ?? throw new ArgumentNullException(nameof(dataCompressor));
     }
 
     /// <summary>
@@ -116,6 +121,10 @@ public class BacktestEngine
             }
         }
 
+        _filterIndexData = await RotationRules.LoadFilterIndexAsync(_config, symbols => _config.UseWebEOD
+            ? _webDataLoader.LoadDataAsync(symbols, _config.StartDate.AddDays(-_config.MomentumLookback - 50), _config.EndDate)
+            : _dataLoader.LoadDataAsync(_config.DataPath, symbols, _config.StartDate.AddDays(-_config.MomentumLookback - 50), _config.EndDate));
+
         // Checked after the regime merge, so a run with only regime-index data gets past this
         // check.
         if (priceData.Count == 0)
@@ -160,12 +169,21 @@ public class BacktestEngine
 
         // Reset portfolio
         _portfolio.Reset(_config.InitialCash);
+        var stockFilterSummary = RotationRules.NewSummary(_config);
 
         for (int i = 0; i < rebalanceDates.Count; i++)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
             var rebalanceDate = rebalanceDates[i];
+
+            // Stop-loss / take-profit exits on the days since the previous rebalance
+            if (i > 0)
+            {
+                RotationRules.ApplyExits(_config, _portfolio, priceData, rebalanceDates[i - 1], rebalanceDate);
+            }
+            var tradesBefore = _portfolio.Trades.Count;
+            var regimeBullish = RotationRules.RegimeState(_config, priceData, rebalanceDate);
 
             // Liquidate all positions at current prices
             _portfolio.Liquidate(rebalanceDate, priceData);
@@ -177,11 +195,10 @@ public class BacktestEngine
                 validSymbols,
                 _config.MomentumLookback);
 
-            // Select top N symbols
-            var topSymbols = rankedSymbols
-                .Take(_config.TopN)
-                .Select(r => r.Symbol)
-                .ToList();
+            // Select top N symbols (none when the regime is bearish, filtered when stock filters are on)
+            var topSymbols = regimeBullish == false
+                ? new List<string>()
+                : RotationRules.SelectSymbols(_config, rankedSymbols, priceData, _filterIndexData, rebalanceDate, stockFilterSummary);
 
             // Calculate allocation per symbol
             var allocationPerSymbol = _allocationStrategy.CalculateAllocation(
@@ -214,6 +231,11 @@ public class BacktestEngine
                 }
             }
 
+            foreach (var trade in _portfolio.Trades.Skip(tradesBefore))
+            {
+                trade.RegimeActive = regimeBullish;
+            }
+
             // Record equity
             var portfolioValue = _portfolio.GetPortfolioValue(rebalanceDate, priceData);
             // Equity is recorded after the buys, at the same prices used on this date.
@@ -231,6 +253,7 @@ public class BacktestEngine
             equityCurve,
             pairedTrades,
             _config.InitialCash);
+        RotationRules.AddCostFigures(metrics, _portfolio.TotalTransactionCosts, pairedTrades, equityCurve, _config.InitialCash);
 
         // In live trading mode, set 5 min NA on last trade only if symbol is in the missing list
         if (_config.UseLiveTradingMode && _symbolsMissing5MinData.Any() && _portfolio.Trades.Any())
@@ -254,6 +277,7 @@ public class BacktestEngine
             PairedTrades = pairedTrades,
             Metrics = metrics,
             SymbolsMissing5MinData = _symbolsMissing5MinData,
+            StockFilterSummary = stockFilterSummary,
             ExcludedSymbols = excludedSymbols,
             BacktestStartDate = _config.StartDate,
             BacktestEndDate = _config.EndDate,
@@ -430,8 +454,7 @@ public class BacktestEngine
             _config.StartDate.AddDays(-_config.MomentumLookback - 50),
             eodEndDate);
 
-        // Use Web5m data service to load today's 5-minute data
-        var web5mService = BrivaNex.Services.WebDataProvider.Web5mMasterDataService.Instance;
+        // Load today's 5-minute data through the data provider
         var todayDate = _config.EndDate.Date;
         // The intraday window starts at a fixed 09:15 on EndDate's date and ends at the current
         // local time.
@@ -444,13 +467,13 @@ public class BacktestEngine
         {
             try
             {
-                // Get today's 5-minute data from Web5m service
-                var stockData = await web5mService.GetStockDataAsync(symbol, todayStart, todayEnd, "5");
+                // Get today's 5-minute data through the data provider
+                var stockData = await _webDataProvider.Get5MinDataAsync(symbol, todayStart, todayEnd);
                 
                 if (stockData != null && stockData.Count > 0)
                 {
                     // Convert to MarketData format and compress to daily
-                    var marketData = BrivaNex.Services.WebDataProvider.Web5mDataConverter.ConvertToMarketData(stockData, symbol);
+                    var marketData = ProviderDataLoader.ToMarketData(stockData);
                     // CompressToDaily is given today as both bounds, so only the first daily bar
                     // is used below.
                     var dailyData = _dataCompressor.CompressToDaily(marketData, todayDate, todayDate);

@@ -46,6 +46,18 @@ namespace BrivaNex.RotationEngine.Core
             var totalLosses = Math.Abs(losers.Sum(t => t.Pnl));
 
             var maxDrawdown = TechnicalIndicators.CalculateMaxDrawdown(equityCurve.Select(e => e.equity).ToList());
+            // Date of the deepest fall below the running peak (null when equity never fell)
+            DateTime? maxDrawdownDate = null;
+            double peak = double.MinValue, deepest = 0;
+            foreach (var (date, equity) in equityCurve)
+            {
+                peak = Math.Max(peak, equity);
+                if (peak > 0 && (peak - equity) / peak > deepest)
+                {
+                    deepest = (peak - equity) / peak;
+                    maxDrawdownDate = date;
+                }
+            }
 
             // Calculate daily returns for Sharpe ratio
             var dailyReturns = CalculateDailyReturns(equityCurve);
@@ -62,6 +74,7 @@ namespace BrivaNex.RotationEngine.Core
                 TotalGains = totalGains,
                 TotalLosses = totalLosses,
                 MaxDrawdown = maxDrawdown,
+                MaxDrawdownDate = maxDrawdownDate,
                 SharpeRatio = sharpeRatio
             };
         }

@@ -15,8 +15,19 @@ namespace BrivaNex.RotationEngine.Core
         public Dictionary<string, PortfolioPosition> Holdings { get; private set; }
         public List<TradeData> Trades { get; private set; }
 
-        public PortfolioManager(double initialCash)
+        /// <summary>
+        /// Cost in percent of the traded value, paid on every buy and sell
+        /// </summary>
+        public double TransactionCostPercent { get; }
+
+        /// <summary>
+        /// Transaction costs paid since the last Reset
+        /// </summary>
+        public double TotalTransactionCosts { get; private set; }
+
+        public PortfolioManager(double initialCash, double transactionCostPercent = 0)
         {
+            TransactionCostPercent = transactionCostPercent;
             _initialCash = initialCash;
             // Reset does all the state setup, so the constructor and a rerun start from the same
             // state.
@@ -27,6 +38,7 @@ namespace BrivaNex.RotationEngine.Core
         {
             _initialCash = initialCash;
             Cash = initialCash;
+            TotalTransactionCosts = 0;
             Holdings = new Dictionary<string, PortfolioPosition>();
             Trades = new List<TradeData>();
         }
@@ -63,11 +75,12 @@ namespace BrivaNex.RotationEngine.Core
         {
             if (shares <= 0) return;
 
+            var costFactor = 1 + TransactionCostPercent / 100;
             var cost = price * shares;
-            if (cost > Cash)
+            if (cost * costFactor > Cash)
             {
                 // The cast truncates, so any fractional share that cannot be afforded is dropped.
-                shares = (int)(Cash / price);
+                shares = (int)(Cash / (price * costFactor));
                 cost = price * shares;
             }
 
@@ -75,7 +88,8 @@ namespace BrivaNex.RotationEngine.Core
             // recorded.
             if (shares <= 0) return;
 
-            Cash -= cost;
+            Cash -= cost * costFactor;
+            TotalTransactionCosts += cost * (costFactor - 1);
 
             if (Holdings.ContainsKey(symbol))
             {
@@ -127,13 +141,16 @@ namespace BrivaNex.RotationEngine.Core
             var position = Holdings[symbol];
             var actualShares = Math.Min(shares, position.Shares);
             var revenue = price * actualShares;
-            Cash += revenue;
+            var fee = revenue * TransactionCostPercent / 100;
+            Cash += revenue - fee;
+            TotalTransactionCosts += fee;
 
             // PnL is measured against the averaged entry price, so it covers every buy merged into
             // the position.
-            var exitPnl = (price - position.EntryPrice) * actualShares;
+            // Net of the costs of both legs
+            var exitPnl = (price - position.EntryPrice) * actualShares - fee - position.EntryPrice * actualShares * TransactionCostPercent / 100;
             var returnPct = position.EntryPrice != 0
-                ? ((price - position.EntryPrice) / position.EntryPrice) * 100
+                ? exitPnl / (position.EntryPrice * actualShares) * 100
                 : 0;
             // The cast truncates partial days toward zero.
             var holdingDays = (int)(date - position.EntryDate).TotalDays;

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using StockRotation.Contracts.Models;
-using StockRotation.Contracts.Scanner.Models;
 using BrivaNex.RotationEngine.Models;
+using BrivaNex.RotationEngine.Scanner.Models;
 
 namespace BrivaNex.RotationEngine.Helpers
 {

@@ -57,6 +57,11 @@ namespace BrivaNex.RotationEngine.Interfaces
         public double TotalLosses { get; set; }
         public double MaxDrawdown { get; set; }
         public double SharpeRatio { get; set; }
+        public DateTime? MaxDrawdownDate { get; set; }
+        public double TotalTransactionCosts { get; set; }
+        public double GrossTotalReturn { get; set; }
+        public double GrossCAGR { get; set; }
+        public double GrossTotalGains { get; set; }
     }
     
     /// <summary>
@@ -128,5 +133,10 @@ namespace BrivaNex.RotationEngine.Interfaces
         /// Live update text for ongoing positions (shows real-time data)
         /// </summary>
         public string? LiveUpdate { get; set; }
+        
+        /// <summary>
+        /// Regime state on the trade date when the regime filter is applied
+        /// </summary>
+        public bool? RegimeActive { get; set; }
     }
 }

@@ -13,7 +13,7 @@ namespace BrivaNex.RotationEngine.Interfaces
         /// <param name="initialCash">Initial cash amount</param>
         /// <returns>Comprehensive performance metrics</returns>
         PerformanceMetrics CalculateMetrics(
-            List<(DateTime Date, double Equity)> equityCurve,
+            List<(DateTime date, double equity)> equityCurve,
             List<PairedTrade> pairedTrades,
             double initialCash);
     }

@@ -13,7 +13,7 @@ namespace BrivaNex.RotationEngine.Interfaces
         /// <param name="symbols">List of symbols to rank</param>
         /// <param name="lookback">Lookback period for calculations</param>
         /// <returns>List of symbols ranked from highest (rank=1) to lowest with their rank scores</returns>
-        List<(string Symbol, double RankScore)> RankSymbols(
+        List<(string Symbol, double Ranking)> RankSymbols(
             Dictionary<string, List<PriceData>> prices, 
             DateTime date, 
             List<string> symbols, 

@@ -84,6 +84,28 @@ namespace BrivaNex.RotationEngine.Models
         public string? RegimeIndex { get; set; }
         
         /// <summary>
+        /// Regime filter settings, read on RegimeIndex when ApplyRegimeFilter is set
+        /// </summary>
+        public RegimeConfiguration? RegimeConfig { get; set; }
+        
+        /// <summary>
+        /// Go to cash on rebalances where the regime index is not bullish
+        /// </summary>
+        public bool ApplyRegimeFilter { get; set; }
+        
+        /// <summary>
+        /// Stop loss, take profit and transaction cost in percent (null = off)
+        /// </summary>
+        public double? StopLossPercent { get; set; }
+        public double? TakeProfitPercent { get; set; }
+        public double? TransactionCostPercent { get; set; }
+        
+        /// <summary>
+        /// Stock-level filters applied to the ranked symbols
+        /// </summary>
+        public StockFilterConfiguration? StockFilterConfig { get; set; }
+        
+        /// <summary>
         /// Validates the configuration
         /// </summary>
         public void Validate()

@@ -88,5 +88,10 @@ namespace BrivaNex.RotationEngine.Models
         /// Symbols that trade in the actual backtest but are missing 5-minute data
         /// </summary>
         public List<string> SymbolsMissing5MinData { get; set; } = new List<string>();
+        
+        /// <summary>
+        /// Rank counts of the stock filters (null when they were off)
+        /// </summary>
+        public StockFilterSummary? StockFilterSummary { get; set; }
     }
 }

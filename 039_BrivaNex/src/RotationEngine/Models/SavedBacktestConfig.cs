@@ -1,6 +1,6 @@
 using System;
 using Newtonsoft.Json;
-using StockRotation.Contracts.Models;
+using BrivaNex.RotationEngine.Models;
 
 namespace BrivaNex.RotationEngine.Models
 {

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Newtonsoft.Json;
-using StockRotation.Contracts.Models;
+using BrivaNex.RotationEngine.Models;
 
 namespace BrivaNex.RotationEngine.Models
 {

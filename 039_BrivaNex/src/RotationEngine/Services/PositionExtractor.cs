@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrivaNex.RotationEngine.Models;
-using StockRotation.Contracts.Models;
+using BrivaNex.RotationEngine.Interfaces;
 
 namespace BrivaNex.RotationEngine.Services
 {

@@ -11,7 +11,7 @@ namespace BrivaNex.RotationEngine.Strategies
     /// </summary>
     public class MomentumROCStrategy : RebalancingStrategyBase
     {
-        public override List<(string Symbol, double Score)> RankSymbols(
+        public override List<(string Symbol, double Ranking)> RankSymbols(
             Dictionary<string, List<PriceData>> prices,
             DateTime date,
             List<string> symbols,
@@ -40,7 +40,7 @@ namespace BrivaNex.RotationEngine.Strategies
                 scores.Add((symbol, roc));
             }
 
-            return FilterAndSortSymbols(scores, descending: false); // MomentumROC: No penalties - higher ROC wins
+            return FilterAndSortSymbols(scores, ascending: false); // MomentumROC: No penalties - higher ROC wins
         }
 
         public override string GetName() => "Momentum (ROC)";

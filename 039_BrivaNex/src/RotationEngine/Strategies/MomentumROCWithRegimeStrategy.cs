@@ -28,7 +28,7 @@ namespace BrivaNex.RotationEngine.Strategies
             _regimeIndex = regimeIndex;
         }
 
-        public override List<(string Symbol, double Score)> RankSymbols(
+        public override List<(string Symbol, double Ranking)> RankSymbols(
             Dictionary<string, List<PriceData>> prices,
             DateTime date,
             List<string> symbols,

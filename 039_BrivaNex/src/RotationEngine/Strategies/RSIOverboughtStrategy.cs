@@ -12,7 +12,7 @@ namespace BrivaNex.RotationEngine.Strategies
     /// </summary>
     public class RSIOverboughtStrategy : RebalancingStrategyBase
     {
-        public override List<(string Symbol, double Score)> RankSymbols(
+        public override List<(string Symbol, double Ranking)> RankSymbols(
             Dictionary<string, List<PriceData>> prices,
             DateTime date,
             List<string> symbols,
@@ -48,7 +48,7 @@ namespace BrivaNex.RotationEngine.Strategies
             }
 
             // For RSI, we want higher values (overbought)
-            return FilterAndSortSymbols(scores, descending: false);
+            return FilterAndSortSymbols(scores, ascending: false);
         }
 
         public override string GetName() => "RSI Overbought";

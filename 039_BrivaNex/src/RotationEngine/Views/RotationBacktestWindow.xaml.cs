@@ -8,13 +8,12 @@ using Microsoft.Win32;
 using System.Threading;
 using BrivaNex.RotationEngine.Adapters;
 using BrivaNex.RotationEngine.Services;
-using StockRotation.Contracts.Abstractions;
-using StockRotation.Contracts.Models;
-using StockRotation.Contracts.Interfaces;
-using StockRotation.Core.Strategies;
-using StockRotation.Core.Allocation;
-using StockRotation.Core.Core;
-using StockRotation.Core.Scanner.Services;
+using BrivaNex.RotationEngine.Interfaces;
+using BrivaNex.RotationEngine.Models;
+using BrivaNex.RotationEngine.Strategies;
+using BrivaNex.RotationEngine.Allocation;
+using BrivaNex.RotationEngine.Core;
+using BrivaNex.RotationEngine.Scanner.Services;
 
 namespace BrivaNex.RotationEngine.Views
 {
@@ -338,6 +337,39 @@ namespace BrivaNex.RotationEngine.Views
         }
 
         /// <summary>
+        /// Builds the backtest configuration from the window's fields, with the same fallbacks as
+        /// BuildSavedConfig. The regime index is loaded only when the regime filter is on.
+        /// </summary>
+        private BacktestConfiguration BuildConfiguration()
+        {
+            bool applyRegime = ApplyRegimeFilterCheckBox?.IsChecked == true;
+            return new BacktestConfiguration
+            {
+                Symbols = SymbolsTextBox.Text
+                    .Split(new[] { ',', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                    .Distinct()
+                    .ToList(),
+                StartDate = StartDatePicker.SelectedDate ?? DateTime.Now.AddYears(-2),
+                EndDate = EndDatePicker.SelectedDate ?? DateTime.Now,
+                StrategyName = (StrategyComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Momentum (ROC)",
+                AllocationMethod = (AllocationComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Fixed Amount",
+                MomentumLookback = int.TryParse(LookbackTextBox.Text, out int lp) ? lp : 50,
+                TopN = int.TryParse(TopNTextBox.Text, out int topN) ? topN : 2,
+                NumDays = int.TryParse(RebalanceDaysTextBox.Text, out int numDays) ? numDays : 15,
+                InitialCash = double.TryParse(InitialCashTextBox.Text, out double cash) ? cash : 100000,
+                UseWebEOD = WebEODRadio.IsChecked == true || LiveTradingRadio.IsChecked == true,
+                UseLiveTradingMode = LiveTradingRadio.IsChecked == true,
+                RegimeIndex = applyRegime ? (RegimeIndexComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "NIFTY" : null,
+                RegimeConfig = applyRegime ? BuildRegimeConfiguration() : null,
+                ApplyRegimeFilter = applyRegime,
+                StockFilterConfig = BuildStockFilterConfiguration(),
+                StopLossPercent = double.TryParse(StopLossTextBox.Text, out double sl) && sl > 0 ? sl : null,
+                TakeProfitPercent = double.TryParse(TakeProfitTextBox.Text, out double tp) && tp > 0 ? tp : null,
+                TransactionCostPercent = double.TryParse(TransactionCostTextBox.Text, out double txCost) && txCost > 0 ? txCost : null
+            };
+        }
+
+        /// <summary>
         /// Build StockFilterConfiguration from the current dialog state and checkbox.
         /// </summary>
         private StockFilterConfiguration BuildStockFilterConfiguration()
@@ -397,11 +429,11 @@ namespace BrivaNex.RotationEngine.Views
             var methodName = (RegimeMethodComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "SMA";
             config.Method = methodName switch
             {
-                "SMA" => StockRotation.Contracts.Models.RegimeMethod.SMA,
-                "Hull MA" => StockRotation.Contracts.Models.RegimeMethod.HullMA,
-                "ADX" => StockRotation.Contracts.Models.RegimeMethod.ADX,
-                "Dual EMA" => StockRotation.Contracts.Models.RegimeMethod.DualEMA,
-                _ => StockRotation.Contracts.Models.RegimeMethod.SMA
+                "SMA" => BrivaNex.RotationEngine.Models.RegimeMethod.SMA,
+                "Hull MA" => BrivaNex.RotationEngine.Models.RegimeMethod.HullMA,
+                "ADX" => BrivaNex.RotationEngine.Models.RegimeMethod.ADX,
+                "Dual EMA" => BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA,
+                _ => BrivaNex.RotationEngine.Models.RegimeMethod.SMA
             };
 
             // Blank, non-numeric, zero or negative text falls back to the same per-method default
@@ -413,8 +445,8 @@ namespace BrivaNex.RotationEngine.Views
             else
             {
                 // Method-appropriate default
-                config.Period = config.Method == StockRotation.Contracts.Models.RegimeMethod.ADX ? 14
-                                : config.Method == StockRotation.Contracts.Models.RegimeMethod.DualEMA ? 20
+                config.Period = config.Method == BrivaNex.RotationEngine.Models.RegimeMethod.ADX ? 14
+                                : config.Method == BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA ? 20
                                 : 100;
             }
 
@@ -445,7 +477,7 @@ namespace BrivaNex.RotationEngine.Views
             if (RegimeBufferTextBox != null && double.TryParse(RegimeBufferTextBox.Text, out double parsedBuffer) && parsedBuffer >= 0)
             {
                 // Dual EMA stores the value as SeparationPercent; other methods as BufferPercent.
-                if (config.Method == StockRotation.Contracts.Models.RegimeMethod.DualEMA)
+                if (config.Method == BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA)
                     config.SeparationPercent = parsedBuffer;
                 else
                     config.BufferPercent = parsedBuffer;
@@ -467,8 +499,8 @@ namespace BrivaNex.RotationEngine.Views
             {
                 var fallbackText = fallbackItem.Content?.ToString() ?? string.Empty;
                 config.DefaultWhenMissing = fallbackText.StartsWith("Bearish")
-                    ? StockRotation.Contracts.Models.RegimeFallback.Bearish
-                    : StockRotation.Contracts.Models.RegimeFallback.Bullish;
+                    ? BrivaNex.RotationEngine.Models.RegimeFallback.Bearish
+                    : BrivaNex.RotationEngine.Models.RegimeFallback.Bullish;
             }
 
             return config;
@@ -1143,10 +1175,10 @@ namespace BrivaNex.RotationEngine.Views
 
             string methodName = regimeConfig.Method switch
             {
-                StockRotation.Contracts.Models.RegimeMethod.SMA => "SMA",
-                StockRotation.Contracts.Models.RegimeMethod.HullMA => "Hull MA",
-                StockRotation.Contracts.Models.RegimeMethod.ADX => "ADX",
-                StockRotation.Contracts.Models.RegimeMethod.DualEMA => "Dual EMA",
+                BrivaNex.RotationEngine.Models.RegimeMethod.SMA => "SMA",
+                BrivaNex.RotationEngine.Models.RegimeMethod.HullMA => "Hull MA",
+                BrivaNex.RotationEngine.Models.RegimeMethod.ADX => "ADX",
+                BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA => "Dual EMA",
                 _ => "SMA"
             };
 
@@ -1160,7 +1192,7 @@ namespace BrivaNex.RotationEngine.Views
             if (RegimeBufferTextBox != null)
             {
                 // Dual EMA reads SeparationPercent; SMA/HullMA/ADX read BufferPercent.
-                double bufferToShow = regimeConfig.Method == StockRotation.Contracts.Models.RegimeMethod.DualEMA
+                double bufferToShow = regimeConfig.Method == BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA
                     ? regimeConfig.SeparationPercent
                     : regimeConfig.BufferPercent;
                 RegimeBufferTextBox.Text = bufferToShow.ToString();
@@ -1174,7 +1206,7 @@ namespace BrivaNex.RotationEngine.Views
 
             if (RegimeFallbackComboBox != null)
             {
-                string fallbackText = regimeConfig.DefaultWhenMissing == StockRotation.Contracts.Models.RegimeFallback.Bearish
+                string fallbackText = regimeConfig.DefaultWhenMissing == BrivaNex.RotationEngine.Models.RegimeFallback.Bearish
                     ? "Bearish (block trades)" : "Bullish (allow trades)";
                 SelectComboBoxItemByContent(RegimeFallbackComboBox, fallbackText);
             }

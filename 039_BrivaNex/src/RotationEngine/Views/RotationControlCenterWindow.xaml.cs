@@ -16,10 +16,11 @@ using BrivaNex.RotationEngine.Adapters;
 using BrivaNex.RotationEngine.Helpers;
 using BrivaNex.RotationEngine.Views;
 using ConfigMapper = BrivaNex.RotationEngine.Helpers.ConfigMapper;
-using StockRotation.Core.Scanner.Services;
-using StockRotation.Core.Core;
-using StockRotation.Core.Strategies;
-using StockRotation.Core.Allocation;
+using PortfolioManager = BrivaNex.RotationEngine.Services.PortfolioManager;
+using BrivaNex.RotationEngine.Scanner.Services;
+using BrivaNex.RotationEngine.Core;
+using BrivaNex.RotationEngine.Strategies;
+using BrivaNex.RotationEngine.Allocation;
 
 namespace BrivaNex.RotationEngine.Views
 {
@@ -606,7 +607,7 @@ namespace BrivaNex.RotationEngine.Views
                         var dataCompressor = new Adapters.DataCompressorAdapter();
 
                         // Run backtest
-                        StockRotation.Contracts.Models.BacktestResults results;
+                        BrivaNex.RotationEngine.Models.BacktestResults results;
 
                         // The offset comes only from the watchlist name and NumDays. Renaming the
                         // watchlist or changing its day count can therefore shift it.
@@ -719,9 +720,9 @@ namespace BrivaNex.RotationEngine.Views
         /// <summary>
         /// Create strategy instance by name
         /// </summary>
-        private StockRotation.Contracts.Interfaces.IRebalancingStrategy CreateStrategy(string strategyName, 
+        private BrivaNex.RotationEngine.Interfaces.IRebalancingStrategy CreateStrategy(string strategyName, 
             string regimeIndex = null, 
-            StockRotation.Contracts.Models.RegimeConfiguration regimeConfig = null)
+            BrivaNex.RotationEngine.Models.RegimeConfiguration regimeConfig = null)
         {
             // An unknown or empty strategy name falls back to Momentum (ROC).
             return strategyName switch
@@ -737,7 +738,7 @@ namespace BrivaNex.RotationEngine.Views
         /// <summary>
         /// Create allocation strategy instance by name
         /// </summary>
-        private StockRotation.Contracts.Interfaces.IAllocationStrategy CreateAllocationStrategy(string allocationMethod)
+        private BrivaNex.RotationEngine.Interfaces.IAllocationStrategy CreateAllocationStrategy(string allocationMethod)
         {
             // An unknown or empty allocation name falls back to Compounding.
             return allocationMethod switch

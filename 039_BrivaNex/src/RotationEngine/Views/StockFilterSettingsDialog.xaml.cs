@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using StockRotation.Contracts.Models;
+using BrivaNex.RotationEngine.Models;
 using BrivaNex.Services;
 
 namespace BrivaNex.RotationEngine.Views

@@ -142,10 +142,10 @@ namespace BrivaNex.RotationEngine.Views
                 // unlisted enum value is shown as "SMA".
                 var methodName = _config.RegimeConfig.Method switch
                 {
-                    StockRotation.Contracts.Models.RegimeMethod.SMA => "SMA",
-                    StockRotation.Contracts.Models.RegimeMethod.HullMA => "Hull MA",
-                    StockRotation.Contracts.Models.RegimeMethod.ADX => "ADX",
-                    StockRotation.Contracts.Models.RegimeMethod.Dual_EMA => "Dual EMA",
+                    BrivaNex.RotationEngine.Models.RegimeMethod.SMA => "SMA",
+                    BrivaNex.RotationEngine.Models.RegimeMethod.HullMA => "Hull MA",
+                    BrivaNex.RotationEngine.Models.RegimeMethod.ADX => "ADX",
+                    BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA => "Dual EMA",
                     _ => "SMA"
                 };
                 SelectComboBoxItem(cmbRegimeMethod, methodName);
@@ -155,7 +155,7 @@ namespace BrivaNex.RotationEngine.Views
                 txtRegimeThreshold.Text = _config.RegimeConfig.Threshold.ToString();
                 // One text box serves two settings. Dual EMA shows SeparationPercent and every
                 // other method shows BufferPercent, and the save path splits them the same way.
-                double bufferDisplayValue = _config.RegimeConfig.Method == StockRotation.Contracts.Models.RegimeMethod.Dual_EMA
+                double bufferDisplayValue = _config.RegimeConfig.Method == BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA
                     ? _config.RegimeConfig.SeparationPercent
                     : _config.RegimeConfig.BufferPercent;
                 txtRegimeBuffer.Text = bufferDisplayValue.ToString();
@@ -165,7 +165,7 @@ namespace BrivaNex.RotationEngine.Views
                 txtRegimeConfirmationBars.Text = Math.Max(1, _config.RegimeConfig.ConfirmationBars).ToString();
                 
                 // Any fallback other than Bearish is shown as Bullish.
-                var fallbackName = _config.RegimeConfig.DefaultWhenMissing == StockRotation.Contracts.Models.RegimeFallback.Bearish
+                var fallbackName = _config.RegimeConfig.DefaultWhenMissing == BrivaNex.RotationEngine.Models.RegimeFallback.Bearish
                     ? "Bearish (block trades)"
                     : "Bullish (allow trades)";
                 SelectComboBoxItem(cmbRegimeFallback, fallbackName);
@@ -432,7 +432,7 @@ namespace BrivaNex.RotationEngine.Views
                 {
                     // A missing RegimeConfig is created only when a regime is active, so an
                     // inactive regime can leave it null.
-                    _config.RegimeConfig = new StockRotation.Contracts.Models.RegimeConfiguration();
+                    _config.RegimeConfig = new BrivaNex.RotationEngine.Models.RegimeConfiguration();
                 }
                 
                 // Save regime method
@@ -441,11 +441,11 @@ namespace BrivaNex.RotationEngine.Views
                     var methodStr = methodItem.Content.ToString() ?? "SMA";
                     _config.RegimeConfig.Method = methodStr switch
                     {
-                        "SMA" => StockRotation.Contracts.Models.RegimeMethod.SMA,
-                        "Hull MA" => StockRotation.Contracts.Models.RegimeMethod.HullMA,
-                        "ADX" => StockRotation.Contracts.Models.RegimeMethod.ADX,
-                        "Dual EMA" => StockRotation.Contracts.Models.RegimeMethod.Dual_EMA,
-                        _ => StockRotation.Contracts.Models.RegimeMethod.SMA
+                        "SMA" => BrivaNex.RotationEngine.Models.RegimeMethod.SMA,
+                        "Hull MA" => BrivaNex.RotationEngine.Models.RegimeMethod.HullMA,
+                        "ADX" => BrivaNex.RotationEngine.Models.RegimeMethod.ADX,
+                        "Dual EMA" => BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA,
+                        _ => BrivaNex.RotationEngine.Models.RegimeMethod.SMA
                     };
                 }
                 
@@ -460,7 +460,7 @@ namespace BrivaNex.RotationEngine.Views
                 _config.RegimeConfig.Period = regimePeriod;
                 
                 // Save regime period 2 (for Dual EMA)
-                if (_config.RegimeConfig.Method == StockRotation.Contracts.Models.RegimeMethod.Dual_EMA)
+                if (_config.RegimeConfig.Method == BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA)
                 {
                     if (!int.TryParse(txtRegimePeriod2.Text, out int regimePeriod2) || regimePeriod2 <= 0)
                     {
@@ -473,7 +473,7 @@ namespace BrivaNex.RotationEngine.Views
                 }
                 
                 // Save threshold (for ADX)
-                if (_config.RegimeConfig.Method == StockRotation.Contracts.Models.RegimeMethod.ADX)
+                if (_config.RegimeConfig.Method == BrivaNex.RotationEngine.Models.RegimeMethod.ADX)
                 {
                     if (!double.TryParse(txtRegimeThreshold.Text, out double threshold) || threshold <= 0)
                     {
@@ -493,7 +493,7 @@ namespace BrivaNex.RotationEngine.Views
                     txtRegimeBuffer.Focus();
                     return false;
                 }
-                if (_config.RegimeConfig.Method == StockRotation.Contracts.Models.RegimeMethod.Dual_EMA)
+                if (_config.RegimeConfig.Method == BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA)
                 {
                     _config.RegimeConfig.SeparationPercent = buffer;
                 }
@@ -517,8 +517,8 @@ namespace BrivaNex.RotationEngine.Views
                 {
                     var fallbackStr = fallbackItem.Content?.ToString() ?? string.Empty;
                     _config.RegimeConfig.DefaultWhenMissing = fallbackStr.StartsWith("Bearish") 
-                        ? StockRotation.Contracts.Models.RegimeFallback.Bearish 
-                        : StockRotation.Contracts.Models.RegimeFallback.Bullish;
+                        ? BrivaNex.RotationEngine.Models.RegimeFallback.Bearish 
+                        : BrivaNex.RotationEngine.Models.RegimeFallback.Bullish;
                 }
             }
             else
@@ -538,7 +538,7 @@ namespace BrivaNex.RotationEngine.Views
             // Ensure stock filter config exists
             if (_config.StockFilterConfig == null)
             {
-                _config.StockFilterConfig = new StockRotation.Contracts.Models.StockFilterConfiguration();
+                _config.StockFilterConfig = new BrivaNex.RotationEngine.Models.StockFilterConfiguration();
             }
             
             _config.StockFilterConfig.Enabled = chkEnableStockFilters.IsChecked == true;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using BrivaNex.RotationEngine.Models;
 
 namespace BrivaNex.RotationEngine.Scanner.Models
 {
@@ -97,6 +98,28 @@ namespace BrivaNex.RotationEngine.Scanner.Models
         /// Market regime index symbol (default: NIFTY)
         /// </summary>
         public string? RegimeIndex { get; set; } = null;
+
+        /// <summary>
+        /// Regime filter settings, read on RegimeIndex when ApplyRegimeFilter is set
+        /// </summary>
+        public RegimeConfiguration? RegimeConfig { get; set; }
+        
+        /// <summary>
+        /// Go to cash on rebalances where the regime index is not bullish
+        /// </summary>
+        public bool ApplyRegimeFilter { get; set; }
+        
+        /// <summary>
+        /// Stop loss, take profit and transaction cost in percent (null = off)
+        /// </summary>
+        public double? StopLossPercent { get; set; }
+        public double? TakeProfitPercent { get; set; }
+        public double? TransactionCostPercent { get; set; }
+        
+        /// <summary>
+        /// Stock-level filters applied to the ranked symbols
+        /// </summary>
+        public StockFilterConfiguration? StockFilterConfig { get; set; }
 
         /// <summary>
         /// Enable offset simulation for each watchlist

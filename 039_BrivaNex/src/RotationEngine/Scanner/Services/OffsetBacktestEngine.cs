@@ -4,7 +4,6 @@ using BrivaNex.RotationEngine.Core;
 using BrivaNex.RotationEngine.Services;
 using BrivaNex.Helpers;
 using BrivaNex.Models;
-using BrivaNex.Services.WebDataProvider;
 
 namespace BrivaNex.RotationEngine.Scanner.Services
 {
@@ -19,26 +18,30 @@ namespace BrivaNex.RotationEngine.Scanner.Services
         private readonly IRebalancingStrategy _strategy;
         private readonly IAllocationStrategy _allocationStrategy;
         private readonly int _offsetDays;
-        private readonly IPortfolioManager _portfolio;
+        private readonly Core.PortfolioManager _portfolio;
         private readonly IPerformanceTracker _performanceTracker;
         private readonly CsvDataLoader _dataLoader;
-        private readonly WebEODDataLoader _webDataLoader;
-        private readonly DataCompressor _dataCompressor;
+        private readonly ProviderDataLoader _webDataLoader;
+        private readonly IWebDataProvider _webDataProvider;
+        private readonly IDataCompressor _dataCompressor;
+        private List<PriceData>? _filterIndexData;
         private DateTime? _actualOffsetStartDate;
         private List<string> _symbolsMissing5MinData = new List<string>();
 
         public OffsetBacktestEngine(BacktestConfiguration config, IRebalancingStrategy strategy, 
-            IAllocationStrategy allocationStrategy, int offsetDays)
+            IAllocationStrategy allocationStrategy, int offsetDays,
+            IWebDataProvider webDataProvider, IDataCompressor dataCompressor)
         {
             _config = config ?? throw new ArgumentNullException(nameof(config));
             _strategy = strategy ?? throw new ArgumentNullException(nameof(strategy));
             _allocationStrategy = allocationStrategy ?? throw new ArgumentNullException(nameof(allocationStrategy));
             _offsetDays = offsetDays;
-            _portfolio = new PortfolioManager(_config.InitialCash);
+            _portfolio = new Core.PortfolioManager(_config.InitialCash, _config.TransactionCostPercent ?? 0);
             _performanceTracker = new PerformanceTracker();
             _dataLoader = new CsvDataLoader();
-            _webDataLoader = new WebEODDataLoader();
-            _dataCompressor = new DataCompressor();
+            _webDataProvider = webDataProvider ?? throw new ArgumentNullException(nameof(webDataProvider));
+            _webDataLoader = new ProviderDataLoader(webDataProvider);
+            _dataCompressor = dataCompressor ?? throw new ArgumentNullException(nameof(dataCompressor));
         }
 
         public async Task<BacktestResults> RunOffsetBacktestAsync(IProgress<int>? progress = null, CancellationToken cancellationToken = default)
@@ -117,6 +120,10 @@ namespace BrivaNex.RotationEngine.Scanner.Services
                     priceData[ _config.RegimeIndex] = regimeData[_config.RegimeIndex];
                 }
             }
+
+            _filterIndexData = await RotationRules.LoadFilterIndexAsync(_config, symbols => _config.UseWebEOD
+                ? _webDataLoader.LoadDataAsync(symbols, _config.StartDate.AddDays(-_config.MomentumLookback - _offsetDays - 50), _config.EndDate)
+                : _dataLoader.LoadDataAsync(_config.DataPath, symbols, _config.StartDate.AddDays(-_config.MomentumLookback - _offsetDays - 50), _config.EndDate));
 
             // Checked only after the regime index is merged, so a run where only the index loaded
             // still gets past this point and fails on the TopN check instead.
@@ -282,6 +289,7 @@ namespace BrivaNex.RotationEngine.Scanner.Services
 
             // Reset portfolio
             _portfolio.Reset(_config.InitialCash);
+            var stockFilterSummary = RotationRules.NewSummary(_config);
 
             // Execute trades on each rebalancing date
             for (int i = 0; i < rebalanceDates.Count; i++)
@@ -290,14 +298,24 @@ namespace BrivaNex.RotationEngine.Scanner.Services
                 
                 var currentDate = rebalanceDates[i];
 
+                // Stop-loss / take-profit exits on the days since the previous rebalance
+                if (i > 0)
+                {
+                    RotationRules.ApplyExits(_config, _portfolio, priceData, rebalanceDates[i - 1], currentDate);
+                }
+                var tradesBefore = _portfolio.Trades.Count;
+                var regimeBullish = RotationRules.RegimeState(_config, priceData, currentDate);
+
                 // 1. Liquidate all existing positions
                 _portfolio.Liquidate(currentDate, priceData);
 
                 // 2. Rank symbols using the configured strategy
                 var rankedSymbols = _strategy.RankSymbols(priceData, currentDate, validSymbols, _config.MomentumLookback);
 
-                // 3. Select top N symbols
-                var topSymbols = rankedSymbols.Take(_config.TopN).Select(r => r.Symbol).ToList();
+                // 3. Select top N symbols (none when the regime is bearish, filtered when stock filters are on)
+                var topSymbols = regimeBullish == false
+                    ? new List<string>()
+                    : RotationRules.SelectSymbols(_config, rankedSymbols, priceData, _filterIndexData, currentDate, stockFilterSummary);
 
                 // 4. Calculate allocation per symbol
                 double allocationPerSymbol = _allocationStrategy.CalculateAllocation(_portfolio.Cash, _config.InitialCash, _config.TopN);
@@ -320,6 +338,11 @@ namespace BrivaNex.RotationEngine.Scanner.Services
                             _portfolio.Buy(currentDate, symbol, currentPrice.Close, shares);
                         }
                     }
+                }
+
+                foreach (var trade in _portfolio.Trades.Skip(tradesBefore))
+                {
+                    trade.RegimeActive = regimeBullish;
                 }
 
                 // 6. Record portfolio value
@@ -363,6 +386,7 @@ namespace BrivaNex.RotationEngine.Scanner.Services
 
             // Calculate performance metrics
             var metrics = _performanceTracker.CalculateMetrics(equityCurve, pairedTrades, _config.InitialCash);
+            RotationRules.AddCostFigures(metrics, _portfolio.TotalTransactionCosts, pairedTrades, equityCurve, _config.InitialCash);
 
             // Update LiveUpdate column for symbols missing 5-min data
             if (_config.UseLiveTradingMode && _symbolsMissing5MinData.Any() && _portfolio.Trades.Any())
@@ -386,6 +410,7 @@ namespace BrivaNex.RotationEngine.Scanner.Services
                 PairedTrades = pairedTrades,
                 Metrics = metrics,
                 SymbolsMissing5MinData = _symbolsMissing5MinData,
+                StockFilterSummary = stockFilterSummary,
                 
                 // Additional metadata for reporting
                 ExcludedSymbols = excludedSymbols,
@@ -478,8 +503,7 @@ namespace BrivaNex.RotationEngine.Scanner.Services
             
             System.Diagnostics.Debug.WriteLine($"[OffsetBacktestEngine] Case 3 (Live Trading) - EOD data loaded successfully using same logic as Case 2");
             
-            // Step 2: Get today's 5-minute data
-            var web5mService = Web5mMasterDataService.Instance;
+            // Step 2: Get today's 5-minute data through the data provider
             
             // Today's bar is dated EndDate, not DateTime.Today, so it matches the rebalance
             // calendar even if EndDate is set to a different day.
@@ -500,14 +524,14 @@ namespace BrivaNex.RotationEngine.Scanner.Services
                 try
                 {
                     // Fetch today's 5-min data
-                    var today5mData = await web5mService.GetStockDataAsync(symbol, todayStart, todayEnd, "5");
+                    var today5mData = await _webDataProvider.Get5MinDataAsync(symbol, todayStart, todayEnd);
                     
                     if (today5mData != null && today5mData.Count > 0)
                     {
                         System.Diagnostics.Debug.WriteLine($"[OffsetBacktestEngine] Case 3 (Live Trading) - Found {today5mData.Count} 5-min bars for {symbol} from web5mService");
                         
                         // Convert 5-min data to daily data for today
-                        var marketData = Web5mDataConverter.ConvertToMarketData(today5mData, symbol);
+                        var marketData = ProviderDataLoader.ToMarketData(today5mData);
                         // Compressing over the single day todayDate..todayDate should yield at
                         // most one bar; only the first element is used below.
                         var todayDaily = _dataCompressor.CompressToDaily(marketData, todayDate, todayDate);

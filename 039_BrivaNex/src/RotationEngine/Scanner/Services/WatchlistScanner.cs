@@ -24,14 +24,19 @@ namespace BrivaNex.RotationEngine.Scanner.Services
         private readonly ConcurrentBag<WatchlistResult> _results = new();
         private readonly ScannerConfiguration _config;
         private readonly IOffsetCalculator _offsetCalculator;
+        private readonly IWebDataProvider _webDataProvider;
+        private readonly IDataCompressor _dataCompressor;
         /// <summary>
         /// Nothing in this class assigns this source, so CancelScan only reaches a token source set
         /// elsewhere; the scan itself observes the token passed to ScanAllWatchlistsAsync.
         /// </summary>
         private CancellationTokenSource? _cancellationTokenSource;
 
-        public WatchlistScanner(ScannerConfiguration config, IOffsetCalculator offsetCalculator)
+        public WatchlistScanner(ScannerConfiguration config, IOffsetCalculator offsetCalculator,
+            IWebDataProvider webDataProvider, IDataCompressor dataCompressor)
         {
+            _webDataProvider = webDataProvider ?? throw new ArgumentNullException(nameof(webDataProvider));
+            _dataCompressor = dataCompressor ?? throw new ArgumentNullException(nameof(dataCompressor));
             _config = config ?? throw new ArgumentNullException(nameof(config));
             _offsetCalculator = offsetCalculator ?? throw new ArgumentNullException(nameof(offsetCalculator));
         }
@@ -314,7 +319,13 @@ namespace BrivaNex.RotationEngine.Scanner.Services
                     StrategyName = strategyName,
                     AllocationMethod = allocationMethod,
                     UseWebEOD = _config.UseWebEOD,
-                    RegimeIndex = _config.RegimeIndex  // Pass regime index from scanner config
+                    RegimeIndex = _config.RegimeIndex,  // Pass regime index from scanner config
+                    RegimeConfig = _config.RegimeConfig,
+                    ApplyRegimeFilter = _config.ApplyRegimeFilter,
+                    StopLossPercent = _config.StopLossPercent,
+                    TakeProfitPercent = _config.TakeProfitPercent,
+                    TransactionCostPercent = _config.TransactionCostPercent,
+                    StockFilterConfig = _config.StockFilterConfig
                 };
 
                 // Create strategy
@@ -324,7 +335,8 @@ namespace BrivaNex.RotationEngine.Scanner.Services
                 var allocationStrategy = CreateAllocationStrategy(allocationMethod);
 
                 // Run backtest with offset
-                var engine = new OffsetBacktestEngine(backtestConfig, strategy, allocationStrategy, offsetDays);
+                var engine = new OffsetBacktestEngine(backtestConfig, strategy, allocationStrategy, offsetDays,
+                    _webDataProvider, _dataCompressor);
 
                 // Create a simple progress reporter (we're not tracking detailed progress per backtest)
                 var backtestProgress = new Progress<int>(_ => { });
@@ -421,6 +433,7 @@ namespace BrivaNex.RotationEngine.Scanner.Services
                 "Momentum (ROC)" => new MomentumROCStrategy(),
                 "RSI Oversold" => new RSIOversoldStrategy(),
                 "RSI Overbought" => new RSIOverboughtStrategy(),
+                "Low Volatility (ATR%)" => new LowVolatilityATRStrategy(),
                 "Momentum (ROC) with Regime" => new MomentumROCWithRegimeStrategy(regimeIndex),
                 "RSI Oversold with Regime" => new RSIOversoldWithRegimeStrategy(regimeIndex),
                 "RSI Overbought with Regime" => new RSIOverboughtWithRegimeStrategy(regimeIndex),

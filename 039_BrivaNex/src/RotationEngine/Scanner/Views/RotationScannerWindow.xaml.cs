@@ -8,10 +8,10 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using StockRotation.Contracts.Scanner.Interfaces;
-using StockRotation.Contracts.Scanner.Models;
-using StockRotation.Core.Scanner.Services;
-using StockRotation.Contracts.Models;
+using BrivaNex.RotationEngine.Scanner.Interfaces;
+using BrivaNex.RotationEngine.Scanner.Models;
+using BrivaNex.RotationEngine.Scanner.Services;
+using BrivaNex.RotationEngine.Models;
 
 namespace BrivaNex.RotationEngine.Scanner.Views
 {
@@ -122,12 +122,12 @@ namespace BrivaNex.RotationEngine.Scanner.Views
             FilterSummaryLabel.Content = summary;
         }
 
-        private StockRotation.Contracts.Models.StockFilterConfiguration BuildStockFilterConfiguration()
+        private BrivaNex.RotationEngine.Models.StockFilterConfiguration BuildStockFilterConfiguration()
         {
             // Enabled comes from the checkbox, not from the stored configuration, so unticking the
             // box turns filtering off without losing the dialog settings. Any new filter property
             // has to be copied here as well, or the scanner never sees it.
-            return new StockRotation.Contracts.Models.StockFilterConfiguration
+            return new BrivaNex.RotationEngine.Models.StockFilterConfiguration
             {
                 Enabled = EnableStockFiltersCheckBox.IsChecked == true,
                 FilterIndex = _currentStockFilterConfig.FilterIndex,
@@ -205,26 +205,26 @@ namespace BrivaNex.RotationEngine.Scanner.Views
             else if (selectedMethod == "Dual EMA") { RegimePeriodTextBox.Text = "20"; RegimePeriod2TextBox.Text = "50"; }
         }
 
-        private StockRotation.Contracts.Models.RegimeConfiguration? BuildRegimeConfiguration()
+        private BrivaNex.RotationEngine.Models.RegimeConfiguration? BuildRegimeConfiguration()
         {
-            var reg = new StockRotation.Contracts.Models.RegimeConfiguration();
+            var reg = new BrivaNex.RotationEngine.Models.RegimeConfiguration();
 
             var selectedMethod = (RegimeMethodComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "SMA";
             reg.Method = selectedMethod switch
             {
-                "SMA" => StockRotation.Contracts.Models.RegimeMethod.SMA,
-                "Hull MA" => StockRotation.Contracts.Models.RegimeMethod.HullMA,
-                "ADX" => StockRotation.Contracts.Models.RegimeMethod.ADX,
-                "Dual EMA" => StockRotation.Contracts.Models.RegimeMethod.DualEMA,
-                _ => StockRotation.Contracts.Models.RegimeMethod.SMA
+                "SMA" => BrivaNex.RotationEngine.Models.RegimeMethod.SMA,
+                "Hull MA" => BrivaNex.RotationEngine.Models.RegimeMethod.HullMA,
+                "ADX" => BrivaNex.RotationEngine.Models.RegimeMethod.ADX,
+                "Dual EMA" => BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA,
+                _ => BrivaNex.RotationEngine.Models.RegimeMethod.SMA
             };
             // A blank, non-numeric or non-positive period falls back to the same per-method
             // defaults the method selector writes: 14 for ADX, 20 for Dual EMA, 100 otherwise.
             if (int.TryParse(RegimePeriodTextBox.Text, out int period) && period > 0)
                 reg.Period = period;
             else
-                reg.Period = reg.Method == StockRotation.Contracts.Models.RegimeMethod.ADX ? 14 :
-                             reg.Method == StockRotation.Contracts.Models.RegimeMethod.DualEMA ? 20 : 100;
+                reg.Period = reg.Method == BrivaNex.RotationEngine.Models.RegimeMethod.ADX ? 14 :
+                             reg.Method == BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA ? 20 : 100;
             // Period2 and Threshold are set only for positive input; otherwise the values
             // RegimeConfiguration was created with stay. They are read even when their boxes are
             // hidden for the chosen method.
@@ -236,7 +236,7 @@ namespace BrivaNex.RotationEngine.Scanner.Views
             // leaves the configuration's own value.
             if (double.TryParse(RegimeBufferTextBox.Text, out double bufPct) && bufPct >= 0)
             {
-                if (reg.Method == StockRotation.Contracts.Models.RegimeMethod.DualEMA)
+                if (reg.Method == BrivaNex.RotationEngine.Models.RegimeMethod.DualEMA)
                     reg.SeparationPercent = bufPct;
                 else
                     reg.BufferPercent = bufPct;
@@ -253,8 +253,8 @@ namespace BrivaNex.RotationEngine.Scanner.Views
                 var selectedFallback = fallbackItem.Content?.ToString() ?? string.Empty;
                 // Anything not starting with "Bearish" is treated as Bullish.
                 reg.DefaultWhenMissing = selectedFallback.StartsWith("Bearish")
-                    ? StockRotation.Contracts.Models.RegimeFallback.Bearish
-                    : StockRotation.Contracts.Models.RegimeFallback.Bullish;
+                    ? BrivaNex.RotationEngine.Models.RegimeFallback.Bearish
+                    : BrivaNex.RotationEngine.Models.RegimeFallback.Bullish;
             }
 
             return reg;

@@ -1,5 +1,5 @@
 using System;
-using StockRotation.Contracts.Scanner.Models;
+using BrivaNex.RotationEngine.Scanner.Models;
 
 namespace BrivaNex.RotationEngine.Scanner.Views
 {

@@ -720,7 +720,7 @@ namespace BrivaNex
             RefreshActualToolbarHeight();
 
             var openWindows = Application.Current.Windows.OfType<ChartWindow>().ToList();
-            WindowTileManager.TileWindows(openWindows, TileMode.Horizontal, this);
+            WindowTileManager.TileWindows(openWindows, Models.TileMode.Horizontal, this);
         }
 
         private void TileVertically_Click(object sender, RoutedEventArgs e)
@@ -728,7 +728,7 @@ namespace BrivaNex
             RefreshActualToolbarHeight();
 
             var openWindows = Application.Current.Windows.OfType<ChartWindow>().ToList();
-            WindowTileManager.TileWindows(openWindows, TileMode.Vertical, this);
+            WindowTileManager.TileWindows(openWindows, Models.TileMode.Vertical, this);
         }
 
         private void TileGrid_Click(object sender, RoutedEventArgs e)
@@ -736,7 +736,7 @@ namespace BrivaNex
             RefreshActualToolbarHeight();
 
             var openWindows = Application.Current.Windows.OfType<ChartWindow>().ToList();
-            WindowTileManager.TileWindows(openWindows, TileMode.Grid, this);
+            WindowTileManager.TileWindows(openWindows, Models.TileMode.Grid, this);
         }
 
         private void RestoreAllWindows_Click(object sender, RoutedEventArgs e)

@@ -1,4 +1,3 @@
-using IndicLib;
 using Newtonsoft.Json;
 using SciChart.Charting.Visuals.RenderableSeries;
 using System;

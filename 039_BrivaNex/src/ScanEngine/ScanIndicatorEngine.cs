@@ -122,7 +122,7 @@ namespace BrivaNex.ScanEngine
     string dataSource,
     DataGrid SymbolsDataGrid,
     ScanManager scanManager,
-    bool onlyUpdateChangedRows = true)
+    bool isLiveUpdate = true)
         {
             if (selectedScan == null) return;
 

@@ -145,7 +145,7 @@ namespace BrivaNex.Views
                     // an empty source, it opens on ThirtyMin with false as the second argument.
                     pickerButton.Click += (s, ev) =>
                     {
-                        var activeChart = BrivaNex.Views.ChartWindow.ActiveChart;
+                        var activeChart = BrivaNex.ChartWindow.ActiveChart;
                         SymbolPickerDialog dialog;
                         if (activeChart != null && !string.IsNullOrEmpty(activeChart.CurrentSource))
                         {
@@ -238,7 +238,7 @@ namespace BrivaNex.Views
 
                 if (inputType == "Hidden")
                 {
-                    var activeChart = BrivaNex.Views.ChartWindow.ActiveChart;
+                    var activeChart = BrivaNex.ChartWindow.ActiveChart;
                     // DataSource and Compression come from whichever chart is active at Apply
                     // time, not from user input. DataSource falls back to the default, then
                     // "WebEOD". Compression becomes 0 when there is no active chart.

@@ -15,7 +15,7 @@ namespace BrivaNex.Views
     {
         // ==================== CONFIGURATION ====================
 
-        private const string ITEM_TYPE_NAME = "Indicator";
+        private readonly string ITEM_TYPE_NAME;
         /// <summary>
         /// This caps both the stored recent list and the number shown in the Recent tab.
         /// </summary>
@@ -89,8 +89,11 @@ namespace BrivaNex.Views
 
         // ==================== CONSTRUCTOR ====================
 
-        public IndicatorSelectorWindow()
+        public IndicatorSelectorWindow() : this("Indicator") { }
+
+        protected IndicatorSelectorWindow(string itemTypeName)
         {
+            ITEM_TYPE_NAME = itemTypeName;
             InitializeComponent();
             LoadData();
             // GetCurrentInstances is assigned by the host after construction, so the first read
@@ -127,9 +130,9 @@ namespace BrivaNex.Views
         {
             // Favorites start from the catalog's IsFavorite flags. Star toggles change only
             // _favorites, which SaveFavorites persists.
-            _allItems = IndicatorSelectorService.LoadAllIndicators();
+            _allItems = IndicatorSelectorService.LoadAllIndicators(ITEM_TYPE_NAME);
             _favorites = new HashSet<string>(_allItems.Where(i => i.IsFavorite).Select(i => i.Name));
-            _recents = IndicatorSelectorService.LoadRecents();
+            _recents = IndicatorSelectorService.LoadRecents(ITEM_TYPE_NAME);
         }
 
         // ==================== UI REFRESH ====================
@@ -887,10 +890,10 @@ namespace BrivaNex.Views
         // ==================== PERSISTENCE METHODS ====================
 
         private void SaveFavorites() =>
-            IndicatorSelectorService.SaveFavorites(_favorites.ToList());
+            IndicatorSelectorService.SaveFavorites(_favorites.ToList(), ITEM_TYPE_NAME);
 
         private void SaveRecents() =>
-            IndicatorSelectorService.SaveRecents(_recents);
+            IndicatorSelectorService.SaveRecents(_recents, ITEM_TYPE_NAME);
 
     }
 }

@@ -19,7 +19,7 @@ namespace BrivaNex.Views
         /// <summary>
         /// Every indicator (or overlay) IndicatorDefinitions defines, flagged with the saved favourites.
         /// </summary>
-        public static List<IndicatorFinalObject> LoadAllIndicators(string itemType = "Indicator")
+        public static List<IndicatorFinalObject> LoadAllIndicators(string itemType)
         {
             bool overlays = itemType == "Overlay";
             var names = overlays ? IndicatorDefinitions.GetAvailableOverlays() : IndicatorDefinitions.GetAvailableIndicators();
@@ -36,12 +36,12 @@ namespace BrivaNex.Views
             return items;
         }
 
-        public static List<string> LoadRecents(string itemType = "Indicator") => ReadList(itemType, "recents");
+        public static List<string> LoadRecents(string itemType) => ReadList(itemType, "recents");
 
-        public static void SaveFavorites(List<string> favorites, string itemType = "Indicator") =>
+        public static void SaveFavorites(List<string> favorites, string itemType) =>
             WriteList(itemType, "favorites", favorites);
 
-        public static void SaveRecents(List<string> recents, string itemType = "Indicator") =>
+        public static void SaveRecents(List<string> recents, string itemType) =>
             WriteList(itemType, "recents", recents);
 
         private static List<string> ReadList(string itemType, string list)

@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Markup;
 using BrivaNex.Services;
+using WebDataProvider = BrivaNex.Services.WebDataProvider;
 
 namespace BrivaNex
 {

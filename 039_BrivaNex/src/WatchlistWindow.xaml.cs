@@ -2699,7 +2699,7 @@ namespace BrivaNex
                         }
                         else
                         {
-                            stockData = await web30mService.GetStockDataAsync(EquityId: symbol, startDate: startDate, endDate: endDate,
+                            stockData = await web30mService.GetStockDataAsync(symbolName: symbol, startDate: startDate, endDate: endDate,
                                                                         timeFrame: "30");
                         }
 
@@ -2857,7 +2857,7 @@ namespace BrivaNex
                                     return;
                                 }
 
-                                var web5mData = await web5mService.GetStockDataAsync(EquityId: symbol, startDate: startDate,
+                                var web5mData = await web5mService.GetStockDataAsync(symbolName: symbol, startDate: startDate,
                                     endDate: endDate, timeFrame: timeFrame);
 
                                 if (web5mData != null && web5mData.Count > 0)

@@ -1403,7 +1403,7 @@ namespace BrivaNex.Backtest.Views
                 FilePath = $"{symbol}.csv",
                 LoadingMode = _loadByDateRange ?
                     SymbolSelectorWindow.LoadingMode.DateRange :
-                    SymbolSelectorWindow.LoadingMode.BarCount,
+                    SymbolSelectorWindow.LoadingMode.LastNBars,
                 RequestedBarCount = _requestedBarCount,
                 // Critical: Specify exactly what compression was used in backtest
                 ApplyCompression = CompressionApplied,

@@ -2632,7 +2632,7 @@ namespace BrivaNex.StrategyManagement.Views
 
                 // Also check if bar count matches loaded data (only for BarCount mode)
                 bool requestedExactLoadedBars = false;
-                if (selection.LoadingMode == SymbolSelectorWindow.LoadingMode.BarCount)
+                if (selection.LoadingMode == SymbolSelectorWindow.LoadingMode.LastNBars)
                 {
                     // A null loaded list gives a null Count, which never equals the requested
                     // count.
@@ -2673,7 +2673,7 @@ namespace BrivaNex.StrategyManagement.Views
                     // Fetch fresh data from the Web API when a usable range or bar count is given
                     bool fetchFromWeb = isWebData &&
                         ((selection.LoadingMode == SymbolSelectorWindow.LoadingMode.DateRange && selection.StartDate.HasValue && selection.EndDate.HasValue) ||
-                         selection.LoadingMode == SymbolSelectorWindow.LoadingMode.BarCount);
+                         selection.LoadingMode == SymbolSelectorWindow.LoadingMode.LastNBars);
 
                     if (fetchFromWeb)
                     {
@@ -2762,7 +2762,7 @@ namespace BrivaNex.StrategyManagement.Views
                                 }
 
                                 // Use the dates actually fetched for bar count requests
-                                if (selection.LoadingMode == SymbolSelectorWindow.LoadingMode.BarCount && freshData.Count > 0)
+                                if (selection.LoadingMode == SymbolSelectorWindow.LoadingMode.LastNBars && freshData.Count > 0)
                                 {
                                     // freshData keeps the order the API returned, so these are the
                                     // first and last bars as delivered; the range spans every bar

@@ -20,12 +20,9 @@ using SciChart.Charting.Visuals.Annotations;
 using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals.PointMarkers;
 using SciChart.Charting.Visuals.RenderableSeries;
-using SciChart.Charting.Visuals.TradeChart;
 using SciChart.Data.Model;
-using SciChart.Drawing.Common;
 using Skender.Stock.Indicators;
 using Size = System.Windows.Size;
-using SciChart.Charting.ViewportManagers;
 using Microsoft.Win32;
 using System.Data;
 
@@ -41,7 +38,6 @@ using static System.Collections.Specialized.BitVector32;
 using BrivaNex.Services.network;
 using BrivaNex.Backtest;
 using BrivaNex.AlgoSetup;
-using SciChart.Charting.Numerics.TickProviders;
 
 namespace BrivaNex
 {

@@ -1,21 +1,12 @@
 using IndicLib;
 using SciChart.Charting.ChartModifiers;
-using SciChart.Charting.Common.Extensions;
 using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.Annotations;
 using SciChart.Charting.Visuals.Axes;
-using SciChart.Charting.Visuals.Events;
 using SciChart.Charting.Visuals.RenderableSeries;
-using SciChart.Charting.Visuals.RenderableSeries.StyleInfo;
-using SciChart.Charting.Visuals.Rubberband;
-using SciChart.Charting.Visuals.Tooltips;
-using SciChart.Core.Framework;
 using SciChart.Core.Utility;
 using SciChart.Data.Model;
-using SciChart.Drawing.Common;
-using SciChart.Drawing.VisualXcceleratorRasterizer;
-using SciChart.Core.Model;
 using System;
 using System.Windows;
 using System.Windows.Input;
@@ -24,8 +15,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using System.IO;
 using System.Threading.Tasks;
-using BaselineTypeXAxisLabelProvider = SciChart.Charting.Visuals.Axes.LabelProviders.BaselineTypeXAxisLabelProvider;
-using IndicatorType = SciChart.Charting.Visuals.Axes.LabelProviders.IndicatorType;
 using System.Collections.Generic;
 using SciChart.Charting.Model;
 using Model = BrivaNex.Models;
@@ -40,7 +29,6 @@ using Color = System.Windows.Media.Color;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using System.Linq;
-using Orientation = SciChart.Charting.Visuals.Axes.Orientation;
 #nullable enable
 namespace BrivaNex
 {

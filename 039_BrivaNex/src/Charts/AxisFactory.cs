@@ -3,8 +3,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using SciChart.Charting.Visuals.Axes;
-using SciChart.Charting.Model.ChartSeries;
-using SciChart.Charting.Modifiers;
 using SciChart.Data.Model;
 using SciChart.Charting.Visuals.RenderableSeries;
 using SciChart.Charting.Visuals.Annotations;

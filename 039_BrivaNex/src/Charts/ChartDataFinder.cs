@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using BrivaNex.Models;
-using SciChart.Charting.Model.ChartSeries;
 
 namespace BrivaNex.Charts
 {

@@ -5,7 +5,6 @@ using System.Windows.Media;
 using SciChart.Charting.Visuals.PaletteProviders;
 using SciChart.Charting.Visuals.RenderableSeries;
 using SciChart.Charting.Model.DataSeries;
-using SciChart.Core.Extensions;
 
 namespace BrivaNex.Charts
 {

@@ -5,8 +5,6 @@ using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Visuals.RenderableSeries;
 using SciChart.Charting.Visuals.PointMarkers;
 using SciChart.Charting.Visuals.Axes;
-using SciChart.Charting.Common.Extensions;
-using SciChart.Core.Extensions;
 
 namespace BrivaNex.Charts
 {

@@ -8,7 +8,6 @@ using BrivaNex.ViewModels;
 using IndicLib.Models;
 using IndicLib.Services;
 using System.Collections.Generic;
-using SciChart.Core.Extensions;
 
 namespace BrivaNex.ScanEngine
 {

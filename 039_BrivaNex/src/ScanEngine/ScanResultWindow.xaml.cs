@@ -6,7 +6,6 @@ using BrivaNex.Configuration;
 using BrivaNex.Models;
 using BrivaNex.ViewModels;
 using System.Collections.Generic;
-using SciChart.Core.Extensions;
 
 namespace BrivaNex.ScanEngine
 {

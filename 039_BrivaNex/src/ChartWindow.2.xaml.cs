@@ -1,5 +1,4 @@
 using SciChart.Charting.ChartModifiers; // Needed for ShowTooltipOptions
-using CredentialsApp;
 using Microsoft.Extensions.DependencyInjection;
 using BrivaNex.Models;
 using Newtonsoft.Json;

@@ -23,7 +23,6 @@ using System.Windows.Documents;
 using BrivaNex.Credentials;
 using BrivaNex.Models;
 using BrivaNex.Services;
-using BrivaNex.AlgoSetup.Rendering;
 using BrivaNex.AlgoSetup.Models;
 using BrivaNex.AlgoSetup.Services;
 using System.Windows.Controls.Primitives;

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media; 
 using System.Windows.Threading;
-using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using SciChart.Charting;
 using SciChart.Charting.ChartModifiers;
@@ -29,12 +28,8 @@ using System.Data;
 
 using BrivaNex.Models;
 using BrivaNex.Services;
-using StockRotation.Contracts;
-using StockRotation.Core;
-using BrivaNex.Services.Apis;
 using BrivaNex.Helpers;
 using static System.Collections.Specialized.BitVector32;
-using BrivaNex.Services.network;
 using BrivaNex.Backtest;
 using BrivaNex.AlgoSetup;
 

@@ -1,11 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using BrivaNex.Backtest;
-using BrivaNex.Charting.Services;
 using BrivaNex.Controls;
 using BrivaNex.Helpers;
 using BrivaNex.Models;
-using BrivaNex.Strategies.Ribbon;
-using BrivaNex.Strategies.Ribbon.Indicators;
 using Newtonsoft.Json.Linq;
 using Skender.Stock.Indicators;
 using SciChart.Charting.ChartModifiers;
@@ -16,21 +13,6 @@ using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals.PointMarkers;
 using SciChart.Charting.Visuals.RenderableSeries;
 using Skender.Stock.Indicators;
-using StockRotation.Application.UseCases;
-using StockRotation.Core.Backtest;
-using StockRotation.Core.Backtest.Adapters;
-using StockRotation.Core.Backtest.Models;
-using StockRotation.Core.Configuration;
-using StockRotation.Core.StockRotationBacktest.Configuration;
-using StockRotation.Core.StockRotationBacktest.Models;
-using StockRotation.Core.StockRotationBacktest.Services;
-using StockRotation.Execution;
-using StockRotation.Execution.Adapters;
-using StockRotation.Execution.Unified;
-using StockRotation.Ribbon;
-using StockRotation.UI.Services;
-using StockRotation.WPF.Views; // [商品RS] 名前空間
-using StockRotation.WPF.ViewModels; // [商品RS] ViewModel
 using BrivaNex.Services;
 using System;
 using System.Collections.Generic;

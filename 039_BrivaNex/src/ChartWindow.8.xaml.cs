@@ -29,7 +29,6 @@ using static System.Net.WebRequestMethods;
 using Binding = System.Windows.Data.Binding;
 using TaskScheduler = System.Threading.Tasks.TaskScheduler;
 using BrivaNex.Services;
-using BrivaNex.Infrastructure;
 
 namespace BrivaNex
 {

@@ -21,7 +21,6 @@ using System.Data;
 using SciChart.Charting;
 using BrivaNex.Services;
 using BrivaNex.Services.WebDataProvider;          // Web5minService
-using BrivaNex.Services.WebDataProvider.Model;    // ApiResult/ApiData/Items
 using Point = System.Windows.Point;
 using Color = System.Windows.Media.Color;
 

@@ -5,10 +5,8 @@ using Skender.Stock.Indicators;
 using OoplesFinance.StockIndicators;
 using OoplesFinance.StockIndicators.Models;
 using OoplesFinance.StockIndicators.Enums;
-using StockRotation.Contracts;
 using BrivaNex.Models;
 using BrivaNex.Services;
-using Parabolic_SAR;
 namespace BrivaNex
 {
     public static partial class IndicatorCalculator

@@ -11,7 +11,6 @@ using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.RenderableSeries;
 using System.Windows.Controls;
 using SciChart.Charting.Visuals.Axes;
-using SkiaSharp;
 using SciChart.Charting.Model.ChartData;
 using System.ComponentModel;
 

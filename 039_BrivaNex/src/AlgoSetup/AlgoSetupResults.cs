@@ -1,6 +1,5 @@
 using BrivaNex.AlgoSetup.Models;
 using BrivaNex.AlgoSetup.Methods;
-using BrivaNex.AlgoSetup.Engine;
 using BrivaNex.Backtest;
 using BrivaNex.Models;
 using BrivaNex.SignalAlerts.Views;

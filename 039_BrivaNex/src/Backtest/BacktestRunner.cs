@@ -3,7 +3,6 @@ using BrivaNex.Helpers;
 using BrivaNex.Models;
 using BrivaNex.Models.Filters;
 using BrivaNex.Services.WebDataProvider;
-using BrivaNex.StrategyDefinitions;
 using BrivaNex.Views;
 using System.Collections.Concurrent;
 using System.Data;

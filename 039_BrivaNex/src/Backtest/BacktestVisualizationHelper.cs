@@ -11,7 +11,6 @@ using SciChart.Charting.Visuals.Annotations;
 using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals.RenderableSeries;
 using SciChart.Data.Model;
-using Core;
 
 
 namespace BrivaNex.Backtest

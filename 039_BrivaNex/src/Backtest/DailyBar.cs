@@ -1,4 +1,3 @@
-using BrivaNex.Infrastructure;
 using BrivaNex.Models;
 using System.Runtime.CompilerServices;
 

@@ -1,4 +1,3 @@
-using Indicators;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using BrivaNex.Configuration;
 using BrivaNex.Helpers;
 using BrivaNex.Models;
 using BrivaNex.Services;

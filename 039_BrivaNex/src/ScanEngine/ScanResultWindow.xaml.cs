@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
-using BrivaNex.Configuration;
 using BrivaNex.Models;
 using BrivaNex.ViewModels;
 using System.Collections.Generic;

@@ -5,9 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using SciChart.Charting.Model.DataSeries;
 
-using WatchlistScanner;
 
-using BrivaNex.Utilities;
 using System.Windows.Controls;
 
 namespace BrivaNex.ViewModels

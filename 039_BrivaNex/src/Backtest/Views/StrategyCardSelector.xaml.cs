@@ -1,5 +1,4 @@
 using BrivaNex.Backtest;
-using BrivaNex.Backtest.Infrastructure;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

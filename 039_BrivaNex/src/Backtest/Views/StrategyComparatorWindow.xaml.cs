@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using BrivaNex.Models;
 using BrivaNex.Services;
-using BrivaNex.Backtest.Interfaces;
 
 namespace BrivaNex.Backtest.Views
 {

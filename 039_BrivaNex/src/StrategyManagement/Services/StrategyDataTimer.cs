@@ -3,11 +3,9 @@ using System.Timers;
 using System.Collections.Generic;
 using System.Linq;
 using BrivaNex.StrategyManagement.Models;
-using BrivaNex.StrategyManagement.Engine;
 using BrivaNex;
 using BrivaNex.Models;
 using BrivaNex.Services;
-using BrivaNex.UIManagement.Services;
 using System.IO;
 
 namespace BrivaNex.StrategyManagement.Services;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrivaNex.Models;
-using BrivaNex.DataServices;
 using BrivaNex.StrategyManagement.Models;
 
 namespace BrivaNex.StrategyManagement.Services

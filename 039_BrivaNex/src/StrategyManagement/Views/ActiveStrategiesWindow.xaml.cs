@@ -19,7 +19,6 @@ using BrivaNex.StrategyManagement.Services;
 using BrivaNex.Views;
 using BrivaNex.Backtest.Views;
 using BrivaNex.Backtest;
-using YourNamespace;
 using BrivaNex.Models;
 using BrivaNex.Services;
 using BrivaNex.Services.WebDataProvider;

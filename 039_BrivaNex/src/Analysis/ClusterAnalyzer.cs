@@ -67,7 +67,7 @@ namespace BrivaNex.Analysis
         public List<SymbolCluster> ClassifySymbols(List<string> symbols, Func<string, List<MarketData>> dataProvider)
         {
             // First, discover technical clusters
-            var clustersDiscovered = _clusterManager.DiscoverClusters(symbols, dataProvider, 8);
+            _clusterManager.DiscoverClusters(symbols, dataProvider, 8);
 
             // Then classify all symbols using the discovered technical clusters
             var results = new List<SymbolCluster>();
@@ -298,7 +298,7 @@ namespace BrivaNex.Analysis
             var clusterManager = new TechnicalClusterManager();
 
             // Discover clusters
-            var clustersDiscovered = clusterManager.DiscoverClusters(symbols, dataProvider, 8);
+            clusterManager.DiscoverClusters(symbols, dataProvider, 8);
 
             // Get cluster profiles
             var profiles = clusterManager.GetAllClusterProfiles();

@@ -58,6 +58,7 @@ namespace BrivaNex.ScanEngine
 			RegisterScan(new ClusteredIftOversoldScan());
 			RegisterScan(new ClusteredIftOverboughtScan());
 			RegisterScan(new BrivaNex.ScanEngine.Scans.RegimeWalkerScan());
+			RegisterScan(new BrivaNex.ScanEngine.Scans.MLBullishHSScan());
 		}
 
         public List<string> GetAllScanNames()

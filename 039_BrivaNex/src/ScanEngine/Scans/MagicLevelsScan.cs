@@ -263,7 +263,7 @@ namespace BrivaNex.ScanEngine.Scans
             return resultTable;
         }
 
-        private (double magicBuyHere, double magicSellHere) GetDailyMagicLevels(List<MarketData> intraday, DateTime today)
+        internal static (double magicBuyHere, double magicSellHere) GetDailyMagicLevels(List<MarketData> intraday, DateTime today)
         {
             // Only dates strictly before today feed the levels, so bars from the current date
             // never change them.

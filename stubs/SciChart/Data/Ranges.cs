@@ -11,7 +11,6 @@ namespace SciChart.Data.Model
 
     public abstract class Range<T> : IRange where T : IComparable
     {
-        protected Range() { }
 
         protected Range(T min, T max)
         {
@@ -28,19 +27,16 @@ namespace SciChart.Data.Model
 
     public class DoubleRange : Range<double>
     {
-        public DoubleRange() { }
         public DoubleRange(double min, double max) : base(min, max) { }
     }
 
     public class DateRange : Range<DateTime>
     {
-        public DateRange() { }
         public DateRange(DateTime min, DateTime max) : base(min, max) { }
     }
 
     public class IndexRange : Range<int>
     {
-        public IndexRange() { }
         public IndexRange(int min, int max) : base(min, max) { }
     }
 }

@@ -18,14 +18,10 @@ namespace SciChart.Charting.ChartModifiers
 
     public interface IChartModifier
     {
-        bool IsEnabled { get; set; }
-        bool ReceiveHandledEvents { get; set; }
-        object ParentSurface { get; set; }
     }
 
     public abstract class ChartModifierBase : FrameworkElement, IChartModifier
     {
-        public new bool IsEnabled { get; set; } = true;
         public bool ReceiveHandledEvents { get; set; }
         public string MouseEventGroup { get; set; }
         public ExecuteOn ExecuteOn { get; set; }
@@ -37,7 +33,6 @@ namespace SciChart.Charting.ChartModifiers
 
     public class ModifierGroup : ChartModifierBase
     {
-        public ModifierGroup() { }
 
         public ModifierGroup(params IChartModifier[] childModifiers)
         {

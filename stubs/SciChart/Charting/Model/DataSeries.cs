@@ -19,7 +19,6 @@ namespace SciChart.Charting.Model.DataSeries
         int Count { get; }
         IList XValues { get; }
         IList YValues { get; }
-        void Clear();
     }
 
     public interface IDataSeries<TX, TY> : IDataSeries
@@ -56,7 +55,6 @@ namespace SciChart.Charting.Model.DataSeries
             ys.RemoveAt(index);
         }
 
-        public int FindIndex(TX x) => xs.IndexOf(x);
 
         /// <summary>Appends columns of equal length; unequal columns are refused.</summary>
         protected void AppendColumns(IEnumerable<TX> x, params (IEnumerable<TY> values, List<TY> into)[] columns)
@@ -94,7 +92,6 @@ namespace SciChart.Charting.Model.DataSeries
             ys.Insert(index, y);
         }
 
-        public void Update(int index, TY y) => ys[index] = y;
     }
 
     public class XyyDataSeries<TX, TY> : DataSeries<TX, TY>

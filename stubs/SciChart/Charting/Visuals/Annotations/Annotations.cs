@@ -18,13 +18,8 @@ namespace SciChart.Charting.Visuals.Annotations
 
     public interface IAnnotation
     {
-        IComparable X1 { get; set; }
-        IComparable Y1 { get; set; }
-        IComparable X2 { get; set; }
-        IComparable Y2 { get; set; }
         bool IsEditable { get; set; }
         bool IsSelected { get; set; }
-        object Tag { get; set; }
     }
 
     public abstract class AnnotationBase : ContentControl, IAnnotation, INotifyPropertyChanged

@@ -15,8 +15,6 @@ namespace SciChart.Charting.Visuals.Axes
     {
         string Id { get; set; }
         IRange VisibleRange { get; set; }
-        AutoRange AutoRange { get; set; }
-        AxisAlignment AxisAlignment { get; set; }
         ICoordinateCalculator<double> GetCurrentCoordinateCalculator();
     }
 

@@ -12,14 +12,11 @@ namespace SciChart.Charting.Visuals.RenderableSeries
     public interface IRenderableSeries
     {
         IDataSeries DataSeries { get; set; }
-        string XAxisId { get; set; }
         string YAxisId { get; set; }
         Color Stroke { get; set; }
         int StrokeThickness { get; set; }
         bool IsVisible { get; set; }
         IPaletteProvider PaletteProvider { get; set; }
-        IPointMarker PointMarker { get; set; }
-        object Tag { get; set; }
         IHitTestProvider HitTestProvider { get; }
         void SetValue(DependencyProperty dp, object value);
     }

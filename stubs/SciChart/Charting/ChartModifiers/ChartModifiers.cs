@@ -10,11 +10,11 @@ using SciChart.Core.Utility.Mouse;
 
 namespace SciChart.Charting.ChartModifiers
 {
-    public enum SourceMode { AllSeries, AllVisibleSeries, SelectedSeries, UnselectedSeries }
+    public enum SourceMode { AllSeries, AllVisibleSeries }
 
-    public enum ShowTooltipOptions { Always, MouseHover, MouseOver, MouseLeftButtonDown, MouseRightButtonDown, MouseMiddleButtonDown }
+    public enum ShowTooltipOptions { Always, MouseHover, MouseOver }
 
-    public enum ExecuteOn { MouseLeftButton, MouseRightButton, MouseMiddleButton, MouseDoubleClick }
+    public enum ExecuteOn { MouseLeftButton, MouseDoubleClick }
 
     public interface IChartModifier
     {
@@ -33,7 +33,6 @@ namespace SciChart.Charting.ChartModifiers
 
     public class ModifierGroup : ChartModifierBase
     {
-
         public ModifierGroup(params IChartModifier[] childModifiers)
         {
             foreach (var m in childModifiers) ChildModifiers.Add(m);

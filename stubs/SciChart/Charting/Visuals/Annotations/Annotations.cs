@@ -8,13 +8,13 @@ using System.Windows.Media;
 
 namespace SciChart.Charting.Visuals.Annotations
 {
-    public enum AnnotationCanvas { AboveChart, BelowChart, YAxis, XAxis }
+    public enum AnnotationCanvas { AboveChart, BelowChart }
 
-    public enum AnnotationCoordinateMode { Absolute, Relative, RelativeX, RelativeY }
+    public enum AnnotationCoordinateMode { Absolute, Relative, RelativeX }
 
-    public enum HorizontalAnchorPoint { Left, Center, Right }
+    public enum HorizontalAnchorPoint { Left }
 
-    public enum VerticalAnchorPoint { Top, Center, Bottom }
+    public enum VerticalAnchorPoint { Top, Center }
 
     public interface IAnnotation
     {

@@ -7,9 +7,7 @@ using SciChart.Data.Model;
 
 namespace SciChart.Charting.Visuals.Axes
 {
-    public enum AxisAlignment { Default, Left, Right, Top, Bottom }
-
-    public enum AutoRange { Once, Always, Never }
+    public enum AutoRange { Once, Always }
 
     public interface IAxis
     {
@@ -34,7 +32,6 @@ namespace SciChart.Charting.Visuals.Axes
     {
         public string Id { get; set; }
         public AutoRange AutoRange { get; set; }
-        public AxisAlignment AxisAlignment { get; set; }
         public IRange GrowBy { get; set; }
         public string AxisTitle { get; set; }
         public string TextFormatting { get; set; }

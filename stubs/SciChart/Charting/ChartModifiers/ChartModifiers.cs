@@ -10,22 +10,18 @@ using SciChart.Core.Utility.Mouse;
 
 namespace SciChart.Charting.ChartModifiers
 {
-    public enum SourceMode { AllSeries, AllVisibleSeries, SelectedSeries, UnselectedSeries }
+    public enum SourceMode { AllSeries, AllVisibleSeries }
 
-    public enum ShowTooltipOptions { Always, MouseHover, MouseOver, MouseLeftButtonDown, MouseRightButtonDown, MouseMiddleButtonDown }
+    public enum ShowTooltipOptions { Always, MouseHover, MouseOver }
 
-    public enum ExecuteOn { MouseLeftButton, MouseRightButton, MouseMiddleButton, MouseDoubleClick }
+    public enum ExecuteOn { MouseLeftButton, MouseDoubleClick }
 
     public interface IChartModifier
     {
-        bool IsEnabled { get; set; }
-        bool ReceiveHandledEvents { get; set; }
-        object ParentSurface { get; set; }
     }
 
     public abstract class ChartModifierBase : FrameworkElement, IChartModifier
     {
-        public new bool IsEnabled { get; set; } = true;
         public bool ReceiveHandledEvents { get; set; }
         public string MouseEventGroup { get; set; }
         public ExecuteOn ExecuteOn { get; set; }
@@ -37,8 +33,6 @@ namespace SciChart.Charting.ChartModifiers
 
     public class ModifierGroup : ChartModifierBase
     {
-        public ModifierGroup() { }
-
         public ModifierGroup(params IChartModifier[] childModifiers)
         {
             foreach (var m in childModifiers) ChildModifiers.Add(m);

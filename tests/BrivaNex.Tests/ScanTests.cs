@@ -1,0 +1,112 @@
+using System.Data;
+using BrivaNex.Models;
+using BrivaNex.ScanEngine;
+using Xunit;
+
+namespace BrivaNex.Tests;
+
+/// <summary>
+/// Each scan is taken from the registry and run through ScanManager.ExecuteScan as the Watchlist
+/// window's Start Scan does, over a HIT symbol whose bars meet the scanned condition and a MISS one.
+/// </summary>
+public class ScanTests
+{
+    private static MarketData Bar(DateTime t, double o, double h, double l, double c) =>
+        new() { DateTime = t, Open = o, High = h, Low = l, Close = c, Volume = 1000 };
+
+    /// <summary>n five-minute bars from 09:15 on the given day, each from close(i) with a spread of 0.5.</summary>
+    private static List<MarketData> Session(DateTime day, int n, Func<int, double> close) =>
+        Enumerable.Range(0, n).Select(i => Bar(day.AddMinutes(555 + 5 * i), close(i), close(i) + 0.5, close(i) - 0.5, close(i))).ToList();
+
+    /// <summary>Four sessions ranging 90..110 and closing at 100: the magic levels are then 90 and 110.</summary>
+    private static List<MarketData> FlatDays(DateTime firstDay, int days) =>
+        Enumerable.Range(0, days).SelectMany(d => Enumerable.Range(0, 25)
+            .Select(i => Bar(firstDay.AddDays(d).AddMinutes(555 + 5 * i), 100, 110, 90, 100))).ToList();
+
+    private static readonly Dictionary<string, Func<bool, List<MarketData>>> Bars = new()
+    {
+        // HIT trades above the 09:15-09:45 range at 10:00.
+        ["Opening Range Breakout"] = hit => Session(DateTime.Today, 30, i => hit && i == 9 ? 102 : 100),
+        // HIT opens today above the sell level (gap up), MISS stays inside the levels.
+        ["ID-MagicLevels"] = hit => FlatDays(DateTime.Today.AddDays(-4), 4).Concat(Session(DateTime.Today, 10, i => hit ? 120 : 100)).ToList(),
+        // HIT rises in a straight line, MISS falls.
+        ["Regime Walker"] = hit => Enumerable.Range(0, 60).Select(i => 100 + (hit ? i : -i))
+            .Select((c, i) => Bar(new DateTime(2024, 1, 1).AddDays(i), c, c + 1, c - 1, c)).ToList(),
+        // HIT falls for the last 20 bars, MISS rises.
+        ["RSI Oversold"] = hit => Enumerable.Range(0, 60).Select(i => i < 40 ? 100.0 + i % 2 : 100 + (hit ? -(i - 40) : i - 40))
+            .Select((c, i) => Bar(new DateTime(2024, 1, 1).AddDays(i), c, c + 0.5, c - 0.5, c)).ToList(),
+    };
+
+    private static DataTable Execute(ScanManager manager, IScan scan, Dictionary<string, List<MarketData>> data)
+    {
+        var watchlist = new WatchlistCollection("W");
+        foreach (var symbol in data.Keys) watchlist.Items.Add(new WatchlistItem(symbol));
+        return manager.ExecuteScan(scan, watchlist, data);
+    }
+
+    private static string Cell(DataTable table, string symbol, string column) =>
+        table.Rows.Cast<DataRow>().FirstOrDefault(r => (string)r["Symbol"] == symbol)?[column]?.ToString();
+
+    [Theory]
+    [InlineData("Opening Range Breakout", "Breakout", "UP", null)]
+    [InlineData("ID-MagicLevels", "DayType", "GAP UP", "INSIDE")]
+    [InlineData("Regime Walker", "Bias", "BULLISH", "BEARISH")]
+    [InlineData("RSI Oversold", "Oversold", "Yes", "No")]
+    public void Scan_flags_the_symbol_whose_bars_meet_its_condition(string scanName, string column, string hit, string miss)
+    {
+        var manager = new ScanManager();
+        manager.RegisterBuiltInScans();
+        var table = Execute(manager, manager.GetScanByName(scanName), new() { ["HIT"] = Bars[scanName](true), ["MISS"] = Bars[scanName](false) });
+        Assert.Equal(hit, Cell(table, "HIT", column));
+        Assert.Equal(miss, Cell(table, "MISS", column));
+    }
+
+    [Fact]
+    public void Magic_levels_stats_are_generated_per_day_stored_and_shown_by_the_viewer()
+    {
+        var manager = new ScanManager();
+        manager.RegisterBuiltInScans();
+        var day = new DateTime(2024, 3, 4);
+        // Six sessions: two have four sessions before them. On the last one BRKHIT breaks above 110
+        // after a 105 open and closes at 112; FLATSYM stays inside.
+        var data = new Dictionary<string, List<MarketData>>
+        {
+            ["BRKHIT"] = FlatDays(day, 5).Concat(Session(day.AddDays(5), 25, i => i == 0 ? 105 : 112)).ToList(),
+            ["FLATSYM"] = FlatDays(day, 6),
+        };
+        var generated = Execute(manager, manager.GetScanByName("ID-MagicLevels Stats Generator"), data);
+        Assert.Equal("2", Cell(generated, "BRKHIT", "Days"));
+        Assert.Equal($"{0.5:P0}", Cell(generated, "BRKHIT", "BRK UP"));
+        Assert.Equal($"{1.0:P0}", Cell(generated, "BRKHIT", "BRK UP Follow%"));
+        Assert.Equal($"{1.0:P0}", Cell(generated, "FLATSYM", "INSIDE"));
+        Assert.Equal("", Cell(generated, "FLATSYM", "BRK UP Follow%"));
+
+        // The viewer reads the stored rows back without bars of its own.
+        var shown = Execute(manager, manager.GetScanByName("ID-MagicLevels Stats Viewer"), new() { ["BRKHIT"] = data["BRKHIT"], ["FLATSYM"] = data["FLATSYM"] });
+        Assert.Equal(generated.Rows.Cast<DataRow>().Select(r => string.Join(",", r.ItemArray)),
+            shown.Rows.Cast<DataRow>().Select(r => string.Join(",", r.ItemArray)));
+    }
+
+    [Fact]
+    public void Clustered_oversold_scan_clusters_the_watchlist_then_flags_the_oversold_symbol()
+    {
+        var manager = new ScanManager();
+        manager.RegisterBuiltInScans();
+        var scan = manager.GetScanByName("IFT Clustered Oversold");
+        // HIT climbs for 200 bars then drops hard; MISS is its mirror (overbought at the end).
+        var data = new Dictionary<string, List<MarketData>>
+        {
+            ["HIT"] = Enumerable.Range(0, 210).Select(i => i < 200 ? 100.0 + i : 300 - 6 * (i - 199))
+                .Select((c, i) => Bar(new DateTime(2023, 1, 1).AddDays(i), c, c + 1, c - 1, c)).ToList(),
+            ["MISS"] = Enumerable.Range(0, 210).Select(i => i < 200 ? 300.0 - i : 101 + 6 * (i - 199))
+                .Select((c, i) => Bar(new DateTime(2023, 1, 1).AddDays(i), c, c + 1, c - 1, c)).ToList(),
+        };
+        ClusteredIftScan.SetExpectedSymbolCount(data.Count);
+        Assert.All(Execute(manager, scan, data).Rows.Cast<DataRow>(), r => Assert.Equal("Collecting...", r["Cluster"]));
+        SpinWait.SpinUntil(ClusteredIftScan.IsScanComplete, TimeSpan.FromSeconds(30));
+
+        var table = Execute(manager, scan, data);
+        Assert.Equal("Strong Buy", Cell(table, "HIT", "Signal"));
+        Assert.Equal("Strong Sell", Cell(table, "MISS", "Signal"));
+    }
+}

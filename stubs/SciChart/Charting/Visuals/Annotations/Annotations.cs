@@ -8,23 +8,18 @@ using System.Windows.Media;
 
 namespace SciChart.Charting.Visuals.Annotations
 {
-    public enum AnnotationCanvas { AboveChart, BelowChart, YAxis, XAxis }
+    public enum AnnotationCanvas { AboveChart, BelowChart }
 
-    public enum AnnotationCoordinateMode { Absolute, Relative, RelativeX, RelativeY }
+    public enum AnnotationCoordinateMode { Absolute, Relative, RelativeX }
 
-    public enum HorizontalAnchorPoint { Left, Center, Right }
+    public enum HorizontalAnchorPoint { Left }
 
-    public enum VerticalAnchorPoint { Top, Center, Bottom }
+    public enum VerticalAnchorPoint { Top, Center }
 
     public interface IAnnotation
     {
-        IComparable X1 { get; set; }
-        IComparable Y1 { get; set; }
-        IComparable X2 { get; set; }
-        IComparable Y2 { get; set; }
         bool IsEditable { get; set; }
         bool IsSelected { get; set; }
-        object Tag { get; set; }
     }
 
     public abstract class AnnotationBase : ContentControl, IAnnotation, INotifyPropertyChanged

@@ -24,7 +24,7 @@ namespace BrivaNex.Credentials
         public static string ProductId => Read("BRIVANEX_RENMEREX_PRODUCTID", "ProductId");
         public static string ApiKey => Read("BRIVANEX_RENMEREX_APIKEY", "ApiKey");
 
-        private static string Read(string variable, string key)
+        internal static string Read(string variable, string key)
         {
             string value = Environment.GetEnvironmentVariable(variable);
             if (!string.IsNullOrEmpty(value))

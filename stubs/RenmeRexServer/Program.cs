@@ -3,9 +3,11 @@
 // compressed on request. Start: dotnet run --project stubs/RenmeRexServer -- --urls http://127.0.0.1:5080
 // Settings (command line or environment): ApiKey (when set, the login must carry it),
 // TokenLifetimeSeconds (default 54000, the 15 hours the client assumes), DataFolder.
+// It also serves the update manifest and files of data/update/ under /TAUpdate/TA2025/ (Check for Updates).
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
+using Microsoft.Extensions.FileProviders;
 
 var builder = WebApplication.CreateBuilder(args);
 if (string.IsNullOrEmpty(builder.Configuration["urls"]))
@@ -49,6 +51,13 @@ app.MapPost("/master-data/GetData", (HttpRequest r, BarRequest q) => Guarded(r, 
 app.MapPost("/stocks/GetStockData", (HttpRequest r, BarRequest q) => Guarded(r, () => store.Range(q, q.timeFrame)));
 app.MapPost("/stocks/data/getBars", (HttpRequest r, BarRequest q) => Guarded(r, () => store.Last(q)));
 app.MapPost("/stocks/GetCompressedData", (HttpRequest r, BarRequest q) => Guarded(r, () => store.Range(q, q.compressed)));
+
+app.UseStaticFiles(new StaticFileOptions
+{
+    FileProvider = new PhysicalFileProvider(Path.Combine(dataFolder, "update")),
+    RequestPath = "/TAUpdate/TA2025",
+    ServeUnknownFileTypes = true
+});
 
 app.Run();
 

@@ -114,7 +114,7 @@ namespace BrivaNex.Credentials
             File.WriteAllText(script,
                 "@echo off\r\n" +
                 $":wait\r\ntasklist /fi \"PID eq {Environment.ProcessId}\" | find \"{Environment.ProcessId}\" >nul && (timeout /t 1 /nobreak >nul & goto wait)\r\n" +
-                $"xcopy /e /y /q \"{UpdateFolder}\\*\" \"{appFolder}\\\"\r\n" +
+                $"xcopy /e /y /q \"{UpdateFolder}\\*\" \"{appFolder}\"\r\n" +
                 $"rmdir /s /q \"{UpdateFolder}\"\r\n" +
                 $"start \"\" \"{Environment.ProcessPath}\"\r\n");
             Process.Start(new ProcessStartInfo("cmd.exe", $"/c \"{script}\"") { CreateNoWindow = true, UseShellExecute = false });

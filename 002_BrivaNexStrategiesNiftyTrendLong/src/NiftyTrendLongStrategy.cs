@@ -3,8 +3,6 @@ using BrivaNex.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TALib;
-using TALib.Enums;
 
 namespace BrivaNex.Strategies.NiftyTrendLong
 {
@@ -532,25 +530,25 @@ namespace BrivaNex.Strategies.NiftyTrendLong
                 AvailableForScan = true,
                 Parameters = new List<StrategyParameter>
                 {
-                    new StrategyParameter { Name = "ORStartTime", Label = "OR Start Time (HHMM)", Type = ParameterType.Number, DefaultValue = 920, OptimizationRange = new ParameterOptimizationRange(900, 1030, 5) },
-                    new StrategyParameter { Name = "OREndTime", Label = "OR End Time (HHMM)", Type = ParameterType.Number, DefaultValue = 935, OptimizationRange = new ParameterOptimizationRange(905, 1200, 5) },
-                    new StrategyParameter { Name = "MinBullishScore", Label = "Min Bullish Score", Type = ParameterType.Number, DefaultValue = 50, OptimizationRange = new ParameterOptimizationRange(30, 100, 5) },
-                    new StrategyParameter { Name = "SkipScoreLow", Label = "Skip Score Low", Type = ParameterType.Number, DefaultValue = 80, OptimizationRange = new ParameterOptimizationRange(0, 100, 5) },
-                    new StrategyParameter { Name = "SkipScoreHigh", Label = "Skip Score High", Type = ParameterType.Number, DefaultValue = 89, OptimizationRange = new ParameterOptimizationRange(0, 100, 5) },
+                    new StrategyParameter { Name = "ORStartTime", Label = "OR Start Time (HHMM)", Type = ParameterType.Double, DefaultValue = 920, OptimizationRange = new ParameterOptimizationRange(900, 1030, 5) },
+                    new StrategyParameter { Name = "OREndTime", Label = "OR End Time (HHMM)", Type = ParameterType.Double, DefaultValue = 935, OptimizationRange = new ParameterOptimizationRange(905, 1200, 5) },
+                    new StrategyParameter { Name = "MinBullishScore", Label = "Min Bullish Score", Type = ParameterType.Double, DefaultValue = 50, OptimizationRange = new ParameterOptimizationRange(30, 100, 5) },
+                    new StrategyParameter { Name = "SkipScoreLow", Label = "Skip Score Low", Type = ParameterType.Double, DefaultValue = 80, OptimizationRange = new ParameterOptimizationRange(0, 100, 5) },
+                    new StrategyParameter { Name = "SkipScoreHigh", Label = "Skip Score High", Type = ParameterType.Double, DefaultValue = 89, OptimizationRange = new ParameterOptimizationRange(0, 100, 5) },
                     new StrategyParameter { Name = "SkipTuesday", Label = "Skip Tuesday", Type = ParameterType.Boolean, DefaultValue = true },
                     new StrategyParameter { Name = "SkipThursday", Label = "Skip Thursday", Type = ParameterType.Boolean, DefaultValue = true },
-                    new StrategyParameter { Name = "ATRLength", Label = "ATR Length", Type = ParameterType.Number, DefaultValue = 14 },
-                    new StrategyParameter { Name = "StopATRMultiple", Label = "Stop Loss (ATR Multiple)", Type = ParameterType.Decimal, DefaultValue = 2.0 },
-                    new StrategyParameter { Name = "SessionEndTime", Label = "Session End Time (HHMM)", Type = ParameterType.Number, DefaultValue = 1525 },
-                    new StrategyParameter { Name = "LSB", Label = "Trade Side (1=Long, -1=Short, 0=Both)", Type = ParameterType.Number, DefaultValue = 1 },
-                    new StrategyParameter { Name = "NumContracts", Label = "Number of Contracts", Type = ParameterType.Number, DefaultValue = 1 },
+                    new StrategyParameter { Name = "ATRLength", Label = "ATR Length", Type = ParameterType.Double, DefaultValue = 14 },
+                    new StrategyParameter { Name = "StopATRMultiple", Label = "Stop Loss (ATR Multiple)", Type = ParameterType.Double, DefaultValue = 2.0 },
+                    new StrategyParameter { Name = "SessionEndTime", Label = "Session End Time (HHMM)", Type = ParameterType.Double, DefaultValue = 1525 },
+                    new StrategyParameter { Name = "LSB", Label = "Trade Side (1=Long, -1=Short, 0=Both)", Type = ParameterType.Double, DefaultValue = 1 },
+                    new StrategyParameter { Name = "NumContracts", Label = "Number of Contracts", Type = ParameterType.Double, DefaultValue = 1 },
                     new StrategyParameter { Name = "AllowPyramid", Label = "Allow Pyramiding", Type = ParameterType.Boolean, DefaultValue = false },
-                    new StrategyParameter { Name = "MaxPositions", Label = "Max Positions", Type = ParameterType.Number, DefaultValue = 2 },
-                    new StrategyParameter { Name = "PyramidMode", Label = "Pyramid Mode (1=Breakout, 2=Pullback)", Type = ParameterType.Number, DefaultValue = 1 },
-                    new StrategyParameter { Name = "PyramidATRTrigger", Label = "Pyramid ATR Trigger", Type = ParameterType.Decimal, DefaultValue = 0.75 },
-                    new StrategyParameter { Name = "PullbackATR", Label = "Pullback ATR (Mode 2)", Type = ParameterType.Decimal, DefaultValue = 0.3 },
+                    new StrategyParameter { Name = "MaxPositions", Label = "Max Positions", Type = ParameterType.Double, DefaultValue = 2 },
+                    new StrategyParameter { Name = "PyramidMode", Label = "Pyramid Mode (1=Breakout, 2=Pullback)", Type = ParameterType.Double, DefaultValue = 1 },
+                    new StrategyParameter { Name = "PyramidATRTrigger", Label = "Pyramid ATR Trigger", Type = ParameterType.Double, DefaultValue = 0.75 },
+                    new StrategyParameter { Name = "PullbackATR", Label = "Pullback ATR (Mode 2)", Type = ParameterType.Double, DefaultValue = 0.3 },
                     new StrategyParameter { Name = "UseProfitTarget", Label = "Use Profit Target", Type = ParameterType.Boolean, DefaultValue = false },
-                    new StrategyParameter { Name = "ProfitTargetRupees", Label = "Profit Target (Rupees)", Type = ParameterType.Decimal, DefaultValue = 100.0 }
+                    new StrategyParameter { Name = "ProfitTargetRupees", Label = "Profit Target (Rupees)", Type = ParameterType.Double, DefaultValue = 100.0 }
                 }
             };
         }

@@ -198,7 +198,7 @@ namespace BrivaNex.Strategy.BollingerMeanReversion
                     {
                         Name = "LSB",
                         Label = "Trade Side (1=Long, -1=Short, 0=Both)",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 1,
                         OptimizationRange = new ParameterOptimizationRange(min: -1, max: 1, step: 1)
                     },
@@ -206,7 +206,7 @@ namespace BrivaNex.Strategy.BollingerMeanReversion
                     {
                         Name = "Length",
                         Label = "Bollinger Band Period",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 20,
                         OptimizationRange = new ParameterOptimizationRange(min: 10, max: 50, step: 5)
                     },
@@ -222,7 +222,7 @@ namespace BrivaNex.Strategy.BollingerMeanReversion
                     {
                         Name = "TimeExit",
                         Label = "Timeout Exit (bars for losing trades)",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 10,
                         OptimizationRange = new ParameterOptimizationRange(min: 5, max: 20, step: 5)
                     },

@@ -47,7 +47,7 @@ namespace BrivaNex.Strategy.EvleTo
             _lsb = LSB;
             // A stop of zero or less disables the stop loss entirely: there is no exit check here
             // and GetStopLoss returns null.
-            _sl = StopLossPercent > 0.0 ? new TradeSignalsStopLoss(StopLossType.Percentage, StopLossMethod.Fixed, StopLossPercent) : null;
+            _sl = StopLossPercent > 0.0 ? new TradeSignalsStopLoss(StopLossType.Percentage, StopLossMethod.CloseOnly, StopLossPercent, 0) : null;
         }
 
         public override bool EntryAtClose => false;
@@ -269,7 +269,7 @@ namespace BrivaNex.Strategy.EvleTo
                         // such as LookBack and LSB.
                         Name = "Style",
                         Label = "Trading Style (1=Band Touch, 2=Percent, 3=Width)",
-                        Type = ParameterType.Int32,
+                        Type = ParameterType.Integer,
                         DefaultValue = 1,
                         OptimizationRange = new ParameterOptimizationRange(1, 3, 1)
                     },
@@ -277,7 +277,7 @@ namespace BrivaNex.Strategy.EvleTo
                     {
                         Name = "LookBack",
                         Label = "Lookback Period",
-                        Type = ParameterType.Int32,
+                        Type = ParameterType.Integer,
                         DefaultValue = 20,
                         OptimizationRange = new ParameterOptimizationRange(2, 50, 2)
                     },
@@ -317,7 +317,7 @@ namespace BrivaNex.Strategy.EvleTo
                     {
                         Name = "LSB",
                         Label = "Trade Side (1=Long, -1=Short, 0=Both)",
-                        Type = ParameterType.Int32,
+                        Type = ParameterType.Integer,
                         DefaultValue = 0,
                         OptimizationRange = new ParameterOptimizationRange(-1, 1, 1)
                     },

@@ -2,8 +2,6 @@ using BrivaNex.Backtest;
 using BrivaNex.Models;
 using Skender.Stock.Indicators;
 using System.Diagnostics;
-using static BrivaNex.Backtest.BacktestUtility;
-using static BrivaNex.Backtest.MyBackTest;
 
 namespace BrivaNex.Strategy.CCISmoothedDirection
 {
@@ -31,7 +29,7 @@ namespace BrivaNex.Strategy.CCISmoothedDirection
             // A stop loss exists only when the percentage is above zero. Zero or a negative value
             // leaves _sl null, so no stop is checked and GetStopLoss returns null.
             _sl = StopLossPercent > 0
-                ? new TradeSignalsStopLoss(StopLossType.PERCENT, StopLossMethod.INPUTPOINT, StopLossPercent)
+                ? new TradeSignalsStopLoss(StopLossType.Percentage, StopLossMethod.CloseOnly, StopLossPercent, 0)
                 : null;
         }
 
@@ -94,7 +92,7 @@ namespace BrivaNex.Strategy.CCISmoothedDirection
                 // Check stop loss first
                 if (_sl?.IsStopLossTriggered(history, currentBar, openTrade) ?? false)
                 {
-                    if (openTrade.PositionType == PositionType.LONG)
+                    if (openTrade.PositionType == PositionType.Long)
                     {
                         signals.LongExit = true;
                         signals.LongExitReason = "Stop loss triggered";
@@ -114,7 +112,7 @@ namespace BrivaNex.Strategy.CCISmoothedDirection
 
                 // Only a strict change of direction acts. For example, 12.50 -> 10.00 closes a
                 // long, while 10.00 -> 10.00 gives no signal.
-                if (openTrade.PositionType == PositionType.LONG)
+                if (openTrade.PositionType == PositionType.Long)
                 {
                     // Exit long if smoothed CCI falling, optionally enter short
                     if (currentMA < previousMA)
@@ -200,7 +198,7 @@ namespace BrivaNex.Strategy.CCISmoothedDirection
                     {
                         Name = "CCILength",
                         Label = "CCI Period",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 21,
                         OptimizationRange = new ParameterOptimizationRange(5, 50, 5)
                     },
@@ -208,7 +206,7 @@ namespace BrivaNex.Strategy.CCISmoothedDirection
                     {
                         Name = "MAType",
                         Label = "MA Type (1=SMA, 2=EMA, 3=WMA, 4=HMA)",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 3,
                         OptimizationRange = new ParameterOptimizationRange(1, 4, 1)
                     },
@@ -216,7 +214,7 @@ namespace BrivaNex.Strategy.CCISmoothedDirection
                     {
                         Name = "MALength",
                         Label = "MA Period",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 5,
                         OptimizationRange = new ParameterOptimizationRange(2, 50, 1)
                     },
@@ -232,7 +230,7 @@ namespace BrivaNex.Strategy.CCISmoothedDirection
                     {
                         Name = "LSB",
                         Label = "Trade Side (1=Long, -1=Short, 0=Both)",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 0,
                         OptimizationRange = new ParameterOptimizationRange(-1, 1, 1)
                     }

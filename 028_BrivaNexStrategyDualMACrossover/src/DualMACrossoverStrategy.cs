@@ -58,7 +58,7 @@ namespace BrivaNex.Strategy.DualMACrossover
             // GetStopLoss returns null.
             _sl = StopLossPercent > 0 ? new TradeSignalsStopLoss(
                 StopLossType.Percentage,
-                StopLossMethod.OnCandleClose,
+                StopLossMethod.CloseOnly,
                 StopLossPercent,
                 0) : null;
         }
@@ -432,7 +432,7 @@ namespace BrivaNex.Strategy.DualMACrossover
                         // including case.
                         Name = "Average1Period",
                         Label = "Average 1 Period",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 10,
                         OptimizationRange = new ParameterOptimizationRange(5, 50, 5)
                     },
@@ -440,7 +440,7 @@ namespace BrivaNex.Strategy.DualMACrossover
                     {
                         Name = "Average1Type",
                         Label = "Average 1 Type (1=EMA, 2=WMA, 3=HMA, 4=LinReg, 5=ZeroLag)",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 1, // EMA
                         OptimizationRange = new ParameterOptimizationRange(1, 5, 1)
                     },
@@ -448,7 +448,7 @@ namespace BrivaNex.Strategy.DualMACrossover
                     {
                         Name = "Average2Period",
                         Label = "Average 2 Period",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 20,
                         OptimizationRange = new ParameterOptimizationRange(10, 100, 10)
                     },
@@ -456,7 +456,7 @@ namespace BrivaNex.Strategy.DualMACrossover
                     {
                         Name = "Average2Type",
                         Label = "Average 2 Type (1=EMA, 2=WMA, 3=HMA, 4=LinReg, 5=ZeroLag)",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 1, // EMA
                         OptimizationRange = new ParameterOptimizationRange(1, 5, 1)
                     },
@@ -464,7 +464,7 @@ namespace BrivaNex.Strategy.DualMACrossover
                     {
                         Name = "LSB",
                         Label = "Trade Side (1=Long, -1=Short, 0=Both)",
-                        Type = ParameterType.Int,
+                        Type = ParameterType.Integer,
                         DefaultValue = 0,
                         OptimizationRange = new ParameterOptimizationRange(-1, 1, 1)
                     },

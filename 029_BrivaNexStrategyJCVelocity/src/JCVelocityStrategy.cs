@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrivaNex.Models;
-using TA2025;
 using BrivaNex.Backtest;
 
 namespace BrivaNex.Strategy.JCVelocity
@@ -47,7 +46,7 @@ namespace BrivaNex.Strategy.JCVelocity
             _lsb = LSB;
 
             // Initialize SL instance (one-time construction)
-            _sl = StopLossPercent > 0 ? new TradeSignalsStopLoss(StopLossType.Percent, StopLossMethod.PriceOnly, StopLossPercent, 0) : null;
+            _sl = StopLossPercent > 0 ? new TradeSignalsStopLoss(StopLossType.Percentage, StopLossMethod.CloseOnly, StopLossPercent, 0) : null;
         }
 
         public override int LSB => _lsb;
@@ -682,21 +681,21 @@ namespace BrivaNex.Strategy.JCVelocity
                     new StrategyParameter { 
                         Name = "Length", 
                         Label = "Velocity Length", 
-                        Type = ParameterType.Int, 
+                        Type = ParameterType.Integer, 
                         DefaultValue = 25, 
                         OptimizationRange = new ParameterOptimizationRange(10, 50, 5) 
                     },
                     new StrategyParameter { 
                         Name = "CrossoverOrDirection", 
                         Label = "Signal Mode (1=Crossover, 2=Direction)", 
-                        Type = ParameterType.Int, 
+                        Type = ParameterType.Integer, 
                         DefaultValue = 1, 
                         OptimizationRange = new ParameterOptimizationRange(1, 2, 1) 
                     },
                     new StrategyParameter { 
                         Name = "WaitPeriod", 
                         Label = "Wait Period (0=None)", 
-                        Type = ParameterType.Int, 
+                        Type = ParameterType.Integer, 
                         DefaultValue = 0, 
                         OptimizationRange = new ParameterOptimizationRange(0, 5, 1) 
                     },
@@ -710,7 +709,7 @@ namespace BrivaNex.Strategy.JCVelocity
                     new StrategyParameter { 
                         Name = "LSB", 
                         Label = "Trade Side (1=Long, -1=Short, 0=Both)", 
-                        Type = ParameterType.Int, 
+                        Type = ParameterType.Integer, 
                         DefaultValue = 0, 
                         OptimizationRange = new ParameterOptimizationRange(-1, 1, 1) 
                     }

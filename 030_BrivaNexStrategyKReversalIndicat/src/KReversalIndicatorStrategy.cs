@@ -223,7 +223,7 @@ namespace BrivaNex.Strategy.KReversalIndicator
                     {
                         Name = "BBandsDev",
                         Label = "Bollinger Band Std Dev",
-                        Type = ParameterType.Decimal,
+                        Type = ParameterType.Double,
                         DefaultValue = 1.5,
                         OptimizationRange = new ParameterOptimizationRange(1.0, 2.5, 0.5)
                     },

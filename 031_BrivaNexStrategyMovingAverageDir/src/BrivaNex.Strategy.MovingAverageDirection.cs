@@ -53,10 +53,10 @@ namespace BrivaNex.Strategy.MovingAverageDirection
 
             _sl = StopLossPercent > 0
                 ? new TradeSignalsStopLoss(
-                    StopLossType.FixedPercent,
-                    StopLossMethod.EntryPrice,
+                    StopLossType.Percentage,
+                    StopLossMethod.CloseOnly,
                     stopLossPercent: StopLossPercent,
-                    minimumDollarRisk: 0
+                    stopLossFixedAmount: 0
                   )
                 : null;
         }

@@ -601,21 +601,21 @@ namespace BrivaNex.Strategies.NiftyNoSignal
             };
             def.Parameters = new List<StrategyParameter>
             {
-                new StrategyParameter { Name = "ORStartTime", Label = "OR Start Time (HHMM)", Type = ParameterType.Int, DefaultValue = 920, OptimizationRange = new ParameterOptimizationRange(900, 1030, 5) },
-                new StrategyParameter { Name = "OREndTime", Label = "OR End Time (HHMM)", Type = ParameterType.Int, DefaultValue = 935, OptimizationRange = new ParameterOptimizationRange(905, 1200, 5) },
-                new StrategyParameter { Name = "MinTrendScore", Label = "Min Score for Trend Day", Type = ParameterType.Int, DefaultValue = 65, OptimizationRange = new ParameterOptimizationRange(30, 100, 5) },
-                new StrategyParameter { Name = "EntryTime", Label = "Entry Time (HHMM)", Type = ParameterType.Int, DefaultValue = 1030 },
-                new StrategyParameter { Name = "ATRLength", Label = "ATR Length", Type = ParameterType.Int, DefaultValue = 14 },
+                new StrategyParameter { Name = "ORStartTime", Label = "OR Start Time (HHMM)", Type = ParameterType.Integer, DefaultValue = 920, OptimizationRange = new ParameterOptimizationRange(900, 1030, 5) },
+                new StrategyParameter { Name = "OREndTime", Label = "OR End Time (HHMM)", Type = ParameterType.Integer, DefaultValue = 935, OptimizationRange = new ParameterOptimizationRange(905, 1200, 5) },
+                new StrategyParameter { Name = "MinTrendScore", Label = "Min Score for Trend Day", Type = ParameterType.Integer, DefaultValue = 65, OptimizationRange = new ParameterOptimizationRange(30, 100, 5) },
+                new StrategyParameter { Name = "EntryTime", Label = "Entry Time (HHMM)", Type = ParameterType.Integer, DefaultValue = 1030 },
+                new StrategyParameter { Name = "ATRLength", Label = "ATR Length", Type = ParameterType.Integer, DefaultValue = 14 },
                 new StrategyParameter { Name = "StopATRMultiple", Label = "Stop Loss (ATR Multiple)", Type = ParameterType.Double, DefaultValue = 0.3 },
-                new StrategyParameter { Name = "SessionEndTime", Label = "Session End Time (HHMM)", Type = ParameterType.Int, DefaultValue = 1525 },
-                new StrategyParameter { Name = "LSB", Label = "Trade Side (1=Long, -1=Short, 0=Both)", Type = ParameterType.Int, DefaultValue = 0 },
-                new StrategyParameter { Name = "NumContracts", Label = "Number of Contracts", Type = ParameterType.Int, DefaultValue = 1 },
-                new StrategyParameter { Name = "AllowPyramid", Label = "Allow Pyramiding", Type = ParameterType.Bool, DefaultValue = false },
-                new StrategyParameter { Name = "MaxPositions", Label = "Max Positions", Type = ParameterType.Int, DefaultValue = 2 },
-                new StrategyParameter { Name = "PyramidMode", Label = "Pyramid Mode (1=Breakout, 2=Pullback)", Type = ParameterType.Int, DefaultValue = 1 },
+                new StrategyParameter { Name = "SessionEndTime", Label = "Session End Time (HHMM)", Type = ParameterType.Integer, DefaultValue = 1525 },
+                new StrategyParameter { Name = "LSB", Label = "Trade Side (1=Long, -1=Short, 0=Both)", Type = ParameterType.Integer, DefaultValue = 0 },
+                new StrategyParameter { Name = "NumContracts", Label = "Number of Contracts", Type = ParameterType.Integer, DefaultValue = 1 },
+                new StrategyParameter { Name = "AllowPyramid", Label = "Allow Pyramiding", Type = ParameterType.Boolean, DefaultValue = false },
+                new StrategyParameter { Name = "MaxPositions", Label = "Max Positions", Type = ParameterType.Integer, DefaultValue = 2 },
+                new StrategyParameter { Name = "PyramidMode", Label = "Pyramid Mode (1=Breakout, 2=Pullback)", Type = ParameterType.Integer, DefaultValue = 1 },
                 new StrategyParameter { Name = "PyramidATRTrigger", Label = "Pyramid ATR Trigger", Type = ParameterType.Double, DefaultValue = 0.5 },
                 new StrategyParameter { Name = "PullbackATR", Label = "Pullback ATR (Mode 2)", Type = ParameterType.Double, DefaultValue = 0.2 },
-                new StrategyParameter { Name = "UseProfitTarget", Label = "Use Profit Target", Type = ParameterType.Bool, DefaultValue = false },
+                new StrategyParameter { Name = "UseProfitTarget", Label = "Use Profit Target", Type = ParameterType.Boolean, DefaultValue = false },
                 new StrategyParameter { Name = "ProfitTargetRupees", Label = "Profit Target (Rupees)", Type = ParameterType.Double, DefaultValue = 50.0 }
             };
             return def;

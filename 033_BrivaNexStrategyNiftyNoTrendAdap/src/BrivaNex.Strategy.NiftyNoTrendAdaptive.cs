@@ -786,18 +786,18 @@ public class NiftyNoTrendAdaptiveStrategy : StrategyBase
             AvailableForScan = true,
             Parameters = new List<StrategyParameter>
             {
-                new() { Name = "ORStartTime", Label = "OR Start Time (HHMM)", Type = ParameterType.Int, DefaultValue = 920 },
-                new() { Name = "OREndTime", Label = "OR End Time (HHMM)", Type = ParameterType.Int, DefaultValue = 935 },
-                new() { Name = "EntryTime", Label = "Entry Time (HHMM)", Type = ParameterType.Int, DefaultValue = 1030 },
-                new() { Name = "ATRLength", Label = "ATR Length", Type = ParameterType.Int, DefaultValue = 14 },
+                new() { Name = "ORStartTime", Label = "OR Start Time (HHMM)", Type = ParameterType.Integer, DefaultValue = 920 },
+                new() { Name = "OREndTime", Label = "OR End Time (HHMM)", Type = ParameterType.Integer, DefaultValue = 935 },
+                new() { Name = "EntryTime", Label = "Entry Time (HHMM)", Type = ParameterType.Integer, DefaultValue = 1030 },
+                new() { Name = "ATRLength", Label = "ATR Length", Type = ParameterType.Integer, DefaultValue = 14 },
                 new() { Name = "StopATRFloor", Label = "Stop ATR (Floor)", Type = ParameterType.Double, DefaultValue = 1.5 },
-                new() { Name = "SessionEndTime", Label = "Session End Time (HHMM)", Type = ParameterType.Int, DefaultValue = 1525 },
-                new() { Name = "LookbackDays", Label = "ML Lookback Days", Type = ParameterType.Int, DefaultValue = 30 },
-                new() { Name = "NumContracts", Label = "Number of Contracts", Type = ParameterType.Int, DefaultValue = 1 },
-                new() { Name = "SkipScoreLow", Label = "Skip MaxScore Low (0=disabled)", Type = ParameterType.Int, DefaultValue = 0 },
-                new() { Name = "SkipScoreHigh", Label = "Skip MaxScore High (0=disabled)", Type = ParameterType.Int, DefaultValue = 0 },
-                new() { Name = "AvoidDayOfWeek", Label = "Avoid Day (1=Mon..5=Fri, -1=none)", Type = ParameterType.Int, DefaultValue = -1 },
-                new() { Name = "LSBFilter", Label = "Trade Side (1=Long, -1=Short, 0=Both)", Type = ParameterType.Int, DefaultValue = 0 }
+                new() { Name = "SessionEndTime", Label = "Session End Time (HHMM)", Type = ParameterType.Integer, DefaultValue = 1525 },
+                new() { Name = "LookbackDays", Label = "ML Lookback Days", Type = ParameterType.Integer, DefaultValue = 30 },
+                new() { Name = "NumContracts", Label = "Number of Contracts", Type = ParameterType.Integer, DefaultValue = 1 },
+                new() { Name = "SkipScoreLow", Label = "Skip MaxScore Low (0=disabled)", Type = ParameterType.Integer, DefaultValue = 0 },
+                new() { Name = "SkipScoreHigh", Label = "Skip MaxScore High (0=disabled)", Type = ParameterType.Integer, DefaultValue = 0 },
+                new() { Name = "AvoidDayOfWeek", Label = "Avoid Day (1=Mon..5=Fri, -1=none)", Type = ParameterType.Integer, DefaultValue = -1 },
+                new() { Name = "LSBFilter", Label = "Trade Side (1=Long, -1=Short, 0=Both)", Type = ParameterType.Integer, DefaultValue = 0 }
             }
         };
     }

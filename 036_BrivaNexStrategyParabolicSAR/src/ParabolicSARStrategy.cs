@@ -21,7 +21,7 @@ public class ParabolicSARStrategy : StrategyBase
         _lsb = LSB;
         // A zero or negative percentage disables the stop entirely, leaving the stop loss field
         // null so every stop check below is skipped.
-        _sl = StopLossPercent > 0 ? new TradeSignalsStopLoss(StopLossType.Percentage, StopLossMethod.Close, StopLossPercent, 0) : null;
+        _sl = StopLossPercent > 0 ? new TradeSignalsStopLoss(StopLossType.Percentage, StopLossMethod.CloseOnly, StopLossPercent, 0) : null;
     }
     
     /// <summary>
@@ -157,7 +157,7 @@ public class ParabolicSARStrategy : StrategyBase
                     // alone would break that link.
                     Name = "AccelerationStep",
                     Label = "Acceleration Step (AF)",
-                    Type = ParameterType.Decimal,
+                    Type = ParameterType.Double,
                     DefaultValue = 0.02,
                     OptimizationRange = new ParameterOptimizationRange(0.01, 0.05, 0.01)
                 },
@@ -165,7 +165,7 @@ public class ParabolicSARStrategy : StrategyBase
                 {
                     Name = "AccelerationMax",
                     Label = "Maximum Acceleration",
-                    Type = ParameterType.Decimal,
+                    Type = ParameterType.Double,
                     DefaultValue = 0.2,
                     OptimizationRange = new ParameterOptimizationRange(0.1, 0.5, 0.05)
                 },
@@ -181,7 +181,7 @@ public class ParabolicSARStrategy : StrategyBase
                 {
                     Name = "StopLossPercent",
                     Label = "Stop Loss % (0=disabled)",
-                    Type = ParameterType.Decimal,
+                    Type = ParameterType.Double,
                     DefaultValue = 0.0,
                     OptimizationRange = new ParameterOptimizationRange(0.0, 5.0, 0.5)
                 }

@@ -568,14 +568,14 @@ namespace BrivaNex.Strategy.SchaffTrendCycle
                     { 
                         Name = "StartDate", 
                         Label = "Start Date (YYYYMMDD)", 
-                        Type = BrivaNex.Backtest.ParameterType.Int32, 
+                        Type = BrivaNex.Backtest.ParameterType.Integer, 
                         DefaultValue = 20140901
                     },
                     new BrivaNex.Backtest.StrategyParameter 
                     { 
                         Name = "Flip", 
                         Label = "Trade Mode (0=Breakout/Trend, 1=Dip/Pullback)", 
-                        Type = BrivaNex.Backtest.ParameterType.Int32, 
+                        Type = BrivaNex.Backtest.ParameterType.Integer, 
                         DefaultValue = 1,
                         OptimizationRange = new BrivaNex.Backtest.ParameterOptimizationRange(0, 1, 1)
                     },
@@ -583,7 +583,7 @@ namespace BrivaNex.Strategy.SchaffTrendCycle
                     { 
                         Name = "LSB", 
                         Label = "Trade Side (1=Long, -1=Short, 0=Both)", 
-                        Type = BrivaNex.Backtest.ParameterType.Int32, 
+                        Type = BrivaNex.Backtest.ParameterType.Integer, 
                         DefaultValue = 1,
                         OptimizationRange = new BrivaNex.Backtest.ParameterOptimizationRange(-1, 1, 1)
                     },
@@ -591,7 +591,7 @@ namespace BrivaNex.Strategy.SchaffTrendCycle
                     { 
                         Name = "MyWinSize", 
                         Label = "Window Size (<0=Adaptive, >0=Fixed)", 
-                        Type = BrivaNex.Backtest.ParameterType.Int32, 
+                        Type = BrivaNex.Backtest.ParameterType.Integer, 
                         DefaultValue = -1,
                         OptimizationRange = new BrivaNex.Backtest.ParameterOptimizationRange(18, 30, 2)
                     }

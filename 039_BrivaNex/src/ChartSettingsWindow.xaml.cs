@@ -194,14 +194,14 @@ namespace BrivaNex
                     var updatedThemeSettings = Settings.Clone();
                     updatedThemeSettings.CurrentTheme = _currentThemeName;
                     _userSettings.DefaultTheme = updatedThemeSettings;
-                    _userSettings.SetActiveTheme(_currentThemeName, saveSpecificTheme: false);
+                    _userSettings.SetActiveTheme(_currentThemeName, save: false);
                 }
                 else
                 {
                     var updatedThemeSettings = Settings.Clone();
                     updatedThemeSettings.CurrentTheme = _currentThemeName;
                     // A custom theme is written back under its current name and marked active.
-                    _userSettings.AddCustomTheme(_currentThemeName, updatedThemeSettings, setAsActive: true);
+                    _userSettings.AddCustomTheme(_currentThemeName, updatedThemeSettings, makeActive: true);
                 }
 
                 // Save settings

@@ -47,13 +47,10 @@ using BrivaNex.Backtest;
 using BrivaNex.Services;
 using BrivaNex.Services.WebDataProvider;
 using SymbolDataManager = BrivaNex.StrategyManagement.Services.SymbolDataManager;
-using IDataProvider = BrivaNex.Services.MarketDataProvider.IDataProvider;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using DateTime = System.DateTime;
-using Strategy = BrivaNex.StrategyManagement.ViewModels.Strategy;
-using ProgressDialog = BrivaNex.Controls.ProgressDialog;
 using BrivaNex.Charts;
 
 namespace BrivaNex

@@ -222,7 +222,7 @@ namespace BrivaNex
                 string compressionDisplay = GetCompressionDisplayName();
 
                 // Any failure while building the header is ignored so live updates continue.
-                chartHeaderOverlay?.UpdateInfo(symbol, sourceDisplay, compressionDisplay, latestBar, appliedOverlays);
+                chartHeaderOverlay?.UpdateChartInfo(symbol, sourceDisplay, compressionDisplay, latestBar, appliedOverlays);
             }
             catch (Exception)
             {

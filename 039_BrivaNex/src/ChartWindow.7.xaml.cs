@@ -701,7 +701,7 @@ namespace BrivaNex
                 var firstTrade = result.SpotTrades.First();
                 System.Diagnostics.Debug.WriteLine($"[DIAGNOSTIC] SetBacktestResult: Received {result.SpotTrades.Count} trades");
                 System.Diagnostics.Debug.WriteLine($"[DIAGNOSTIC] First trade: Entry={firstTrade.EntryTime:yyyy-MM-dd HH:mm} at idx={firstTrade.EntryIndex}, Exit={firstTrade.ExitTime:yyyy-MM-dd HH:mm} at idx={firstTrade.ExitIndex}");
-                System.Diagnostics.Debug.WriteLine($"[DIAGNOSTIC] Strategy metrics: Return%={result.ReturnPct:F2}, PF={result.ProfitFactor:F2}, Trades={result.Trades}");
+                System.Diagnostics.Debug.WriteLine($"[DIAGNOSTIC] Strategy metrics: Return%={(result.FinalQuoteBudget / result.StartingQuoteBudget - 1) * 100:F2}, PF={result.ProfitFactor:F2}, Trades={result.TotalTrades}");
 
                 // Check for any suspicious timing patterns (e.g., all trades at minute 29, 59, etc.)
                 var timingIssues = result.SpotTrades.Where(t =>

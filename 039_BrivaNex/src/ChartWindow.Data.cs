@@ -111,7 +111,7 @@ namespace BrivaNex
             }
 
             // Update header overlay colors for new theme
-            chartHeaderOverlay?.ApplyCurrentTheme();
+            chartHeaderOverlay?.RefreshTheme();
 
             // Refresh the chart to ensure grid lines and axis labels update
             sciChart.InvalidateElement();

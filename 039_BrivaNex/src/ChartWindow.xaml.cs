@@ -239,7 +239,7 @@ namespace BrivaNex
                 // Pass the overlay list so the header can show their parameters
                 if (chartHeaderOverlay != null)
                 {
-                    chartHeaderOverlay.UpdateInfo(symbol, source, compression, latestCandle, appliedOverlays);
+                    chartHeaderOverlay.UpdateChartInfo(symbol, source, compression, latestCandle, appliedOverlays);
                 }
             }
             catch (Exception)
@@ -498,7 +498,7 @@ namespace BrivaNex
                 }
 
                 // Apply indicators and overlays
-                using (BrivaNex.Services.ThemeManager.PushChartSettingsOverride(this.chartSettings))
+                using (BrivaNex.ThemeManager.PushChartSettingsOverride(this.chartSettings))
                 {
                     // Indicators and overlays are created inside the override scope, so they pick
                     // up this window's chart settings. The scope ends after the overlays are

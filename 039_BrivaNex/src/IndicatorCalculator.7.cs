@@ -43,7 +43,7 @@ namespace BrivaNex
                         // with high 105 and low 100 is drawn at 99.9. On a zero-range bar the
                         // marker sits on the low or high itself.
                         double range = highs[entryIndex] - lows[entryIndex];
-                        if (trade.PositionType == BrivaNex.Backtest.TradePosition.Long)
+                        if (trade.PositionType == BrivaNex.Backtest.PositionType.Long)
                         {
                             upSignals[entryIndex] = lows[entryIndex] - range * 0.02; // Gold signal below bar
                         }
@@ -57,7 +57,7 @@ namespace BrivaNex
                     if (exitIndex >= 0 && exitIndex < n)
                     {
                         double range = highs[exitIndex] - lows[exitIndex];
-                        if (trade.PositionType == BrivaNex.Backtest.TradePosition.Long)
+                        if (trade.PositionType == BrivaNex.Backtest.PositionType.Long)
                         {
                             upExits[exitIndex] = highs[exitIndex] + range * 0.02; // Green X above bar
                         }

@@ -14,13 +14,6 @@ using IndicatorInputs = System.Collections.Generic.Dictionary<string, object>;
 // Alias for indicator parameter dictionaries
 using IndicatorParams = System.Collections.Generic.Dictionary<string, object>;
 
-// Resolve ambiguities between using directives
-using RestProtocol = BrivaNex.Credentials.RestProtocol;
-using RestEnvironment = BrivaNex.Credentials.RestEnvironment;
-using RestCredentials = BrivaNex.Credentials.RestCredentials;
-using AlpacaCredentials = BrivaNex.Credentials.AlpacaCredentials;
-using TwelveDataCredentials = BrivaNex.Credentials.TwelveDataCredentials;
-
 // Alias for the library's CandlePart to avoid ambiguity with the nested CandlePart enum
 using ConvertersCandlePart = Skender.Stock.Indicators.CandlePart;
 

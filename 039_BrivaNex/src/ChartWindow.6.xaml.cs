@@ -584,7 +584,7 @@ namespace BrivaNex
                     DataSeries = newBandSeries,
                     Stroke = lineColor,
                     StrokeThickness = (int)Math.Round(enhancedPlot.LineThickness),
-                    Fill = enhancedPlot.FillColor,
+                    Fill = enhancedPlot.FillColor ?? Colors.Transparent,
                     AntiAliasing = true
                 };
             }

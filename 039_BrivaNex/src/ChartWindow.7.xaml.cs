@@ -879,7 +879,7 @@ namespace BrivaNex
 
             ChartManager.Instance.RegisterChart(
                 _chartId,
-                windowTitle: displayName,
+                name: displayName,
                 symbol: symbol);
         }
 

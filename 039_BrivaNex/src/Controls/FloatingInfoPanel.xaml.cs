@@ -27,6 +27,8 @@ namespace BrivaNex.Controls
         // Font size management
         private double _currentFontSize = 11.0;
 
+        public ChartWindow ParentChartWindow { get; set; }
+
         /// <summary>
         /// InitializeComponent must run first because the font and theme code write to named
         /// elements. Font and colours come from saved settings before the panel is first shown.

@@ -7,6 +7,7 @@ using BrivaNex.AlgoSetup.Models;
 using BrivaNex.Controls;
 using BrivaNex.Helpers;
 using BrivaNex.Models;
+using BrivaNex.BestFit;
 using System.Windows;
 using System.Windows.Controls; // for TextBlock
 

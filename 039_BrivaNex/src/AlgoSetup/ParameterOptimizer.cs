@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using BrivaNex.Backtest;
 using BrivaNex.AlgoSetup.Methods;
 using BrivaNex.Models;
+using BrivaNex.BestFit;
 
 
 namespace BrivaNex.AlgoSetup;

@@ -10,7 +10,6 @@ using System.IO;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
-using static BrivaNex.ViewModels.StrategyTransferHelper;
 
 namespace BrivaNex.Backtest
 {

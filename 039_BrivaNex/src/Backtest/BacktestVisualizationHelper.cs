@@ -86,14 +86,14 @@ namespace BrivaNex.Backtest
 
             chart.RenderableSeries.Add(equityLine);
 
-            // Add drawdown overlay if available
+            // Add the equity moving-average overlay if available
             if (result.EquityCurveAnalysis?.EquityCurveData?.Any() == true)
             {
                 var drawdownSeries = new XyDataSeries<DateTime, double>();
                 
                 foreach (var point in result.EquityCurveAnalysis.EquityCurveData)
                 {
-                    drawdownSeries.Append(point.Time, point.Drawdown);
+                    drawdownSeries.Append(point.Time, point.SMA);
                 }
 
                 var drawdownLine = new FastLineRenderableSeries

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using BrivaNex.Backtest;
 using BrivaNex.Models;
-using static BrivaNex.Backtest.IndicatorCalculator;
+using static BrivaNex.IndicatorCalculator;
 using Skender.Stock.Indicators;
 
 namespace BrivaNex.Backtest

@@ -85,7 +85,7 @@ namespace BrivaNex.Backtest
         /// <summary>
         /// Get parameter ranges for optimization (RSI period, thresholds, hold days)
         /// </summary>
-        protected override Dictionary<string, (double Min, double Max, double Step)> GetParameterRanges()
+        protected override Dictionary<string, (double start, double end, double step)> GetParameterRanges()
         {
             // With default bounds this spans 21 periods, 5 oversold and 5 overbought levels and 10
             // hold lengths: 5250 combinations in a full grid.

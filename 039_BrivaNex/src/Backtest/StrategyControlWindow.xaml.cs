@@ -273,7 +273,7 @@ namespace BrivaNex.Backtest
             {
                 // The filter line exists only after a strategy is confirmed, so the fallback key
                 // is not reached from that button.
-                var dialog = new Views.EntryFiltersDialog(_selectedStrategy?.StrategyKey ?? "unknown")
+                var dialog = new BrivaNex.Views.EntryFiltersDialog(_selectedStrategy?.StrategyKey ?? "unknown")
                 {
                     Owner = this,
                     WindowStartupLocation = WindowStartupLocation.CenterOwner

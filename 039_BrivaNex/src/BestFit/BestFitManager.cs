@@ -181,7 +181,7 @@ namespace BrivaNex.BestFit
                 LoadingManager.HideModalLoading(loadingDialog);
 
                 // Pass the optimized parameters map to the formatter
-                BestFitResultsFormatter.ShowFormattedResults(allResults, owner, chart, optimizedParamsMap);
+                AlgoSetup.AlgoSetupResults.ShowFormattedResults(allResults, owner, chart, optimizedParamsMap);
             }
             catch (Exception ex)
             {
@@ -215,7 +215,7 @@ namespace BrivaNex.BestFit
                 paramCombination =>
                 {
                     var fullParams = ParameterPackBuilder.BuildPack(fixedParams, paramCombination);
-                    var (_, trades, _) = BestFitOptimizer.RunViaRuleWithCache(baseIndicator, bars, rule, fullParams);
+                    var (_, trades) = BestFitOptimizer.RunViaRuleWithCache(baseIndicator, bars, rule, fullParams);
                     var sqn = Metric.Sqn(trades);
 
                     // All three best values are read and replaced together under one lock so that
@@ -254,7 +254,7 @@ namespace BrivaNex.BestFit
                 paramCombination =>
                 {
                     var fullParams = ParameterPackBuilder.BuildPackMixed(fixedParams, paramCombination);
-                    var (_, trades, _) = BestFitOptimizer.RunViaRuleWithCacheMixed(baseIndicator, bars, rule, fullParams, mainSeriesPlot, combinePlots);
+                    var (_, trades) = BestFitOptimizer.RunViaRuleWithCacheMixed(baseIndicator, bars, rule, fullParams, mainSeriesPlot, combinePlots);
                     var sqn = Metric.Sqn(trades);
 
                     lock (lockObject)
@@ -286,7 +286,7 @@ namespace BrivaNex.BestFit
                 paramCombination =>
                 {
                     var fullParams = ParameterPackBuilder.BuildPackMixed(fixedParams, paramCombination);
-                    var (_, trades, _) = BestFitOptimizer.RunViaRuleMultiSeriesMixed(
+                    var (_, trades) = BestFitOptimizer.RunViaRuleMultiSeriesMixed(
                         baseIndicator, bars, rule, fullParams, mainPlot, upperPlot, lowerPlot);
                     var sqn = Metric.Sqn(trades);
 
@@ -571,7 +571,7 @@ namespace BrivaNex.BestFit
             var intInputParams = userInputs.ToDictionary(kv => kv.Key, kv => Convert.ToInt32(kv.Value));
             var fullParams = ParameterPackBuilder.BuildPackMixed(preset.Fixed, intInputParams);
 
-            var (_, trades, _) = BestFitOptimizer.RunViaRuleWithCacheMixed(baseIndicator, bars, rule, fullParams, preset.MainSeriesPlot, preset.CombinePlots);
+            var (_, trades) = BestFitOptimizer.RunViaRuleWithCacheMixed(baseIndicator, bars, rule, fullParams, preset.MainSeriesPlot, preset.CombinePlots);
             var sqn = Metric.Sqn(trades);
 
             var paramText = string.Join(", ", intInputParams.Select(kv => $"{kv.Key}={kv.Value}"));
@@ -588,7 +588,7 @@ namespace BrivaNex.BestFit
             var intInputParams = userInputs.ToDictionary(kv => kv.Key, kv => Convert.ToInt32(kv.Value));
             var fullParams = ParameterPackBuilder.BuildPackMixed(preset.Fixed, intInputParams);
 
-            var (_, trades, _) = BestFitOptimizer.RunViaRuleMultiSeriesMixed(
+            var (_, trades) = BestFitOptimizer.RunViaRuleMultiSeriesMixed(
                 baseIndicator, bars, rule, fullParams, preset.MainPlot, preset.UpperBandPlot, preset.LowerBandPlot);
             var sqn = Metric.Sqn(trades);
 

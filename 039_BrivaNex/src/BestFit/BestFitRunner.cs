@@ -27,11 +27,11 @@ namespace BrivaNex.BestFit
 
             var opt = new BestFitOptimizer();
             var result = opt.FindBest(
-                baseIndicator: "CMO",
-                bars: bars,
-                userGrid: grid,
-                initialBalance: 2500,
-                objective: Metric.Sharpe
+                indicatorName: "CMO",
+                data: bars,
+                grid: grid,
+                testBars: bars.Count,
+                metric: Metric.Sharpe
             );
 
             // Assumes the optimizer always returns a "Period" entry, so the indexer throws if the

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BrivaNex.AlgoSetup;
 
 namespace BrivaNex.Optimisation
 {
@@ -15,6 +16,6 @@ namespace BrivaNex.Optimisation
         /// <summary>
         /// Executes a single trial using the given parameter values and returns the trial's metrics.
         /// </summary>
-        OptimisationResult RunTrial(IReadOnlyDictionary<string, int> parameters);
+        ParameterOptimizer.Result RunTrial(IReadOnlyDictionary<string, int> parameters);
     }
 }

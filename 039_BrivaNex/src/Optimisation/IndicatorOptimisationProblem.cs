@@ -15,8 +15,8 @@ public sealed class IndicatorOptimisationProblem : IOptimisationProblem
     private readonly ISignalMethod _rule;
     private readonly Dictionary<string,int> _fixed;
 
-    public IReadOnlyDictionary<string, (int MinInclusive,
-                                        int MaxInclusive,
+    public IReadOnlyDictionary<string, (int Min,
+                                        int Max,
                                         int Step)>
            ParameterGrid { get; }
 
@@ -35,12 +35,12 @@ public sealed class IndicatorOptimisationProblem : IOptimisationProblem
         _fixed = fixedDefaults;
     }
 
-    public OptimisationResult RunTrial(
+    public ParameterOptimizer.Result RunTrial(
         IReadOnlyDictionary<string, int> parameters)
     {
         // Merges the fixed defaults with this trial's values into a new dictionary per trial, so
         // trials never share one pack.
-        var pack = ParameterPackBuilder.BuildPack(_fixed, parameters)
+        var pack = BestFit.ParameterPackBuilder.BuildPack(_fixed, parameters)
                                        .ToDictionary(kv => kv.Key,
                                                      kv => kv.Value);
 
@@ -50,13 +50,13 @@ public sealed class IndicatorOptimisationProblem : IOptimisationProblem
         // A combination with no trades scores zero on every measure instead of computing SQN over
         // an empty list.
         if (trades.Count == 0)
-            return new OptimisationResult(parameters, 0, 0, 0);
+            return new ParameterOptimizer.Result(new(parameters), 0, trades);
 
         // Trades with a null ProfitLoss count as zero.
         var pnl  = trades.Sum(t => t.ProfitLoss ?? 0);
         var sqn  = Metric.Sqn(trades);
         var wins = trades.Count;
 
-        return new OptimisationResult(parameters, sqn, pnl, wins);
+        return new ParameterOptimizer.Result(new(parameters), sqn, trades);
     }
 }

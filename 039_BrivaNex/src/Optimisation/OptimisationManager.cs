@@ -2,17 +2,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using BrivaNex.AlgoSetup;
 
 namespace BrivaNex.Optimisation;
 
 public static class OptimisationManager
 {
     /* ---------- sequential ---------- */
-    public static List<OptimisationResult> GridSearch(
+    public static List<ParameterOptimizer.Result> GridSearch(
         IOptimisationProblem problem,
         CancellationToken cancel = default)
     {
-        var results = new List<OptimisationResult>();
+        var results = new List<ParameterOptimizer.Result>();
 
         foreach (var param in ExpandGrid(problem.ParameterGrid))
         {
@@ -22,16 +23,16 @@ public static class OptimisationManager
             results.Add(problem.RunTrial(param));
         }
         // Ranked with the highest SQN first.
-        return results.OrderByDescending(r => r.Sqn)
+        return results.OrderByDescending(r => r.MetricValue)
                       .ToList();
     }
 
     /* ---------- parallel ---------- */
-    public static List<OptimisationResult> ParallelGridSearch(
+    public static List<ParameterOptimizer.Result> ParallelGridSearch(
         IOptimisationProblem problem,
         CancellationToken cancel = default)
     {
-        var bag = new System.Collections.Concurrent.ConcurrentBag<OptimisationResult>();
+        var bag = new System.Collections.Concurrent.ConcurrentBag<ParameterOptimizer.Result>();
 
         Parallel.ForEach(
             problem.ParameterGrid,
@@ -47,7 +48,7 @@ public static class OptimisationManager
 
         // The bag's order is arbitrary, so sorting is what gives the ranking. Entries with equal
         // Sqn may come out in a different order between runs.
-        return bag.OrderByDescending(r => r.Sqn).ToList();
+        return bag.OrderByDescending(r => r.MetricValue).ToList();
     }
 
     /* ---------- shared util ---------- */

@@ -2,6 +2,7 @@ using BrivaNex.AlgoSetup.Methods;
 using BrivaNex.AlgoSetup.Models;
 using BrivaNex.Backtest;
 using BrivaNex.Models;
+using BrivaNex.BestFit;
 
 namespace BrivaNex.AlgoSetup.WindowOptimizer;
 

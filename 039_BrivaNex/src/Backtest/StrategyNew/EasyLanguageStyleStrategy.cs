@@ -109,7 +109,7 @@ namespace BrivaNex.Backtest.StrategyNew
             // them.
             if (openTrade != null)
             {
-                if (openTrade.PositionType == StockEnums.PositionType.Long)
+                if (openTrade.PositionType == PositionType.Long)
                 {
                     signals.LongExit = ExitLong(openTrade);
                     if (signals.LongExit)

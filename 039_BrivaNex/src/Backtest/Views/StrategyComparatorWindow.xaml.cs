@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using BrivaNex.Models;
 using BrivaNex.Services;
+using WebDataProvider = BrivaNex.Services.WebDataProvider;
 
 namespace BrivaNex.Backtest.Views
 {
@@ -993,7 +994,7 @@ namespace BrivaNex.Backtest.Views
             HeatMapPanel.Children.Add(headerText);
 
             // Define key metrics to display
-            var metrics = new[]
+            var metrics = new (string, Func<StrategyComparisonResult, double>, string)[]
             {
                 ("Total Profit", (StrategyComparisonResult r) => r.BacktestResult.TotalProfitInQuote, "F0"),
                 ("Win Rate %", (StrategyComparisonResult r) => r.BacktestResult.WinRate, "F1"),

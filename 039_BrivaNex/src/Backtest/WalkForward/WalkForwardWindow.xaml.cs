@@ -235,10 +235,8 @@ namespace BrivaNex.Backtest.WalkForward
                             symbol: symbolName,
                             source: symbolSelector.SelectedSource,
                             data: _marketData,
-                            fullChartLoaded: true,
                             startDate: minDate,
                             endDate: maxDate,
-                            contractID: null,
                             compressionInterval: compressionInterval,
                             compressionApplied: compressionApplied);
                         

@@ -1,0 +1,108 @@
+using BrivaNex.Backtest;
+using BrivaNex.Backtest.WalkForward;
+using BrivaNex.Backtest.WFO.Rules;
+using BrivaNex.Models;
+using BrivaNex.Models.Filters;
+using Xunit;
+
+namespace BrivaNex.Tests;
+
+public class BacktestTests
+{
+    // EMA(1) is the close and EMA(3) lags it: the fast line crosses above at bar 4 and below at bar 7.
+    // Each bar opens 0.5 under its close; bars 0-5 fall on one day, bars 6-9 on the next.
+    private static readonly double[] Closes = { 10, 10, 10, 10, 12, 14, 16, 9, 9, 9 };
+
+    private static List<MarketData> Bars() => Closes.Select((c, i) => new MarketData
+    {
+        DateTime = new DateTime(2024, 1, 1, 10, 0, 0).AddDays(i < 6 ? 0 : 1).AddMinutes(15 * i),
+        Open = i == 0 ? c : c - 0.5, High = c, Low = c - 0.5, Close = c, Symbol = "TEST"
+    }).ToList();
+
+    private class Crossover(StopLossType stopType, bool exitAtEndOfDay) : MACrossoverStrategy_Safe(1, 3)
+    {
+        public override StopLossType StopLossType => stopType;
+        public override double StopLossPoints => 1.5;
+        public override bool ExitAtEndOfDay => exitAtEndOfDay;
+    }
+
+    [Theory]
+    [InlineData(StopLossType.None, false, 8, 8.5, "EMA(1) crossed below EMA(3)")] // signal exit at the next open
+    [InlineData(StopLossType.Points, false, 7, 9.0, "Stop Loss")]                  // close 9 under 13.5 - 1.5: out at that close
+    [InlineData(StopLossType.None, true, 7, 8.5, "Time-based exit")]              // first bar of the next day, out at the next open
+    public void EngineEntersAtNextOpenAndExitsByItsRule(StopLossType stopType, bool eod, int exitIndex, double exitPrice, string reason)
+    {
+        var result = new BacktestEngine(new Crossover(stopType, eod), Bars()).RunWithResult();
+
+        var trade = Assert.Single(result.SpotTrades);
+        Assert.Equal((PositionType.Long, 5, 13.5), (trade.PositionType, trade.EntryIndex, trade.EntryPrice));
+        Assert.Equal((exitIndex, exitPrice, reason), (trade.ExitIndex, trade.ExitPrice.Value, trade.ExitReason));
+        Assert.Equal(exitPrice - 13.5, trade.ProfitLoss.Value, 6);
+        Assert.Equal(exitPrice - 13.5, result.TotalProfitInQuote, 6);
+    }
+
+    [Theory]
+    [InlineData(ComparisonOperator.LessThan, 1)]
+    [InlineData(ComparisonOperator.GreaterThan, 0)]
+    public void RsiFilterDecidesTheEntry(ComparisonOperator op, int expectedTrades)
+    {
+        // 30 falling bars hold RSI(14) low; the jump at bar 30 makes the cross with RSI near 70, under 95.
+        var bars = Enumerable.Range(0, 40).Select(i =>
+        {
+            var c = i < 30 ? 40 - 0.1 * i : 40 + i - 29;
+            return new MarketData { DateTime = new DateTime(2024, 1, 1).AddDays(i), Open = c, High = c, Low = c, Close = c };
+        }).ToList();
+        var strategy = new MACrossoverStrategy_Safe(1, 3)
+        {
+            LongFilters = new StrategyFilters { RSIFilter = new FilterCondition { Enabled = true, Operator = op, Value = 95 } }
+        };
+
+        var engine = new BacktestEngine(strategy, bars);
+        engine.Run();
+
+        Assert.Equal(expectedTrades, engine.Trades.Count);
+    }
+
+    [Fact]
+    public void CsvExportWritesOneRowPerTrade()
+    {
+        var result = new BacktestEngine(new Crossover(StopLossType.None, false), Bars()).RunWithResult();
+        var path = Path.Combine(Path.GetTempPath(), $"bt_{Guid.NewGuid():N}.csv");
+        try
+        {
+            EnhancedExportHelper.ExportToExcel(result, "TEST", "15m", path);
+
+            var rows = File.ReadAllLines(path).SkipWhile(l => l != "DETAILED TRADES").Skip(2).ToList();
+            Assert.Equal(result.SpotTrades.Count, rows.Count);
+            Assert.StartsWith("1,Long,2024-01-01 11:15:00,13.5,2024-01-02 12:00:00,8.5,1,", rows[0]);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void WalkForwardSplitsMonthsAndPicksTheBestOfTheWholeGrid()
+    {
+        // Weekday bars from Jan to Apr 2024 on a slow sine, so RSI swings through its levels.
+        var bars = Enumerable.Range(0, 121).Select(d => new DateTime(2024, 1, 1).AddDays(d))
+            .Where(d => d.DayOfWeek != DayOfWeek.Saturday && d.DayOfWeek != DayOfWeek.Sunday)
+            .Select((d, i) =>
+            {
+                var c = 100 + 10 * Math.Sin(i / 4.0);
+                return new MarketData { DateTime = d.AddHours(10), Open = c, High = c + 1, Low = c - 1, Close = c };
+            }).ToList();
+        var rule = new RSIIndicatorRule();
+
+        var results = new WalkForwardAnalyzer().RunAnalysis(rule, bars, bars[0].DateTime.Date, bars[^1].DateTime.Date, 2, 1);
+
+        Assert.Equal(
+            new[] { (new DateTime(2024, 1, 1), new DateTime(2024, 2, 29), new DateTime(2024, 3, 1), new DateTime(2024, 3, 29)),
+                    (new DateTime(2024, 2, 1), new DateTime(2024, 3, 29), new DateTime(2024, 4, 1), new DateTime(2024, 4, 30)) },
+            results.PeriodResults.Select(p => (p.TrainStart, p.TrainEnd, p.TestStart, p.TestEnd)));
+        var first = results.PeriodResults[0];
+        var gridSize = rule.GetParameterDefinitions().Aggregate(1, (n, d) => n * d.ValueList.Length);
+        Assert.Equal(gridSize, first.AllTrainResults.Select(r => string.Join(",", r.Parameters.Values)).Distinct().Count());
+        Assert.True(first.AllTrainResults.Select(r => r.Score).Distinct().Count() > 5, "scores vary");
+        Assert.Equal(first.AllTrainResults.Max(r => r.Score), first.TrainScore);
+        Assert.Equal(first.AllTrainResults.First(r => r.Score == first.TrainScore).Parameters, first.BestParameters);
+    }
+}

@@ -3036,7 +3036,7 @@ namespace BrivaNex
             int intervalMs = PollingSettings.GetBarIntervalForDataSource(_currentDataSource);
 
             LivePollingManager.Start(
-                fetchFunc: async () =>
+                getNewBarsFunc: async () =>
                 {
                     // Read latest bars from WatchlistManager - not RawDataCacheManager
                     var bars = await BrivaNex.Services.WatchlistManager.Instance.ReadLatestBarsAsync(
@@ -3049,7 +3049,7 @@ namespace BrivaNex
 
                     return freshBars;
                 },
-                processBars: (freshBars) =>
+                onDataReceived: (freshBars) =>
                 {
                     // Apply compression to freshBars if needed, then update RawDataCacheManager
                     // so ApplyLiveUpdateToWatchlist (which reads from RawDataCacheManager) picks it up
@@ -3117,7 +3117,7 @@ namespace BrivaNex
             int intervalMs = PollingSettings.GetBarIntervalForDataSource(_currentDataSource);
 
             LivePollingManager.Start(
-                fetchFunc: async () =>
+                getNewBarsFunc: async () =>
                 {
                     var bars = await BrivaNex.Services.WatchlistManager.Instance.ReadLatestBarsAsync(
                         filteredWatchlist, _currentDataSource);
@@ -3128,7 +3128,7 @@ namespace BrivaNex
 
                     return freshBars;
                 },
-                processBars: (freshBars) =>
+                onDataReceived: (freshBars) =>
                 {
                     // Apply compression to freshBars and update RawDataCacheManager cache
                     // so that RefreshSessionInPlace reads from fresh data

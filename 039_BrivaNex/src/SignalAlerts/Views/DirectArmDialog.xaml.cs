@@ -330,7 +330,7 @@ namespace BrivaNex.SignalAlerts.Views
             else if (rbShortOnly.IsChecked == true) dir = TradeDirection.Short;
 
             // Order type
-            var orderType = cmbOrderType.SelectedIndex == 0 ? OrderType.MIS : OrderType.CNC;
+            var orderType = cmbOrderType.SelectedIndex == 0 ? OrderType.Market : OrderType.Limit;
 
             // Contracts
             var buyContract     = ReadContractFromTab("Buy");

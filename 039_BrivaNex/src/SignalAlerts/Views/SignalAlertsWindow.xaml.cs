@@ -438,7 +438,7 @@ namespace BrivaNex.SignalAlerts.Views
             // Blank or whitespace filters become null, meaning no filter on that field.
             var entries = SignalMonitorManager.Instance.Logger.GetByFilter(
                 symbol: string.IsNullOrWhiteSpace(symbolFilter) ? null : symbolFilter,
-                indicatorName: string.IsNullOrWhiteSpace(indicatorFilter) ? null : indicatorFilter);
+                indicator: string.IsNullOrWhiteSpace(indicatorFilter) ? null : indicatorFilter);
 
             _signalHistory.Clear();
             // Newest entries are shown first.

@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using BrivaNex.StrategyManagement.Models;
+using BrivaNex.StrategyManagement.Services;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace BrivaNex.Tests;
+
+public class LiveOrderPipelineTests
+{
+    [Fact]
+    public async Task PipelineWritesActiveFileWithPositionAndArchivesTheClosedTrade()
+    {
+        var root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        using var pipeline = new OrderPipelineService(root);
+        // StrategySession's constructor builds WindowSettings, which holds a WPF WindowState; the pipeline reads only Name and SessionId.
+        var session = (StrategySession)RuntimeHelpers.GetUninitializedObject(typeof(StrategySession));
+        session.Name = "Morning";
+        session.SessionId = Guid.NewGuid();
+        var strategy = new Strategy("Dual/MA");
+        strategy.SetSymbolInfo("NIFTY", 5);
+        strategy.Parameters["Quantity"] = "25";
+        var active = Path.Combine(root, "active", "Morning_Dual_MA.json");
+        try
+        {
+            await pipeline.UpdateOrdersAsync(session, strategy, new SignalResult(new DateTime(2024, 3, 1, 9, 20, 0), 100m, SignalType.Buy));
+            var open = JsonConvert.DeserializeObject<OrderPipelineData>(File.ReadAllText(active));
+            Assert.Equal(("Long", 25, 100m, "NIFTY", "5m"), (open.Position.Type, open.Position.Quantity, open.Position.EntryPrice, open.Strategy.Symbol, open.Strategy.Timeframe));
+
+            await pipeline.UpdateOrdersAsync(session, strategy, new SignalResult(new DateTime(2024, 3, 1, 9, 25, 0), 110m, SignalType.Sell));
+            var closed = JsonConvert.DeserializeObject<OrderPipelineData>(File.ReadAllText(active));
+            Assert.Null(closed.Position);
+            Assert.Equal(new[] { "Buy", "Sell" }, closed.Signals.Select(s => s.Type));
+            // With no position open the state is also archived under history/yyyy/MM/dd.
+            var archived = Directory.GetFiles(Path.Combine(root, "history"), "Morning_Dual_MA_*.json", SearchOption.AllDirectories);
+            Assert.Contains(archived, f => JsonConvert.DeserializeObject<OrderPipelineData>(File.ReadAllText(f)).Signals.Count == 2);
+
+            pipeline.ClearSession(session.SessionId);
+            Assert.False(File.Exists(active));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
+}

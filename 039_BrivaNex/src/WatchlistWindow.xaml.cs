@@ -3101,7 +3101,7 @@ namespace BrivaNex
                             isLiveUpdate: true);
                     });
                 },
-                intervalMs: intervalMs);
+                barIntervalMinutes: intervalMs);
         }
 
         /// <summary>
@@ -3185,7 +3185,7 @@ namespace BrivaNex
                         session.UpdateLastRefreshTime();
                     });
                 },
-                intervalMs: intervalMs);
+                barIntervalMinutes: intervalMs);
         }
     }
 }

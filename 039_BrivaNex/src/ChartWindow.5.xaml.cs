@@ -866,7 +866,7 @@ namespace BrivaNex
 					// their minute interval instead.
 					SymbolDataManager.Instance.AddMarketData(
 						CurrentSymbol,
-						timeframe: 0, // 0 indicates base/native timeframe
+						compressionMinutes: 0, // 0 indicates base/native timeframe
 						bar
 					);
 				}
@@ -882,7 +882,7 @@ namespace BrivaNex
 					{
 						SymbolDataManager.Instance.AddMarketData(
 							CurrentSymbol,
-							timeframe: compressionInterval,
+							compressionMinutes: compressionInterval,
 							bar
 						);
 					}

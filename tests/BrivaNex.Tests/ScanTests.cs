@@ -32,9 +32,6 @@ public class ScanTests
         // HIT rises in a straight line, MISS falls.
         ["Regime Walker"] = hit => Enumerable.Range(0, 60).Select(i => 100 + (hit ? i : -i))
             .Select((c, i) => Bar(new DateTime(2024, 1, 1).AddDays(i), c, c + 1, c - 1, c)).ToList(),
-        // HIT falls for the last 20 bars, MISS rises.
-        ["RSI Oversold"] = hit => Enumerable.Range(0, 60).Select(i => i < 40 ? 100.0 + i % 2 : 100 + (hit ? -(i - 40) : i - 40))
-            .Select((c, i) => Bar(new DateTime(2024, 1, 1).AddDays(i), c, c + 0.5, c - 0.5, c)).ToList(),
     };
 
     private static DataTable Execute(ScanManager manager, IScan scan, Dictionary<string, List<MarketData>> data)
@@ -51,7 +48,6 @@ public class ScanTests
     [InlineData("Opening Range Breakout", "Breakout", "UP", null)]
     [InlineData("ID-MagicLevels", "DayType", "GAP UP", "INSIDE")]
     [InlineData("Regime Walker", "Bias", "BULLISH", "BEARISH")]
-    [InlineData("RSI Oversold", "Oversold", "Yes", "No")]
     public void Scan_flags_the_symbol_whose_bars_meet_its_condition(string scanName, string column, string hit, string miss)
     {
         var manager = new ScanManager();

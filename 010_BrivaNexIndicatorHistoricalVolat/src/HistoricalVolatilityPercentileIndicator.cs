@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TA2025;
 using BrivaNex.Models;
 
 namespace BrivaNex.Indicator.HistoricalVolatilityPercentile

@@ -75,7 +75,7 @@ namespace BrivaNex.Models
         public DateTime LastUpdated { get; set; }
         public int MinimumDataPoints { get; set; }
         public string CalculationMethodName { get; set; }
-        public string PluginType { get; set; }
+        public Type PluginType { get; set; }
 
         /// <summary>
         /// The chart this instance is on, its key there, the plots the user chose to show and the

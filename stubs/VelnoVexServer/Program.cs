@@ -3,7 +3,7 @@
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 if (string.IsNullOrEmpty(app.Configuration["urls"]))
-    app.Urls.Add("http://127.0.0.1:5080");
+    app.Urls.Add("http://127.0.0.1:5081");
 
 var orders = new List<Order>();
 

@@ -105,4 +105,18 @@ public class BacktestTests
         Assert.Equal(first.AllTrainResults.Max(r => r.Score), first.TrainScore);
         Assert.Equal(first.AllTrainResults.First(r => r.Score == first.TrainScore).Parameters, first.BestParameters);
     }
+
+    [Fact]
+    public void RobustnessRanksThePlateauAboveTheIsolatedPeak()
+    {
+        // One parameter from 1 to 5, step 1: profit 100 on a plateau and a spike of 1000 at 5.
+        var results = new[] { 100.0, 100, 100, 100, 1000 }.Select((p, i) => (new Dictionary<string, double> { ["Period"] = i + 1 },
+            new BacktestResult { SpotTrades = { new Trade { PositionType = PositionType.Long, EntryPrice = 0, ExitPrice = p, Quantity = 1 } } })).ToList();
+
+        var ranked = new RobustnessAnalyzer(results, new() { ["Period"] = (1, 5, 1) }).AnalyzeRobustness();
+
+        // 40% neighbour quality + 30% plateau (10 a neighbour within 10%) + 30% stability; a set is its own neighbour.
+        // Period 2: quality 100, plateau 3, spread 0 -> 79; period 5: quality 55, plateau 1, CV 81.8% -> 30.5.
+        Assert.Equal(new[] { (2.0, 79.0), (3, 79), (1, 76), (5, 30.5), (4, 6) }, ranked.Select(r => (r.Parameters["Period"], r.RobustnessScore)));
+    }
 }

@@ -169,7 +169,7 @@ public class WfoEngine
     // CANDIDATES — every signal-method preset of each applied indicator and
     // each applied overlay that supports algo-setup.
     // =========================================================================
-    private static List<CandidateInfo> GetCandidates(ChartWindow chart)
+    internal static List<CandidateInfo> GetCandidates(ChartWindow chart)
     {
         var result = new List<CandidateInfo>();
 
@@ -634,5 +634,5 @@ public class WfoEngine
     // =========================================================================
     // INNER RECORD — candidate tuple.
     // =========================================================================
-    private record CandidateInfo(string Key, string BaseIndicator, SignalMethodPreset Preset);
+    internal record CandidateInfo(string Key, string BaseIndicator, SignalMethodPreset Preset);
 }

@@ -14,11 +14,11 @@ namespace BrivaNex.Contracts.Filters
     public class FilterEvaluator
     {
         /// <summary>Look-back of the ADX filter.</summary>
-        public const int AdxPeriod = 14;
+        private const int AdxPeriod = 14;
         /// <summary>Look-back of the Hull MA filter, the usual Hull MA period of the strategies.</summary>
-        public const int HullPeriod = 20;
+        private const int HullPeriod = 20;
         /// <summary>Look-back of the RSI filter.</summary>
-        public const int RsiPeriod = 14;
+        private const int RsiPeriod = 14;
 
         /// <summary>
         /// A bar passes a direction when its enabled conditions combine to true under the set's

@@ -14,7 +14,8 @@ public class BrokerOrderTests : IClassFixture<VelnoVexServerProcess>
     [Fact]
     public async Task VelnoVexAdapterSendsConfiguredOrderThatTheBrokerRecords()
     {
-        // The router connects the active VelnoVex adapter with the signal's token, as the program's order buttons do.
+        // As the order buttons send it: VelnoVex made active, the signal carrying the strategy's API configuration;
+        // the router connects the adapter with that configuration's token.
         var config = new APITradingConfiguration { ApiToken = "token-velnovex-01" };
         config.BuyExitSignal.InstrumentConfig = new InstrumentConfiguration
             { InstrumentType = "OPTIONS", Exchange = "NFO", Segment = "FO", Symbol = "BANKNIFTY", Contract = "BANKNIFTY", Expiry = "CURWEEK", OptionType = "PE" };

@@ -1,6 +1,7 @@
 using BrivaNex.BrokerLink.Adapters;
 using BrivaNex.BrokerLink.Models;
 using BrivaNex.BrokerLink.Services;
+using StrategyConfiguration = BrivaNex.StrategyManagement.Models.StrategyConfiguration;
 using Xunit;
 
 namespace BrivaNex.Tests;
@@ -8,40 +9,55 @@ namespace BrivaNex.Tests;
 public class SignalRoutingTests
 {
     [Fact]
-    public async Task SignalReachesConsoleAndFileAdapters()
+    public async Task StrategySignalReachesTheActiveConsoleThenFileAdapterThroughTheBridge()
     {
-        string csv = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "signals.csv");
-        var router = new SignalRouter();
+        // As ServiceLocator joins them: one router holding the built-in adapters, the bridge over it; the
+        // session window registers each API-enabled strategy and passes its signals to the bridge.
+        var router = new SignalRouter(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
         var console = new ConsoleLoggerAdapter();
         var file = new FileWriterAdapter();
         router.RegisterAdapter(console);
         router.RegisterAdapter(file);
-        await console.ConnectAsync(new BrokerConfig());
-        await file.ConnectAsync(new BrokerConfig { AdditionalSettings = { ["LogFilePath"] = csv } });
-        var signal = new SignalData
+        var bridge = new SignalBridge(router);
+        var config = new StrategyConfiguration { Name = "Trend, short", Symbol = "RELIANCE", APITradingEnabled = true };
+        config.APIConfiguration.ApiToken = "token-01";
+        bridge.RegisterStrategy(config);
+        var sent = new List<(string Broker, SignalResultEventArgs E)>();
+        console.SignalSent += (_, e) => sent.Add(("ConsoleLogger", e));
+        file.SignalSent += (_, e) => sent.Add(("FileWriter", e));
+        var signal = new StrategySignalEventArgs { Symbol = "RELIANCE", Action = SignalAction.SellShort, Quantity = 3, Price = 2501.456m,
+            OrderType = OrderType.Market, Timestamp = new DateTime(2025, 3, 4, 9, 15, 0) };
+        // With no LogFilePath setting the file adapter writes to Logs/signals_<date>.csv under the working folder.
+        string csv = Path.Combine("Logs", $"signals_{DateTime.Now:yyyyMMdd}.csv");
+        if (File.Exists(csv)) File.Delete(csv);
+        try
         {
-            Symbol = "RELIANCE", Action = SignalAction.SellShort, Quantity = 3, OrderType = OrderType.Limit,
-            LimitPrice = 2501.456m, StrategyName = "Trend, short", Timestamp = new DateTime(2025, 3, 4, 9, 15, 0), BarNumber = 42
-        };
+            // The router connects each adapter on first use with the strategy's token.
+            router.SetActiveAdapter("ConsoleLogger");
+            await bridge.OnStrategySignalAsync(config.Id, signal);
+            router.SetActiveAdapter("FileWriter");
+            await bridge.OnStrategySignalAsync(config.Id, signal);
 
-        var result = await router.RouteSignalAsync(signal, RoutingMode.BroadcastAll);
-
-        Assert.Equal("Broadcast to 2 brokers successful", result.BrokerResponse);
-        var lines = File.ReadAllLines(csv);
-        Assert.Equal(2, lines.Length);
-        Assert.Equal($"2025-03-04 09:15:00,{signal.SignalId},\"Trend, short\",,RELIANCE,SellShort,3,Limit,2501.46,,42", lines[1]);
+            Assert.Equal(new[] { ("ConsoleLogger", true), ("FileWriter", true) }, sent.Select(s => (s.Broker, s.E.Result.Success)));
+            Assert.Equal($"2025-03-04 09:15:00,{sent[1].E.Signal.SignalId},\"Trend, short\",{config.SessionId},RELIANCE,SellShort,3,Market,,,0",
+                File.ReadAllLines(csv)[1]);
+        }
+        finally
+        {
+            File.Delete(csv);
+        }
     }
 
     [Fact]
-    public async Task RouterRefusesWhenNoBrokerCanTakeTheSignal()
+    public async Task RouterRefusesWhenTheActiveBrokerCannotTakeTheSignal()
     {
         var router = new SignalRouter();
         router.RegisterAdapter(new ConsoleLoggerAdapter());
         var signal = new SignalData { Symbol = "TCS", Action = SignalAction.BuyLong, Quantity = 1 };
 
         Assert.Equal("No active broker configured", (await router.RouteSignalAsync(signal)).ErrorMessage);
-        Assert.Equal("No connected brokers available", (await router.RouteSignalAsync(signal, RoutingMode.BroadcastAll)).ErrorMessage);
+        // Not connected and the signal carries no API configuration whose token could connect it.
         router.SetActiveAdapter("ConsoleLogger");
-        Assert.False((await router.RouteSignalAsync(signal)).Success);
+        Assert.Equal("Broker ConsoleLogger is not connected and no API token available for reconnect", (await router.RouteSignalAsync(signal)).ErrorMessage);
     }
 }

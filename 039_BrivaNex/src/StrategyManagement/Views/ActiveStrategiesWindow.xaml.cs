@@ -375,7 +375,7 @@ namespace BrivaNex.StrategyManagement.Views
                         SessionId = e.SessionId?.ToString(),
                         Action = action,              // Exit action (EXIT_LONG or EXIT_SHORT)
                         Price = e.Signal?.Price ?? 0,
-                        Quantity = config.Quantity,
+                        Quantity = config.APIConfiguration.DefaultQuantity,
                         Timestamp = e.Signal?.TimeStamp ?? DateTime.Now,
                         BarNumber = 0,
                         OrderType = BrivaNex.BrokerLink.Models.OrderType.Market,
@@ -403,7 +403,7 @@ namespace BrivaNex.StrategyManagement.Views
                         SessionId = e.SessionId?.ToString(),
                         Action = secondAction,        // New position (SELL_SHORT or BUY_LONG)
                         Price = e.Signal?.Price ?? 0,
-                        Quantity = config.Quantity,
+                        Quantity = config.APIConfiguration.DefaultQuantity,
                         Timestamp = e.Signal?.TimeStamp ?? DateTime.Now,
                         BarNumber = 0,
                         OrderType = BrivaNex.BrokerLink.Models.OrderType.Market,
@@ -430,7 +430,7 @@ namespace BrivaNex.StrategyManagement.Views
                         SessionId = e.SessionId?.ToString(),
                         Action = brokerAction,
                         Price = e.Signal?.Price ?? 0,
-                        Quantity = config.Quantity,
+                        Quantity = config.APIConfiguration.DefaultQuantity,
                         Timestamp = e.Signal?.TimeStamp ?? DateTime.Now,
                         BarNumber = 0,
                         OrderType = BrivaNex.BrokerLink.Models.OrderType.Market,
@@ -736,7 +736,7 @@ namespace BrivaNex.StrategyManagement.Views
 
                 if (strategyViewModel.Configuration != null)
                 {
-                    strategyViewModel.Configuration.TargetBroker = selectedBroker;
+                    strategyViewModel.Configuration.APIConfiguration.TargetBroker = selectedBroker;
                 }
 
                 EnsureBrokerRegistered(signalRouter, selectedBroker);
@@ -925,7 +925,7 @@ namespace BrivaNex.StrategyManagement.Views
                             viewModel.IsAPIEnabled = strategyConfig.APITradingEnabled;
                             // Rows without a saved broker show "ConsoleLogger", the same default
                             // ConfigureAPI_Click applies.
-                            viewModel.TargetBroker = strategyConfig.TargetBroker ?? "ConsoleLogger";
+                            viewModel.TargetBroker = strategyConfig.APIConfiguration.TargetBroker ?? "ConsoleLogger";
                             
                             // Update configuration ID to match the runtime strategy ID
                             strategyConfig.Id = registeredStrategy.Id;
@@ -3229,7 +3229,7 @@ namespace BrivaNex.StrategyManagement.Views
                     {
                         // Update existing configuration (this preserves the binding)
                         strategyViewModel.Configuration.APITradingEnabled = strategyViewModel.IsAPIEnabled;
-                        strategyViewModel.Configuration.TargetBroker = strategyViewModel.TargetBroker;
+                        strategyViewModel.Configuration.APIConfiguration.TargetBroker = strategyViewModel.TargetBroker;
                         
                         // Mark session as modified
                         _hasUnsavedChanges = true;
@@ -3266,7 +3266,7 @@ namespace BrivaNex.StrategyManagement.Views
                     {
                         // Update the configuration which is already bound to the UI
                         strategyViewModel.IsAPIEnabled = config.APITradingEnabled;
-                        strategyViewModel.TargetBroker = config.TargetBroker ?? "ConsoleLogger";
+                        strategyViewModel.TargetBroker = config.APIConfiguration.TargetBroker ?? "ConsoleLogger";
                         
                         // Ensure configuration is properly set
                         strategyViewModel.Configuration = config;

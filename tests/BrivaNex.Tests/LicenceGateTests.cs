@@ -1,4 +1,6 @@
+using BrivaNex.Authentication;
 using BrivaNex.Authentication.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace BrivaNex.Tests;
@@ -10,8 +12,11 @@ public class LicenceGateTests
     [InlineData(true)]
     public async Task LicenceGateRefusesActivationAndLeavesNoLicenceFile(bool demo)
     {
-        var licence = new LicenseFileService();
-        var manager = new AuthenticationManager(licence, new ActivationService());
+        // Resolved as App.OnStartup does: AddAuthentication, then IAuthenticationManager.
+        var services = new ServiceCollection().AddAuthentication().BuildServiceProvider();
+        var licence = services.GetRequiredService<ILicenseFileService>();
+        var manager = services.GetRequiredService<IAuthenticationManager>();
+        manager.IsEnabled = true;
 
         var activation = await manager.ActivateAsync("user01", "secret", "1", demo);
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using BrivaNex.Credentials;
 using BrivaNex.Events;
+using BrivaNex.Models;
 using BrivaNex.Services;
 using BrivaNex.Views;
 using Xunit;
@@ -63,6 +64,38 @@ public class ShellTests
             Environment.SetEnvironmentVariable("BRIVANEX_UPDATE_URL", null);
             if (Directory.Exists(UpdateManager.UpdateFolder))
                 Directory.Delete(UpdateManager.UpdateFolder, true);
+        }
+    }
+
+    [Fact]
+    public void TradeSpaceSavedAndCopiedByTheManagerReadsBackTheSameUntilDeleted()
+    {
+        string name = "ts_" + Guid.NewGuid().ToString("N"), copy = name + "_Copy";
+        var preset = new ChartPreset { Name = "NIFTY_30", ThemeName = "Dark Mode", ChartInfo = new ModelChartInfo { Symbol = "NIFTY", DataSource = "Web30m", TotalBarsLoaded = 500 } };
+        preset.Indicators.Add(new IndicatorSetting { InstanceId = "a1", IndicatorName = "RSI", Parameters = { ["Period"] = 14 } });
+        var space = new TradeSpace { Description = "one chart" };
+        space.Charts.Add(new TradeSpaceChart { PresetName = "NIFTY_30", PresetData = preset, WindowIndex = 1, PositionLeft = 10, PositionTop = 20, Width = 800, Height = 600 });
+
+        TradeSpaceManager.SaveTradeSpace(name, space);
+        TradeSpaceManager.CopyTradeSpace(name, copy);
+        try
+        {
+            var back = TradeSpaceManager.LoadTradeSpace(copy);
+            Assert.Equal((copy, "one chart"), (back.Name, back.Description));
+            var chart = Assert.Single(back.Charts);
+            Assert.Equal(("NIFTY_30", 1, 10.0, 20.0, 800.0, 600.0), (chart.PresetName, chart.WindowIndex, chart.PositionLeft, chart.PositionTop, chart.Width, chart.Height));
+            Assert.Equal(preset.ChartInfo.ToString(), chart.PresetData.ChartInfo.ToString());
+            var rsi = Assert.Single(chart.PresetData.Indicators);
+            Assert.Equal(("a1", "RSI", "14"), (rsi.InstanceId, rsi.IndicatorName, rsi.Parameters["Period"].ToString()));
+
+            TradeSpaceManager.DeleteTradeSpace(name);
+            Assert.Equal(new[] { copy }, TradeSpaceManager.GetAvailableTradeSpaces().Where(n => n.StartsWith(name)));
+            Assert.Throws<FileNotFoundException>(() => TradeSpaceManager.CopyTradeSpace(name, copy));
+        }
+        finally
+        {
+            TradeSpaceManager.DeleteTradeSpace(name);
+            TradeSpaceManager.DeleteTradeSpace(copy);
         }
     }
 }

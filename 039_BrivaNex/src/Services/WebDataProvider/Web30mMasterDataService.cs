@@ -64,7 +64,7 @@ namespace BrivaNex.Services.WebDataProvider
         private Web30mMasterDataService()
         {
             // One provider is shared by every caller of the singleton.
-            _provider = new RenmeRexProvider(useProduction: true); // Use MCX API by default
+            _provider = new RenmeRexProvider(useProduction: true);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System.Globalization;
 using BrivaNex.RotationEngine.Allocation;
 using BrivaNex.RotationEngine.Core;
+using BrivaNex.RotationEngine.Helpers;
 using BrivaNex.RotationEngine.Interfaces;
 using BrivaNex.RotationEngine.Models;
 using BrivaNex.RotationEngine.Scanner.Models;
@@ -19,13 +20,17 @@ internal class BarsProvider : IWebDataProvider, IDataCompressor
     public static readonly List<DateTime> Days = Enumerable.Range(0, 300).Select(i => new DateTime(2023, 1, 2).AddDays(i))
         .Where(d => d.DayOfWeek != DayOfWeek.Saturday && d.DayOfWeek != DayOfWeek.Sunday).Take(160).ToList();
     private readonly Dictionary<string, Func<int, double>> _closes;
+    public int Requests;
     public BarsProvider(Dictionary<string, Func<int, double>> closes) { _closes = closes; }
 
-    public Task<List<IStockDataInfo>> GetEODDataAsync(string symbol, DateTime start, DateTime end) =>
-        Task.FromResult(_closes.TryGetValue(symbol, out var f)
+    public Task<List<IStockDataInfo>> GetEODDataAsync(string symbol, DateTime start, DateTime end)
+    {
+        Requests++;
+        return Task.FromResult(_closes.TryGetValue(symbol, out var f)
             ? Days.Select((d, i) => (d, i)).Where(x => x.d >= start.Date && x.d <= end.Date)
                 .Select(x => (IStockDataInfo)new Bar(x.d, f(x.i))).ToList()
             : new List<IStockDataInfo>());
+    }
     public Task<List<IStockDataInfo>> Get5MinDataAsync(string symbol, DateTime start, DateTime end) => Task.FromResult(new List<IStockDataInfo>());
     public List<IMarketData> CompressToDaily(List<IMarketData> data, DateTime startDate, DateTime endDate) => data;
 
@@ -76,10 +81,10 @@ public class RotationEngineTests
     };
 
     private static Task<BacktestResults> Run(BacktestConfiguration config, Dictionary<string, Func<int, double>> closes,
-        IAllocationStrategy? allocation = null)
+        IAllocationStrategy? allocation = null, IRebalancingStrategy? strategy = null)
     {
         var provider = new BarsProvider(closes);
-        return new BacktestEngine(config, new MomentumROCStrategy(), allocation ?? new FixedAllocationStrategy(), provider, provider)
+        return new BacktestEngine(config, strategy ?? new MomentumROCStrategy(), allocation ?? new FixedAllocationStrategy(), provider, provider)
             .RunBacktestAsync();
     }
 
@@ -97,6 +102,17 @@ public class RotationEngineTests
             p => Assert.Equal(10, BarsProvider.Days.IndexOf(p.Second) - BarsProvider.Days.IndexOf(p.First)));
         Assert.All(rebalances, d => Assert.Equal(new[] { "A", "B" },
             results.Trades.Where(t => t.Action == "BUY" && t.Date == d).Select(t => t.Symbol).OrderBy(s => s)));
+    }
+
+    [Fact]
+    public async Task LowVolatilityStrategyHoldsTheCalmestStock()
+    {
+        var closes = new Dictionary<string, Func<int, double>> { ["CALM"] = i => 100 + 0.01 * i, ["WILD"] = i => i % 2 == 0 ? 100 : 110 };
+
+        var results = await Run(Config("WILD", "CALM"), closes, strategy: new LowVolatilityATRStrategy());
+
+        Assert.NotEmpty(results.Trades);
+        Assert.All(results.Trades, t => Assert.Equal("CALM", t.Symbol));
     }
 
     [Theory]
@@ -204,9 +220,75 @@ public class RotationEngineTests
         };
 
         var results = await new WatchlistScanner(config, new HashBasedOffsetCalculator(), provider, provider).ScanAllWatchlistsAsync();
+        WatchlistScanner.ExportResultsToCSV(results, Path.Combine(folder, "scan.csv"));
 
         Assert.Equal(2, results.SuccessfulScans);
         Assert.Equal(new[] { "Strong", "Weak" }, results.GetTopPerformers().Select(r => r.WatchlistName));
+        var csv = File.ReadAllLines(Path.Combine(folder, "scan.csv"));
+        Assert.Equal(new[] { "Strong", "Watchlist", "Weak" }, csv.Select(l => l.Split(',')[0]).OrderBy(n => n));
         Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void RotationConfigIsSavedLoadedAndDeleted()
+    {
+        var folder = Directory.CreateTempSubdirectory("rotcfg").FullName;
+        var manager = new BacktestConfigManager(folder);
+        manager.Save(new SavedBacktestConfig
+        {
+            ConfigName = "Banks 15d", Symbols = "A,B", StopLossPercent = 7, StrategyName = "RSI Oversold with Regime",
+            RegimeConfig = new RegimeConfiguration { Method = RegimeMethod.DualEMA, Period2 = 40 },
+            StockFilterConfig = new StockFilterConfiguration { Enabled = true, ADXRangeEnabled = true }
+        });
+
+        var loaded = manager.Load("Banks 15d")!;
+        // A saved "with Regime" strategy comes back as the plain strategy with the regime filter on
+        Assert.Equal(("RSI Oversold", true), (loaded.StrategyName, loaded.ApplyRegimeFilter));
+        Assert.Equal((RegimeMethod.DualEMA, 40, 7.0), (loaded.RegimeConfig.Method, loaded.RegimeConfig.Period2, loaded.StopLossPercent!.Value));
+        Assert.Equal(new[] { "ADX(14) 20-50" }, loaded.StockFilterConfig.GetActiveFilters());
+        Assert.True(manager.Delete("Banks 15d"));
+        Assert.Null(manager.Load("Banks 15d"));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public async Task ControlCenterScanGivesEachWatchlistItsOpenPositions()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllLines(file, new[] { "A", "B", "C" });
+        var watchlist = new WatchlistConfig
+        {
+            WatchlistName = "Banks", WatchlistFilePath = file, StartDate = BarsProvider.Days[20], EndDate = BarsProvider.Days[^1],
+            TopN = 1, LookbackPeriod = 10, NumDays = 10, UseOffset = false
+        };
+        var provider = new BarsProvider(Steady);
+
+        var config = ConfigMapper.ToBacktestConfiguration(watchlist, ConfigMapper.LoadSymbolsFromFile(watchlist.WatchlistFilePath));
+        var results = await new BacktestEngine(config, new MomentumROCStrategy(), new FixedAllocationStrategy(), provider, provider).RunBacktestAsync();
+        var positions = PositionExtractor.GetOpenPositions(results, watchlist.WatchlistName, new() { ["A"] = 1000 });
+        var summary = PositionExtractor.CreateSummary(watchlist, positions, null);
+
+        var position = Assert.Single(positions);
+        Assert.Equal(("A", 1000.0), (position.Symbol, position.CurrentPrice));
+        Assert.Equal((1, 1000.0 * position.Shares), (summary.PositionCount, summary.TotalValue));
+        File.Delete(file);
+    }
+
+    [Fact]
+    public async Task SessionCacheServesRepeatedLoadsUntilCachingIsTurnedOff()
+    {
+        SessionDataCache.IsCachingEnabled = true;
+        var provider = new BarsProvider(Steady);
+        var loader = new ProviderDataLoader(provider);
+        var symbols = new List<string> { "A", "B" };
+
+        var first = await loader.LoadDataAsync(symbols, BarsProvider.Days[0], BarsProvider.Days[^1]);
+        var second = await loader.LoadDataAsync(symbols, BarsProvider.Days[0], BarsProvider.Days[^1]);
+
+        Assert.Equal(2, provider.Requests);
+        Assert.Same(first["A"], second["A"]);
+        Assert.Equal(2, SessionDataCache.GetCacheStats().EntryCount);
+        SessionDataCache.IsCachingEnabled = false;
+        Assert.Equal(0, SessionDataCache.GetCacheStats().EntryCount);
     }
 }

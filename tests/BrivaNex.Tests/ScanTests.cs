@@ -6,7 +6,7 @@ using Xunit;
 namespace BrivaNex.Tests;
 
 /// <summary>
-/// Each scan is taken from the registry and run through ScanManager.ExecuteScan as the Watchlist
+/// Each scan is taken from the registry and started through ConcurrentScanManager as the Watchlist
 /// window's Start Scan does, over a HIT symbol whose bars meet the scanned condition and a MISS one.
 /// </summary>
 public class ScanTests
@@ -34,11 +34,15 @@ public class ScanTests
             .Select((c, i) => Bar(new DateTime(2024, 1, 1).AddDays(i), c, c + 1, c - 1, c)).ToList(),
     };
 
-    private static DataTable Execute(ScanManager manager, IScan scan, Dictionary<string, List<MarketData>> data)
+    private static DataTable Execute(string scanName, Dictionary<string, List<MarketData>> data)
     {
+        var manager = ConcurrentScanManager.Instance;
         var watchlist = new WatchlistCollection("W");
         foreach (var symbol in data.Keys) watchlist.Items.Add(new WatchlistItem(symbol));
-        return manager.ExecuteScan(scan, watchlist, data);
+        var session = manager.StartScanAsync(scanName, manager.GetScanManager().GetScanByName(scanName), watchlist, data).Result;
+        // Clustered scans finish only after the clustering, on a later pass
+        Assert.True(SpinWait.SpinUntil(() => session.Status == ScanStatus.Completed, TimeSpan.FromSeconds(30)), session.ErrorMessage);
+        return session.Results;
     }
 
     private static string Cell(DataTable table, string symbol, string column) =>
@@ -50,9 +54,7 @@ public class ScanTests
     [InlineData("Regime Walker", "Bias", "BULLISH", "BEARISH")]
     public void Scan_flags_the_symbol_whose_bars_meet_its_condition(string scanName, string column, string hit, string miss)
     {
-        var manager = new ScanManager();
-        manager.RegisterBuiltInScans();
-        var table = Execute(manager, manager.GetScanByName(scanName), new() { ["HIT"] = Bars[scanName](true), ["MISS"] = Bars[scanName](false) });
+        var table = Execute(scanName, new() { ["HIT"] = Bars[scanName](true), ["MISS"] = Bars[scanName](false) });
         Assert.Equal(hit, Cell(table, "HIT", column));
         Assert.Equal(miss, Cell(table, "MISS", column));
     }
@@ -60,8 +62,6 @@ public class ScanTests
     [Fact]
     public void Magic_levels_stats_are_generated_per_day_stored_and_shown_by_the_viewer()
     {
-        var manager = new ScanManager();
-        manager.RegisterBuiltInScans();
         var day = new DateTime(2024, 3, 4);
         // Six sessions: two have four sessions before them. On the last one BRKHIT breaks above 110
         // after a 105 open and closes at 112; FLATSYM stays inside.
@@ -70,15 +70,13 @@ public class ScanTests
             ["BRKHIT"] = FlatDays(day, 5).Concat(Session(day.AddDays(5), 25, i => i == 0 ? 105 : 112)).ToList(),
             ["FLATSYM"] = FlatDays(day, 6),
         };
-        var generated = Execute(manager, manager.GetScanByName("ID-MagicLevels Stats Generator"), data);
+        var generated = Execute("ID-MagicLevels Stats Generator", data);
         Assert.Equal("2", Cell(generated, "BRKHIT", "Days"));
         Assert.Equal($"{0.5:P0}", Cell(generated, "BRKHIT", "BRK UP"));
-        Assert.Equal($"{1.0:P0}", Cell(generated, "BRKHIT", "BRK UP Follow%"));
         Assert.Equal($"{1.0:P0}", Cell(generated, "FLATSYM", "INSIDE"));
-        Assert.Equal("", Cell(generated, "FLATSYM", "BRK UP Follow%"));
 
         // The viewer reads the stored rows back without bars of its own.
-        var shown = Execute(manager, manager.GetScanByName("ID-MagicLevels Stats Viewer"), new() { ["BRKHIT"] = data["BRKHIT"], ["FLATSYM"] = data["FLATSYM"] });
+        var shown = Execute("ID-MagicLevels Stats Viewer", new() { ["BRKHIT"] = data["BRKHIT"], ["FLATSYM"] = data["FLATSYM"] });
         Assert.Equal(generated.Rows.Cast<DataRow>().Select(r => string.Join(",", r.ItemArray)),
             shown.Rows.Cast<DataRow>().Select(r => string.Join(",", r.ItemArray)));
     }
@@ -86,9 +84,6 @@ public class ScanTests
     [Fact]
     public void Clustered_oversold_scan_clusters_the_watchlist_then_flags_the_oversold_symbol()
     {
-        var manager = new ScanManager();
-        manager.RegisterBuiltInScans();
-        var scan = manager.GetScanByName("IFT Clustered Oversold");
         // HIT climbs for 200 bars then drops hard; MISS is its mirror (overbought at the end).
         var data = new Dictionary<string, List<MarketData>>
         {
@@ -98,10 +93,8 @@ public class ScanTests
                 .Select((c, i) => Bar(new DateTime(2023, 1, 1).AddDays(i), c, c + 1, c - 1, c)).ToList(),
         };
         ClusteredIftScan.SetExpectedSymbolCount(data.Count);
-        Assert.All(Execute(manager, scan, data).Rows.Cast<DataRow>(), r => Assert.Equal("Collecting...", r["Cluster"]));
-        SpinWait.SpinUntil(ClusteredIftScan.IsScanComplete, TimeSpan.FromSeconds(30));
 
-        var table = Execute(manager, scan, data);
+        var table = Execute("IFT Clustered Oversold", data);
         Assert.Equal("Strong Buy", Cell(table, "HIT", "Signal"));
         Assert.Equal("Strong Sell", Cell(table, "MISS", "Signal"));
     }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using BrivaNex.RotationEngine.Interfaces;
 using BrivaNex.RotationEngine.Models;
 using BrivaNex.RotationEngine.Utilities;
+using Skender.Stock.Indicators;
 
 namespace BrivaNex.RotationEngine.Core
 {
@@ -38,22 +39,22 @@ namespace BrivaNex.RotationEngine.Core
 
         private static bool? IsBullish(RegimeConfiguration rc, List<PriceData> bars)
         {
-            var closes = bars.Select(b => b.Close).ToList();
-            double close = closes.Count > 0 ? closes[^1] : double.NaN;
+            var quotes = TechnicalIndicators.ToQuotes(bars);
+            double close = bars[^1].Close;
             switch (rc.Method)
             {
                 case RegimeMethod.ADX:
-                    var (adx, plusDI, minusDI) = TechnicalIndicators.CalculateADX(bars, rc.Period);
-                    return double.IsNaN(adx) ? null : adx >= rc.Threshold && plusDI > minusDI;
+                    var adx = quotes.GetAdx(rc.Period).Last();
+                    return adx.Adx == null ? null : adx.Adx >= rc.Threshold && adx.Pdi > adx.Mdi;
                 case RegimeMethod.DualEMA:
-                    double fast = TechnicalIndicators.CalculateEMA(closes, rc.Period);
-                    double slow = TechnicalIndicators.CalculateEMA(closes, rc.Period2);
-                    return double.IsNaN(fast) || double.IsNaN(slow) ? null : fast > slow * (1 + rc.SeparationPercent / 100);
+                    double? fast = quotes.GetEma(rc.Period).Last().Ema;
+                    double? slow = quotes.GetEma(rc.Period2).Last().Ema;
+                    return fast == null || slow == null ? null : fast > slow * (1 + rc.SeparationPercent / 100);
                 default:
-                    double ma = rc.Method == RegimeMethod.HullMA
-                        ? TechnicalIndicators.CalculateHMA(closes, rc.Period)
-                        : TechnicalIndicators.CalculateSMA(closes, rc.Period);
-                    return double.IsNaN(ma) ? null : close > ma * (1 + rc.BufferPercent / 100);
+                    double? ma = rc.Method == RegimeMethod.HullMA
+                        ? quotes.GetHma(rc.Period).Last().Hma
+                        : quotes.GetSma(rc.Period).Last().Sma;
+                    return ma == null ? null : close > ma * (1 + rc.BufferPercent / 100);
             }
         }
 
@@ -126,16 +127,17 @@ namespace BrivaNex.RotationEngine.Core
             }
             if (f.ADXRangeEnabled)
             {
-                double adx = TechnicalIndicators.CalculateADX(bars, f.ADXPeriod).Adx;
+                double? adx = TechnicalIndicators.ToQuotes(bars).GetAdx(f.ADXPeriod).LastOrDefault()?.Adx;
                 if (!(adx >= f.ADXMin && adx <= f.ADXMax))
                     return false;
             }
             if (f.TrendFilterEnabled)
             {
-                double ma = f.TrendFilterMAType == "EMA"
-                    ? TechnicalIndicators.CalculateEMA(closes, f.TrendFilterPeriod)
-                    : TechnicalIndicators.CalculateSMA(closes, f.TrendFilterPeriod);
-                if (double.IsNaN(ma) || (f.TrendFilterRequireAboveMA ? closes[^1] <= ma : closes[^1] >= ma))
+                var quotes = TechnicalIndicators.ToQuotes(bars);
+                double? ma = f.TrendFilterMAType == "EMA"
+                    ? quotes.GetEma(f.TrendFilterPeriod).LastOrDefault()?.Ema
+                    : quotes.GetSma(f.TrendFilterPeriod).LastOrDefault()?.Sma;
+                if (ma == null || (f.TrendFilterRequireAboveMA ? closes[^1] <= ma : closes[^1] >= ma))
                     return false;
             }
             return true;

@@ -57,7 +57,7 @@ namespace BrivaNex.RotationEngine.Services
         /// <summary>
         /// Parses the bars' timestamps; bars with an unreadable timestamp are skipped. Sorted by date.
         /// </summary>
-        public static List<PriceData> ToPriceData(IEnumerable<IStockDataInfo>? bars)
+        private static List<PriceData> ToPriceData(IEnumerable<IStockDataInfo>? bars)
         {
             var list = new List<PriceData>();
             foreach (var bar in bars ?? Enumerable.Empty<IStockDataInfo>())

@@ -4,6 +4,7 @@ using System.Linq;
 using BrivaNex.RotationEngine.Interfaces;
 using BrivaNex.RotationEngine.Utilities;
 using BrivaNex.RotationEngine.Strategies.Base;
+using Skender.Stock.Indicators;
 
 namespace BrivaNex.RotationEngine.Strategies
 {
@@ -26,7 +27,8 @@ namespace BrivaNex.RotationEngine.Strategies
                     continue;
 
                 var history = prices[symbol].Where(p => p.Date.Date <= date.Date).OrderBy(p => p.Date).ToList();
-                scores.Add((symbol, TechnicalIndicators.CalculateATRPercent(history, lookback)));
+                double? atr = TechnicalIndicators.ToQuotes(history).GetAtr(lookback).Last().Atr;
+                scores.Add((symbol, atr.HasValue && history[^1].Close > 0 ? atr.Value / history[^1].Close * 100 : double.NaN));
             }
 
             return FilterAndSortSymbols(scores, ascending: true);

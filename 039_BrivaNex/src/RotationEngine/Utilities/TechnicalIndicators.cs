@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrivaNex.RotationEngine.Interfaces;
+using Skender.Stock.Indicators;
 
 namespace BrivaNex.RotationEngine.Utilities
 {
@@ -131,97 +132,11 @@ namespace BrivaNex.RotationEngine.Utilities
         }
 
         /// <summary>
-        /// Simple moving average of the last period values (NaN when fewer)
+        /// The bars as quotes for the indicator library
         /// </summary>
-        public static double CalculateSMA(IList<double> values, int period)
+        public static List<Quote> ToQuotes(IEnumerable<PriceData> bars)
         {
-            if (period <= 0 || values.Count < period) return double.NaN;
-            return values.Skip(values.Count - period).Average();
-        }
-
-        /// <summary>
-        /// Exponential moving average at the last value, seeded with the SMA of the first period values
-        /// </summary>
-        public static double CalculateEMA(IList<double> values, int period)
-        {
-            if (period <= 0 || values.Count < period) return double.NaN;
-            double k = 2.0 / (period + 1);
-            double ema = values.Take(period).Average();
-            for (int i = period; i < values.Count; i++)
-                ema = values[i] * k + ema * (1 - k);
-            return ema;
-        }
-
-        /// <summary>
-        /// Linearly weighted moving average of the last period values
-        /// </summary>
-        public static double CalculateWMA(IList<double> values, int period)
-        {
-            if (period <= 0 || values.Count < period) return double.NaN;
-            double sum = 0, weights = 0;
-            for (int i = 0; i < period; i++)
-            {
-                sum += values[values.Count - period + i] * (i + 1);
-                weights += i + 1;
-            }
-            return sum / weights;
-        }
-
-        /// <summary>
-        /// Hull moving average: WMA(2*WMA(n/2) - WMA(n), sqrt(n))
-        /// </summary>
-        public static double CalculateHMA(IList<double> values, int period)
-        {
-            int sqrtPeriod = Math.Max(1, (int)Math.Round(Math.Sqrt(period)));
-            if (period < 2 || values.Count < period + sqrtPeriod - 1) return double.NaN;
-            var raw = new List<double>();
-            for (int end = values.Count - sqrtPeriod + 1; end <= values.Count; end++)
-            {
-                var prefix = values.Take(end).ToList();
-                raw.Add(2 * CalculateWMA(prefix, period / 2) - CalculateWMA(prefix, period));
-            }
-            return CalculateWMA(raw, sqrtPeriod);
-        }
-
-        /// <summary>
-        /// Wilder's ADX with +DI and -DI at the last bar (NaN when fewer than 2*period+1 bars)
-        /// </summary>
-        public static (double Adx, double PlusDI, double MinusDI) CalculateADX(IList<PriceData> bars, int period)
-        {
-            if (period <= 0 || bars.Count < 2 * period + 1) return (double.NaN, double.NaN, double.NaN);
-            double trS = 0, plusS = 0, minusS = 0, adx = 0, plusDI = 0, minusDI = 0;
-            var dx = new List<double>();
-            for (int i = 1; i < bars.Count; i++)
-            {
-                double up = bars[i].High - bars[i - 1].High, down = bars[i - 1].Low - bars[i].Low;
-                double plusDM = up > down && up > 0 ? up : 0, minusDM = down > up && down > 0 ? down : 0;
-                double tr = Math.Max(bars[i].High - bars[i].Low,
-                    Math.Max(Math.Abs(bars[i].High - bars[i - 1].Close), Math.Abs(bars[i].Low - bars[i - 1].Close)));
-                if (i <= period) { trS += tr; plusS += plusDM; minusS += minusDM; }
-                else { trS = trS - trS / period + tr; plusS = plusS - plusS / period + plusDM; minusS = minusS - minusS / period + minusDM; }
-                if (i < period) continue;
-                plusDI = trS > 0 ? 100 * plusS / trS : 0;
-                minusDI = trS > 0 ? 100 * minusS / trS : 0;
-                double d = plusDI + minusDI > 0 ? 100 * Math.Abs(plusDI - minusDI) / (plusDI + minusDI) : 0;
-                dx.Add(d);
-                if (dx.Count == period) adx = dx.Average();
-                else if (dx.Count > period) adx = (adx * (period - 1) + d) / period;
-            }
-            return (adx, plusDI, minusDI);
-        }
-
-        /// <summary>
-        /// Average true range of the last period bars as a percent of the last close
-        /// </summary>
-        public static double CalculateATRPercent(IList<PriceData> bars, int period)
-        {
-            if (period <= 0 || bars.Count < period + 1) return double.NaN;
-            double sum = 0;
-            for (int i = bars.Count - period; i < bars.Count; i++)
-                sum += Math.Max(bars[i].High - bars[i].Low,
-                    Math.Max(Math.Abs(bars[i].High - bars[i - 1].Close), Math.Abs(bars[i].Low - bars[i - 1].Close)));
-            var close = bars[bars.Count - 1].Close;
-            return close > 0 ? sum / period / close * 100 : double.NaN;
+            return bars.Select(b => new Quote { Date = b.Date, Open = (decimal)b.Open, High = (decimal)b.High, Low = (decimal)b.Low, Close = (decimal)b.Close, Volume = (decimal)b.Volume }).ToList();
         }
     }
 }

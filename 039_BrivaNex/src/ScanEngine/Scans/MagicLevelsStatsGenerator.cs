@@ -9,8 +9,7 @@ namespace BrivaNex.ScanEngine.Scans
 {
     /// <summary>
     /// Walks the symbol's history day by day with the ID-MagicLevels levels of the four sessions
-    /// before each day, counts the day types (as MagicLevelsScan names them) and how often a
-    /// breakout day closed beyond the broken level, and stores the row in
+    /// before each day, counts the day types (as MagicLevelsScan names them) and stores the row in
     /// progdata/MagicLevelsStats/&lt;symbol&gt;.csv for MagicLevelsStatsViewer.
     /// </summary>
     public class MagicLevelsStatsGenerator : IScan
@@ -20,8 +19,7 @@ namespace BrivaNex.ScanEngine.Scans
 
         public string Name => "ID-MagicLevels Stats Generator";
 
-        public List<string> OutputColumns => new List<string> { "Symbol", "Days" }
-            .Concat(DayTypes).Concat(new[] { "BRK UP Follow%", "BRK DN Follow%", "Generated" }).ToList();
+        public List<string> OutputColumns => new List<string> { "Symbol", "Days" }.Concat(DayTypes).ToList();
 
         public DataTable Run(List<MarketData> marketData, string symbol, string name)
         {
@@ -36,7 +34,7 @@ namespace BrivaNex.ScanEngine.Scans
             }
 
             var counts = DayTypes.ToDictionary(t => t, t => 0);
-            int upFollow = 0, downFollow = 0, days = 0;
+            int days = 0;
             foreach (var day in marketData.GroupBy(b => b.DateTime.Date).OrderBy(g => g.Key))
             {
                 var (buyHere, sellHere) = MagicLevelsScan.GetDailyMagicLevels(marketData, day.Key);
@@ -45,7 +43,7 @@ namespace BrivaNex.ScanEngine.Scans
                     continue;
                 }
                 var bars = day.OrderBy(b => b.DateTime).ToList();
-                double high = bars.Max(b => b.High), low = bars.Min(b => b.Low), close = bars.Last().Close;
+                double high = bars.Max(b => b.High), low = bars.Min(b => b.Low);
                 string dayType = bars[0].Low > sellHere ? "GAP UP"
                     : bars[0].High < buyHere ? "GAP DN"
                     : high > sellHere && low < buyHere ? "WIDE"
@@ -54,9 +52,6 @@ namespace BrivaNex.ScanEngine.Scans
                     : "INSIDE";
                 counts[dayType]++;
                 days++;
-                // Follow-through: the breakout day closed beyond the level it broke.
-                if (dayType == "BRK UP" && close > sellHere) upFollow++;
-                if (dayType == "BRK DN" && close < buyHere) downFollow++;
             }
             if (days == 0)
             {
@@ -70,9 +65,6 @@ namespace BrivaNex.ScanEngine.Scans
             {
                 row[dayType] = $"{(double)counts[dayType] / days:P0}";
             }
-            row["BRK UP Follow%"] = counts["BRK UP"] > 0 ? $"{(double)upFollow / counts["BRK UP"]:P0}" : "";
-            row["BRK DN Follow%"] = counts["BRK DN"] > 0 ? $"{(double)downFollow / counts["BRK DN"]:P0}" : "";
-            row["Generated"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
             resultTable.Rows.Add(row);
 
             Directory.CreateDirectory(StatsFolder);

@@ -192,9 +192,9 @@ namespace BrivaNex
 
         /// <summary>
         /// Zoom, pan, wheel zoom, double-click extents and rollover, sharing the mouse with the
-        /// other panels of this window.
+        /// other panels of this window. Returns the rollover so a panel can restyle its labels.
         /// </summary>
-        private void ApplyChartModifiers(SciChartSurface surface)
+        private BoundedRolloverModifier ApplyChartModifiers(SciChartSurface surface)
         {
             var rollover = new BoundedRolloverModifier
             {
@@ -206,12 +206,16 @@ namespace BrivaNex
                 SourceMode = SourceMode.AllVisibleSeries
             };
 
+            // Modifiers that share a MouseEventGroup across surfaces receive the same mouse
+            // events, which keeps the crosshair in step with the other charts.
             var modifierGroup = new ModifierGroup { MouseEventGroup = "SharedCrosshair" };
             modifierGroup.ChildModifiers.Add(new ZoomPanModifier { ReceiveHandledEvents = true });
             modifierGroup.ChildModifiers.Add(new MouseWheelZoomModifier());
             modifierGroup.ChildModifiers.Add(new ZoomExtentsModifier { ExecuteOn = ExecuteOn.MouseDoubleClick });
+            // The rollover modifier is added after zoom and pan, keeping it last in the group.
             modifierGroup.ChildModifiers.Add(rollover);
             surface.ChartModifier = modifierGroup;
+            return rollover;
         }
 
         #endregion

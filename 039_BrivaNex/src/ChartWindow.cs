@@ -140,27 +140,7 @@ namespace BrivaNex
                 subChart.Annotations.Add(textAnnotation);
 
                 // Rollover modifier is added last in the modifier group
-                var rollover = new BoundedRolloverModifier
-                {
-                    ShowAxisLabels = true,
-                    DrawVerticalLine = true,
-                    ReceiveHandledEvents = true,
-                    ShowTooltipOn = ShowTooltipOptions.MouseHover,
-                    UseInterpolation = false,
-                    SourceMode = SourceMode.AllVisibleSeries
-                };
-                ApplyCompactLabelStyle(rollover);
-
-                // Modifiers that share a MouseEventGroup across surfaces receive the same mouse
-                // events, which keeps the crosshair in step with the other charts.
-                var modifierGroup = new ModifierGroup { MouseEventGroup = "SharedCrosshair" };
-                modifierGroup.ChildModifiers.Add(new ZoomPanModifier { ReceiveHandledEvents = true });
-                modifierGroup.ChildModifiers.Add(new MouseWheelZoomModifier());
-                modifierGroup.ChildModifiers.Add(new ZoomExtentsModifier { ExecuteOn = ExecuteOn.MouseDoubleClick });
-                // The rollover modifier is added after zoom and pan, keeping it last in the group.
-                modifierGroup.ChildModifiers.Add(rollover);
-
-                subChart.ChartModifier = modifierGroup;
+                ApplyCompactLabelStyle(ApplyChartModifiers(subChart));
             }
             else
             {

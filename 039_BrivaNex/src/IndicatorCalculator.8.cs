@@ -157,11 +157,11 @@ namespace BrivaNex
             // Handle different result types
             if (result is List<double> singleResult)
             {
-                // A single list is keyed by the overlay name here, whereas
-                // ProcessCalculationResult keys it by the first plot name when Plots is not empty.
+                // A single list is keyed by the first plot name when Plots is not empty, as in
+                // ProcessCalculationResult, so the chart finds the plot's settings.
                 return new Dictionary<string, List<double>>
                 {
-                    { overlayName, singleResult }
+                    { overlay.Plots.Count > 0 ? overlay.Plots[0].Name : overlayName, singleResult }
                 };
             }
             else if (result is Dictionary<string, List<double>> dictResult)

@@ -69,9 +69,6 @@ namespace BrivaNex
         private static Style _compactSubchartRolloverLabelStyle;
         private static bool _compactSubchartRolloverLabelStyleResolved;
 
-        // The layout manager lays out at most three indicator panels.
-        private const int MaxIndicatorPanels = 3;
-
         #endregion
 
         #region Price Chart
@@ -374,25 +371,10 @@ namespace BrivaNex
             Dictionary<string, object> parameters,
             Dictionary<string, bool> plotSelections = null)
         {
-            if (seriesByPlot == null || seriesByPlot.Count == 0)
-            {
-                return;
-            }
-
             // The instance RequestNewIndicator_latest registered is the newest without a panel.
+            // The indicator selector allows three panels, the most the layout manager lays out.
             var instance = ChartElementManager.Instance.GetIndicatorsForChart(this)
                 .LastOrDefault(i => i.Name == indicatorName && i.AssociatedSubchart == null);
-
-            if (subCharts.Count >= MaxIndicatorPanels)
-            {
-                if (instance != null)
-                {
-                    ChartElementManager.Instance.RemoveIndicator(instance.UniqueKey);
-                }
-                MessageBox.Show($"A chart holds at most {MaxIndicatorPanels} indicator panels.", "Indicator Panels",
-                    MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
 
             var subChart = CreateIndicatorSubChart(indicatorName, seriesByPlot, parameters, plotSelections);
             switch (subCharts.Count)

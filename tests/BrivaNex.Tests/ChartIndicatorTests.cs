@@ -131,6 +131,23 @@ public class ChartIndicatorTests
     }
 
     [Fact]
+    public void Ichimoku_shifts_the_spans_forward_and_the_close_back_and_projects_26_bars()
+    {
+        var bars = Bars.Take(60).ToList();
+        var (rows, cloud) = IndicatorManager.RequestIchimoku(bars.Select(b => b.DateTime).ToList(),
+            Col(b => b.High).Take(60).ToList(), Col(b => b.Low).Take(60).ToList(), Col(b => b.Close).Take(60).ToList());
+
+        // Tenkan over the 9 bars before bar 30; Senkou A of bar 30 drawn at bar 55; the lagging
+        // close of bar 56 drawn at bar 30; 26 projected rows after the last bar.
+        double Mid(int from, int n) => (bars.Skip(from).Take(n).Max(b => b.High) + bars.Skip(from).Take(n).Min(b => b.Low)) / 2;
+        Assert.Equal((86, 86), (rows.Count, cloud.Count));
+        Assert.Equal(Mid(21, 9), rows[30].Item2, 9);
+        Assert.Equal((Mid(21, 9) + Mid(4, 26)) / 2, rows[55].Item4, 9);
+        Assert.Equal(bars[56].Close, rows[30].Item6);
+        Assert.Equal(bars[^1].DateTime.AddDays(26), rows[^1].Item1);
+    }
+
+    [Fact]
     public void Trade_signal_overlay_marks_entries_and_exits_at_the_trades_bars()
     {
         var highs = Col(b => b.High).Take(10).ToList();

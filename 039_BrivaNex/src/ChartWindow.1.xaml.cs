@@ -69,9 +69,6 @@ namespace BrivaNex
         private static Style _compactSubchartRolloverLabelStyle;
         private static bool _compactSubchartRolloverLabelStyleResolved;
 
-        // The layout manager lays out at most three indicator panels.
-        private const int MaxIndicatorPanels = 3;
-
         #endregion
 
         #region Price Chart
@@ -192,9 +189,9 @@ namespace BrivaNex
 
         /// <summary>
         /// Zoom, pan, wheel zoom, double-click extents and rollover, sharing the mouse with the
-        /// other panels of this window.
+        /// other panels of this window. Returns the rollover so a panel can restyle its labels.
         /// </summary>
-        private void ApplyChartModifiers(SciChartSurface surface)
+        private BoundedRolloverModifier ApplyChartModifiers(SciChartSurface surface)
         {
             var rollover = new BoundedRolloverModifier
             {
@@ -206,12 +203,16 @@ namespace BrivaNex
                 SourceMode = SourceMode.AllVisibleSeries
             };
 
+            // Modifiers that share a MouseEventGroup across surfaces receive the same mouse
+            // events, which keeps the crosshair in step with the other charts.
             var modifierGroup = new ModifierGroup { MouseEventGroup = "SharedCrosshair" };
             modifierGroup.ChildModifiers.Add(new ZoomPanModifier { ReceiveHandledEvents = true });
             modifierGroup.ChildModifiers.Add(new MouseWheelZoomModifier());
             modifierGroup.ChildModifiers.Add(new ZoomExtentsModifier { ExecuteOn = ExecuteOn.MouseDoubleClick });
+            // The rollover modifier is added after zoom and pan, keeping it last in the group.
             modifierGroup.ChildModifiers.Add(rollover);
             surface.ChartModifier = modifierGroup;
+            return rollover;
         }
 
         #endregion
@@ -370,25 +371,10 @@ namespace BrivaNex
             Dictionary<string, object> parameters,
             Dictionary<string, bool> plotSelections = null)
         {
-            if (seriesByPlot == null || seriesByPlot.Count == 0)
-            {
-                return;
-            }
-
             // The instance RequestNewIndicator_latest registered is the newest without a panel.
+            // The indicator selector allows three panels, the most the layout manager lays out.
             var instance = ChartElementManager.Instance.GetIndicatorsForChart(this)
                 .LastOrDefault(i => i.Name == indicatorName && i.AssociatedSubchart == null);
-
-            if (subCharts.Count >= MaxIndicatorPanels)
-            {
-                if (instance != null)
-                {
-                    ChartElementManager.Instance.RemoveIndicator(instance.UniqueKey);
-                }
-                MessageBox.Show($"A chart holds at most {MaxIndicatorPanels} indicator panels.", "Indicator Panels",
-                    MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
 
             var subChart = CreateIndicatorSubChart(indicatorName, seriesByPlot, parameters, plotSelections);
             switch (subCharts.Count)

@@ -57,15 +57,14 @@ namespace OoplesFinance.StockIndicators
         }
 
         /// <summary>A. White: (highest - lowest price over length) / sum of absolute one-bar changes over
-        /// length; the signal is its moving average over signalLength.</summary>
+        /// length. Only "Vhf" is read, so maType and signalLength (its signal line) change nothing.</summary>
         public static StockData CalculateVerticalHorizontalFilter(this StockData stockData, MovingAvgType maType, int length, int signalLength)
         {
             var p = stockData.Input();
             var hh = Roll(p, length, w => w.Max());
             var ll = Roll(p, length, w => w.Min());
             var moves = Roll(Changes(p).Select(d => Math.Abs(d)).ToList(), length, w => w.Sum());
-            var vhf = Map(p.Count, i => Div(hh[i] - ll[i], moves[i]));
-            return Output(stockData, ("Vhf", vhf), ("Signal", Ma(vhf, maType, signalLength)));
+            return Output(stockData, ("Vhf", Map(p.Count, i => Div(hh[i] - ll[i], moves[i]))));
         }
 
         /// <summary>V. Apirine's slow RSI: the distances of the price above and below its EMA over
@@ -99,7 +98,8 @@ namespace OoplesFinance.StockIndicators
         }
 
         /// <summary>J. Ehlers: an RSI over half the dominant cycle, the cycle measured by the homodyne
-        /// discriminator (clamped to 6..50 bars); the signal is its EMA over length.</summary>
+        /// discriminator (clamped to 6..50 bars). Only "Rsi" is read, so length (its signal line)
+        /// changes nothing.</summary>
         public static StockData CalculateDominantCycleTunedRelativeStrengthIndex(this StockData stockData, int length)
         {
             var p = stockData.Input().ToArray();
@@ -132,7 +132,7 @@ namespace OoplesFinance.StockIndicators
                 double gain = w.Where(d => d > 0).Sum(), loss = -w.Where(d => d < 0).Sum();
                 rsi.Add(loss == 0 ? 100 : 100 * gain / (gain + loss));
             }
-            return Output(stockData, ("Rsi", rsi), ("Signal", Ma(rsi, MovingAvgType.ExponentialMovingAverage, length)));
+            return Output(stockData, ("Rsi", rsi));
         }
 
         /// <summary>Running sum of volume * one-bar relative price change; the signal is its moving
@@ -146,14 +146,11 @@ namespace OoplesFinance.StockIndicators
             return Output(stockData, ("Pvt", pvt), ("Signal", Ma(pvt, maType, length)));
         }
 
-        /// <summary>D. Sepiashvili: the RSI with bands at 50 +- mult * its standard deviation over
-        /// length; the signal is the RSI smoothed by maType over smoothingLength.</summary>
+        /// <summary>D. Sepiashvili: the signal, the RSI smoothed by maType over smoothingLength. Only
+        /// "Signal" is read, so mult (the bands at 50 +- mult * the RSI's deviation) changes nothing.</summary>
         public static StockData CalculateSelfAdjustingRelativeStrengthIndex(this StockData stockData, MovingAvgType maType, int length, int smoothingLength, double mult)
         {
-            var rsi = Rsi(stockData.Input(), maType, length);
-            var sd = StdDev(rsi, Ma(rsi, MovingAvgType.SimpleMovingAverage, length), length);
-            return Output(stockData, ("Rsi", rsi), ("UpperBand", Map(sd.Count, i => 50 + mult * sd[i])),
-                ("LowerBand", Map(sd.Count, i => 50 - mult * sd[i])), ("Signal", Ma(rsi, maType, smoothingLength)));
+            return Output(stockData, ("Signal", Ma(Rsi(stockData.Input(), maType, length), maType, smoothingLength)));
         }
 
         /// <summary>M. H. Pee: over the last fastLength bars, the share of the price's distance above its
@@ -228,12 +225,11 @@ namespace OoplesFinance.StockIndicators
             return Output(stockData, ("Atr", Ma(TrueRange(stockData), maType, length)));
         }
 
-        /// <summary>J. W. Wilder's RSI with gains and losses smoothed by maType over length; the signal
-        /// is its moving average over signalLength.</summary>
+        /// <summary>J. W. Wilder's RSI with gains and losses smoothed by maType over length. Only "Rsi"
+        /// is read, so signalLength (its signal line) changes nothing.</summary>
         public static StockData CalculateRelativeStrengthIndex(this StockData stockData, MovingAvgType maType, int length, int signalLength)
         {
-            var rsi = Rsi(stockData.Input(), maType, length);
-            return Output(stockData, ("Rsi", rsi), ("Signal", Ma(rsi, maType, signalLength)));
+            return Output(stockData, ("Rsi", Rsi(stockData.Input(), maType, length)));
         }
 
         /// <summary>The moving average of maType over n. A NaN input restarts it; each run of values

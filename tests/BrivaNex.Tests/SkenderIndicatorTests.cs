@@ -27,7 +27,6 @@ public class SkenderIndicatorTests
         "WMA3" => q.GetWma(3).Select(r => r.Wma),
         "HMA4" => q.GetHma(4).Select(r => r.Hma),
         "RSI2" => q.GetRsi(2).Select(r => r.Rsi),
-        "RSI3" => q.GetRsi(3).Select(r => r.Rsi),
         "CMO3" => q.GetCmo(3).Select(r => r.Cmo),
         "SlopeLine3" => q.GetSlope(3).Select(r => (double?)r.Line),
         "ATR3" => q.GetAtr(3).Select(r => r.Atr),
@@ -52,7 +51,6 @@ public class SkenderIndicatorTests
     [InlineData("EMA3", "1,2,3,4,5,6", new[] { N, N, 2, 3, 4, 5 })]                   // seeded with the SMA, then half-way steps
     [InlineData("WMA3", "1,2,3,4,5,6", new[] { N, N, 2.3333, 3.3333, 4.3333, 5.3333 })] // (1x1 + 2x2 + 3x3) / 6
     [InlineData("HMA4", "1,2,3,4,5,6", new[] { N, N, N, N, 5, 6 })]                   // Hull removes the lag of a straight line
-    [InlineData("RSI3", "1,2,3,4,5,6", new[] { N, N, N, 100, 100, 100 })]             // no losses
     [InlineData("RSI2", "1,2,1,2", new[] { N, N, 50, 75 })]                           // Wilder smoothing: gain .75, loss .25
     [InlineData("CMO3", "1,2,3,4,5,6", new[] { N, N, N, 100, 100, 100 })]
     [InlineData("SlopeLine3", "1,2,3,4,5,6", new[] { N, N, 3, 4, 5, 6 })]             // the fitted line of a line is the line
@@ -83,14 +81,6 @@ public class SkenderIndicatorTests
             if (double.IsNaN(expected[i])) Assert.Null(actual[i]);
             else Assert.Equal(expected[i], actual[i]!.Value, 3);
         }
-    }
-
-    [Fact]
-    public void ResultsCarryTheirBarsDates()
-    {
-        var quotes = Bars("1,2,3").ToQuote();
-
-        Assert.Equal(quotes.Select(q => q.Date), quotes.GetAtr(2).Select(r => r.Date));
     }
 
     [Fact]

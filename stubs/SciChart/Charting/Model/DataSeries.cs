@@ -49,13 +49,6 @@ namespace SciChart.Charting.Model.DataSeries
         /// <summary>The lists keep their capacity either way.</summary>
         public void Clear(bool keepCapacity) => Clear();
 
-        public virtual void RemoveAt(int index)
-        {
-            xs.RemoveAt(index);
-            ys.RemoveAt(index);
-        }
-
-
         /// <summary>Appends columns of equal length; unequal columns are refused.</summary>
         protected void AppendColumns(IEnumerable<TX> x, params (IEnumerable<TY> values, List<TY> into)[] columns)
         {
@@ -85,21 +78,12 @@ namespace SciChart.Charting.Model.DataSeries
         }
 
         public void Append(IEnumerable<TX> x, IEnumerable<TY> y) => AppendColumns(x, (y, ys));
-
-        public void Insert(int index, TX x, TY y)
-        {
-            xs.Insert(index, x);
-            ys.Insert(index, y);
-        }
-
     }
 
     public class XyyDataSeries<TX, TY> : DataSeries<TX, TY>
         where TX : IComparable where TY : IComparable
     {
         private readonly List<TY> y1s = new List<TY>();
-
-        public IList<TY> Y1Values => y1s;
 
         public void Append(TX x, TY y, TY y1)
         {
@@ -148,14 +132,6 @@ namespace SciChart.Charting.Model.DataSeries
             opens.Clear();
             highs.Clear();
             lows.Clear();
-        }
-
-        public override void RemoveAt(int index)
-        {
-            base.RemoveAt(index);
-            opens.RemoveAt(index);
-            highs.RemoveAt(index);
-            lows.RemoveAt(index);
         }
     }
 }

@@ -34,7 +34,8 @@ namespace BrivaNex.Backtest
 
         /// <summary>
         /// Set on the segments that AlgoSetup's TradeFilter splits from a carried-over trade: the
-        /// segment's trading-day distance from the entry day, and whether it was closed at session end.
+        /// carry-over segment's number (1, 2, ...; 0 on the entry-day segment), and whether it was
+        /// closed at session end.
         /// </summary>
         public int ChainIndex { get; set; }
         public bool IsTruncatedAtSessionEnd { get; set; }

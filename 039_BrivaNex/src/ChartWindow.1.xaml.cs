@@ -95,7 +95,7 @@ namespace BrivaNex
 
         /// <summary>
         /// Puts a new price series of the current ChartType over the given bars at index 0,
-        /// replacing the price series already there.
+        /// replacing the price series already there and keeping its bar colours.
         /// </summary>
         private void CreateNewCandlestickChart(List<MarketData> bars, string symbolName)
         {
@@ -113,6 +113,7 @@ namespace BrivaNex
             var priceSeries = CreatePriceSeries(dataSeries);
             if (sciChart.RenderableSeries.Count > 0 && sciChart.RenderableSeries[0].DataSeries is OhlcDataSeries<DateTime, double>)
             {
+                priceSeries.PaletteProvider = sciChart.RenderableSeries[0].PaletteProvider;
                 sciChart.RenderableSeries[0] = priceSeries;
             }
             else
@@ -174,7 +175,7 @@ namespace BrivaNex
         }
 
         /// <summary>
-        /// Redraws the price series in the ChartType now set, on the same bars.
+        /// Redraws the price series in the ChartType now set, on the same bars and bar colours.
         /// </summary>
         public void UpdateChartType()
         {
@@ -183,7 +184,9 @@ namespace BrivaNex
                 return;
             }
 
-            sciChart.RenderableSeries[0] = CreatePriceSeries(dataSeries);
+            var priceSeries = CreatePriceSeries(dataSeries);
+            priceSeries.PaletteProvider = sciChart.RenderableSeries[0].PaletteProvider;
+            sciChart.RenderableSeries[0] = priceSeries;
             sciChart.InvalidateElement();
         }
 
@@ -311,13 +314,18 @@ namespace BrivaNex
             {
                 data = MarketDataLoader.ReadMarketData(filePath, originalStartDate.Value, originalEndDate.Value);
             }
-            else
+            else if (originalLoadingMethod == LoadingMethod.BarCount)
             {
-                data = MarketDataLoader.ReadMarketData(filePath);
-                if (originalLoadingMethod == LoadingMethod.BarCount && data != null && data.Count > originalBarCount)
+                // As LoadDataByBarCount: every bar is read, then the last originalBarCount kept.
+                data = MarketDataLoader.ReadMarketData(filePath, 0, 0);
+                if (data != null && data.Count > originalBarCount)
                 {
                     data = data.Skip(data.Count - originalBarCount).ToList();
                 }
+            }
+            else
+            {
+                data = MarketDataLoader.ReadMarketData(filePath);
             }
 
             if (data == null || data.Count == 0)
@@ -427,6 +435,12 @@ namespace BrivaNex
             }
 
             var indicator = indicators[index];
+            if (settings != null)
+            {
+                // The new settings stay with the indicator, so later refreshes and edits use them.
+                indicator.DefaultSettings = settings;
+                indicator.CalculationParameters = new Dictionary<string, object>(settings);
+            }
             var oldSubChart = indicator.AssociatedSubchart ?? (index < subCharts.Count ? subCharts[index] : null);
             int panelIndex = oldSubChart != null ? subCharts.IndexOf(oldSubChart) : -1;
             if (panelIndex < 0)
@@ -434,7 +448,7 @@ namespace BrivaNex
                 return;
             }
 
-            var parameters = settings ?? new Dictionary<string, object>();
+            var parameters = indicator.DefaultSettings ?? new Dictionary<string, object>();
             var seriesByPlot = IndicatorManager.RequestNewIndicator_latest(indicator.Name, parameters, this, true);
             if (seriesByPlot == null || seriesByPlot.Count == 0)
             {

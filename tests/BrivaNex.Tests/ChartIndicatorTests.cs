@@ -37,6 +37,10 @@ public class ChartIndicatorTests
         ["StochasticRSI"] = () => IndicatorCalculator.CalculateStochasticRSI(Quotes, 14, 14, 3, 1),
         ["Average True Range"] = () => IndicatorCalculator.CalculateAverageTrueRange(Col(b => b.Open), Col(b => b.High), Col(b => b.Low), Col(b => b.Close), 14, "SimpleMovingAverage", 1, "SimpleMovingAverage"),
         ["Price Volume Trend"] = () => IndicatorCalculator.CalculatePriceVolumeTrend(Quotes),
+        ["AdaptiveRSI"] = () => IndicatorCalculator.CalculateAdaptiveRSI(Quotes, "WildersSmoothingMethod", 14),
+        ["MoneyFlowIndex"] = () => IndicatorCalculator.CalculateMoneyFlowIndex(Quotes, 14, 80, 20, 50),
+        ["Normalized ATR"] = () => IndicatorCalculator.CalculateNormalizedATR(Col(b => b.Open), Col(b => b.High), Col(b => b.Low), Col(b => b.Close), 14, "Wilder", 0, "Hull"),
+        ["MurreyMathOsc"] = () => IndicatorCalculator.CalculateMurreyMathOsc(Col(b => b.Close), 100, 0.125),
         ["SMA"] = () => new() { ["SMA"] = IndicatorCalculator.CalculateSMA(Col(b => b.Close), 20) },
         ["HullMA"] = () => new() { ["HullMA"] = IndicatorCalculator.CalculateHullMA(Quotes, 20) },
         ["Bollinger Bands"] = () => new() { ["Middle"] = IndicatorCalculator.CalculateBollingerBands(Col(b => b.Close), 20, 2).Middle },
@@ -54,6 +58,10 @@ public class ChartIndicatorTests
     [InlineData("StochasticRSI", 27)]
     [InlineData("Average True Range", 14)]
     [InlineData("Price Volume Trend", 1)]
+    [InlineData("AdaptiveRSI", 14)]
+    [InlineData("MoneyFlowIndex", 14)]
+    [InlineData("Normalized ATR", 14)]
+    [InlineData("MurreyMathOsc", 99)]
     [InlineData("SMA", 19)]
     [InlineData("HullMA", 22)]
     [InlineData("Bollinger Bands", 19)]

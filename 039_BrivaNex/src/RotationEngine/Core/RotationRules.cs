@@ -144,7 +144,7 @@ namespace BrivaNex.RotationEngine.Core
         }
 
         /// <summary>
-        /// Sells a held position at the close of the first day between the two rebalances (both
+        /// Sells a held position at the close of the first day between the two dates (both
         /// excluded) on which it is down StopLossPercent or up TakeProfitPercent from its entry.
         /// </summary>
         public static void ApplyExits(BacktestConfiguration config, PortfolioManager portfolio,

@@ -381,6 +381,9 @@ namespace BrivaNex.RotationEngine.Scanner.Services
                 }
             }
 
+            // Stop-loss / take-profit exits on the days after the last rebalance
+            RotationRules.ApplyExits(_config, _portfolio, priceData, rebalanceDates[^1], _config.EndDate.AddDays(1));
+
             // Generate paired trades
             var pairedTrades = GeneratePairedTrades(_portfolio.Trades);
 

@@ -54,8 +54,6 @@ public class RSIJurikIndicator
             ColorMode = PlotColorMode.Dynamic,
             ThemeColorIndex = 0
         };
-        // Plot inputIndex values 0, 1 and 2 fix the order of the RSX, upper band and lower band
-        // series.
         indicator.Plots.Add(rsiPlot);
 
         // Add dynamic upper zone boundary plot

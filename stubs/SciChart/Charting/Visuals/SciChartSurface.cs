@@ -11,9 +11,8 @@ namespace SciChart.Charting.Visuals
 {
     public class SciChartSurface : Control, IDisposable
     {
-        public static string RuntimeLicenseKey { get; private set; }
-
-        public static void SetRuntimeLicenseKey(string key) => RuntimeLicenseKey = key;
+        /// <summary>Nothing is drawn, so no licence is checked.</summary>
+        public static void SetRuntimeLicenseKey(string key) { }
 
         public ObservableCollection<IRenderableSeries> RenderableSeries { get; set; } = new ObservableCollection<IRenderableSeries>();
         public AxisCollection XAxes { get; set; } = new AxisCollection();

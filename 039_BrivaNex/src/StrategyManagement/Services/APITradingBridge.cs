@@ -177,7 +177,7 @@ namespace BrivaNex.StrategyManagement.Services
                         break;
 
                     default:
-                        // Unknown types are logged and fail without placing any native order.
+                        // Unknown types are logged and fail without placing any order.
                         LogMessage($"Unknown contract type: {config.ContractType}");
                         return false;
                 }

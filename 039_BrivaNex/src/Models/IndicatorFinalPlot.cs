@@ -25,23 +25,17 @@ namespace BrivaNex.Models
         /// A plot drawn in the given colour (ColorMode Fixed).
         /// </summary>
         public IndicatorFinalPlot(string name, Color lineColor, double lineThickness, string panel = "Main")
+            : this(name, lineThickness, panel)
         {
-            Name = name;
-            DisplayName = name;
             LineColor = lineColor;
-            LineThickness = lineThickness;
-            Panel = panel;
         }
 
         /// <summary>
         /// A plot that takes the theme's colour number themeColorIndex (ColorMode ThemeBased).
         /// </summary>
         public IndicatorFinalPlot(string name, double lineThickness, int themeColorIndex, string panel = "Main")
+            : this(name, lineThickness, panel)
         {
-            Name = name;
-            DisplayName = name;
-            LineThickness = lineThickness;
-            Panel = panel;
             ColorMode = PlotColorMode.ThemeBased;
             ThemeColorIndex = themeColorIndex;
         }
@@ -51,14 +45,19 @@ namespace BrivaNex.Models
         /// colour is the neutral colour.
         /// </summary>
         public IndicatorFinalPlot(string name, double lineThickness, ConditionalColorConfig conditionalColors, string panel = "Main")
+            : this(name, lineThickness, panel)
+        {
+            ColorMode = PlotColorMode.Conditional;
+            ConditionalColors = conditionalColors;
+            LineColor = conditionalColors?.NeutralColor ?? Colors.Gray;
+        }
+
+        private IndicatorFinalPlot(string name, double lineThickness, string panel)
         {
             Name = name;
             DisplayName = name;
             LineThickness = lineThickness;
             Panel = panel;
-            ColorMode = PlotColorMode.Conditional;
-            ConditionalColors = conditionalColors;
-            LineColor = conditionalColors?.NeutralColor ?? Colors.Gray;
         }
     }
 }

@@ -256,9 +256,11 @@ namespace BrivaNex.Backtest
                                     if (defaultValues != null)
                                     {
                                         // Defaults go in first so that the optimized values
-                                        // written below override them for the same key.
+                                        // written below override them for the same key. The
+                                        // definition's own default is used, since the window's
+                                        // double turns a Boolean or String default into 0.
                                         foreach (var kv in defaultValues)
-                                            inputs[kv.Key] = kv.Value;
+                                            inputs[kv.Key] = strategyDef.Parameters.FirstOrDefault(p => p.Name == kv.Key)?.DefaultValue ?? kv.Value;
                                     }
 
                                     // Override with optimization values

@@ -53,14 +53,14 @@ public class RotationEngineTests
         ["C"] = i => 100 * Math.Pow(0.998, i),
     };
 
-    // A rises then crashes, E falls then spikes; IDX (regime) turns down at bar 90; IDX2 (benchmark) rises 2% a day
+    // A rises then crashes, E falls then spikes; IDX (regime) outruns every stock, then turns down at bar 90; IDX2 (benchmark) rises 2% a day
     private static readonly Dictionary<string, Func<int, double>> Mixed = new()
     {
         ["A"] = i => i <= 80 ? 100 * Math.Pow(1.01, i) : 100 * Math.Pow(1.01, 80) * Math.Pow(0.97, i - 80),
         ["B"] = i => 100 * Math.Pow(1.005, i),
         ["C"] = i => 100 * Math.Pow(0.998, i),
         ["E"] = i => i <= 100 ? 100 * Math.Pow(0.99, i) : 100 * Math.Pow(0.99, 100) * Math.Pow(1.03, i - 100),
-        ["IDX"] = i => i <= 90 ? 100 * Math.Pow(1.001, i) : 100 * Math.Pow(1.001, 90) * Math.Pow(0.99, i - 90),
+        ["IDX"] = i => i <= 90 ? 100 * Math.Pow(1.015, i) : 100 * Math.Pow(1.015, 90) * Math.Pow(0.97, i - 90),
         ["IDX2"] = i => 100 * Math.Pow(1.02, i),
     };
 
@@ -181,6 +181,7 @@ public class RotationEngineTests
             case "Regime":
                 Assert.All(results.Trades.Where(t => t.Action == "BUY"), t => Assert.True(t.RegimeActive));
                 Assert.Contains(results.Trades, t => t.RegimeActive == false);
+                Assert.DoesNotContain(results.Trades, t => t.Symbol == "IDX");
                 break;
             case "AbsoluteMomentum":
             case "TrendBelowMA":
@@ -266,11 +267,13 @@ public class RotationEngineTests
         var config = ConfigMapper.ToBacktestConfiguration(watchlist, ConfigMapper.LoadSymbolsFromFile(watchlist.WatchlistFilePath));
         var results = await new BacktestEngine(config, new MomentumROCStrategy(), new FixedAllocationStrategy(), provider, provider).RunBacktestAsync();
         var positions = PositionExtractor.GetOpenPositions(results, watchlist.WatchlistName, new() { ["A"] = 1000 });
+        PositionExtractor.UpdateConfigFromResults(watchlist, results);
         var summary = PositionExtractor.CreateSummary(watchlist, positions, null);
 
         var position = Assert.Single(positions);
         Assert.Equal(("A", 1000.0), (position.Symbol, position.CurrentPrice));
-        Assert.Equal((1, 1000.0 * position.Shares), (summary.PositionCount, summary.TotalValue));
+        // Last rebalance on bar 150 of 160, 9 bars before the data ends, so the next is 1 day away
+        Assert.Equal((1, 1000.0 * position.Shares, (int?)1), (summary.PositionCount, summary.TotalValue, summary.DaysToNextRebalance));
         File.Delete(file);
     }
 

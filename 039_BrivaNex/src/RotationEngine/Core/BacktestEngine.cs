@@ -115,8 +115,8 @@ public class BacktestEngine
             if (regimeData != null && regimeData.ContainsKey(_config.RegimeIndex))
             {
                 // The regime index is merged into priceData, so it counts toward the union of
-                // trading dates and can pass FilterSymbolsWithSufficientData. It is removed from
-                // trading only if the strategy ranks it out.
+                // trading dates. FilterSymbolsWithSufficientData keeps it out of the ranked
+                // symbols unless it is also one of the configured symbols.
                 priceData[_config.RegimeIndex] = regimeData[_config.RegimeIndex];
             }
         }
@@ -245,6 +245,32 @@ public class BacktestEngine
             progress?.Report((i + 1) * 100 / rebalanceDates.Count);
         }
 
+        // Calculate days from last trade to data end
+        int? daysFromLastTradeToDataEnd = null;
+        if (rebalanceDates.Count > 0 && priceData.Count > 0)
+        {
+            var lastRebalanceDate = rebalanceDates.Last();
+            // Measured on the alphabetically first symbol bought on the last rebalance, as in
+            // OffsetBacktestEngine. It stays null when nothing was bought that day or the date is
+            // absent from that symbol's series.
+            var lastBuyTrades = _portfolio.Trades.Where(t => t.Action == "BUY" &&
+                t.Date.Date == lastRebalanceDate.Date).ToList();
+
+            if (lastBuyTrades.Any())
+            {
+                var symbol = lastBuyTrades.OrderBy(t => t.Symbol).First().Symbol;
+                if (priceData.ContainsKey(symbol))
+                {
+                    var symbolPrices = priceData[symbol].OrderBy(p => p.Date).ToList();
+                    var lastRebalancePriceIndex = symbolPrices.FindIndex(p => p.Date.Date == lastRebalanceDate.Date);
+                    if (lastRebalancePriceIndex >= 0)
+                    {
+                        daysFromLastTradeToDataEnd = (symbolPrices.Count - 1) - lastRebalancePriceIndex;
+                    }
+                }
+            }
+        }
+
         // Stop-loss / take-profit exits on the days after the last rebalance
         RotationRules.ApplyExits(_config, _portfolio, priceData, rebalanceDates[^1], _config.EndDate.AddDays(1));
 
@@ -287,7 +313,8 @@ public class BacktestEngine
             StrategyUsed = _strategy.GetName(),
             AllocationMethod = _allocationStrategy.GetName(),
             InitialCash = _config.InitialCash,
-            FinalEquity = equityCurve.LastOrDefault().Equity
+            FinalEquity = equityCurve.LastOrDefault().Equity,
+            DaysFromLastTradeToDataEnd = daysFromLastTradeToDataEnd
         };
     }
 
@@ -316,7 +343,7 @@ public class BacktestEngine
             return validSymbols; // No trading data after startDate
         }
 
-        foreach (var kvp in priceData)
+        foreach (var kvp in priceData.Where(entry => entry.Key != _config.RegimeIndex || _config.Symbols.Contains(entry.Key)))
         {
             var symbol = kvp.Key;
             var prices = kvp.Value;

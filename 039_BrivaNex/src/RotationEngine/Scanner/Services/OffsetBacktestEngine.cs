@@ -115,8 +115,8 @@ namespace BrivaNex.RotationEngine.Scanner.Services
                 if (regimeData != null && regimeData.ContainsKey(_config.RegimeIndex))
                 {
                     // Merged into the same dictionary as the stocks, so the index's dates also
-                    // count toward the trading-date calendar and the sufficiency filter; it is
-                    // used for ranking only if a strategy asks for it by name.
+                    // count toward the trading-date calendar; the sufficiency filter keeps it out
+                    // of the ranked symbols unless it is also one of the configured symbols.
                     priceData[ _config.RegimeIndex] = regimeData[_config.RegimeIndex];
                 }
             }
@@ -253,7 +253,7 @@ namespace BrivaNex.RotationEngine.Scanner.Services
             }
 
             // Check each symbol
-            foreach (var kvp in priceData)
+            foreach (var kvp in priceData.Where(entry => entry.Key != _config.RegimeIndex || _config.Symbols.Contains(entry.Key)))
             {
                 var symbol = kvp.Key;
                 var symbolPrices = kvp.Value;

@@ -17,7 +17,7 @@ namespace BrivaNex.Backtest
         /// </summary>
         public class EquityCurveAnalysis
         {
-            public List<(DateTime Time, double Equity, double SMA)> EquityCurveData { get; set; } = new();
+            public List<(DateTime Time, double Equity, double SMA, double Drawdown)> EquityCurveData { get; set; } = new();
             public double EquityAboveMA { get; set; }
             public double EquityBelowMA { get; set; }
             public double ProfitWhenAboveMA { get; set; }
@@ -137,8 +137,9 @@ namespace BrivaNex.Backtest
             // Calculate moving average
             var ma = CalculateMovingAverage(equityCurveWithTime, maPeriod);
             
-            // Create combined series with equity and MA
-            analysis.EquityCurveData = equityCurveWithTime.Zip(ma, (equity, m) => (equity.Time, equity.Equity, m)).ToList();
+            // Create combined series with equity, MA and drawdown (equity below its running peak)
+            analysis.EquityCurveData = equityCurveWithTime.Zip(ma, CalculateUnderwaterCurve(result))
+                .Select(p => (p.First.Time, p.First.Equity, p.Second, p.Third.Drawdown)).ToList();
             
             // Analyze trades based on equity curve position
             foreach (var trade in sortedTrades.Skip(maPeriod))

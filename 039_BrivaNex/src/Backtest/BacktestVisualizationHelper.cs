@@ -86,14 +86,14 @@ namespace BrivaNex.Backtest
 
             chart.RenderableSeries.Add(equityLine);
 
-            // Add the equity moving-average overlay if available
+            // Add drawdown overlay if available
             if (result.EquityCurveAnalysis?.EquityCurveData?.Any() == true)
             {
                 var drawdownSeries = new XyDataSeries<DateTime, double>();
                 
                 foreach (var point in result.EquityCurveAnalysis.EquityCurveData)
                 {
-                    drawdownSeries.Append(point.Time, point.SMA);
+                    drawdownSeries.Append(point.Time, point.Drawdown);
                 }
 
                 var drawdownLine = new FastLineRenderableSeries

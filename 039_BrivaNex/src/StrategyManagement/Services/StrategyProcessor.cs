@@ -230,52 +230,6 @@ namespace BrivaNex.StrategyManagement.Services
                 if (packet != null && (packet.LongEntry || packet.ShortEntry || packet.LongExit || packet.ShortExit))
                 {
                     // Convert SignalPacket to SignalResult
-                    if (packet.LongEntry)
-                    {
-                        signals.Add(new SignalResult(
-                            currentBar.DateTime,
-                            (decimal)currentBar.Close,
-                            SignalType.Buy,
-                            packet.LongEntryReason ?? $"Long Entry: {strategy.GetSymbol()} at {currentBar.Close:F2}"
-                        ));
-                        
-                        // Track position
-                        lock (_lockObject)
-                        {
-                            // Every tracked entry is one unit at the bar's close.
-                            _strategyPositions[strategyId] = new Trade
-                            {
-                                PositionType = PositionType.Long,
-                                EntryPrice = currentBar.Close,
-                                EntryTime = currentBar.DateTime,
-                                Quantity = 1
-                            };
-                        }
-                    }
-                    // Entries are handled before exits, and every case writes or removes the
-                    // single slot for this strategy. A packet with both entries leaves a short
-                    // position; an entry plus any exit in the same packet leaves no position.
-                    if (packet.ShortEntry)
-                    {
-                        signals.Add(new SignalResult(
-                            currentBar.DateTime,
-                            (decimal)currentBar.Close,
-                            SignalType.Sell,
-                            packet.ShortEntryReason ?? $"Short Entry: {strategy.GetSymbol()} at {currentBar.Close:F2}"
-                        ));
-                        
-                        // Track position
-                        lock (_lockObject)
-                        {
-                            _strategyPositions[strategyId] = new Trade
-                            {
-                                PositionType = PositionType.Short,
-                                EntryPrice = currentBar.Close,
-                                EntryTime = currentBar.DateTime,
-                                Quantity = 1
-                            };
-                        }
-                    }
                     if (packet.LongExit)
                     {
                         // A supplied exit reason gets the "Exit Long: " prefix; entry reasons are
@@ -312,6 +266,52 @@ namespace BrivaNex.StrategyManagement.Services
                         lock (_lockObject)
                         {
                             _strategyPositions.Remove(strategyId);
+                        }
+                    }
+                    if (packet.LongEntry)
+                    {
+                        signals.Add(new SignalResult(
+                            currentBar.DateTime,
+                            (decimal)currentBar.Close,
+                            SignalType.Buy,
+                            packet.LongEntryReason ?? $"Long Entry: {strategy.GetSymbol()} at {currentBar.Close:F2}"
+                        ));
+                        
+                        // Track position
+                        lock (_lockObject)
+                        {
+                            // Every tracked entry is one unit at the bar's close.
+                            _strategyPositions[strategyId] = new Trade
+                            {
+                                PositionType = PositionType.Long,
+                                EntryPrice = currentBar.Close,
+                                EntryTime = currentBar.DateTime,
+                                Quantity = 1
+                            };
+                        }
+                    }
+                    // Exits are handled before entries, and every case writes or removes the
+                    // single slot for this strategy. A packet with both entries leaves a short
+                    // position; an exit plus an entry in the same packet leaves the new position.
+                    if (packet.ShortEntry)
+                    {
+                        signals.Add(new SignalResult(
+                            currentBar.DateTime,
+                            (decimal)currentBar.Close,
+                            SignalType.Sell,
+                            packet.ShortEntryReason ?? $"Short Entry: {strategy.GetSymbol()} at {currentBar.Close:F2}"
+                        ));
+                        
+                        // Track position
+                        lock (_lockObject)
+                        {
+                            _strategyPositions[strategyId] = new Trade
+                            {
+                                PositionType = PositionType.Short,
+                                EntryPrice = currentBar.Close,
+                                EntryTime = currentBar.DateTime,
+                                Quantity = 1
+                            };
                         }
                     }
                 }

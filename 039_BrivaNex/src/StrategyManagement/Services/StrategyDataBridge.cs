@@ -122,7 +122,7 @@ namespace BrivaNex.StrategyManagement.Services
                     if (_symbolSessionReferences[symbolKey].Count == 0)
                     {
                         // Clean up the symbol immediately
-                        StrategyDataTimer.Instance.UnregisterSymbol(symbol, compressionMinutes, dataSource);
+                        StrategyDataTimer.Instance.UnregisterSymbol(symbol, compressionMinutes, dataSource, actualSessionId);
 
                         // Reset completion tracking
                         CompressionCompletionTracker.Instance.ResetTracking(symbol, compressionMinutes);

@@ -33,6 +33,14 @@ public class BrokerOrderTests : IClassFixture<VelnoVexServerProcess>
         Assert.Contains("\"symbol\":\"BANKNIFTY\"", history);
         Assert.Contains("\"callType\":\"SELL\"", history);
         Assert.Contains("\"segment\":\"OPT\"", history);
+
+        // An exit call type as the API trading dialog offers it passes its Save check and goes out as chosen.
+        config.SellExitSignal = new SignalConfiguration { CallTypeOverride = "SELL EXIT", InstrumentConfig = config.BuyExitSignal.InstrumentConfig };
+        Assert.True(config.SellExitSignal.IsValid(out string error), error);
+        var exit = new SignalData { Symbol = "BANKNIFTY", Action = SignalAction.ExitShort, Quantity = 1, OrderType = OrderType.Market };
+        exit.CustomParameters["APIConfiguration"] = config;
+        Assert.True((await router.RouteSignalAsync(exit)).Success);
+        Assert.Contains("\"callType\":\"SELL EXIT\"", _server.Get("getcallhistory?token=token-velnovex-01"));
     }
 
     [Fact]

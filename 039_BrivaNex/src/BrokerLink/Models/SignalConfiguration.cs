@@ -9,7 +9,7 @@ namespace BrivaNex.BrokerLink.Models
     public class SignalConfiguration
     {
         /// <summary>
-        /// Call type override (BUY, SELL, BUYEXIT, SELLEXIT)
+        /// Call type override (BUY, SELL, BUY EXIT, SELL EXIT)
         /// </summary>
         public string CallTypeOverride { get; set; } = "";
 
@@ -30,12 +30,12 @@ namespace BrivaNex.BrokerLink.Models
             // CallTypeOverride can be empty (uses default from strategy)
             if (!string.IsNullOrWhiteSpace(CallTypeOverride))
             {
-                // The override is compared in upper case, so "sellexit" is accepted. An empty or
+                // The override is compared in upper case, so "sell exit" is accepted. An empty or
                 // whitespace override skips this check.
-                var validCallTypes = new[] { "BUY", "SELL", "BUYEXIT", "SELLEXIT" };
+                var validCallTypes = new[] { "BUY", "SELL", "BUY EXIT", "SELL EXIT" };
                 if (!validCallTypes.Contains(CallTypeOverride.ToUpper()))
                 {
-                    errorMessage = $"Invalid CallType override: {CallTypeOverride}. Must be BUY, SELL, BUYEXIT, or SELLEXIT";
+                    errorMessage = $"Invalid CallType override: {CallTypeOverride}. Must be BUY, SELL, BUY EXIT, or SELL EXIT";
                     return false;
                 }
             }

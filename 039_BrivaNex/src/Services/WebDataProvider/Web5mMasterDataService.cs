@@ -188,9 +188,9 @@ namespace BrivaNex.Services.WebDataProvider
 
             var startDateStr = startDate.ToString("yyyy-MM-dd");
             var endDateStr = endDate.ToString("yyyy-MM-dd");
-            // This overload always asks for the 09:15 to 15:30 window, whatever dates are given.
-            var startTime = "09:15"; // Market open
-            var endTime = "15:30"; // Market close
+            // The times of day the dates carry are asked for; a date alone asks for 09:15 or 15:30.
+            var startTime = startDate.TimeOfDay > TimeSpan.Zero ? startDate.ToString("HH:mm") : "09:15"; // Market open
+            var endTime = endDate.TimeOfDay > TimeSpan.Zero ? endDate.ToString("HH:mm") : "15:30"; // Market close
 
             return await _provider.GetStockDataAsync(
                 symbol.Id, 

@@ -97,6 +97,9 @@ public class OrderPipelineService : IDisposable
         
         try
         {
+            // A service built disabled and switched on later has no folders yet.
+            InitializeDirectories();
+
             // Session and strategy names together key both the cache and the file. Two pairs that
             // sanitize to the same name share one file.
             var fileName = GetActiveFileName(session.Name, strategy.Name);

@@ -171,6 +171,41 @@ namespace BrivaNex.RotationEngine.Core
         }
 
         /// <summary>
+        /// Trading days from the last rebalance to the end of the data
+        /// </summary>
+        public static int? DaysFromLastTradeToDataEnd(PortfolioManager portfolio, Dictionary<string, List<PriceData>> priceData,
+            List<DateTime> rebalanceDates)
+        {
+            int? daysFromLastTradeToDataEnd = null;
+            if (rebalanceDates.Count > 0 && priceData.Count > 0)
+            {
+                var lastRebalanceDate = rebalanceDates.Last();
+                // The remaining trading-day count is measured on the alphabetically first symbol
+                // bought on the last rebalance. It stays null when nothing was bought that day or
+                // the date is absent from that symbol's series.
+                var lastBuyTrades = portfolio.Trades.Where(t => t.Action == "BUY" && 
+                    t.Date.Date == lastRebalanceDate.Date).ToList();
+                
+                if (lastBuyTrades.Any())
+                {
+                    var symbol = lastBuyTrades.OrderBy(t => t.Symbol).First().Symbol;
+                    if (priceData.ContainsKey(symbol))
+                    {
+                        var symbolPrices = priceData[symbol].OrderBy(p => p.Date).ToList();
+                        var lastRebalancePriceIndex = symbolPrices.FindIndex(p => p.Date.Date == lastRebalanceDate.Date);
+                        if (lastRebalancePriceIndex >= 0)
+                        {
+                            // Example: 100 bars, last rebalance at index 95, gives 4 bars after
+                            // the trade.
+                            daysFromLastTradeToDataEnd = (symbolPrices.Count - 1) - lastRebalancePriceIndex;
+                        }
+                    }
+                }
+            }
+            return daysFromLastTradeToDataEnd;
+        }
+
+        /// <summary>
         /// Transaction costs paid and the figures they would have been without them
         /// </summary>
         public static void AddCostFigures(PerformanceMetrics metrics, double totalCosts, List<PairedTrade> pairedTrades,

@@ -354,32 +354,7 @@ namespace BrivaNex.RotationEngine.Scanner.Services
             }
 
             // Calculate days from last trade to data end
-            int? daysFromLastTradeToDataEnd = null;
-            if (rebalanceDates.Count > 0 && priceData.Count > 0)
-            {
-                var lastRebalanceDate = rebalanceDates.Last();
-                // The remaining trading-day count is measured on the alphabetically first symbol
-                // bought on the last rebalance. It stays null when nothing was bought that day or
-                // the date is absent from that symbol's series.
-                var lastBuyTrades = _portfolio.Trades.Where(t => t.Action == "BUY" && 
-                    t.Date.Date == lastRebalanceDate.Date).ToList();
-                
-                if (lastBuyTrades.Any())
-                {
-                    var symbol = lastBuyTrades.OrderBy(t => t.Symbol).First().Symbol;
-                    if (priceData.ContainsKey(symbol))
-                    {
-                        var symbolPrices = priceData[symbol].OrderBy(p => p.Date).ToList();
-                        var lastRebalancePriceIndex = symbolPrices.FindIndex(p => p.Date.Date == lastRebalanceDate.Date);
-                        if (lastRebalancePriceIndex >= 0)
-                        {
-                            // Example: 100 bars, last rebalance at index 95, gives 4 bars after
-                            // the trade.
-                            daysFromLastTradeToDataEnd = (symbolPrices.Count - 1) - lastRebalancePriceIndex;
-                        }
-                    }
-                }
-            }
+            int? daysFromLastTradeToDataEnd = RotationRules.DaysFromLastTradeToDataEnd(_portfolio, priceData, rebalanceDates);
 
             // Stop-loss / take-profit exits on the days after the last rebalance
             RotationRules.ApplyExits(_config, _portfolio, priceData, rebalanceDates[^1], _config.EndDate.AddDays(1));

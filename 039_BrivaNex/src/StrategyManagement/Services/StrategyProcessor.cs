@@ -230,6 +230,9 @@ namespace BrivaNex.StrategyManagement.Services
                 if (packet != null && (packet.LongEntry || packet.ShortEntry || packet.LongExit || packet.ShortExit))
                 {
                     // Convert SignalPacket to SignalResult
+                    // Exits are handled before entries, and every case writes or removes the
+                    // single slot for this strategy. A packet with both entries leaves a short
+                    // position; an exit plus an entry in the same packet leaves the new position.
                     if (packet.LongExit)
                     {
                         // A supplied exit reason gets the "Exit Long: " prefix; entry reasons are
@@ -290,9 +293,6 @@ namespace BrivaNex.StrategyManagement.Services
                             };
                         }
                     }
-                    // Exits are handled before entries, and every case writes or removes the
-                    // single slot for this strategy. A packet with both entries leaves a short
-                    // position; an exit plus an entry in the same packet leaves the new position.
                     if (packet.ShortEntry)
                     {
                         signals.Add(new SignalResult(

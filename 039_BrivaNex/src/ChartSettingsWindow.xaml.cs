@@ -47,8 +47,8 @@ namespace BrivaNex
             ThemeComboBox.Items.Clear();
 
             // Add built-in themes
-            ThemeComboBox.Items.Add(new ComboBoxItem { Content = "Light Mode", Tag = "Light" });
-            ThemeComboBox.Items.Add(new ComboBoxItem { Content = "Dark Mode", Tag = "Dark" });
+            ThemeComboBox.Items.Add(new ComboBoxItem { Content = "Light Mode", Tag = "Light Mode" });
+            ThemeComboBox.Items.Add(new ComboBoxItem { Content = "Dark Mode", Tag = "Dark Mode" });
             ThemeComboBox.Items.Add(new ComboBoxItem { Content = "High Contrast", Tag = "HighContrast" });
 
             // Add separator
@@ -99,7 +99,7 @@ namespace BrivaNex
 
             // Default to Light if no selection found
             ThemeComboBox.SelectedIndex = 0;
-            _currentThemeName = "Light";
+            _currentThemeName = "Light Mode";
         }
 
         private void UpdateUIFromSettings()
@@ -377,8 +377,8 @@ namespace BrivaNex
         {
             return themeName switch
             {
-                "Light" => ChartSettings.CreateDefaultLight(),
-                "Dark" => ChartSettings.CreateDefaultDark(),
+                "Light Mode" => ChartSettings.CreateDefaultLight(),
+                "Dark Mode" => ChartSettings.CreateDefaultDark(),
                 "HighContrast" => ChartSettings.CreateDefaultHighContrast(),
                 _ => new ChartSettings()
             };
@@ -387,7 +387,7 @@ namespace BrivaNex
         private bool IsBuiltInTheme(string themeName)
         {
             // Ordinal, case-sensitive match: "light" counts as a custom name. Null returns false.
-            return themeName == "Light" || themeName == "Dark" || themeName == "HighContrast";
+            return themeName == "Light Mode" || themeName == "Dark Mode" || themeName == "HighContrast";
         }
 
         private void SelectThemeByName(string themeName)

@@ -1418,6 +1418,10 @@ namespace BrivaNex
                             GlobalChartSettings.Clone(),
                             false); // Not preloaded
 
+                        // Set native resolution from the source, as CreateChartWindow does
+                        newChart.NativeResolution = dataSource == "Web5m" ? DataResolution.FiveMin :
+                                                    dataSource == "Web30m" ? DataResolution.ThirtyMin : DataResolution.Daily;
+
                         // Position directly, ignore offsets
                         WindowTileManager.PositionNewWindow(newChart, this, chartWindowCount);
 
@@ -2744,6 +2748,10 @@ namespace BrivaNex
 
                 // Create a new ChartWindow using proper constructor
                 var newChart = new ChartWindow(filePath, GlobalChartSettings.Clone(), false);
+
+                // Set native resolution from the source prefix, as CreateChartWindow does
+                newChart.NativeResolution = filePath.StartsWith("Web5m:") ? DataResolution.FiveMin :
+                                            filePath.StartsWith("Web30m:") ? DataResolution.ThirtyMin : DataResolution.Daily;
                 
                 // Apply window tiling/offset like other windows
                 int windowIndex = Application.Current.Windows.OfType<ChartWindow>().Count();
@@ -3822,8 +3830,6 @@ namespace BrivaNex
                 displayText = displayText + " - " + chartInfo.Compression;
             }
             
-            // FindResource throws if "ModernSecondaryButton" cannot be found, which aborts
-            // RegisterChart before the chart is tracked for title changes.
             var indicatorButton = new Button
             {
                 Content = displayText,

@@ -78,8 +78,8 @@ namespace BrivaNex.Indicator.RegimeDetector
             var uptrendPlot = new IndicatorFinalPlot("Uptrend", 2, 0, "Regime");
             uptrendPlot.DisplayName = "Uptrend";
             uptrendPlot.ColorMode = PlotColorMode.Custom;
-            // Green and Red are set directly here, whatever UptrendColor and DowntrendColor are
-            // set to.
+            // Green and Red are the defaults; the chart recolours them from UptrendColor and
+            // DowntrendColor.
             uptrendPlot.CustomColor = System.Windows.Media.Colors.Green;
             definition.Plots.Add(uptrendPlot);
 

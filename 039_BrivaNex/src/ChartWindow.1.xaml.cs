@@ -492,15 +492,45 @@ namespace BrivaNex
             }
         }
 
+        // The plug-ins' BullColor/UptrendColor and BearColor/DowntrendColor palettes, as
+        // GenericBarColorProvider uses them for bars; index 0 (Green, Red) is the default.
+        private static readonly Color[] UserBullColors = { Colors.Green, Colors.Blue, Colors.Cyan, Colors.Lime, Colors.Yellow, Colors.White };
+        private static readonly Color[] UserBearColors = { Colors.Red, Colors.Magenta, Colors.Orange, Colors.DarkRed, Colors.Maroon, Colors.Brown };
+
         /// <summary>
         /// Colours each plot of the definition by its colour mode (custom, theme or conditional)
-        /// under this chart's theme before it is drawn.
+        /// under this chart's theme before it is drawn. Without a ColorBars input no bar colouring
+        /// takes the chosen bull and bear colour indices, so they recolour the plots drawn in the
+        /// default Green or Red and a conditional plot's bullish and bearish colours.
         /// </summary>
         private void ApplyUserColorSettings(IndicatorFinalObject definition, Dictionary<string, object> userInputs)
         {
             if (definition?.Plots == null)
             {
                 return;
+            }
+
+            if (userInputs != null && !userInputs.ContainsKey("ColorBars")
+                && (userInputs.TryGetValue("BullColor", out var bullIndex) || userInputs.TryGetValue("UptrendColor", out bullIndex))
+                && (userInputs.TryGetValue("BearColor", out var bearIndex) || userInputs.TryGetValue("DowntrendColor", out bearIndex)))
+            {
+                var bullColor = UserBullColors[Math.Clamp(Convert.ToInt32(bullIndex), 0, UserBullColors.Length - 1)];
+                var bearColor = UserBearColors[Math.Clamp(Convert.ToInt32(bearIndex), 0, UserBearColors.Length - 1)];
+                foreach (var plot in definition.Plots)
+                {
+                    // A new conditional set, since a cloned definition shares its plots' set with the plug-in's.
+                    var conditional = plot.ConditionalColors;
+                    if (plot.ColorMode == PlotColorMode.Conditional && conditional != null)
+                        plot.ConditionalColors = new ConditionalColorConfig(conditional.UpperThreshold, conditional.LowerThreshold, bullColor, bearColor, conditional.NeutralColor)
+                        {
+                            ColorType = conditional.ColorType,
+                            CustomLogic = conditional.CustomLogic
+                        };
+                    else if (plot.ColorMode == PlotColorMode.Fixed && (plot.CustomColor ?? plot.LineColor) == Colors.Green)
+                        plot.CustomColor = bullColor;
+                    else if (plot.ColorMode == PlotColorMode.Fixed && (plot.CustomColor ?? plot.LineColor) == Colors.Red)
+                        plot.CustomColor = bearColor;
+                }
             }
 
             using (ThemeManager.PushChartSettingsOverride(chartSettings))

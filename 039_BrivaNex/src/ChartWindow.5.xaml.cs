@@ -810,6 +810,9 @@ namespace BrivaNex
 				// and refresh the chart once
 				ProcessLiveDataUpdate(newBars);
 				SyncPersistentWebCache(newBars);
+
+				// Alerts armed on this chart are evaluated on its bars as the chartless poller does
+				_ = BrivaNex.AlgoSetup.SignalMonitorManager.Instance.OnChartBarsAsync(ChartId, activeDataList);
 			}
 			catch (Exception ex)
 			{

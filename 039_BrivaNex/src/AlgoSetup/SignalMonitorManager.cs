@@ -40,6 +40,9 @@ public class SignalMonitorManager
             existing.SignalFired -= OnSignalFired;
             existing.Disarm();
             _monitors.Remove(chartId);
+            // A poller computes for the old config, so it goes with the old monitor.
+            if (_pollers.Remove(chartId, out var oldPoller))
+                oldPoller.Dispose();
         }
 
         // Resolve signal router for broker connectivity
@@ -179,7 +182,7 @@ public class SignalMonitorManager
             monitor.Disarm();
             _monitors.Remove(chartId);
 
-            // Clean up poller for indicator-only alerts
+            // Clean up the poller (indicator-only alerts, and chart alerts once a bar came)
             if (_pollers.TryGetValue(chartId, out var poller))
             {
                 poller.Dispose();
@@ -233,6 +236,26 @@ public class SignalMonitorManager
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// A chart's live new-bars path: the monitor armed on this chart gets its indicator's latest
+    /// value, bar time, bar number and price from the chart's bars, computed by a SignalDataPoller
+    /// that is never started, as for chartless alerts.
+    /// </summary>
+    public Task OnChartBarsAsync(string chartId, List<MarketData> bars)
+    {
+        if (!_monitors.TryGetValue(chartId, out var monitor))
+            return Task.CompletedTask;
+
+        if (!_pollers.TryGetValue(chartId, out var poller))
+        {
+            var config = monitor.Config;
+            poller = new SignalDataPoller(chartId, config.Symbol, config.DataSource, config.Compression,
+                                          config.IndicatorName, config.AlgoSetupParameters, config.IsOverlay, config.PrimaryPlot, config.SecondaryPlot);
+            _pollers[chartId] = poller;
+        }
+        return poller.OnBarsAsync(bars);
     }
 
     /// <summary>

@@ -135,7 +135,15 @@ namespace BrivaNex.SignalAlerts.Services
         /// </summary>
         private async Task PollForNewBar()
         {
-            var bars = LoadBars(200, forceFresh: true);
+            await OnBarsAsync(LoadBars(200, forceFresh: true));
+        }
+
+        /// <summary>
+        /// Feeds the monitor the latest indicator value once bars end in a bar newer than the last
+        /// one seen. A chart-armed monitor's poller is given the chart's own bars here.
+        /// </summary>
+        public async Task OnBarsAsync(List<MarketData> bars)
+        {
             if (bars == null || bars.Count == 0) return;
 
             var lastBarTime = bars[bars.Count - 1].DateTime;

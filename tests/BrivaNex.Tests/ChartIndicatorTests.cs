@@ -46,6 +46,19 @@ public class ChartIndicatorTests
         ["Bollinger Bands"] = () => new() { ["Middle"] = IndicatorCalculator.CalculateBollingerBands(Col(b => b.Close), 20, 2).Middle },
         ["Trend Step"] = () => IndicatorCalculator.CalculateTrendStep(Quotes, 50),
         ["Coral Trend Indicator"] = () => IndicatorCalculator.CalculateCoralTrendIndicator(Quotes),
+        ["ApirineSlowRSI"] = () => IndicatorCalculator.CalculateApirineSlowRSI(Quotes, "WildersSmoothingMethod", 14, 6),
+        ["SelfAdjustingRSI"] = () => IndicatorCalculator.CalculateSelfAdjustingRSI(Quotes, "SimpleMovingAverage", 14, 21, 2.0),
+        ["SchaffTrendCycle"] = () => IndicatorCalculator.CalculateSchaffTrendCycle(Quotes, 10, 23, 50),
+        ["SMI"] = () => IndicatorCalculator.CalculateSMI(Quotes, 13, 25, 2, 3),
+        ["AdaptiveSchaffTrend"] = () => IndicatorCalculator.CalculateAdaptiveSchaffTrend(Quotes, 0.5, 3, 25, 75),
+        ["Trend Intensity Index"] = () => IndicatorCalculator.CalculateTrendIntensityIndex(Quotes, "SimpleMovingAverage", 30, 60),
+        ["Wave Trend Oscillator"] = () => IndicatorCalculator.CalculateWaveTrendOscillator(Quotes, "FullTypicalPrice", "ExponentialMovingAverage", 10, 21, 8),
+        // One band a bar: the upper one while the trend is down, the lower one while it is up.
+        ["SuperTrend"] = () =>
+        {
+            var bands = IndicatorCalculator.CalculateSuperTrend(Quotes, 10, 3.0);
+            return new() { ["SuperTrend"] = bands["UpperBand"].Zip(bands["LowerBand"], (up, down) => double.IsNaN(up) ? down : up).ToList() };
+        },
     };
 
     [Theory]
@@ -67,6 +80,14 @@ public class ChartIndicatorTests
     [InlineData("Bollinger Bands", 19)]
     [InlineData("Trend Step", 49)]
     [InlineData("Coral Trend Indicator", 0)]
+    [InlineData("ApirineSlowRSI", 18)]
+    [InlineData("SelfAdjustingRSI", 34)]
+    [InlineData("SchaffTrendCycle", 60)]
+    [InlineData("SMI", 12)]
+    [InlineData("AdaptiveSchaffTrend", 0)]
+    [InlineData("Trend Intensity Index", 88)]
+    [InlineData("Wave Trend Oscillator", 38)]
+    [InlineData("SuperTrend", 10)]
     public void Built_in_indicator_gives_a_point_per_bar_after_its_warm_up(string name, int warmUp)
     {
         var result = Calc[name]();

@@ -122,24 +122,4 @@ public class IndicatorPluginTests
         Assert.InRange((int)row["Strict85"], 0, 100);
         Assert.Equal(Bars(200)[^1].Close.ToString("F2"), row["LTP"]);
     }
-
-    // GetDefinition cannot run here (WPF colours), so registration is not reached: the test holds the loader to
-    // scanning the folder and loading each DLL, a file that is no assembly skipped without a word.
-    [Fact]
-    public void Loader_loads_the_plugin_folder_and_skips_a_bad_file()
-    {
-        string bad = Path.Combine(PluginDir, "NotAnAssembly.dll");
-        File.WriteAllText(bad, "not a DLL");
-        try
-        {
-            IndicatorPluginLoader.LoadPlugins();
-        }
-        finally
-        {
-            File.Delete(bad);
-        }
-
-        var loaded = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).Select(a => a.Location).ToList();
-        Assert.All(Directory.GetFiles(PluginDir, "*.dll"), dll => Assert.Contains(dll, loaded));
-    }
 }

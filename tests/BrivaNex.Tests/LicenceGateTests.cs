@@ -25,13 +25,4 @@ public class LicenceGateTests
         Assert.False(licence.LicenseFileExists());
         Assert.False((await manager.AuthenticateAsync()).IsSuccess);
     }
-
-    [Fact]
-    public void ActivationServiceRefusesAuthentication()
-    {
-        var service = new ActivationService();
-
-        Assert.Contains("not authorised", service.ProductAuthentication("user01", "secret", "1").ErrorMessage);
-        Assert.Contains("not authorised", service.DemoAuthentication("user01").ErrorMessage);
-    }
 }

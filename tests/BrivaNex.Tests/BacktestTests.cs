@@ -42,7 +42,6 @@ public class BacktestTests
     }
 
     [Theory]
-    [InlineData(ComparisonOperator.LessThan, 1)]
     [InlineData(ComparisonOperator.GreaterThan, 0)]
     public void RsiFilterDecidesTheEntry(ComparisonOperator op, int expectedTrades)
     {

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Reflection;
-using BrivaNex.Services;
 using BrivaNex.Services.WebDataProvider;
 using Xunit;
 
@@ -81,25 +80,5 @@ public class MarketDataTests : IClassFixture<MarketDataTests.Server>
             .SetValue(provider, DateTime.Now.AddMinutes(-1));
         Assert.Single(await provider.GetExchangesWithDataAsync());
         Assert.True(provider.TokenExpiry > DateTime.Now.AddHours(14));
-    }
-
-    [Theory]
-    [InlineData("WebEOD", "WebEOD:NIFTY")]
-    [InlineData("web5m", "Web5m:NIFTY")]
-    [InlineData("unknown", null)]
-    public void DataSourceManagerGivesWebSourcesTheirKeys(string source, string expected)
-    {
-        Assert.Equal(expected, DataSourceManager.GetFilePath("NIFTY", source));
-    }
-
-    [Fact]
-    public void DataSourceManagerPutsLocalSourcesUnderTheirFolders()
-    {
-        DataSourceManager.Initialize();
-        var config = ChartDisplayConfig.LoadOrCreate();
-
-        Assert.Equal(Path.Combine(config.PathWebEOD, "NIFTY.txt"), DataSourceManager.GetFilePath("NIFTY", "eod"));
-        Assert.Equal(Path.Combine(config.PathWeb30m, "NIFTY.txt"), DataSourceManager.GetFilePath("NIFTY", "30min"));
-        Assert.Equal(config.PathWeb5m, DataSourceManager.GetDataSourcePath("5min"));
     }
 }

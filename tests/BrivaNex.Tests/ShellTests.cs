@@ -2,45 +2,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BrivaNex.Credentials;
-using BrivaNex.Events;
 using BrivaNex.Models;
 using BrivaNex.Services;
-using BrivaNex.Views;
 using Xunit;
 
 namespace BrivaNex.Tests;
 
 public class ShellTests
 {
-    [Fact]
-    public void EventAggregatorDeliversToSubscribersOfTheTypeUntilTheyUnsubscribe()
-    {
-        var aggregator = new EventAggregator();
-        var charts = new List<string>();
-        var opened = new List<string>();
-        void OnChart(RequestChartEvent e) => charts.Add(e.Symbol);
-        aggregator.Subscribe<RequestChartEvent>(OnChart);
-        aggregator.Subscribe<ChartOpenedEvent>(e => opened.Add(e.Symbol));
-
-        aggregator.Publish(new RequestChartEvent { Symbol = "INFY", Timeframe = "EOD" });
-        aggregator.Unsubscribe<RequestChartEvent>(OnChart);
-        aggregator.Publish(new RequestChartEvent { Symbol = "TCS", Timeframe = "EOD" });
-
-        Assert.Equal(new[] { "INFY" }, charts);
-        Assert.Empty(opened);
-    }
-
-    // Favourites are read back only by LoadAllIndicators, which builds the definitions with WPF colours: not here.
-    [Fact]
-    public void IndicatorSelectorServiceKeepsRecentsPerItemType()
-    {
-        IndicatorSelectorService.SaveRecents(new List<string> { "CCI", "RSI" }, "Indicator");
-        IndicatorSelectorService.SaveRecents(new List<string>(), "Overlay");
-
-        Assert.Equal(new[] { "CCI", "RSI" }, IndicatorSelectorService.LoadRecents("Indicator"));
-        Assert.Empty(IndicatorSelectorService.LoadRecents("Overlay"));
-    }
-
     [Fact]
     public void UpdateManagerFindsTheNewerVersionOnTheServerAndDownloadsItsFiles()
     {

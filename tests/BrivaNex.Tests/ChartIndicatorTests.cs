@@ -88,7 +88,7 @@ public class ChartIndicatorTests
     [InlineData("Trend Intensity Index", 88)]
     [InlineData("Wave Trend Oscillator", 38)]
     [InlineData("SuperTrend", 10)]
-    public void Built_in_indicator_gives_a_point_per_bar_after_its_warm_up(string name, int warmUp)
+    public void BuiltInIndicatorGivesAPointPerBarAfterItsWarmUp(string name, int warmUp)
     {
         var result = Calc[name]();
 
@@ -101,7 +101,7 @@ public class ChartIndicatorTests
     }
 
     [Fact]
-    public void Indicator_results_become_chart_data_series_with_the_same_values_at_the_same_times()
+    public void IndicatorResultsBecomeChartDataSeriesWithTheSameValuesAtTheSameTimes()
     {
         var results = IndicatorCalculator.CalculateRSI(Col(b => b.Close), 14, 70, 30, 50);
         var times = Bars.Select(b => b.DateTime).ToList();
@@ -128,7 +128,7 @@ public class ChartIndicatorTests
     [InlineData(30, 8)]
     [InlineData(-1, 4)]
     [InlineData(-2, 2)]
-    public void Compressing_5_minute_bars_keeps_open_high_low_close_and_volume(int interval, int expectedBars)
+    public void CompressingFiveMinuteBarsKeepsOpenHighLowCloseAndVolume(int interval, int expectedBars)
     {
         // As ChartWindow.CompressMarketData calls the compressor: -1 daily, -2 weekly, else minutes.
         var compressor = new DataCompressor();
@@ -160,7 +160,7 @@ public class ChartIndicatorTests
     }
 
     [Fact]
-    public void Ichimoku_shifts_the_spans_forward_and_the_close_back_and_projects_26_bars()
+    public void IchimokuShiftsTheSpansForwardAndTheCloseBackAndProjects26Bars()
     {
         var bars = Bars.Take(60).ToList();
         var (rows, cloud) = IndicatorManager.RequestIchimoku(bars.Select(b => b.DateTime).ToList(),
@@ -177,7 +177,7 @@ public class ChartIndicatorTests
     }
 
     [Fact]
-    public void Trade_signal_overlay_marks_entries_and_exits_at_the_trades_bars()
+    public void TradeSignalOverlayMarksEntriesAndExitsAtTheTradesBars()
     {
         var highs = Col(b => b.High).Take(10).ToList();
         var lows = Col(b => b.Low).Take(10).ToList();

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using BrivaNex.Models;
 using BrivaNex.Services;
 using Xunit;

@@ -81,7 +81,7 @@ public class IndicatorPluginTests
     [InlineData("BrivaNex.Indicator.RSReturn.RSReturnIndicator", "Close", "NIFTY|WebEOD|0|20|60|120", "Short,Medium,Long,ZeroLine")]
     [InlineData("BrivaNex.Indicator.StdDevVolatility.StdDevVolatilityIndicator", "Close", "20", "StdDev")]
     [InlineData("BrivaNex.Indicator.VerticalHorizontalFilter.VerticalHorizontalFilterIndicator", "Close", "18|6|0.12|0.88|60|0", "VHF,UpperBand,LowerBand")]
-    public void Each_plugin_calculates_the_plots_its_definition_names(string type, string calcOptions, string parameters, string plots)
+    public void EachPluginCalculatesThePlotsItsDefinitionNames(string type, string calcOptions, string parameters, string plots)
     {
         var result = Calculate(type, calcOptions, parameters, Bars(300));
 
@@ -95,7 +95,7 @@ public class IndicatorPluginTests
     }
 
     [Fact]
-    public void Plugin_values_match_their_formulas()
+    public void PluginValuesMatchTheirFormulas()
     {
         var closes = new[] { 100.0, 110, 100, 110, 100 }.Select(c => new MarketData { Close = c }).ToList();
         // Historical volatility of returns alternating +-ln(1.1) over 2 bars, annual factor 1: the
@@ -112,7 +112,7 @@ public class IndicatorPluginTests
     }
 
     [Fact]
-    public void Bullish_HS_scan_loads_the_plugin_by_name_and_scans_the_bars()
+    public void BullishHSScanLoadsThePluginByNameAndScansTheBars()
     {
         _ = PluginDir;
         var table = new MLBullishHSScan().Run(Bars(200), "TEST", "list");

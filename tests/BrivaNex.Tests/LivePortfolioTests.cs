@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using BrivaNex.Backtest;
 using BrivaNex.StrategyManagement.Models;
 using BrivaNex.StrategyManagement.Services;

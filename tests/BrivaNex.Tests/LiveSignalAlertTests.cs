@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using System.Linq;
 using BrivaNex.AlgoSetup.Models;
 using BrivaNex.BrokerLink.Models;
 using BrivaNex.SignalAlerts.Services;

@@ -52,7 +52,7 @@ public class ScanTests
     [InlineData("Opening Range Breakout", "Breakout", "UP", null)]
     [InlineData("ID-MagicLevels", "DayType", "GAP UP", "INSIDE")]
     [InlineData("Regime Walker", "Bias", "BULLISH", "BEARISH")]
-    public void Scan_flags_the_symbol_whose_bars_meet_its_condition(string scanName, string column, string hit, string miss)
+    public void ScanFlagsTheSymbolWhoseBarsMeetItsCondition(string scanName, string column, string hit, string miss)
     {
         var table = Execute(scanName, new() { ["HIT"] = Bars[scanName](true), ["MISS"] = Bars[scanName](false) });
         Assert.Equal(hit, Cell(table, "HIT", column));
@@ -60,7 +60,7 @@ public class ScanTests
     }
 
     [Fact]
-    public void Magic_levels_stats_are_generated_per_day_stored_and_shown_by_the_viewer()
+    public void MagicLevelsStatsAreGeneratedPerDayStoredAndShownByTheViewer()
     {
         var day = new DateTime(2024, 3, 4);
         // Six sessions: two have four sessions before them. On the last one BRKHIT breaks above 110
@@ -82,7 +82,7 @@ public class ScanTests
     }
 
     [Fact]
-    public void Clustered_oversold_scan_clusters_the_watchlist_then_flags_the_oversold_symbol()
+    public void ClusteredOversoldScanClustersTheWatchlistThenFlagsTheOversoldSymbol()
     {
         // HIT climbs for 200 bars then drops hard; MISS is its mirror (overbought at the end).
         var data = new Dictionary<string, List<MarketData>>

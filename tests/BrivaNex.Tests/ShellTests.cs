@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using BrivaNex.Credentials;
 using BrivaNex.Models;
 using BrivaNex.Services;

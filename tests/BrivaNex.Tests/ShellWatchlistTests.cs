@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 using BrivaNex.RotationEngine.Helpers;
 using BrivaNex.Services;
 using Xunit;

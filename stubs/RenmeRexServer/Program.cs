@@ -128,17 +128,17 @@ class BarStore
         long.Parse(f[5], CultureInfo.InvariantCulture))).ToList();
 
     /// <summary>
-    /// The file a frame is built from and the grouping that builds it: minutes ("5", "15", "2H") from the
+    /// The file a frame is built from and the grouping that builds it: minutes ("5", "15", "60") from the
     /// 5-minute file, or the 30-minute file when they are a multiple of 30; "EOD"/"D"/"1D" the daily file;
-    /// "W"/"1W" and "M"/"1M" weeks and months of it. An unknown frame gives (null, null).
+    /// "1W" and "1M" weeks and months of it. An unknown frame gives (null, null).
     /// </summary>
     private static (string baseFrame, Func<Bar, DateTime> slot) Frame(string frame)
     {
         string f = (frame ?? "").Trim().ToUpperInvariant();
         if (f is "EOD" or "D" or "1D") return ("EOD", b => b.Time.Date);
-        if (f is "W" or "1W") return ("EOD", b => b.Time.Date.AddDays(-(((int)b.Time.DayOfWeek + 6) % 7)));
-        if (f is "M" or "1M") return ("EOD", b => new DateTime(b.Time.Year, b.Time.Month, 1));
-        int minutes = f.EndsWith("H") && int.TryParse(f[..^1], out int h) ? h * 60 : int.TryParse(f, out int m) ? m : 0;
+        if (f is "1W") return ("EOD", b => b.Time.Date.AddDays(-(((int)b.Time.DayOfWeek + 6) % 7)));
+        if (f is "1M") return ("EOD", b => new DateTime(b.Time.Year, b.Time.Month, 1));
+        int minutes = int.TryParse(f, out int m) ? m : 0;
         if (minutes <= 0 || minutes % 5 != 0) return (null, null);
         var open = new TimeSpan(9, 15, 0);
         return (minutes % 30 == 0 ? "30" : "5",

@@ -319,7 +319,7 @@ namespace Skender.Stock.Indicators
             }).ToList();
         }
 
-        /// <summary>Ehlers' Hilbert transform instantaneous trendline and its dominant cycle period.</summary>
+        /// <summary>Ehlers' Hilbert transform dominant cycle period of each bar.</summary>
         public static IEnumerable<HtlResult> GetHtTrendline<TQuote>(this IEnumerable<TQuote> quotes) where TQuote : IQuote
         {
             var q = quotes.ToList();
@@ -327,11 +327,10 @@ namespace Skender.Stock.Indicators
             var results = q.Select(x => new HtlResult { Date = x.Date }).ToList();
             double[] pr = q.Select(x => (double)(x.High + x.Low) / 2).ToArray();
             double[] sp = new double[len], dt = new double[len], pd = new double[len], q1 = new double[len], i1 = new double[len];
-            double[] i2 = new double[len], q2 = new double[len], re = new double[len], im = new double[len], sd = new double[len], it = new double[len];
+            double[] i2 = new double[len], q2 = new double[len], re = new double[len], im = new double[len], sd = new double[len];
             double Ht(double[] a, int i, double adj) => (0.0962 * a[i] + 0.5769 * a[i - 2] - 0.5769 * a[i - 4] - 0.0962 * a[i - 6]) * adj;
             for (int i = 0; i < len; i++)
             {
-                it[i] = pr[i];
                 if (i <= 5) continue;
                 double adj = 0.075 * pd[i - 1] + 0.54;
                 sp[i] = (4 * pr[i] + 3 * pr[i - 1] + 2 * pr[i - 2] + pr[i - 3]) / 10;
@@ -349,12 +348,7 @@ namespace Skender.Stock.Indicators
                 p = Math.Min(Math.Max(p, 6), 50);
                 pd[i] = 0.2 * p + 0.8 * pd[i - 1];
                 sd[i] = 0.33 * pd[i] + 0.67 * sd[i - 1];
-                int dc = (int)(sd[i] + 0.5);
-                double sum = 0;
-                for (int d = i - dc + 1; d <= i; d++) sum += pr[Math.Max(d, 0)];
-                it[i] = dc > 0 ? sum / dc : pr[i];
-                results[i].DcPeriods = dc;
-                if (i >= 11) results[i].Trendline = (4 * it[i] + 3 * it[i - 1] + 2 * it[i - 2] + it[i - 3]) / 10;
+                results[i].DcPeriods = (int)(sd[i] + 0.5);
             }
             return results;
         }

@@ -73,6 +73,5 @@ namespace Skender.Stock.Indicators
     public class HtlResult : ResultBase
     {
         public int? DcPeriods { get; set; }
-        public double? Trendline { get; set; }
     }
 }

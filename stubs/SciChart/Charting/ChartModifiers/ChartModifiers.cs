@@ -10,11 +10,11 @@ using SciChart.Core.Utility.Mouse;
 
 namespace SciChart.Charting.ChartModifiers
 {
-    public enum SourceMode { AllSeries, AllVisibleSeries }
+    public enum SourceMode { AllVisibleSeries }
 
     public enum ShowTooltipOptions { Always, MouseHover, MouseOver }
 
-    public enum ExecuteOn { MouseLeftButton, MouseDoubleClick }
+    public enum ExecuteOn { MouseDoubleClick }
 
     public interface IChartModifier
     {

@@ -21,12 +21,8 @@ namespace SciChart.Charting.Model.DataSeries
         IList YValues { get; }
     }
 
-    public interface IDataSeries<TX, TY> : IDataSeries
-    {
-    }
-
     /// <summary>Points in X order of appending; each column is one list.</summary>
-    public abstract class DataSeries<TX, TY> : IDataSeries<TX, TY>
+    public abstract class DataSeries<TX, TY> : IDataSeries
         where TX : IComparable where TY : IComparable
     {
         protected readonly List<TX> xs = new List<TX>();

@@ -10,7 +10,7 @@ namespace SciChart.Charting.Visuals.Annotations
 {
     public enum AnnotationCanvas { AboveChart, BelowChart }
 
-    public enum AnnotationCoordinateMode { Absolute, Relative, RelativeX }
+    public enum AnnotationCoordinateMode { Relative, RelativeX }
 
     public enum HorizontalAnchorPoint { Left }
 

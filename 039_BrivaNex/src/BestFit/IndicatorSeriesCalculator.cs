@@ -17,8 +17,18 @@ internal static class IndicatorSeriesCalculator
     /// </summary>
     private static List<Quote> ToQuotes(List<MarketData> bars)
     {
-        // A NaN or infinite price throws on the conversion to decimal.
-        return bars.ToQuote();
+        // Prices and volume are cast to decimal for Skender; a double that is NaN or infinite
+        // throws on this conversion.
+        return bars.Select(b => new Quote
+        {
+            Date = b.DateTime,
+            Open = (decimal)b.Open,
+            High = (decimal)b.High,
+            Low = (decimal)b.Low,
+            Close = (decimal)b.Close,
+            Volume = (decimal)b.Volume
+        })
+        .ToList();
     }
 
     /// <summary>
@@ -47,7 +57,7 @@ internal static class IndicatorSeriesCalculator
 
                     // Skender’s GetRsi returns an IEnumerable<RsiResult> 
                     // where each RsiResult has Rsi : double?
-                    var rsiResults = Skender.Stock.Indicators.Indicator.GetRsi(quotes, period);
+                    var rsiResults = Indicator.GetRsi(quotes, period);
 
                     // Map each RsiResult to its .Rsi (double?), or NaN if null
                     var rsiList = rsiResults
@@ -69,7 +79,7 @@ internal static class IndicatorSeriesCalculator
 
                     // Skender’s GetCmo returns IEnumerable<CmoResult>
                     // where each CmoResult has Cmo : double?
-                    var cmoResults = Skender.Stock.Indicators.Indicator.GetCmo(quotes, period);
+                    var cmoResults = Indicator.GetCmo(quotes, period);
 
                     // Map each CmoResult to its .Cmo (double?), or NaN if null
                     var cmoList = cmoResults

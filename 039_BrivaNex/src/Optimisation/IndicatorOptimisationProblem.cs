@@ -52,10 +52,7 @@ public sealed class IndicatorOptimisationProblem : IOptimisationProblem
         if (trades.Count == 0)
             return new ParameterOptimizer.Result(new(parameters), 0, trades);
 
-        // Trades with a null ProfitLoss count as zero.
-        var pnl  = trades.Sum(t => t.ProfitLoss ?? 0);
         var sqn  = Metric.Sqn(trades);
-        var wins = trades.Count;
 
         return new ParameterOptimizer.Result(new(parameters), sqn, trades);
     }

@@ -46,6 +46,19 @@ public class ChartIndicatorTests
         ["Bollinger Bands"] = () => new() { ["Middle"] = IndicatorCalculator.CalculateBollingerBands(Col(b => b.Close), 20, 2).Middle },
         ["Trend Step"] = () => IndicatorCalculator.CalculateTrendStep(Quotes, 50),
         ["Coral Trend Indicator"] = () => IndicatorCalculator.CalculateCoralTrendIndicator(Quotes),
+        ["ApirineSlowRSI"] = () => IndicatorCalculator.CalculateApirineSlowRSI(Quotes, "WildersSmoothingMethod", 14, 6),
+        ["SelfAdjustingRSI"] = () => IndicatorCalculator.CalculateSelfAdjustingRSI(Quotes, "SimpleMovingAverage", 14, 21, 2.0),
+        ["SchaffTrendCycle"] = () => IndicatorCalculator.CalculateSchaffTrendCycle(Quotes, 10, 23, 50),
+        ["SMI"] = () => IndicatorCalculator.CalculateSMI(Quotes, 13, 25, 2, 3),
+        ["AdaptiveSchaffTrend"] = () => IndicatorCalculator.CalculateAdaptiveSchaffTrend(Quotes, 0.5, 3, 25, 75),
+        ["Trend Intensity Index"] = () => IndicatorCalculator.CalculateTrendIntensityIndex(Quotes, "SimpleMovingAverage", 30, 60),
+        ["Wave Trend Oscillator"] = () => IndicatorCalculator.CalculateWaveTrendOscillator(Quotes, "FullTypicalPrice", "ExponentialMovingAverage", 10, 21, 8),
+        // One band a bar: the upper one while the trend is down, the lower one while it is up.
+        ["SuperTrend"] = () =>
+        {
+            var bands = IndicatorCalculator.CalculateSuperTrend(Quotes, 10, 3.0);
+            return new() { ["SuperTrend"] = bands["UpperBand"].Zip(bands["LowerBand"], (up, down) => double.IsNaN(up) ? down : up).ToList() };
+        },
     };
 
     [Theory]
@@ -67,7 +80,15 @@ public class ChartIndicatorTests
     [InlineData("Bollinger Bands", 19)]
     [InlineData("Trend Step", 49)]
     [InlineData("Coral Trend Indicator", 0)]
-    public void Built_in_indicator_gives_a_point_per_bar_after_its_warm_up(string name, int warmUp)
+    [InlineData("ApirineSlowRSI", 18)]
+    [InlineData("SelfAdjustingRSI", 34)]
+    [InlineData("SchaffTrendCycle", 60)]
+    [InlineData("SMI", 12)]
+    [InlineData("AdaptiveSchaffTrend", 0)]
+    [InlineData("Trend Intensity Index", 88)]
+    [InlineData("Wave Trend Oscillator", 38)]
+    [InlineData("SuperTrend", 10)]
+    public void BuiltInIndicatorGivesAPointPerBarAfterItsWarmUp(string name, int warmUp)
     {
         var result = Calc[name]();
 
@@ -80,7 +101,7 @@ public class ChartIndicatorTests
     }
 
     [Fact]
-    public void Indicator_results_become_chart_data_series_with_the_same_values_at_the_same_times()
+    public void IndicatorResultsBecomeChartDataSeriesWithTheSameValuesAtTheSameTimes()
     {
         var results = IndicatorCalculator.CalculateRSI(Col(b => b.Close), 14, 70, 30, 50);
         var times = Bars.Select(b => b.DateTime).ToList();
@@ -107,7 +128,7 @@ public class ChartIndicatorTests
     [InlineData(30, 8)]
     [InlineData(-1, 4)]
     [InlineData(-2, 2)]
-    public void Compressing_5_minute_bars_keeps_open_high_low_close_and_volume(int interval, int expectedBars)
+    public void CompressingFiveMinuteBarsKeepsOpenHighLowCloseAndVolume(int interval, int expectedBars)
     {
         // As ChartWindow.CompressMarketData calls the compressor: -1 daily, -2 weekly, else minutes.
         var compressor = new DataCompressor();
@@ -139,7 +160,7 @@ public class ChartIndicatorTests
     }
 
     [Fact]
-    public void Ichimoku_shifts_the_spans_forward_and_the_close_back_and_projects_26_bars()
+    public void IchimokuShiftsTheSpansForwardAndTheCloseBackAndProjects26Bars()
     {
         var bars = Bars.Take(60).ToList();
         var (rows, cloud) = IndicatorManager.RequestIchimoku(bars.Select(b => b.DateTime).ToList(),
@@ -156,7 +177,7 @@ public class ChartIndicatorTests
     }
 
     [Fact]
-    public void Trade_signal_overlay_marks_entries_and_exits_at_the_trades_bars()
+    public void TradeSignalOverlayMarksEntriesAndExitsAtTheTradesBars()
     {
         var highs = Col(b => b.High).Take(10).ToList();
         var lows = Col(b => b.Low).Take(10).ToList();

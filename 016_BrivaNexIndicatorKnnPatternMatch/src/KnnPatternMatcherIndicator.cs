@@ -215,15 +215,16 @@ namespace BrivaNex.Indicator.KnnPatternMatcher
                 }
 
                 // Find K nearest neighbors
-                // P8: Pass currentBarIndex so neighbors must be strictly in the past
+                // P8: Pass the first bar whose outcome is not yet known at bar i, so neighbors'
+                // lookahead windows end no later than bar i
                 var neighbors = FindKNearestNeighbors(
                     currentFeatures,
                     historicalFeatures,
                     historicalOutcomes,
                     historicalBarIndices,
                     kValue,
-                    historyDepth > 0 ? historyDepth : int.MaxValue,
-                    currentBarIndex: i);
+                    historyDepth > 0 ? historyDepth - (lookahead - 1) : int.MaxValue,
+                    currentBarIndex: i - lookahead + 1);
 
                 // This only happens when no earlier pattern end lies within historyDepth, for
                 // example at the earliest valid bar.

@@ -161,7 +161,7 @@ namespace BrivaNex.Indicator.RSReturn
                 if (indexData == null || indexData.Count == 0)
                     return NaNResult(n);
 
-                if (compression > 0)
+                if (compression != 0)
                 {
                     var compressor   = new DataCompressor();
                     // The compression range is taken from the loaded index data itself, at

@@ -160,6 +160,11 @@ namespace BrivaNex.Strategy.EvleTo
                     packet.LongEntry = true;
                     packet.LongEntryReason = $"Close ({close:F2}) below lower band ({lowerBand:F2})";
                 }
+                else if (close > upperBand && _lsb != 1) // Short entry when price touches upper band
+                {
+                    packet.ShortEntry = true;
+                    packet.ShortEntryReason = $"Close ({close:F2}) above upper band ({upperBand:F2})";
+                }
             }
         }
 
@@ -194,6 +199,11 @@ namespace BrivaNex.Strategy.EvleTo
                 {
                     packet.LongEntry = true;
                     packet.LongEntryReason = $"PercentC ({percentC:F1}) below buy level ({_buyLevel:F1})";
+                }
+                else if (percentC > _sellLevel && _lsb != 1) // Short when PercentC above sell level
+                {
+                    packet.ShortEntry = true;
+                    packet.ShortEntryReason = $"PercentC ({percentC:F1}) above sell level ({_sellLevel:F1})";
                 }
             }
         }

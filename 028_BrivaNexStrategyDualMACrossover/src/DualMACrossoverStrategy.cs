@@ -400,11 +400,11 @@ namespace BrivaNex.Strategy.DualMACrossover
 
             return new Dictionary<string, double?>
             {
-                { $"{GetMATypeName(_avg1Type)}({_avg1Period})", avg1 },
-                { $"{GetMATypeName(_avg2Type)}({_avg2Period})", avg2 },
-                { $"{GetMATypeName(_avg1Type)}({_avg1Period})[1]", prevAvg1 },
-                { $"{GetMATypeName(_avg2Type)}({_avg2Period})[1]", prevAvg2 },
-                { "Avg1_minus_Avg2", avg1 - avg2 }
+                [$"{GetMATypeName(_avg1Type)}({_avg1Period})"] = avg1,
+                [$"{GetMATypeName(_avg2Type)}({_avg2Period})"] = avg2,
+                [$"{GetMATypeName(_avg1Type)}({_avg1Period})[1]"] = prevAvg1,
+                [$"{GetMATypeName(_avg2Type)}({_avg2Period})[1]"] = prevAvg2,
+                ["Avg1_minus_Avg2"] = avg1 - avg2
             };
         }
 

@@ -201,6 +201,18 @@ namespace BrivaNex.Strategies.NiftyTrendShort
             return bar.DateTime.TimeOfDay;
         }
 
+        private static void AppendDebugLog(string text)
+        {
+            try
+            {
+                System.IO.File.AppendAllText(@"C:\temp\nifty_debug.log", text);
+            }
+            catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
+            {
+                // Debug logging is best-effort and does not interrupt the backtest.
+            }
+        }
+
         private bool IsNewDay(MarketData currentBar, MarketData previousBar)
         {
             if (previousBar == null) return true;
@@ -302,6 +314,14 @@ namespace BrivaNex.Strategies.NiftyTrendShort
 
                 // Calculate daily ATR
                 _dailyATR = CalculateATR(history, currentIndex, _atrLength);
+
+                // A short still open from the prior day (session ended before the configured end
+                // time) is closed on the first bar of the new day.
+                if (openTrade != null && openTrade.PositionType == PositionType.Short)
+                {
+                    signals.ShortExit = true;
+                    signals.ShortExitReason = "EOD exit";
+                }
             }
 
             // Track day's low for pullback detection
@@ -388,7 +408,7 @@ namespace BrivaNex.Strategies.NiftyTrendShort
                 // Debug logging
                 if (_currentDate.Day == 28 && _currentDate.Month == 8 && _currentDate.Year == 2025)
                 {
-                    System.IO.File.AppendAllText(@"C:\temp\nifty_debug.log",
+                    AppendDebugLog(
                         $"[ENTRY EXECUTED] {currentBar.DateTime:dd-MM-yyyy HH:mm}, ActualEntry={_actualEntryPrice:F2}, Stop={_stopLoss:F2}, ATR={_dailyATR:F2}\r\n");
                 }
             }
@@ -442,7 +462,7 @@ namespace BrivaNex.Strategies.NiftyTrendShort
                 // Debug logging
                 if (_currentDate.Day == 28 && _currentDate.Month == 8 && _currentDate.Year == 2025)
                 {
-                    System.IO.File.AppendAllText(@"C:\temp\nifty_debug.log",
+                    AppendDebugLog(
                         $"[ENTRY SIGNAL] {currentBar.DateTime:dd-MM-yyyy HH:mm}, OR_Low={_orLow:F2}, Low={currentBar.Low:F2}\r\n");
                 }
             }
@@ -525,7 +545,7 @@ namespace BrivaNex.Strategies.NiftyTrendShort
                         // Debug logging
                         if (_currentDate.Day == 28 && _currentDate.Month == 8 && _currentDate.Year == 2025)
                         {
-                            System.IO.File.AppendAllText(@"C:\temp\nifty_debug.log",
+                            AppendDebugLog(
                                 $"[STOP SIGNAL] {currentBar.DateTime:dd-MM-yyyy HH:mm}, High={currentBar.High:F2}, Stop={_stopLoss:F2}\r\n");
                         }
                         return signals;
@@ -543,7 +563,7 @@ namespace BrivaNex.Strategies.NiftyTrendShort
                     // Debug logging
                     if (_currentDate.Day == 28 && _currentDate.Month == 8 && _currentDate.Year == 2025)
                     {
-                        System.IO.File.AppendAllText(@"C:\temp\nifty_debug.log",
+                        AppendDebugLog(
                             $"[EOD SIGNAL] {currentBar.DateTime:dd-MM-yyyy HH:mm}, Close={currentBar.Close:F2}\r\n");
                     }
                     return signals;

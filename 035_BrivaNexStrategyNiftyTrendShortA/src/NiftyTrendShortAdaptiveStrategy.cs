@@ -485,6 +485,12 @@ namespace BrivaNex.Strategy.NiftyTrendShortAdaptive
                 _orComplete = false;
                 _isSignalDay = false;
 
+                if (openTrade != null && openTrade.PositionType == PositionType.Short)
+                {
+                    signals.ShortExit = true;
+                    signals.ShortExitReason = "EOD exit";
+                }
+
                 _entrySignaled = false;
                 _entryExecuted = false;
                 _entryExecutionBar = DateTime.MinValue;

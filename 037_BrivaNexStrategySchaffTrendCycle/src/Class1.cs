@@ -446,7 +446,7 @@ namespace BrivaNex.Strategy.SchaffTrendCycle
 
                 // Uses whole periods only so partial cycles do not bias the amplitude; the sum
                 // also stops at the last lag computed.
-                int loops = (int)Math.Floor((double)windowSize / period);
+                int loops = (int)Math.Floor((double)autoCor.Count / period);
 
                 for (int i = 0; i < loops * period; i++)
                 {

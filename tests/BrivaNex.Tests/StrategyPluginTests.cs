@@ -76,7 +76,7 @@ public class StrategyPluginTests
     [InlineData("jc_velocity", "stepDown", PositionType.Short, 61, 85)]                           // velocity below zero at the step, back to zero when the step leaves the 25-bar window
     [InlineData("k_reversal_indicator_plugin", "dipRebound", PositionType.Long, 149, -1)]         // close under the lower band as MACD crosses up
     [InlineData("parabolic_sar_plugin", "vBottom", PositionType.Long, 84, -1)]                    // SAR flips below the low after the bottom
-    [InlineData("schaff_trend_cycle_plugin", "riseThenDrop", PositionType.Long, 27, 30)]
+    [InlineData("schaff_trend_cycle_plugin", "riseThenDrop", PositionType.Long, 19, 24)]
     [InlineData("nifty_trend_long", "orBreaks", PositionType.Long, 81, 150)]                      // Monday score 75, 09:40 breaks the OR high; EOD exit at 15:25
     [InlineData("nifty_trend_short", "orBreaks", PositionType.Short, 156, -1)]                    // Tuesday score 75, 09:40 breaks the OR low
     [InlineData("nifty_trend_short_ml", "orBreaks", PositionType.Short, 156, -1)]

@@ -482,8 +482,8 @@ namespace BrivaNex.Strategy.SchaffTrendCycle
         }
 
         /// <summary>
-        /// Accepts 6, 7 or 8 digit integers. Seven digits are read as a three-digit year: 1140901
-        /// gives year 114, not 2014. Any other length or invalid date falls back to 1 January 2000.
+        /// Accepts 6, 7 or 8 digit integers. Seven digits are read as a three-digit year offset
+        /// from 1900: 1140901 gives year 2014. Any other length or invalid date falls back to 1 January 2000.
         /// </summary>
         private DateTime ParseMultiChartsDate(int mcDate)
         {
@@ -501,7 +501,7 @@ namespace BrivaNex.Strategy.SchaffTrendCycle
                 }
                 else if (dateStr.Length == 7)
                 {
-                    int year = int.Parse(dateStr.Substring(0, 3));
+                    int year = 1900 + int.Parse(dateStr.Substring(0, 3));
                     int month = int.Parse(dateStr.Substring(3, 2));
                     int day = int.Parse(dateStr.Substring(5, 2));
                     return new DateTime(year, month, day);

@@ -1611,7 +1611,7 @@ namespace BrivaNex.AlgoSetup
 
             // Splits on ", " exactly, matching the joining format. A segment with no name before
             // '=' is shown as it is.
-            var segments = parametersString.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries);
+            var segments = (parametersString ?? "").Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries);
             bool first = true;
             foreach (var segment in segments)
             {

@@ -60,10 +60,10 @@ namespace BrivaNex.AlgoSetup.Methods
             // Bounded by bars and the main line, so mid must reach at least as far as both.
             for (int i = 1; i < bars.Count && i < mainLine.Count; i++)
             {
-                // Only the current midpoint is checked, because both main values are compared
-                // against mid[i] rather than mid[i-1].
+                // Both midpoints are checked, because each main value is compared
+                // against the midpoint of its own bar.
                 if (double.IsNaN(mainLine[i-1]) || double.IsNaN(mainLine[i]) ||
-                    double.IsNaN(mid[i]))
+                    double.IsNaN(mid[i-1]) || double.IsNaN(mid[i]))
                     continue;
                 
                 // --- risk exits first ---
@@ -82,22 +82,23 @@ namespace BrivaNex.AlgoSetup.Methods
                 
                 // --- signal + trend-flip ---
                 double midVal = mid[i];
+                double prevMid = mid[i-1];
                 if (_tradeLong)
                 {
                     // For example, main going from 48 to 52 with a midpoint of 50 opens a long. A
                     // value equal to 50 on the previous bar also counts as below.
-                    if (longPos == null && mainLine[i-1] <= midVal && mainLine[i] > midVal)
+                    if (longPos == null && mainLine[i-1] <= prevMid && mainLine[i] > midVal)
                         longPos = OpenTrade(bars[i], PositionType.Long);
-                    else if (longPos != null && mainLine[i-1] >= midVal && mainLine[i] < midVal)
+                    else if (longPos != null && mainLine[i-1] >= prevMid && mainLine[i] < midVal)
                     { CloseTrade(longPos, bars[i], trades); longPos = null; }
                 }
                 if (_tradeShort)
                 {
                     // The same downward cross can close a long and open a short on one bar at the
                     // same close.
-                    if (shortPos == null && mainLine[i-1] >= midVal && mainLine[i] < midVal)
+                    if (shortPos == null && mainLine[i-1] >= prevMid && mainLine[i] < midVal)
                         shortPos = OpenTrade(bars[i], PositionType.Short);
-                    else if (shortPos != null && mainLine[i-1] <= midVal && mainLine[i] > midVal)
+                    else if (shortPos != null && mainLine[i-1] <= prevMid && mainLine[i] > midVal)
                     { CloseTrade(shortPos, bars[i], trades); shortPos = null; }
                 }
             }

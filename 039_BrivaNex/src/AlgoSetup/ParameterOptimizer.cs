@@ -135,6 +135,20 @@ public sealed class ParameterOptimizer          // <- only sole‑responsibility
         return $"{indicatorName}|{string.Join("|", sortedParams)}";
     }
 
+    // Digest of the bars an indicator series was computed from, appended to its cache key.
+    private static string CreateBarsCacheKey(List<MarketData> bars)
+    {
+        var hash = new HashCode();
+        foreach (var bar in bars)
+        {
+            hash.Add(bar.DateTime);
+            hash.Add(bar.Open);
+        }
+        return bars.Count == 0
+            ? "|bars=0"
+            : $"|bars={bars.Count}|{bars[0].DateTime:O}|{bars[^1].DateTime:O}|{hash.ToHashCode()}";
+    }
+
 
     /// <summary>
     /// Represents a result of a parameter-optimization run.
@@ -276,9 +290,9 @@ public sealed class ParameterOptimizer          // <- only sole‑responsibility
                         .ToDictionary(kv => kv.Key, kv => (object)kv.Value);
 
         // Create cache key and get/compute indicator data
-        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams);
-        // The key holds only the indicator name and the filtered parameters, not the bars, so a
-        // hit returns the series first computed for that key whatever bars are passed now. The
+        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams) + CreateBarsCacheKey(bars);
+        // The key holds the indicator name, the filtered parameters and a digest of the bars, so a
+        // hit returns the series computed for matching bars. The
         // returned dictionary is the cached instance itself.
         var allSeries = _indicatorCache.GetOrAdd(cacheKey, key =>
             IndicatorCalculator.EvaluateIndicator(indicatorName, bars, indParams));
@@ -338,7 +352,7 @@ public sealed class ParameterOptimizer          // <- only sole‑responsibility
                         .ToDictionary(kv => kv.Key, kv => kv.Value);
 
         // Create cache key and get/compute indicator data
-        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams);
+        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams) + CreateBarsCacheKey(bars);
         var allSeries = _indicatorCache.GetOrAdd(cacheKey, key =>
             IndicatorCalculator.EvaluateIndicator(indicatorName, bars, indParams));
 
@@ -378,7 +392,7 @@ public sealed class ParameterOptimizer          // <- only sole‑responsibility
             .Where(kv => allowed.Contains(kv.Key))
             .ToDictionary(kv => kv.Key, kv => kv.Value);
 
-        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams);
+        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams) + CreateBarsCacheKey(bars);
         var allSeries = _indicatorCache.GetOrAdd(cacheKey, key =>
             IndicatorCalculator.EvaluateIndicator(indicatorName, bars, indParams));
 

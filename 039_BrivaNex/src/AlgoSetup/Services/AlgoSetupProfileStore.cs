@@ -32,6 +32,24 @@ namespace BrivaNex.AlgoSetup.Services
             }
         }
 
+        private List<AlgoSetupProfile> LoadForWrite()
+        {
+            // A file that cannot be read gives null, so a write never replaces stored profiles it
+            // could not read.
+            if (!File.Exists(FilePath))
+                return new List<AlgoSetupProfile>();
+
+            try
+            {
+                var json = File.ReadAllText(FilePath);
+                return JsonConvert.DeserializeObject<List<AlgoSetupProfile>>(json) ?? new List<AlgoSetupProfile>();
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
         public void Save(List<AlgoSetupProfile> profiles)
         {
             var dir = Path.GetDirectoryName(FilePath);
@@ -48,7 +66,8 @@ namespace BrivaNex.AlgoSetup.Services
         /// </summary>
         public void AddOrUpdate(AlgoSetupProfile profile)
         {
-            var all = Load();
+            var all = LoadForWrite();
+            if (all == null) return;
             var existing = all.FindIndex(p => p.Id == profile.Id);
             if (existing >= 0)
                 all[existing] = profile;
@@ -60,7 +79,8 @@ namespace BrivaNex.AlgoSetup.Services
         public void Delete(Guid id)
         {
             // The file is rewritten even when no profile has this id.
-            var all = Load();
+            var all = LoadForWrite();
+            if (all == null) return;
             all.RemoveAll(p => p.Id == id);
             Save(all);
         }

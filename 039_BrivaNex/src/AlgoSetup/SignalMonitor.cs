@@ -298,7 +298,7 @@ public class SignalMonitor
 
         // Set entry price on transition into a position — never on exits or reentry into same dir.
         if (nextState == PositionState.Long || nextState == PositionState.Short)
-            _entryPrice = currentPrice; // current brick close = best approximation
+            _entryPrice = _currentPrice; // current brick close = best approximation
         else if (nextState == PositionState.Flat)
             _entryPrice = 0; // clear entry price only on Flat (not on Long↔Short reentry)
 

@@ -38,8 +38,8 @@ public static class TradeFilter
             filtered = filtered.Where(t => t.PositionType == PositionType.Short);
 
         // From here each step returns a new list. Session splitting runs before ATR stops, and the
-        // split segments keep the original EntryIndex/ExitIndex, so the ATR scan for every segment
-        // uses the original bar indices. P&L caps run last.
+        // split segments carry their own EntryIndex/ExitIndex, so the ATR scan for every segment
+        // uses that segment's bar indices. P&L caps run last.
         var result = filtered.ToList();
 
         // Intraday-only filter
@@ -125,6 +125,7 @@ public static class TradeFilter
                 exitPrice: endOfDayBar.Close,
                 exitTime: endOfDayBar.DateTime);
             t1.IsTruncatedAtSessionEnd = true;
+            t1.ExitIndex = bars.IndexOf(endOfDayBar);
             result.Add(t1);
 
             // Segments 2..N: one per trading day
@@ -160,6 +161,7 @@ public static class TradeFilter
                             exitPrice: trade.ExitPrice!.Value,
                             exitTime: trade.ExitTime!.Value);
                         t.ChainIndex = chainIndex;
+                        t.EntryIndex = bars.IndexOf(sessionStartBar);
                         // Appends to an existing reason rather than replacing it, so the original
                         // signal text stays visible.
                         t.EntryReason = t.EntryReason == null
@@ -180,6 +182,8 @@ public static class TradeFilter
                             exitPrice: dayEnd.Close,
                             exitTime: dayEnd.DateTime);
                         t.ChainIndex = chainIndex;
+                        t.EntryIndex = bars.IndexOf(sessionStartBar);
+                        t.ExitIndex = bars.IndexOf(dayEnd);
                         t.IsTruncatedAtSessionEnd = true;
                         t.EntryReason = t.EntryReason == null
                             ? "Carry-over"

@@ -253,7 +253,7 @@ namespace BrivaNex.Analysis
             // cap.
             score += profile.NoiseLevel > 0.6 ? 0.2 : profile.NoiseLevel * 0.33; // Max 0.2
             score += profile.RangeExpansion > 0.7 ? 0.2 : profile.RangeExpansion * 0.29; // Max 0.2
-            score += profile.PriceStability < 0.4 ? 0.2 : (1 - profile.PriceStability) * 0.5; // Max 0.3
+            score += profile.PriceStability < 0.4 ? 0.3 : (1 - profile.PriceStability) * 0.5; // Max 0.3
             
             return Math.Min(1.0, score);
         }

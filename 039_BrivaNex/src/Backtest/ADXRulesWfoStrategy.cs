@@ -102,9 +102,12 @@ namespace BrivaNex.Backtest
                     // optimize on in-sample = last inSample bars
                     var optRange = _data.GetRange(i - _inSample + 1, _inSample);
                     var bestRule = OptimizeRule(optRange);
-                    // Keyed by the next bar's date, so a rule chosen on one day's bars trades the
-                    // following day. Days without an entry, including the first ones, never trade.
-                    _bestRuleByDate[next.DateTime.Date] = bestRule;
+                    // Keyed by the next later date in the data, so a rule chosen on one day's bars
+                    // trades the following day. Days without an entry, including the first ones, never trade.
+                    int k = i + 1;
+                    while (k < total && _data[k].DateTime.Date == bar.DateTime.Date) k++;
+                    if (k < total)
+                        _bestRuleByDate[_data[k].DateTime.Date] = bestRule;
                 }
             }
         }

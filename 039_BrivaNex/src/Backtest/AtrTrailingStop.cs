@@ -58,7 +58,7 @@ namespace BrivaNex.Backtest
                 
                 // Only the bars from currentBarIndex - period up to the current bar feed the ATR,
                 // so bars after the current one never enter it.
-                var atrValues = bars.Skip(atrStartIndex).Take(_atrPeriod + 1).ToList()
+                var atrValues = bars.Skip(atrStartIndex).Take(currentBarIndex - atrStartIndex + 1).ToList()
                     .ToQuote()
                     .GetAtr(_atrPeriod)
                     .ToList();

@@ -52,12 +52,12 @@ public class BacktestEngine(StrategyBase strategy, List<MarketData> data, bool s
         var buyAndHoldRatio = (finalPrice - initialPrice) / initialPrice;
         var buyAndHoldPoints = finalPrice - initialPrice;
         var totalProfit = Trades.Sum(t => t.ProfitLoss ?? 0.0);
-        // SpotTrades shares the engine's Trades list instead of a copy, so a later Run or
-        // UpdateData clears the trades held by any result returned earlier. FinalQuoteBudget
+        // SpotTrades holds a copy of the engine's Trades list, so a later Run or UpdateData
+        // leaves the trades held by any result returned earlier intact. FinalQuoteBudget
         // assumes a starting budget of 100, so a total profit of 12.5 gives 112.5.
         var result = new BacktestResult
         {
-            SpotTrades = Trades,
+            SpotTrades = [.. Trades],
             TotalProfitInQuote = totalProfit,
             BuyAndHoldProfitRatio = buyAndHoldRatio,
             BuyAndHoldPoints = buyAndHoldPoints,
@@ -578,11 +578,11 @@ public class BacktestEngine(StrategyBase strategy, List<MarketData> data, bool s
             return false;
 
         // Calculate stop loss based on type
-        var stopLossPrice = CalculateStopLossPrice(_currentPosition);
+        var stopLossPrice = _currentPosition.StopLoss ?? CalculateStopLossPrice(_currentPosition);
 
-        // The trigger price is recomputed from the strategy's stop-loss settings and the entry
-        // price. The Trade.StopLoss value, which may come from a custom GetStopLoss, is not
-        // consulted here. Only the close is tested, so a bar that trades through the stop but
+        // The trigger price is the Trade.StopLoss value, which may come from a custom GetStopLoss,
+        // and otherwise is recomputed from the strategy's stop-loss settings and the entry
+        // price. Only the close is tested, so a bar that trades through the stop but
         // closes beyond it does not trigger.
         if (_currentPosition.PositionType == PositionType.Long)
         {

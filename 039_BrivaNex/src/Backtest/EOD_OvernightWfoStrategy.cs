@@ -251,6 +251,9 @@ namespace BrivaNex.Backtest
                         // even step count. Example: start 5, step 5, value 60 gives 11 steps, so
                         // 60.
                         double steps = Math.Round((newValue - start) / step);
+                        double prevSteps = Math.Round((prevVal - start) / step);
+                        if (steps == prevSteps)
+                            steps += Math.Sign(Math.Round((Convert.ToDouble(param.Value) - start) / step) - prevSteps);
                         newValue = start + steps * step;
 
                         // Then enforce [min,max]

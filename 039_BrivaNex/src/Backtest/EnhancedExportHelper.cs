@@ -32,23 +32,23 @@ namespace BrivaNex.Backtest
                 // Add performance metrics
                 csv.AppendLine("PERFORMANCE METRICS");
                 csv.AppendLine("Metric,Value");
-                csv.AppendLine($"Total Profit,₹{result.TotalProfit:F2}");
-                csv.AppendLine($"Open Position P&L,₹{result.OpenPositionPL:F2}");
-                csv.AppendLine($"Buy Hold Return,{result.BuyHoldReturn:F2}%");
-                csv.AppendLine($"Buy Hold Points,₹{result.BuyHoldPointsValue:F2}");
+                csv.AppendLine(FormattableString.Invariant($"Total Profit,₹{result.TotalProfit:F2}"));
+                csv.AppendLine(FormattableString.Invariant($"Open Position P&L,₹{result.OpenPositionPL:F2}"));
+                csv.AppendLine(FormattableString.Invariant($"Buy Hold Return,{result.BuyHoldReturn:F2}%"));
+                csv.AppendLine(FormattableString.Invariant($"Buy Hold Points,₹{result.BuyHoldPointsValue:F2}"));
                 csv.AppendLine($"Total Trades,{result.TotalTrades}");
                 csv.AppendLine($"Profitable Trades,{result.ProfitableTrades}");
                 csv.AppendLine($"Losing Trades,{result.LosingTrades}");
-                csv.AppendLine($"Win Rate,{result.WinRate:F2}%");
-                csv.AppendLine($"Average Trade,₹{result.AverageTrade:F2}");
-                csv.AppendLine($"Average Win,₹{result.AverageWin:F2}");
-                csv.AppendLine($"Average Loss,₹{result.AverageLoss:F2}");
-                csv.AppendLine($"Profit Factor,{result.ProfitFactor:F2}");
-                csv.AppendLine($"Max Drawdown,₹{result.MaxDrawdown:F2}");
-                csv.AppendLine($"Max Drawdown %,{result.MaxDrawdownPercent:F2}%");
-                csv.AppendLine($"Per Trade,₹{result.PerTrade:F2}");
-                csv.AppendLine($"SQN,{result.SQN:F2}");
-                csv.AppendLine($"Performance Score,{result.PerformanceScore:F1}/100");
+                csv.AppendLine(FormattableString.Invariant($"Win Rate,{result.WinRate:F2}%"));
+                csv.AppendLine(FormattableString.Invariant($"Average Trade,₹{result.AverageTrade:F2}"));
+                csv.AppendLine(FormattableString.Invariant($"Average Win,₹{result.AverageWin:F2}"));
+                csv.AppendLine(FormattableString.Invariant($"Average Loss,₹{result.AverageLoss:F2}"));
+                csv.AppendLine(FormattableString.Invariant($"Profit Factor,{result.ProfitFactor:F2}"));
+                csv.AppendLine(FormattableString.Invariant($"Max Drawdown,₹{result.MaxDrawdown:F2}"));
+                csv.AppendLine(FormattableString.Invariant($"Max Drawdown %,{result.MaxDrawdownPercent:F2}%"));
+                csv.AppendLine(FormattableString.Invariant($"Per Trade,₹{result.PerTrade:F2}"));
+                csv.AppendLine(FormattableString.Invariant($"SQN,{result.SQN:F2}"));
+                csv.AppendLine(FormattableString.Invariant($"Performance Score,{result.PerformanceScore:F1}/100"));
                 csv.AppendLine();
 
                 // Add risk metrics if available
@@ -56,14 +56,14 @@ namespace BrivaNex.Backtest
                 {
                     csv.AppendLine("RISK METRICS");
                     csv.AppendLine("Metric,Value");
-                    csv.AppendLine($"Sharpe Ratio,{result.RiskMetrics.SharpeRatio:F3}");
-                    csv.AppendLine($"Sortino Ratio,{result.RiskMetrics.SortinoRatio:F3}");
-                    csv.AppendLine($"Calmar Ratio,{result.RiskMetrics.CalmarRatio:F3}");
-                    csv.AppendLine($"VaR 95%,₹{result.RiskMetrics.VaR95:F2}");
-                    csv.AppendLine($"VaR 99%,₹{result.RiskMetrics.VaR99:F2}");
-                    csv.AppendLine($"CVaR 95%,₹{result.RiskMetrics.ConditionalVaR95:F2}");
-                    csv.AppendLine($"CVaR 99%,₹{result.RiskMetrics.ConditionalVaR99:F2}");
-                    csv.AppendLine($"Ulcer Index,{result.RiskMetrics.UlcerIndex:F3}");
+                    csv.AppendLine(FormattableString.Invariant($"Sharpe Ratio,{result.RiskMetrics.SharpeRatio:F3}"));
+                    csv.AppendLine(FormattableString.Invariant($"Sortino Ratio,{result.RiskMetrics.SortinoRatio:F3}"));
+                    csv.AppendLine(FormattableString.Invariant($"Calmar Ratio,{result.RiskMetrics.CalmarRatio:F3}"));
+                    csv.AppendLine(FormattableString.Invariant($"VaR 95%,₹{result.RiskMetrics.VaR95:F2}"));
+                    csv.AppendLine(FormattableString.Invariant($"VaR 99%,₹{result.RiskMetrics.VaR99:F2}"));
+                    csv.AppendLine(FormattableString.Invariant($"CVaR 95%,₹{result.RiskMetrics.ConditionalVaR95:F2}"));
+                    csv.AppendLine(FormattableString.Invariant($"CVaR 99%,₹{result.RiskMetrics.ConditionalVaR99:F2}"));
+                    csv.AppendLine(FormattableString.Invariant($"Ulcer Index,{result.RiskMetrics.UlcerIndex:F3}"));
                     csv.AppendLine();
                 }
 
@@ -75,8 +75,8 @@ namespace BrivaNex.Backtest
                     // above.
                     csv.AppendLine("Metric,Above MA,Below MA");
                     csv.AppendLine($"Trades,{result.EquityCurveAnalysis.TradesAboveMA},{result.EquityCurveAnalysis.TradesBelowMA}");
-                    csv.AppendLine($"Total P&L,₹{result.EquityCurveAnalysis.ProfitWhenAboveMA:F2},₹{result.EquityCurveAnalysis.ProfitWhenBelowMA:F2}");
-                    csv.AppendLine($"Win Rate,{result.EquityCurveAnalysis.WinRateAboveMA:F2}%,{result.EquityCurveAnalysis.WinRateBelowMA:F2}%");
+                    csv.AppendLine(FormattableString.Invariant($"Total P&L,₹{result.EquityCurveAnalysis.ProfitWhenAboveMA:F2},₹{result.EquityCurveAnalysis.ProfitWhenBelowMA:F2}"));
+                    csv.AppendLine(FormattableString.Invariant($"Win Rate,{result.EquityCurveAnalysis.WinRateAboveMA:F2}%,{result.EquityCurveAnalysis.WinRateBelowMA:F2}%"));
                     csv.AppendLine($"Use Filter,{result.EquityCurveAnalysis.ShouldUseEquityFilter}");
                     csv.AppendLine();
                 }
@@ -100,7 +100,7 @@ namespace BrivaNex.Backtest
                         // comparer.
                         foreach (var month in result.TimeAnalysis.MonthlyPL.OrderBy(kvp => kvp.Key))
                         {
-                            csv.AppendLine($"{month.Key},₹{month.Value:F2}");
+                            csv.AppendLine(FormattableString.Invariant($"{month.Key},₹{month.Value:F2}"));
                         }
                         csv.AppendLine();
                     }
@@ -118,18 +118,18 @@ namespace BrivaNex.Backtest
                 foreach (var trade in result.SpotTrades)
                 {
                     // Prices and quantity use default formatting and the rest use fixed formats.
-                    // All of them follow the current culture, so separators depend on the
-                    // machine's settings.
+                    // Numeric fields use the invariant culture, so separators do not depend on
+                    // the machine's settings.
                     csv.AppendLine($"{tradeNumber++}," +
                         $"{trade.PositionType}," +
                         $"{trade.EntryTime:yyyy-MM-dd HH:mm:ss}," +
-                        $"{trade.EntryPrice}," +
+                        FormattableString.Invariant($"{trade.EntryPrice},") +
                         $"{trade.ExitTime:yyyy-MM-dd HH:mm:ss}," +
-                        $"{trade.ExitPrice}," +
-                        $"{trade.Quantity}," +
-                        $"₹{trade.ProfitLoss:F2}," +
-                        $"{trade.EntryRSIPeriod:F0}," +
-                        $"{trade.EntryThreshold:F1}," +
+                        FormattableString.Invariant($"{trade.ExitPrice},") +
+                        FormattableString.Invariant($"{trade.Quantity},") +
+                        FormattableString.Invariant($"₹{trade.ProfitLoss:F2},") +
+                        FormattableString.Invariant($"{trade.EntryRSIPeriod:F0},") +
+                        FormattableString.Invariant($"{trade.EntryThreshold:F1},") +
                         $"{trade.HoldingBars}");
                 }
 

@@ -875,6 +875,8 @@ namespace BrivaNex.Backtest
             // These are created empty before the click handler so the lambda can capture them.
             // Their content is filled in after the handler is wired.
             var statsGridRef = new Grid();
+            // The overview of this window is built first, so this is this window's chart border.
+            var chartBorderRef = _currentChartBorder;
             
             // This handler captures the same summary TextBlock and stats Grid instances that are
             // added to the panel below. Updating them in place refreshes the visible tab without
@@ -904,6 +906,8 @@ namespace BrivaNex.Backtest
                     UpdateStatsGrid(statsGridRef, newAnalysis);
                     
                     // Update the equity chart
+                    _currentChartBorder = chartBorderRef;
+                    _currentEquityChart = chartBorderRef?.Child as SciChartSurface;
                     RefreshEquityChart(backtestResult, newAnalysis);
                 }
                 else

@@ -226,7 +226,7 @@ namespace BrivaNex.Backtest
                 // After the shift by 5, values fall in [-5, 5]. For example, hi 80, lo 20 and osc
                 // 50 give 30 × 10/60 - 5 = 0. A null oscillator leaves pf at 0.
                 if (osc[i].HasValue)
-                    pf[i] = (osc[i].Value - lo) * normed[i] - 5;
+                    pf[i] = diff != 0 ? (osc[i].Value - lo) * normed[i] - 5 : 0;
 
                 double smoothPf;
                 if (i == 0)

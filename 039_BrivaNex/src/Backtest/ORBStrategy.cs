@@ -90,8 +90,10 @@ namespace BrivaNex.Backtest
         public override SignalPacket GenerateSignals(List<MarketData> history, MarketData currentBar, Trade? openTrade)
         {
             // This runs before the count guard, so the session date tracks every bar, including
-            // the first.
+            // the first. A position still open from an earlier day keeps its trailing stop.
+            var carriedStop = _trailingStop;
             CheckForNewSession(history);
+            if (openTrade != null) _trailingStop = carriedStop;
 
             if (history.Count < 2) 
             {

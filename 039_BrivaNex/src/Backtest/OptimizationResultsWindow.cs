@@ -69,12 +69,12 @@ namespace BrivaNex.Backtest
                     }
                 };
 
-                // Captured by the MouseDown handler below. It is set only after the background
+                // Captured by the PreviewMouseDown handler below. It is set only after the background
                 // analysis returns, and once set, later clicks keep the finished content.
                 bool robustnessCalculated = false;
 
                 // Lazy calculation - calculate only when tab is clicked
-                robustnessTab.MouseDown += async (s, e) =>
+                robustnessTab.PreviewMouseDown += async (s, e) =>
                 {
                     if (!robustnessCalculated)
                     {

@@ -191,8 +191,8 @@ namespace BrivaNex.Backtest
             if (LongFilters == null && ShortFilters == null)
                 return; // No filters to calculate
 
-            // Any exception from filter calculation is swallowed. Filtering then falls back to
-            // allowing every entry instead of stopping the backtest.
+            // Any exception from filter calculation clears the cached results and is rethrown,
+            // stopping the backtest instead of running it unfiltered.
             try
             {
                 // A new evaluator is created on each call, replacing the previous one.
@@ -201,7 +201,8 @@ namespace BrivaNex.Backtest
             }
             catch (Exception)
             {
-                _filterResults = null; // Error calculating filters - allow all trades
+                _filterResults = null; // Error calculating filters - do not keep stale results
+                throw;
             }
         }
 

@@ -66,10 +66,11 @@ namespace BrivaNex.Backtest
         // ─────────────────────────────────────────────
         private void GenerateInputs()
         {
-            // Both are cleared so that Run never reads controls left over from a previously
-            // confirmed strategy.
+            // These are cleared so that Run never reads controls or ranges left over from a
+            // previously confirmed strategy.
             DynamicInputsPanel.Children.Clear();
             _inputControls.Clear();
+            _optRanges = new Dictionary<string, (double min, double max, double step)>();
 
             if (_selectedStrategy == null) return;
 

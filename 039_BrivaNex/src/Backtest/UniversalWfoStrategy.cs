@@ -72,7 +72,7 @@ namespace BrivaNex.Backtest
                 : null;
 
             // Initialize efficient arrays
-            _maxArraySize = InSample + MaxLength + 7; // Add buffer
+            _maxArraySize = Math.Max(InSample + MaxLength + 7, Mult * MaxLength + 1); // Add buffer
             _degapHistory = new double[_maxArraySize];
 
             // One set of arrays is made per length in the inclusive range [MinLength, MaxLength].
@@ -440,16 +440,17 @@ namespace BrivaNex.Backtest
                     dir = 0;
                 lastDate = b.DateTime.Date;
 
-                // The j == 0 check keeps roc[j - 1] in range. Bars still in warm-up, with any null
-                // input, take no signal, but they still update lastDate above.
-                if (j == 0 || roc[j] == null || roc[j - 1] == null ||
-                     filt[j] == null ||  rms[j] == null)
+                // The j < 2 check keeps roc[j - 2] in range. Signals come from the prior bar's close
+                // and fill at this bar's open. Bars whose prior-bar inputs are still in warm-up, with
+                // any null input, take no signal, but they still update lastDate above.
+                if (j < 2 || roc[j - 1] == null || roc[j - 2] == null ||
+                     filt[j - 1] == null ||  rms[j - 1] == null)
                     continue;
 
-                double cur = roc[j].Value,
-                       prev = roc[j - 1].Value,
-                       f = filt[j].Value,
-                       r = rms[j].Value;
+                double cur = roc[j - 1].Value,
+                       prev = roc[j - 2].Value,
+                       f = filt[j - 1].Value,
+                       r = rms[j - 1].Value;
 
                 bool longSignal = prev >= 0 && cur < 0 && f > 0.5 * r; // Inverted Z Score
                 bool shortSignal = prev <= 0 && cur > 0 && f < -0.5 * r; // Inverted Z score

@@ -141,8 +141,14 @@ namespace BrivaNex.Backtest
                         strategy.StrategyType = category;
                     }
 
-                    // Unlike the category, an empty notes value still replaces what is in memory.
-                    if (config.TryGetValue("Notes", out string notes))
+                    // The .notes file takes precedence; otherwise, unlike the category, an empty
+                    // notes value still replaces what is in memory.
+                    string notesPath = Path.Combine(StrategyNotesPath, $"{strategy.StrategyKey}.notes");
+                    if (File.Exists(notesPath))
+                    {
+                        strategy.UserNotes = File.ReadAllText(notesPath);
+                    }
+                    else if (config.TryGetValue("Notes", out string notes))
                     {
                         strategy.UserNotes = notes;
                     }

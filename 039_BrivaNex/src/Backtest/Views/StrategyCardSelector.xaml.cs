@@ -70,12 +70,13 @@ namespace BrivaNex.Backtest.Views
             var favorites = strategies.Where(s => _favoriteStrategies.Contains(s.StrategyKey)).ToList();
             
             // Get recent strategies (not already in favorites)
-            var recent = strategies.Where(s => _recentStrategies.Contains(s.StrategyKey) && 
+            var shownRecent = _recentStrategies.Take(5).ToList();
+            var recent = strategies.Where(s => shownRecent.Contains(s.StrategyKey) && 
                                                 !_favoriteStrategies.Contains(s.StrategyKey)).ToList();
             
             // Get other strategies (not in favorites or recent)
             var others = strategies.Where(s => !_favoriteStrategies.Contains(s.StrategyKey) && 
-                                                !_recentStrategies.Contains(s.StrategyKey)).ToList();
+                                                !shownRecent.Contains(s.StrategyKey)).ToList();
 
             // If showing favorites only, display only favorites
             if (_showFavoritesOnly)

@@ -137,6 +137,7 @@ namespace BrivaNex.Backtest.Views
                     {
                         Content = strategy.DisplayName,
                         Tag = strategy,
+                        IsChecked = _selectedStrategies.Contains(strategy),
                         FontSize = 12,
                         VerticalAlignment = VerticalAlignment.Center,
                         Width = 200
@@ -163,7 +164,8 @@ namespace BrivaNex.Backtest.Views
                     StrategyListPanel.Children.Add(strategyPanel);
 
                     // Initialize default parameters
-                    _strategyParameters[strategy] = GetDefaultParameterValues(strategy);
+                    if (!_strategyParameters.ContainsKey(strategy))
+                        _strategyParameters[strategy] = GetDefaultParameterValues(strategy);
                 }
             }
             

@@ -317,7 +317,7 @@ namespace BrivaNex.Backtest.WFO.Examples
                 config.AnchorType = WfoAnchorType.Monthly;
                 config.MonthlyAnchor = MonthlyAnchorDay.FirstTradingDay;
                 config.InSampleBars = 1000;  // Largest window for monthly
-                config.MinDaysBetweenReoptimization = 30;
+                config.MinDaysBetweenReoptimization = 20;
                 return config;
             }
         }

@@ -182,7 +182,7 @@ namespace BrivaNex.Backtest.WFO
                 }
 
                 // Store parameters for all dates until next re-optimization
-                var backtestDates = tradingDays.Where(d => d > reoptDate && d <= nextReoptDate || (i == 0 && d <= nextReoptDate)).ToList();
+                var backtestDates = tradingDays.Where(d => d > reoptDate && d <= nextReoptDate).ToList();
                 foreach (var date in backtestDates)
                 {
                     // Each date gets its own copy, so changing one day's dictionary cannot affect

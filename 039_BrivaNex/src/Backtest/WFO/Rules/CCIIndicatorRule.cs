@@ -114,6 +114,13 @@ namespace BrivaNex.Backtest.WFO.Rules
         /// </summary>
         public double SimulateProfitLoss(List<MarketData> data, Dictionary<string, List<double?>> indicators, Dictionary<string, object> parameters, TimeSpan entryTime, TimeSpan exitTime)
         {
+            return SimulateProfitLossCore(data, indicators, parameters, true, out _, out _);
+        }
+
+        private double SimulateProfitLossCore(List<MarketData> data, Dictionary<string, List<double?>> indicators, Dictionary<string, object> parameters, bool closeAtEnd, out int finalPosition, out double finalPrice)
+        {
+            finalPosition = 0;
+            finalPrice = 0;
             double profitLoss = 0;
             int currentPosition = 0;
             double currentPrice = 0;
@@ -195,7 +202,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             }
 
             // Force close any open position at the end
-            if (currentPosition != 0 && data.Count > 0)
+            if (closeAtEnd && currentPosition != 0 && data.Count > 0)
             {
                 var lastBar = data.Last();
                 double finalPnl = currentPosition == 1 ? 
@@ -206,6 +213,8 @@ namespace BrivaNex.Backtest.WFO.Rules
                 
             }
 
+            finalPosition = currentPosition;
+            finalPrice = currentPrice;
             return profitLoss;
         }
 
@@ -216,18 +225,18 @@ namespace BrivaNex.Backtest.WFO.Rules
         }
 
         /// <summary>
-        /// Because SimulateProfitLoss already closes open positions, the reported final state is
-        /// always flat and no position is carried forward.
+        /// Runs the simulation without closing an open position at the end, and reports that
+        /// position as the final state so it can be carried forward.
         /// </summary>
         public ProfitLossResult SimulateProfitLossWithoutFinalClose(List<MarketData> data, Dictionary<string, List<double?>> indicators, Dictionary<string, object> parameters, TimeSpan entryTime, TimeSpan exitTime)
         {
-            // Delegates to the full simulation and reports a flat final position
-            double profitLoss = SimulateProfitLoss(data, indicators, parameters, entryTime, exitTime);
+            // Runs the simulation without a final close and reports the open position
+            double profitLoss = SimulateProfitLossCore(data, indicators, parameters, false, out int finalPosition, out double finalPrice);
             
             return new ProfitLossResult
             {
                 ProfitLoss = profitLoss,
-                FinalPositionState = new PositionState { Position = 0, EntryPrice = 0 }
+                FinalPositionState = new PositionState { Position = finalPosition, EntryPrice = finalPrice }
             };
         }
     }

@@ -136,8 +136,8 @@ namespace BrivaNex.Backtest.WFO.Rules
             double priorCCI = cci[barIndex - 1].Value;
 
             // Crossover signals
-            bool crossAboveOversold = (priorCCI > oversold && currentCCI < oversold);
-            bool crossBelowOverbought = (priorCCI < overbought && currentCCI > overbought);
+            bool crossAboveOversold = (priorCCI < oversold && currentCCI > oversold);
+            bool crossBelowOverbought = (priorCCI > overbought && currentCCI < overbought);
 
             // Long entry and short exit share one flag, as do short entry and long exit, so a held
             // position is reversed instead of closed flat. With the negative Oversold and positive
@@ -296,13 +296,43 @@ namespace BrivaNex.Backtest.WFO.Rules
             // Use the existing SimulateProfitLoss logic to calculate main P&L
             double mainPL = SimulateProfitLoss(data, indicators, parameters, entryTime, exitTime);
 
+            // Replay the signals to recover the position still open at the end of the window
+            int position = 0;
+            double entryPrice = 0;
+            if (indicators.ContainsKey("CCI") &&
+                parameters.ContainsKey("Oversold") && parameters.ContainsKey("Overbought"))
+            {
+                for (int i = 1; i < data.Count; i++)
+                {
+                    var signal = GenerateSignals(data, indicators, parameters, i);
+                    double close = data[i].Close;
+                    if (position == 0 && (signal.EnterLong || signal.EnterShort))
+                    {
+                        position = signal.EnterLong ? 1 : -1;
+                        entryPrice = close;
+                    }
+                    else if ((position == 1 && (signal.ExitLong || signal.EnterShort)) ||
+                             (position == -1 && (signal.ExitShort || signal.EnterLong)))
+                    {
+                        position = position == 1 ? (signal.EnterShort ? -1 : 0) : (signal.EnterLong ? 1 : 0);
+                        entryPrice = close;
+                    }
+                }
+            }
+
+            // SimulateProfitLoss marks an open position to the last close; take that mark back out
+            if (position != 0)
+            {
+                mainPL -= position * (data.Last().Close - entryPrice);
+            }
+
             return new ProfitLossResult
             {
                 ProfitLoss = mainPL,
                 FinalPositionState = new PositionState
                 {
-                    Position = 0,
-                    EntryPrice = 0
+                    Position = position,
+                    EntryPrice = position != 0 ? entryPrice : 0
                 }
             };
         }

@@ -43,7 +43,12 @@ namespace BrivaNex.Backtest.WFO.Rules
             int period = (int)parameters["Period"];
 
             // Create cache key
-            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}";
+            int closeHash = 17;
+            foreach (var d in data)
+            {
+                closeHash = unchecked(closeHash * 31 + d.Close.GetHashCode());
+            }
+            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{closeHash}";
 
             // Check if we have cached results
             if (!_cmoCache.ContainsKey(cacheKey))
@@ -63,8 +68,8 @@ namespace BrivaNex.Backtest.WFO.Rules
                 var periodParams = GetParameterDefinitions()
                     .First(p => p.Name == "Period");
 
-                // Stored under a key of bar count and first/last timestamp only, so series with
-                // the same length and endpoints but different prices share one entry.
+                // Stored under a key of bar count, first/last timestamp and a hash of the closes,
+                // so series with the same length and endpoints but different prices get separate entries.
                 Dictionary<int, List<double?>> periodCache = new Dictionary<int, List<double?>>();
 
                 foreach (int p in periodParams.ValueList.Cast<int>())
@@ -135,8 +140,8 @@ namespace BrivaNex.Backtest.WFO.Rules
             double priorCMO = cmo[barIndex - 1].Value;
 
             // Crossover signals
-            bool crossAboveOversold = (priorCMO > oversold && currentCMO < oversold);
-            bool crossBelowOverbought = (priorCMO < overbought && currentCMO > overbought);
+            bool crossAboveOversold = (priorCMO < oversold && currentCMO > oversold);
+            bool crossBelowOverbought = (priorCMO > overbought && currentCMO < overbought);
 
             // EnterLong is the same flag as ExitShort, and EnterShort the same as ExitLong, so a
             // held position is reversed in one step. The negative Oversold and positive Overbought
@@ -292,13 +297,47 @@ namespace BrivaNex.Backtest.WFO.Rules
             // Use the existing SimulateProfitLoss logic to calculate main P&L
             double mainPL = SimulateProfitLoss(data, indicators, parameters, entryTime, exitTime);
 
+            // Replay the position path to find what is still open and take out its final close
+            int position = 0;
+            double entryPrice = 0;
+            if (indicators.ContainsKey("CMO") &&
+                parameters.ContainsKey("Oversold") && parameters.ContainsKey("Overbought"))
+            {
+                for (int i = 1; i < data.Count; i++)
+                {
+                    var signal = GenerateSignals(data, indicators, parameters, i);
+                    double close = data[i].Close;
+
+                    if (position == 0)
+                    {
+                        if (signal.EnterLong) { position = 1; entryPrice = close; }
+                        else if (signal.EnterShort) { position = -1; entryPrice = close; }
+                    }
+                    else if (position == 1 && (signal.ExitLong || signal.EnterShort))
+                    {
+                        position = signal.EnterShort ? -1 : 0;
+                        entryPrice = position != 0 ? close : 0;
+                    }
+                    else if (position == -1 && (signal.ExitShort || signal.EnterLong))
+                    {
+                        position = signal.EnterLong ? 1 : 0;
+                        entryPrice = position != 0 ? close : 0;
+                    }
+                }
+
+                if (position != 0)
+                {
+                    mainPL -= position * (data.Last().Close - entryPrice);
+                }
+            }
+
             return new ProfitLossResult
             {
                 ProfitLoss = mainPL,
                 FinalPositionState = new PositionState
                 {
-                    Position = 0,
-                    EntryPrice = 0
+                    Position = position,
+                    EntryPrice = entryPrice
                 }
             };
         }

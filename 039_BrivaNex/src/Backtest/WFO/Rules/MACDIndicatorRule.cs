@@ -315,16 +315,38 @@ namespace BrivaNex.Backtest.WFO.Rules
             TimeSpan entryTime,
             TimeSpan exitTime)
         {
-            // Use the existing SimulateProfitLoss logic to calculate main P&L
-            double mainPL = SimulateProfitLoss(data, indicators, parameters, entryTime, exitTime);
+            // Same trading logic as SimulateProfitLoss, but an open position is carried, not closed
+            double mainPL = 0;
+            int position = 0;
+            double entryPrice = 0;
+
+            if (indicators.ContainsKey("MACD") && indicators.ContainsKey("Signal") && indicators.ContainsKey("Histogram"))
+            {
+                for (int i = 1; i < data.Count; i++)
+                {
+                    var signal = GenerateSignals(data, indicators, parameters, i);
+                    double close = data[i].Close;
+
+                    if (position == 0)
+                    {
+                        if (signal.EnterLong) { position = 1; entryPrice = close; }
+                        else if (signal.EnterShort) { position = -1; entryPrice = close; }
+                    }
+                    else if ((position == 1 && signal.ExitLong) || (position == -1 && signal.ExitShort))
+                    {
+                        mainPL += position == 1 ? (close - entryPrice) : (entryPrice - close);
+                        position = 0;
+                    }
+                }
+            }
 
             return new ProfitLossResult
             {
                 ProfitLoss = mainPL,
                 FinalPositionState = new PositionState
                 {
-                    Position = 0,
-                    EntryPrice = 0
+                    Position = position,
+                    EntryPrice = position != 0 ? entryPrice : 0
                 }
             };
         }

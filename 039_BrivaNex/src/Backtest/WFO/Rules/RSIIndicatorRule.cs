@@ -127,8 +127,8 @@ namespace BrivaNex.Backtest.WFO.Rules
             
             // Force close any open position at the end
             double finalProfitLoss = result.ProfitLoss;
-            // The carried EntryPrice is overwritten with the last close, so the P&L added here is
-            // always zero; the open position's gain is not included.
+            // The carried EntryPrice is the open trade's entry price, so the P&L added here
+            // realises the open position at the last close.
             if (result.FinalPositionState.Position != 0 && data.Count > 0)
             {
                 var lastBar = data.Last();
@@ -230,9 +230,8 @@ namespace BrivaNex.Backtest.WFO.Rules
             }
 
             // Return result with final position state but no forced close
-            // When flat the entry price is 0; with an open position it is the last close
-            double finalEntryPrice = currentPosition != 0 && data.Count > 0 ? 
-                data.Last().Close : currentPrice;
+            // When flat the entry price is 0; with an open position it is that trade's entry price
+            double finalEntryPrice = currentPrice;
 
 
             return new ProfitLossResult 

@@ -182,8 +182,8 @@ public class RSISignalMethod : IWfoIndicatorRule
         Dictionary<string, object> parameters, TimeSpan entryTime, TimeSpan exitTime)
     {
         var profitLoss = SimulateProfitLossWithoutFinalClose(data, indicators, parameters, entryTime, exitTime);
-        // Stays zero when flat. For an open position, FinalPositionState.EntryPrice is the last
-        // bar's close, so the term computed here is zero too.
+        // Stays zero when flat. For an open position, it is the gain from
+        // FinalPositionState.EntryPrice, the position's entry price, to the last bar's close.
         double doubledFinalSeasonalityCloseProfitLoss = 0.0;
 
         // Close any open position at the end
@@ -211,8 +211,8 @@ public class RSISignalMethod : IWfoIndicatorRule
     {
         // A long exits when ExitLong or EnterShort is set, and these are the same condition, so
         // every exit reverses into a short; shorts mirror this. After the first entry the position
-        // is never flat again. An open position is returned with the last close as its entry
-        // price, and its gain since entry is not added to ProfitLoss.
+        // is never flat again. An open position is returned with its own entry price, and its
+        // gain since entry is not added to ProfitLoss.
         double totalPL = 0.0;
         int currentPosition = 0; // -1 for short, 0 for flat, 1 for long
         double entryPrice = 0.0;
@@ -302,8 +302,8 @@ public class RSISignalMethod : IWfoIndicatorRule
             }
         }
 
-        // An open position is carried over at the last bar's close
-        double finalEntryPrice = currentPosition != 0 && data.Count > 0 ? data[data.Count - 1].Close : entryPrice;
+        // An open position is carried over at its entry price
+        double finalEntryPrice = entryPrice;
             
         // Return position state for proper continuation in out-of-sample
         return new ProfitLossResult { ProfitLoss = totalPL, FinalPositionState = new PositionState { Position = currentPosition, EntryPrice = finalEntryPrice } };

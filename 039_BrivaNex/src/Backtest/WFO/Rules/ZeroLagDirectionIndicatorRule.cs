@@ -434,17 +434,13 @@ namespace BrivaNex.Backtest.WFO.Rules
             }
             
             // Return result WITHOUT force-closing open positions
-            var finalPrice = currentPosition != 0 && data.Count > 0 
-                ? data[data.Count - 1].Close 
-                : entryPrice;
-            
             return new ProfitLossResult 
             { 
                 ProfitLoss = totalProfitLoss,
                 FinalPositionState = new PositionState 
                 { 
                     Position = currentPosition, 
-                    EntryPrice = finalPrice
+                    EntryPrice = entryPrice
                 }
             };
         }

@@ -82,10 +82,8 @@ namespace BrivaNex.Backtest.WalkForward
             Dictionary<string, List<double?>> indicators, Dictionary<string, object> parameters,
             TimeSpan entryTime, TimeSpan exitTime)
         {
-            // Position state is always reported flat with zero entry price, whatever the
-            // simulation held.
-            var pnl = SimulateProfitLoss(data, indicators, parameters, entryTime, exitTime);
-            return new ProfitLossResult { ProfitLoss = pnl, FinalPositionState = new PositionState { Position = 0, EntryPrice = 0.0 } };
+            // Position state is reported as the base simulation held it at the end of the data.
+            return _baseStrategy.SimulateProfitLossWithoutFinalClose(data, indicators, parameters, entryTime, exitTime);
         }
 
     }

@@ -277,17 +277,34 @@ namespace BrivaNex.Backtest.WalkForward
             TimeSpan entryTime,
             TimeSpan exitTime)
         {
-            // The profit comes from SimulateProfitLoss, which values an open position at the last
-            // close. The state reported here is always flat with zero entry price.
-            double profitLoss = SimulateProfitLoss(data, indicators, parameters, entryTime, exitTime);
+            // The profit counts closed trades only. A position still open at the end is reported
+            // in the returned state with its entry price.
+            double profitLoss = 0;
+            int position = 0;
+            double entryPrice = 0;
+            for (int barIndex = 1; barIndex < data.Count; barIndex++)
+            {
+                var bar = data[barIndex];
+                SignalResult signal = GenerateSignals(data, indicators, parameters, barIndex);
+                if (position == 0 && signal.EnterLong)
+                {
+                    position = 1;
+                    entryPrice = bar.Close;
+                }
+                else if (position == 1 && signal.ExitLong)
+                {
+                    profitLoss += bar.Close - entryPrice;
+                    position = 0;
+                }
+            }
             
             return new ProfitLossResult
             {
                 ProfitLoss = profitLoss,
                 FinalPositionState = new PositionState
                 {
-                    Position = 0,
-                    EntryPrice = 0
+                    Position = position,
+                    EntryPrice = entryPrice
                 }
             };
         }

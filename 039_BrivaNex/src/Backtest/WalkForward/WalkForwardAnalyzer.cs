@@ -937,6 +937,7 @@ namespace BrivaNex.Backtest.WalkForward
             // Try all parameter sets to find the best one
             var allResults = new List<ParameterSetResult>();
             var lockObj = new object();
+            var inheritedByResult = new Dictionary<ParameterSetResult, InheritedTradeInfo>();
 
             // Process all parameter sets using Parallel.ForEach with thread safety
             Parallel.ForEach(parameterSets, paramSet =>
@@ -959,8 +960,13 @@ namespace BrivaNex.Backtest.WalkForward
                     }
 
                     // Enhanced simulation with trade inheritance and P&L separation
+                    var tradeCopy = inheritedTrade == null ? null : new InheritedTradeInfo
+                    {
+                        Position = inheritedTrade.Position,
+                        InheritedDate = inheritedTrade.InheritedDate
+                    };
                     var tradeResult = SimulateTrainingWithInheritedTrade(strategy, trainData, indicators, paramSet,
-                                                                        entryTime, exitTime, inheritedTrade);
+                                                                        entryTime, exitTime, tradeCopy);
 
                     var profitLoss = tradeResult.TotalPL;
                     var score = profitLoss; // Simple scoring based purely on profit/loss
@@ -981,6 +987,7 @@ namespace BrivaNex.Backtest.WalkForward
                     lock (lockObj)
                     {
                         allResults.Add(result);
+                        if (tradeCopy != null) inheritedByResult[result] = tradeCopy;
                     }
                 }
                 catch (Exception ex)
@@ -999,6 +1006,12 @@ namespace BrivaNex.Backtest.WalkForward
             
             // Find the best result based on score (first one after sorting)
             var bestResult = sortedResults.First();
+
+            if (inheritedTrade != null && inheritedByResult.TryGetValue(bestResult, out var bestTrade))
+            {
+                inheritedTrade.PL = bestTrade.PL;
+                inheritedTrade.ClosedDate = bestTrade.ClosedDate;
+            }
 
             // The winning set's FinalPositionState becomes the starting position of the test
             // period.

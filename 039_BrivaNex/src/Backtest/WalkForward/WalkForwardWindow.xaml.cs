@@ -156,6 +156,7 @@ namespace BrivaNex.Backtest.WalkForward
                     
                     // Update UI
                     txtSymbol.Text = $"{symbolSelector.SelectedSource}:{symbolName}";
+                    _marketData = null;
                     
                     if (symbolSelector.SelectedSource == "WebEOD")
                     {

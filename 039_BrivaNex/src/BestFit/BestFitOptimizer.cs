@@ -121,7 +121,7 @@ namespace BrivaNex.BestFit
                 var score = metric(trades);
                 // The comparison is strict, so on a tie the earlier combination is kept. A NaN
                 // score never replaces an existing best.
-                if (best is null || score > best.MetricValue)
+                if (best is null || score > best.MetricValue || (double.IsNaN(best.MetricValue) && !double.IsNaN(score)))
                     best = new Result(new(combo), score, trades);
             }
             // This is null only when the grid yields no combination, for example when a range
@@ -154,7 +154,7 @@ namespace BrivaNex.BestFit
                 var trades = RunViaRule(indicatorName, tail, rule, pack);
                 var score = metric(trades);
 
-                if (best is null || score > best.MetricValue)
+                if (best is null || score > best.MetricValue || (double.IsNaN(best.MetricValue) && !double.IsNaN(score)))
                     best = new Result(new(combo), score, trades);
             }
             return best!;
@@ -204,7 +204,7 @@ namespace BrivaNex.BestFit
                 tested.Add((new Dictionary<string, int>(combo), score, tradeCount, totalProfit));
 
                 // Update the best result
-                if (best is null || score > best.MetricValue)
+                if (best is null || score > best.MetricValue || (double.IsNaN(best.MetricValue) && !double.IsNaN(score)))
                     best = new Result(new Dictionary<string, int>(combo), score, trades);
             }
 

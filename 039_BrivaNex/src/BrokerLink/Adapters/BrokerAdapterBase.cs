@@ -36,6 +36,9 @@ namespace BrivaNex.BrokerLink.Adapters
         /// </summary>
         protected BrokerConfig Config { get; private set; }
         
+        private int _successfulSignals;
+        private int _failedSignals;
+        
         /// <summary>
         /// Event fired when the broker status changes
         /// </summary>
@@ -144,12 +147,12 @@ namespace BrivaNex.BrokerLink.Adapters
                 var status = GetStatus();
                 if (result.Success)
                 {
-                    status.SuccessfulSignals++;
+                    _successfulSignals++;
                     LogInfo($"Signal {signal.SignalId} sent successfully");
                 }
                 else
                 {
-                    status.FailedSignals++;
+                    _failedSignals++;
                     LogError($"Signal {signal.SignalId} failed: {result.ErrorMessage}");
                 }
                 
@@ -186,10 +189,12 @@ namespace BrivaNex.BrokerLink.Adapters
         public virtual BrokerStatus GetStatus()
         {
             // Each call builds a new object whose LastUpdate is the moment of the call, and its
-            // signal counts start at zero.
+            // signal counts reflect the signals sent so far.
             return new BrokerStatus
             {
                 BrokerName = BrokerName,
+                SuccessfulSignals = _successfulSignals,
+                FailedSignals = _failedSignals,
                 Status = IsConnected ? ConnectionStatus.Connected : ConnectionStatus.Disconnected,
                 StatusMessage = IsConnected ? "Connected" : "Disconnected"
             };

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Threading.Tasks;
 using BrivaNex.BrokerLink.Models;
 using BrivaNex.BrokerLink.Adapters;
@@ -30,8 +31,9 @@ namespace BrivaNex.BrokerLink.Adapters
             try
             {
                 // Get file path from config or use default
+                var defaultPath = Path.Combine("Logs", $"signals_{DateTime.Now:yyyyMMdd}.csv");
                 _logFilePath = config.AdditionalSettings?.GetValueOrDefault("LogFilePath", 
-                    Path.Combine("Logs", $"signals_{DateTime.Now:yyyyMMdd}.csv"));
+                    defaultPath) ?? defaultPath;
 
                 // Ensure directory exists
                 var directory = Path.GetDirectoryName(_logFilePath);
@@ -85,8 +87,8 @@ namespace BrivaNex.BrokerLink.Adapters
                           $"{signal.Action}," +
                           $"{signal.Quantity}," +
                           $"{signal.OrderType}," +
-                          $"{signal.LimitPrice?.ToString("F2") ?? ""}," +
-                          $"{signal.StopPrice?.ToString("F2") ?? ""}," +
+                          $"{signal.LimitPrice?.ToString("F2", CultureInfo.InvariantCulture) ?? ""}," +
+                          $"{signal.StopPrice?.ToString("F2", CultureInfo.InvariantCulture) ?? ""}," +
                           $"{signal.BarNumber}\n";
 
                 // The lock keeps concurrent sends to this adapter from interleaving their appends.

@@ -404,6 +404,8 @@ namespace BrivaNex.BrokerLink.Adapters
                     return "BUY EXIT";
                 case "SELLEXIT":
                     return "SELL EXIT";
+                case "EXITALL":
+                    return "EXITALL";
                 // An unrecognised or null signal type still produces a BUY call; the error is only
                 // logged.
                 default:
@@ -417,14 +419,15 @@ namespace BrivaNex.BrokerLink.Adapters
         /// </summary>
         private string ConvertSignalActionToSignalType(SignalAction action)
         {
-            // ExitAll and any other unlisted action map to "BUY", so they look up the BUY
-            // configuration and place a BUY order.
+            // ExitAll maps to "EXITALL"; any other unlisted action maps to "BUY", so it looks up
+            // the BUY configuration and places a BUY order.
             return action switch
             {
                 SignalAction.BuyLong => "BUY",
                 SignalAction.SellShort => "SELL",
                 SignalAction.ExitLong => "BUYEXIT",
                 SignalAction.ExitShort => "SELLEXIT",
+                SignalAction.ExitAll => "EXITALL",
                 _ => "BUY" // Default fallback
             };
         }
@@ -447,14 +450,14 @@ namespace BrivaNex.BrokerLink.Adapters
         /// </summary>
         private string ConvertSignalActionToCallType(SignalAction action)
         {
-            // Exits are sent without a space ("BUYEXIT"), unlike DetermineCallType's "BUY EXIT".
+            // Exits are sent with a space ("BUY EXIT"), matching DetermineCallType.
             // ExitAll becomes "EXITALL", and other actions pass as their upper-cased enum name.
             return action switch
             {
                 SignalAction.BuyLong => "BUY",
                 SignalAction.SellShort => "SELL",
-                SignalAction.ExitLong => "BUYEXIT",
-                SignalAction.ExitShort => "SELLEXIT",
+                SignalAction.ExitLong => "BUY EXIT",
+                SignalAction.ExitShort => "SELL EXIT",
                 SignalAction.ExitAll => "EXITALL",
                 _ => action.ToString().ToUpper()
             };

@@ -79,7 +79,10 @@ namespace BrivaNex.BrokerLink.Services
             var segment = config.Segment == "FO" ? "OPT" : config.Segment;
             // The field order is positional in the CSV line, so reordering changes what the
             // receiving side reads.
-            return $"{config.Exchange},{segment},{config.Symbol},{config.Contract},{config.Expiry},{config.OptionType},{config.ATMOffset},{callType}";
+            var atmLabel = config.ATMOffset == 0 ? "ATM" :
+                           config.ATMOffset > 0 ? $"ATM+{config.ATMOffset}" :
+                           $"ATM{config.ATMOffset}";
+            return $"{config.Exchange},{segment},{config.Symbol},{config.Contract},{config.Expiry},{config.OptionType},{atmLabel},{callType}";
         }
 
         /// <summary>

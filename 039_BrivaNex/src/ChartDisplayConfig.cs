@@ -116,9 +116,8 @@ public static class ChartDisplayConfig
             
             // Migrate legacy settings if they exist
             var legacyConfig = LoadLegacyConfig();
-            // The legacy file is left in place, so this migration runs again on every call while
-            // the file exists. Fields still holding their defaults are overwritten from it each
-            // time.
+            // The legacy file is left in place. A marker file written after the first successful
+            // migration stops it from running again on later calls.
             if (legacyConfig != null)
             {
                 MigrateToUnifiedSettings();
@@ -560,7 +559,7 @@ public static class ChartDisplayConfig
         try
         {
             var legacyConfig = LoadLegacyConfig();
-            if (legacyConfig == null) return;
+            if (legacyConfig == null || File.Exists(GetMigrationMarkerPath())) return;
 
             var userSettings = SettingsManager.LoadSettings();
             
@@ -605,6 +604,7 @@ public static class ChartDisplayConfig
             
             userSettings.LastModified = DateTime.UtcNow;
             SettingsManager.SaveSettings(userSettings);
+            File.WriteAllText(GetMigrationMarkerPath(), DateTime.UtcNow.ToString("o"));
             
             // Clear cache to pick up migrated settings
             RefreshSettingsCache();
@@ -613,6 +613,14 @@ public static class ChartDisplayConfig
         {
             // Silent failure - continue with existing settings
         }
+    }
+
+    /// <summary>
+    /// Path of the file that records a completed legacy migration
+    /// </summary>
+    private static string GetMigrationMarkerPath()
+    {
+        return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FolderName, "chartsettings.migrated");
     }
 
     /// <summary>

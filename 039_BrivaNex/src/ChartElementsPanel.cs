@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using BrivaNex.Models;
 using BrivaNex.Views;
 
@@ -722,10 +723,20 @@ namespace BrivaNex
     /// Element holds the IndicatorFinalObject or OverlayData that LoadChartElements read. UniqueKey
     /// is the indicator's key or the overlay's GUID in "N" format.
     /// </summary>
-    public class ChartElementViewModel
+    public class ChartElementViewModel : INotifyPropertyChanged
     {
+        private string _keyParameters;
+        public event PropertyChangedEventHandler PropertyChanged;
         public string Name { get; set; }
-        public string KeyParameters { get; set; }
+        public string KeyParameters
+        {
+            get => _keyParameters;
+            set
+            {
+                _keyParameters = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(KeyParameters)));
+            }
+        }
         public bool IsVisible { get; set; }
         public string Status { get; set; }
         public object Element { get; set; } // Store reference to original element

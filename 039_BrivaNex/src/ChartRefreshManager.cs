@@ -147,7 +147,7 @@ namespace BrivaNex
             if (hasChanged && isWebDataSource && webDataPollingTimer != null)
             {
                 // Restart the polling with new compression settings
-                _ = Task.Run(async () =>
+                _ = webDataPollingTimer.Dispatcher.InvokeAsync(async () =>
                 {
                     try
                     {

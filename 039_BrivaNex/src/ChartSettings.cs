@@ -162,8 +162,8 @@ public class ChartSettings
         if (Themes.ContainsKey(themeName))
         {
             var theme = Themes[themeName];
-            // Only these nine values are copied. Hollow-candle, indicator and grid colours, widths
-            // and PaintMode keep their current values.
+            // Only these fourteen values are copied. Hollow-candle colours, widths and PaintMode
+            // keep their current values.
             CurrentTheme = theme.CurrentTheme;
             BackgroundColor = theme.BackgroundColor;
             XAxisLabelColor = theme.XAxisLabelColor;
@@ -173,6 +173,11 @@ public class ChartSettings
             FilledCandleUpColor = theme.FilledCandleUpColor;
             FilledCandleDownColor = theme.FilledCandleDownColor;
             LineChartColor = theme.LineChartColor;
+            IndicatorLine1Color = theme.IndicatorLine1Color;
+            IndicatorLine2Color = theme.IndicatorLine2Color;
+            IndicatorLine3Color = theme.IndicatorLine3Color;
+            IndicatorHistogramColor = theme.IndicatorHistogramColor;
+            GridLineColor = theme.GridLineColor;
         }
     }
 

@@ -158,6 +158,9 @@ namespace BrivaNex
                     else if (button == FilledCandleUpColorBtn) Settings.FilledCandleUpColor = newColor.Value;
                     else if (button == FilledCandleDownColorBtn) Settings.FilledCandleDownColor = newColor.Value;
                     else if (button == LineChartColorBtn) Settings.LineChartColor = newColor.Value;
+                    else if (button == GridLineColorBtn) Settings.GridLineColor = newColor.Value;
+                    else if (button == IndicatorLine1ColorBtn) Settings.IndicatorLine1Color = newColor.Value;
+                    else if (button == IndicatorLine2ColorBtn) Settings.IndicatorLine2Color = newColor.Value;
                 }
             }
         }

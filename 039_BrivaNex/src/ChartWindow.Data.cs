@@ -369,7 +369,8 @@ namespace BrivaNex
                     renderableSeries = Charts.ScatterSeriesFactory.CreateOverlayScatterSeries(
                         xySeries,
                         sciChart.XAxis?.Id ?? "DefaultAxisId",
-                        sciChart.YAxes.FirstOrDefault()?.Id ?? "DefaultAxisId");
+                        sciChart.YAxes.FirstOrDefault()?.Id ?? "DefaultAxisId",
+                        plotColor);
                 }
                 else
                 {
@@ -576,8 +577,9 @@ namespace BrivaNex
                 foreach (var series in sciChart.RenderableSeries)
                 {
                     // The tag is used when present, otherwise the series name. It must start with
-                    // the same name-plus-inputs prefix that PlotOverlay builds.
-                    if (series.DataSeries is XyDataSeries<DateTime, double> xySeries && ((xySeries.Tag?.ToString() ?? xySeries.SeriesName)?.StartsWith(overlayNamePrefix) == true))
+                    // the same name-plus-inputs prefix that PlotOverlay builds, or with this
+                    // overlay's "iid:" instance prefix.
+                    if (series.DataSeries is XyDataSeries<DateTime, double> xySeries && (((xySeries.Tag?.ToString() ?? xySeries.SeriesName)?.StartsWith(overlayNamePrefix) == true) || (xySeries.Tag?.ToString()?.StartsWith($"iid:{overlayData.Id:N}|") == true)))
                     {
                         if (series is FastLineRenderableSeries lineSeries)
                         {

@@ -20,7 +20,8 @@ namespace BrivaNex.Charts
         public static XyScatterRenderableSeries CreateOverlayScatterSeries<T>(
             XyDataSeries<T, double> seriesData,
             string xAxisId,
-            string yAxisId) where T : IComparable
+            string yAxisId,
+            Color? plotColor = null) where T : IComparable
         {
             // Tag must be a string or SeriesName must be non-null. Otherwise tag is null and the
             // Contains call below throws.
@@ -385,9 +386,9 @@ namespace BrivaNex.Charts
                     };
 
                 default:
-                    // Any unmatched signal type gets a small 6px grey dot. This includes HiLite
-                    // tags with the wrong number of parts.
-                    var defaultColor = Colors.Gray;
+                    // Any unmatched signal type gets a small 6px dot, grey unless a plot colour is
+                    // given. This includes HiLite tags with the wrong number of parts.
+                    var defaultColor = plotColor ?? Colors.Gray;
                     var defaultMarker = new EllipsePointMarker
                     {
                         Width = 6,

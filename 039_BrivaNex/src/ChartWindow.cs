@@ -607,8 +607,8 @@ namespace BrivaNex
                 var subChart = subCharts[i];
                 var indicator = indicatorsForChart[i];
 
-                // Get subchart bounds in this window's coordinate system
-                var subChartBounds = subChart.TransformToAncestor(this).Transform(new Point(0, 0));
+                // Get subchart bounds in the main chart's coordinate system
+                var subChartBounds = subChart.TransformToVisual(sciChart).Transform(new Point(0, 0));
 
                 // Check if mouse is within subchart bounds
                 if (mousePosition.X >= subChartBounds.X &&

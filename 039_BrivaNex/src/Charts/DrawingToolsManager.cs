@@ -227,7 +227,7 @@ namespace BrivaNex.Charts
                     {
                         // Keeps the label's price and text in step when the line is dragged, so it
                         // never shows a stale value.
-                        if (args.PropertyName == "PositionChanged")
+                        if (args.PropertyName == nameof(HorizontalLineAnnotation.Y1))
                         {
                             var newY = Convert.ToDouble(hLine.Y1);
                             valueLabel.Y1 = newY;
@@ -828,7 +828,7 @@ namespace BrivaNex.Charts
                 var inputWindow = new InputDialog($"Enter font size (current: {textAnnotation.FontSize}):", "Font Size");
                 if (inputWindow.ShowDialog() == true)
                 {
-                    if (double.TryParse(inputWindow.Answer, out double fontSize))
+                    if (double.TryParse(inputWindow.Answer, out double fontSize) && fontSize > 0)
                     {
                         // A custom size does not update the preset check marks.
                         textAnnotation.FontSize = fontSize;

@@ -43,13 +43,14 @@ namespace BrivaNex.Controls
         public LoadingSpinner()
         {
             InitializeComponent();
+            Visibility = IsVisible ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private static void OnIsVisibleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var spinner = (LoadingSpinner)d;
-            // Runs only when the value changes. With the default false, the control keeps its
-            // initial Visible state until IsVisible is set true and then false.
+            // Runs only when the value changes. The constructor applies the initial state for
+            // the default false.
             spinner.Visibility = (bool)e.NewValue ? Visibility.Visible : Visibility.Collapsed;
         }
     }

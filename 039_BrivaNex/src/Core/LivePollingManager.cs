@@ -102,7 +102,7 @@ namespace BrivaNex.Core
 
                 // Waits until the current slot's ten seconds have passed, so a quick delivery does
                 // not start a second round in the same slot.
-                while (AppState.IsLiveUpdateEnabled && !IsBarTime(DateTime.Now))
+                while (AppState.IsLiveUpdateEnabled && IsBarTime(DateTime.Now, barIntervalMinutes))
                 {
                     await Task.Delay(PollingSettings.FastPollingIntervalSeconds * 1000);
                 }

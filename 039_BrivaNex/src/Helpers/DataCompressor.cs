@@ -44,9 +44,9 @@ namespace BrivaNex.Helpers
                         var dayData = sourceDataByDate[day.Date];
                         
                         int iterations = 0;
-                        // Caps output at 100 bars per day. With interval 1 and startTime "0930",
-                        // the last bar ends at "1110" even when lastTime is later.
-                        const int MAX_ITERATIONS = 100; // 防止无限循环
+                        // Caps the loop at one window per minute of the day, which no valid
+                        // interval can exceed.
+                        const int MAX_ITERATIONS = 24 * 60; // 防止无限循环
                         
                         // 从开始时间到结束时间按策略切分
                         string beginTime = startTime;

@@ -359,7 +359,7 @@ namespace BrivaNex.IndicatorCalculations
                 // The first call picks a direction from which extreme has the lower index: high at
                 // 3, low at 7 gives -2 (down); flat prices give bh = bl = 0 and start up at 1.
                 state.Return = (bh <= bl) ? -bh + 1 : bl - 1;
-                state.Direct = Math.Sign(state.Return);
+                state.Direct = state.Return != 0 ? Math.Sign(state.Return) : ((bh <= bl) ? -1 : 1);
             }
 
             // Update direction count (add follow-through)

@@ -464,7 +464,7 @@ namespace BrivaNex
         }
         public static List<double> CalculateRSI_prev(List<double> closePrices, int period)
         {
-            // Needs more than period prices. The result holds Count - period + 1 values and does
+            // Needs more than period prices. The result holds Count - period values and does
             // not line up index-for-index with closePrices.
             if (closePrices == null || closePrices.Count <= period)
             {
@@ -491,7 +491,7 @@ namespace BrivaNex
             // series also gives ≈ 99.01.
             double rs = averageLoss == 0 ? 100 : averageGain / averageLoss;
             rsiValues.Add(100 - (100 / (1 + rs)));
-            for (int i = period; i < closePrices.Count; i++)
+            for (int i = period + 1; i < closePrices.Count; i++)
             {
                 double change = closePrices[i] - closePrices[i - 1];
                 if (change > 0)

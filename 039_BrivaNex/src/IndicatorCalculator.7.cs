@@ -671,11 +671,13 @@ namespace BrivaNex
 			
 			// seed first p bars with zero-lag filter
 			for (int i = 0; i < Math.Min(p, n); i++)
-				voss[i] = zl[i].GetValueOrDefault();
+				voss[i] = zl[i];
 			
 			// blend using PREVIOUS Voss values
 			for (int t = p; t < n; t++)
 			{
+				if (!zl[t].HasValue)
+					continue;
 				double sumw = 0;
 				for (int k = 1; k <= p; k++)
 				{

@@ -730,6 +730,21 @@ namespace BrivaNex
             }
 
             // Get method info from built-in methods
+            if (overlayDefinition.PluginType != null)
+            {
+                // Plugin-based indicator: pass the bar series to the dictionary overload, which invokes the plugin
+                var marketDataDict = new Dictionary<string, List<double>>();
+                foreach (var option in overlayDefinition.CalcOptions.Append("Close"))
+                {
+                    var prop = typeof(MarketData).GetProperty(option);
+                    if (prop != null)
+                    {
+                        marketDataDict[option] = marketDataList.Select(b => Convert.ToDouble(prop.GetValue(b))).ToList();
+                    }
+                }
+                return CalculateIndicator(indicatorName, marketDataDict, parameters);
+            }
+
             string methodName = $"Calculate{indicatorName.Replace(" ", "")}";
             var methodInfo = typeof(IndicatorCalculator).GetMethod(methodName);
 

@@ -115,20 +115,24 @@ namespace BrivaNex
             }
 
             // Add trailing projections (26 points)
+            var projectedTimestamps = ExtendTimestamps(timestamps.Select(dt => new MarketData { DateTime = dt }).ToList(), 26);
             for (int i = 0; i < 26; i++)
             {
-                // Projected points step one calendar day past the last bar, whatever the bar
-                // spacing. With 100 bars they take span values 74 to 99, which gives 126 rows in
-                // both results and cloud.
-                var nextTimestamp = timestamps.Last().AddDays(i + 1);
+                // Projected points step one detected bar interval past the last bar. With 100
+                // bars they take span values 75 to 99 and the last point is NaN, which gives 126
+                // rows in both results and cloud.
+                var nextTimestamp = projectedTimestamps[originalCount + i];
+                int spanIndex = originalCount - 25 + i;
+                double projectedA = spanIndex < originalCount ? senkouASpanValues[spanIndex] : double.NaN;
+                double projectedB = spanIndex < originalCount ? senkouBSpanValues[spanIndex] : double.NaN;
                 results.Add((nextTimestamp, double.NaN, double.NaN, 
-                    senkouASpanValues[originalCount - 26 + i], // Use the calculated Senkou values at the right positions
-                    senkouBSpanValues[originalCount - 26 + i], double.NaN));
+                    projectedA, // Use the calculated Senkou values at the right positions
+                    projectedB, double.NaN));
                 
                 // Append trailing cloud data
                 cloud.Append(nextTimestamp, 
-                    senkouASpanValues[originalCount - 26 + i],
-                    senkouBSpanValues[originalCount - 26 + i]);
+                    projectedA,
+                    projectedB);
             }
 
             return (results, cloud);

@@ -1159,7 +1159,7 @@ public static class IndicatorDefinitions
                         Panel = "Main",
                         PlotStyle = PlotType.FillAbove,
                         EnableFill = true,
-                        FillBaseline = 70.0,
+                        FillBaseline = 50.0,
                         FillColor = Color.FromArgb(80, 255, 0, 0),
                         ZOrder = -1
                 });
@@ -1171,7 +1171,7 @@ public static class IndicatorDefinitions
                         Panel = "Main",
                         PlotStyle = PlotType.FillBelow,
                         EnableFill = true,
-                        FillBaseline = 30.0,
+                        FillBaseline = -50.0,
                         FillColor = Color.FromArgb(80, 0, 255, 0),
                         ZOrder = -1
                 });

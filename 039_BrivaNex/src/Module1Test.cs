@@ -862,6 +862,8 @@ namespace BrivaNex
             try
             {
                 // Test unified configuration updates
+                var originalBarsToLoad = ChartDisplayConfig.BarsToLoad;
+                var originalBarsToDisplay = ChartDisplayConfig.BarsToDisplay;
                 ChartDisplayConfig.UpdateChartSettings(6000, 120, null);
                 bool chartSettingsUpdated = ChartDisplayConfig.BarsToLoad == 6000 &&
                                            ChartDisplayConfig.BarsToDisplay == 120;
@@ -883,7 +885,7 @@ namespace BrivaNex
                                          ChartDisplayConfig.DataAvailabilityDelaySeconds == 180;
 
                 // Restore original values
-                ChartDisplayConfig.UpdateChartSettings(5000, 75);
+                ChartDisplayConfig.UpdateChartSettings(originalBarsToLoad, originalBarsToDisplay);
                 ChartDisplayConfig.UpdateMarketTiming(originalStartTime, originalLastTime);
                 ChartDisplayConfig.UpdateDataRefreshSettings(originalRefreshInterval, originalDelay);
 

@@ -84,7 +84,10 @@ namespace BrivaNex.RotationEngine.Controls
             
             // Adds 5% of the range above and below so the extremes don't touch the canvas edge.
             // For example, equity 100000..120000 gives padding 1000 and an axis of 99000..121000.
-            double padding = equityRange * 0.05; // 5% padding
+            // A flat curve has no range, so it is padded by 5% of its value (at least 1) instead.
+            double padding = equityRange > 0
+                ? equityRange * 0.05 // 5% padding
+                : Math.Max(Math.Abs(maxEquity) * 0.05, 1);
             minEquity = minEquity - padding;
             maxEquity = maxEquity + padding;
             equityRange = maxEquity - minEquity;

@@ -70,7 +70,7 @@ namespace BrivaNex.RotationEngine.Scanner.Models
                 "WATCHLISTNAME" => ascending ? Results.OrderBy(r => r.WatchlistName).ToList() : Results.OrderByDescending(r => r.WatchlistName).ToList(),
                 "LASTTRADEDATE" => ascending ? Results.OrderBy(r => r.LastTradeDate ?? DateTime.MinValue).ToList() : Results.OrderByDescending(r => r.LastTradeDate ?? DateTime.MinValue).ToList(),
                 "OFFSETDAYS" => ascending ? Results.OrderBy(r => r.OffsetDays).ToList() : Results.OrderByDescending(r => r.OffsetDays).ToList(),
-                "DAYSTONEXXTTRADE" => ascending ? Results.OrderBy(r => r.DaysToNextTrade ?? int.MaxValue).ToList() : Results.OrderByDescending(r => r.DaysToNextTrade ?? int.MaxValue).ToList(),
+                "DAYSTONEXTTRADE" => ascending ? Results.OrderBy(r => r.DaysToNextTrade ?? int.MaxValue).ToList() : Results.OrderByDescending(r => r.DaysToNextTrade ?? int.MaxValue).ToList(),
                 _ => Results
             };
             

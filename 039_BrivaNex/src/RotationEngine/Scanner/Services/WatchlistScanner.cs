@@ -54,6 +54,9 @@ namespace BrivaNex.RotationEngine.Scanner.Services
             // Validate configuration
             _config.Validate();
 
+            // Start each scan with an empty result set.
+            _results.Clear();
+
             try
             {
                 // Discover all watchlist files

@@ -428,7 +428,7 @@ namespace BrivaNex.RotationEngine.Scanner.Views
             string? selectedIndex = null;
             RegimeConfiguration? regimeConfig = null;
             var strategies = GetSelectedStrategies();
-            bool regimeStrategySelected = strategies.Any(s => s.Contains("with Regime"));
+            bool regimeStrategySelected = strategies.Any(s => s.Contains("with Regime") || s == "All Regime Strategies");
             bool regimeFilterChecked = ApplyRegimeFilterCheckBox?.IsChecked == true;
             bool anyRegimeActive = regimeStrategySelected || regimeFilterChecked;
             if (anyRegimeActive)

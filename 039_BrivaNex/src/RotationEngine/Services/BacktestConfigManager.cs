@@ -254,12 +254,15 @@ namespace BrivaNex.RotationEngine.Services
                 return false;
             }
 
-            // Delete old configuration
-            Delete(oldName);
-
             // Save with new name
             config.ConfigName = newName;
             Save(config);
+
+            // Delete old configuration, unless it is the file just written
+            if (!string.Equals(config.FileName, SanitizeFileName(oldName) + ".json", StringComparison.OrdinalIgnoreCase))
+            {
+                Delete(oldName);
+            }
 
             return true;
         }

@@ -214,7 +214,7 @@ namespace BrivaNex.RotationEngine.Services
                 return;
 
             // Find the most recent BUY trade date as the last rebalance date
-            var lastBuyTrade = results.Trades
+            var lastBuyTrade = results.Trades?
                 .Where(t => t.Action == "BUY")
                 .OrderByDescending(t => t.Date)
                 .FirstOrDefault();

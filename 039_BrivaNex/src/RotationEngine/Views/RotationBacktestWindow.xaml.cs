@@ -720,6 +720,10 @@ namespace BrivaNex.RotationEngine.Views
                     };
                 }).ToList();
             }
+            else
+            {
+                TradesDataGrid.ItemsSource = null;
+            }
         }
 
         private void DisplayEquityCurve(BacktestResults results)

@@ -129,6 +129,7 @@ namespace BrivaNex.RotationEngine.Views
                 if (!string.IsNullOrWhiteSpace(portfolioName))
                 {
                     _currentPortfolio = PortfolioManager.CreateNew(portfolioName);
+                    _allPositions.Clear();
                     _currentFilePath = null;
                     _isModified = true;
                     UpdateUIAfterLoad();
@@ -373,8 +374,11 @@ namespace BrivaNex.RotationEngine.Views
                     if (config != null)
                     {
                         _currentPortfolio.Watchlists.Remove(config);
+                        _allPositions.RemoveAll(p => p.WatchlistName == config.WatchlistName);
                         _isModified = true;
                         RefreshSummaryGrid();
+                        UpdateWatchlistFilter();
+                        RefreshDetailsGrid();
                     }
                 }
             }
@@ -565,6 +569,9 @@ namespace BrivaNex.RotationEngine.Views
         /// </summary>
         private async Task RunScan(List<WatchlistConfig> watchlistsToScan)
         {
+            if (_cancellationTokenSource != null)
+                return;
+
             txtStatus.Text = "Scanning...";
             progressBar.Visibility = Visibility.Visible;
             progressBar.IsIndeterminate = true;
@@ -651,7 +658,7 @@ namespace BrivaNex.RotationEngine.Views
                         // Store summary on config so RefreshSummaryGrid can display it
                         config.CachedSummary = PositionExtractor.CreateSummary(config, positions, priceDate);
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is OperationCanceledException))
                     {
                         BrivaNex.Services.ThemedMessageBox.Show(this, $"Error scanning {config.WatchlistName}: {ex.Message}", "Scan Error", MessageBoxButton.OK, MessageBoxImage.Warning);
 
@@ -952,6 +959,7 @@ namespace BrivaNex.RotationEngine.Views
             try
             {
                 _currentPortfolio = PortfolioManager.LoadPortfolio(filePath);
+                _allPositions.Clear();
                 _currentFilePath = filePath;
                 UpdateUIAfterLoad();
                 AddToRecentPortfolios(filePath);
@@ -1006,7 +1014,7 @@ namespace BrivaNex.RotationEngine.Views
                     // Yes saves through the normal Save path, which opens Save As when the
                     // portfolio has no file yet.
                     SavePortfolio_Click(null, null);
-                    return true;
+                    return !_isModified;
                 }
                 else if (result == MessageBoxResult.Cancel)
                 {

@@ -232,8 +232,8 @@ namespace BrivaNex.RotationEngine.Views
 
         /// <summary>
         /// Each value is written to _config as soon as it passes, and _config is the caller's own
-        /// object. A false return can therefore leave earlier fields already changed, for example
-        /// StartDate and EndDate when the capital is invalid.
+        /// object. A false return can therefore leave earlier fields already changed. StartDate
+        /// and EndDate are written only after every check has passed.
         /// </summary>
         private bool SaveUIToConfig()
         {
@@ -247,7 +247,7 @@ namespace BrivaNex.RotationEngine.Views
                     dpStartDate.Focus();
                     return false;
                 }
-                _config.StartDate = dpStartDate.SelectedDate.Value;
+                var startDate = dpStartDate.SelectedDate.Value;
                 
                 if (!dpEndDate.SelectedDate.HasValue)
                 {
@@ -256,11 +256,11 @@ namespace BrivaNex.RotationEngine.Views
                     dpEndDate.Focus();
                     return false;
                 }
-                _config.EndDate = dpEndDate.SelectedDate.Value;
+                var endDate = dpEndDate.SelectedDate.Value;
 
                 // Equal start and end dates are rejected too, so the range must cover at least two
                 // distinct days.
-                if (_config.StartDate >= _config.EndDate)
+                if (startDate >= endDate)
                 {
                     MessageBox.Show("End date must be after start date.", "Validation Error", 
                         MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -397,6 +397,8 @@ namespace BrivaNex.RotationEngine.Views
                     return false; // Validation failed
                 }
                 
+                _config.StartDate = startDate;
+                _config.EndDate = endDate;
                 return true;
             }
             catch (Exception ex)

@@ -180,6 +180,7 @@ public class ConcurrentScanManager
         // Start scan in background task
         session.ScanTask = Task.Run(async () =>
         {
+            bool awaitingClusters = false;
             try
             {
                 await ExecuteScanAsync(session, dataMap);
@@ -218,6 +219,7 @@ public class ConcurrentScanManager
 
                             // Set up a recursive check for when clustering completes
                             ScheduleClusteredScanStatusCheck(session, dataMap);
+                            awaitingClusters = true;
                         }
                     }
                     else
@@ -245,10 +247,13 @@ public class ConcurrentScanManager
             }
             finally
             {
-                _resourceManager.ReleaseResources(session.Id);
-                lock (_lock)
+                if (!awaitingClusters)
                 {
-                    _activeSessions.Remove(session.Id);
+                    _resourceManager.ReleaseResources(session.Id);
+                    lock (_lock)
+                    {
+                        _activeSessions.Remove(session.Id);
+                    }
                 }
             }
         });
@@ -300,9 +305,9 @@ public class ConcurrentScanManager
                         var colName = outputTable.Columns[j].ColumnName;
                         if (colName != "Symbol" && colName != "Name")
                         {
-                            // These columns were added without a type, so they are strings and
-                            // accept "NA".
-                            row[j] = "NA";
+                            // String columns get "NA"; typed columns from an earlier scan result
+                            // cannot hold it, so they are left empty.
+                            row[j] = outputTable.Columns[j].DataType == typeof(string) ? (object)"NA" : DBNull.Value;
                         }
                     }
                     outputTable.Rows.Add(row);
@@ -415,12 +420,21 @@ public class ConcurrentScanManager
     /// </summary>
     private void ScheduleClusteredScanStatusCheck(BrivaNex.ScanEngine.ScanSession session, Dictionary<string, List<BrivaNex.Models.MarketData>> dataMap)
     {
-        // Polls every 2 seconds, with no limit, until IsScanComplete is true. Each check schedules
-        // the next one.
-        Task.Delay(2000).ContinueWith(async _ =>
+        // Polls every 2 seconds, with no limit, until IsScanComplete is true or the session is
+        // cancelled. Each check schedules the next one.
+        Task.Delay(2000, session.CancellationTokenSource.Token).ContinueWith(async t =>
         {
+            bool finished = true;
             try
             {
+                if (t.IsCanceled || session.CancellationTokenSource.Token.IsCancellationRequested)
+                {
+                    session.UpdateStatus(ScanStatus.Cancelled);
+                    session.EndTime = DateTime.Now;
+                    SessionCancelled?.Invoke(this, new ScanSessionEventArgs(session));
+                    return;
+                }
+
                 if (ClusteredIftScan.IsScanComplete())
                 {
                     // Clustering completed, execute one final scan to get complete results
@@ -428,9 +442,17 @@ public class ConcurrentScanManager
                     {
                         // The final pass runs the whole watchlist again, now with cluster data.
                         await ExecuteScanAsync(session, dataMap);
+                        session.CancellationTokenSource.Token.ThrowIfCancellationRequested();
                         session.UpdateStatus(ScanStatus.Completed);
                         session.EndTime = DateTime.Now;
                         SessionCompleted?.Invoke(this, new ScanSessionEventArgs(session));
+                        return;
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        session.UpdateStatus(ScanStatus.Cancelled);
+                        session.EndTime = DateTime.Now;
+                        SessionCancelled?.Invoke(this, new ScanSessionEventArgs(session));
                         return;
                     }
                     catch (Exception)
@@ -447,10 +469,22 @@ public class ConcurrentScanManager
 
                 // Still clustering, schedule another check
                 ScheduleClusteredScanStatusCheck(session, dataMap);
+                finished = false;
             }
             catch (Exception)
             {
                 // Silently handle status check errors
+            }
+            finally
+            {
+                if (finished)
+                {
+                    _resourceManager.ReleaseResources(session.Id);
+                    lock (_lock)
+                    {
+                        _activeSessions.Remove(session.Id);
+                    }
+                }
             }
         });
     }

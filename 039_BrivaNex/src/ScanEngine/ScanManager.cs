@@ -117,8 +117,8 @@ namespace BrivaNex.ScanEngine
                     for (int i = 0; i < results.Columns.Count; i++)
                     {
                         var columnName = results.Columns[i].ColumnName;
-                        // Every cell except Symbol and Name is filled with "NA".
-                        if (columnName != "Symbol" && columnName != "Name")
+                        // Every text cell except Symbol and Name is filled with "NA"; other cells stay empty.
+                        if (columnName != "Symbol" && columnName != "Name" && results.Columns[i].DataType == typeof(string))
                         {
                             naRow[i] = "NA";
                         }

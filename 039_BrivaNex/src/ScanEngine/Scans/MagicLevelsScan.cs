@@ -66,8 +66,8 @@ namespace BrivaNex.ScanEngine.Scans
             }
 
             // today is the local machine date. intraday holds the bars of the latest date in the
-            // data, which can be earlier than today; then the adjustment and percentage steps
-            // below are skipped.
+            // data, which can be earlier than today; then the day type, adjustment and percentage
+            // steps below are skipped.
             var today = DateTime.Today;
             var lastDataDate = marketData.Last().DateTime.Date;
             var intraday = marketData
@@ -92,7 +92,7 @@ namespace BrivaNex.ScanEngine.Scans
             string newBuyHereBackgroundColor = "Transparent";
             string newSellHereBackgroundColor = "Transparent";
             string dayType = "";
-            if (intraday.Count > 0)
+            if (today <= lastDataDate && intraday.Count > 0)
             {
                 var first = intraday[0];
                 // These are the whole session's highest high and lowest low, not the first bar's.

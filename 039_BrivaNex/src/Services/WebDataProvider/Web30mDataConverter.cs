@@ -290,10 +290,11 @@ namespace BrivaNex.Services.WebDataProvider
             try
             {
                 // Get data from global cache
-                var web30mData = SymbolSelectorWindow.GetWeb30mData(symbol);
+                bool useCache = GetTimeFrameFromCompressionInterval(compressionInterval, "30") == "30";
+                var web30mData = useCache ? SymbolSelectorWindow.GetWeb30mData(symbol) : null;
 
-                // The cache is keyed by symbol only, so a cached series is returned whatever
-                // compressionInterval is passed; the interval only affects a fresh fetch.
+                // The cache is keyed by symbol only and holds only 30-minute series, so other
+                // timeframes always come from a fresh fetch.
                 if (web30mData == null || web30mData.Count == 0)
                 {
                     // If no cached data available, fetch asynchronously in background
@@ -316,7 +317,10 @@ namespace BrivaNex.Services.WebDataProvider
                         if (web30mData != null && web30mData.Count > 0)
                         {
                             // Cache it for future use
-                            SymbolSelectorWindow.SetWeb30mData(symbol, web30mData);
+                            if (useCache)
+                            {
+                                SymbolSelectorWindow.SetWeb30mData(symbol, web30mData);
+                            }
 
                             var masterDataService = Web30mMasterDataService.Instance;
                             masterDataService.GetCachedSymbolId(symbol);

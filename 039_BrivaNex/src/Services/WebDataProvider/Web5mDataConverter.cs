@@ -165,7 +165,8 @@ namespace BrivaNex.Services.WebDataProvider
         /// <returns>List of MarketData</returns>
         public static List<MarketData> LoadWeb5mData(string symbol, int barsToLoad, int compressionInterval)
         {
-            // With forceFresh false, the selector window cache is consulted before any download.
+            // With forceFresh false, the selector window cache is consulted before any download
+            // when the interval maps to the default "5" timeframe.
             return LoadWeb5mData(symbol, barsToLoad, compressionInterval, forceFresh: false);
         }
 
@@ -181,7 +182,9 @@ namespace BrivaNex.Services.WebDataProvider
             try
             {
                 List<StockDataInfo> web5mData = null;
-                if (!forceFresh)
+                // The selector window cache is keyed by symbol only and holds 5-minute bars.
+                bool isDefaultTimeFrame = GetTimeFrameFromCompressionInterval(compressionInterval, "5") == "5";
+                if (!forceFresh && isDefaultTimeFrame)
                 {
                     web5mData = SymbolSelectorWindow.GetWeb5mData(symbol);
                     // When barsToLoad is 0, any non-empty cache is used as-is, whatever its size
@@ -207,7 +210,8 @@ namespace BrivaNex.Services.WebDataProvider
                     }
                 }
 
-                // Reached when forceFresh is set, or when the cache is empty, short or stale.
+                // Reached when forceFresh is set, the interval is not the default, or the cache is
+                // empty, short or stale.
                 if ((web5mData == null || web5mData.Count == 0))
                 {
                     try
@@ -231,7 +235,10 @@ namespace BrivaNex.Services.WebDataProvider
                         if (web5mData != null && web5mData.Count > 0)
                         {
                             // Store in SymbolSelectorWindow cache
-                            SymbolSelectorWindow.SetWeb5mData(symbol, web5mData);
+                            if (isDefaultTimeFrame)
+                            {
+                                SymbolSelectorWindow.SetWeb5mData(symbol, web5mData);
+                            }
 
                             // Look up the cached SymbolId for this symbol
                             Web5mMasterDataService.Instance.GetCachedSymbolId(symbol);

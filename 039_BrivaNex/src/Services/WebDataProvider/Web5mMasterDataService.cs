@@ -24,8 +24,8 @@ namespace BrivaNex.Services.WebDataProvider
         private List<ExchangeData>? _cachedExchanges;
         private List<SegmentData>? _cachedSegments;
         /// <summary>
-        /// Set to true even after a failed load, so later calls return the empty lists without
-        /// retrying until RefreshMasterDataAsync runs.
+        /// Left false after a failed load, so later calls return the empty lists and retry the
+        /// load.
         /// </summary>
         private bool _isLoaded;
 
@@ -82,7 +82,7 @@ namespace BrivaNex.Services.WebDataProvider
         public async Task<List<MasterDataInfo>> GetMasterDataAsync()
         {
             // The first call loads exchanges, segments and master data. Later calls reuse them,
-            // and after a failed load they get empty lists.
+            // and after a failed load they try the load again.
             if (!_isLoaded)
             {
                 await LoadMasterDataAsync();
@@ -385,7 +385,7 @@ namespace BrivaNex.Services.WebDataProvider
                 _cachedMasterData = new List<MasterDataInfo>();
                 _cachedExchanges = new List<ExchangeData>();
                 _cachedSegments = new List<SegmentData>();
-                _isLoaded = true;
+                _isLoaded = false;
             }
         }
 

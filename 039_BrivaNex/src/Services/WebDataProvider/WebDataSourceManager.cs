@@ -201,8 +201,8 @@ namespace BrivaNex.Services.WebDataProvider
             foreach (var item in data.OrderBy(d => d.DateTime))
             {
                 // Only the date is written, so several bars from one day share a date field.
-                // Numbers are formatted with the current culture.
-                string line = $"{item.DateTime:yyyyMMdd},{item.Open},{item.High},{item.Low},{item.Close},{item.Volume}";
+                // Numbers are formatted with the invariant culture.
+                string line = FormattableString.Invariant($"{item.DateTime:yyyyMMdd},{item.Open},{item.High},{item.Low},{item.Close},{item.Volume}");
                 lines.Add(line);
             }
 

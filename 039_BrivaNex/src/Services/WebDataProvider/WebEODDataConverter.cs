@@ -163,8 +163,12 @@ namespace BrivaNex.Services.WebDataProvider
                     // An empty or null result is not cached, so the next call fetches again.
                     if (freshData != null && freshData.Count > 0)
                     {
-                        // Cache the fresh data for future use
-                        SymbolSelectorWindow.SetWebEODData(symbol, freshData);
+                        // Cache the fresh data for future use; the cache is keyed by symbol alone,
+                        // so only default-timeframe, default-length data is stored
+                        if (compressionInterval == 0 && barsToLoad <= 0)
+                        {
+                            SymbolSelectorWindow.SetWebEODData(symbol, freshData);
+                        }
                         
                         var marketData = ConvertToMarketData(freshData, symbol);
                         

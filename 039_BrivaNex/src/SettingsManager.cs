@@ -17,6 +17,8 @@ namespace BrivaNex
         private const string SETTINGS_FOLDER = "progdata";
         private const string SETTINGS_FILE = "usersettings.json";
         private static readonly object _lockObject = new object();
+        private static bool _lastLoadFailed;
+        private static bool _lastSaveFailed;
         
         /// <summary>
         /// Loads user settings from file with enhanced theme support and validation
@@ -27,6 +29,7 @@ namespace BrivaNex
             {
                 try
                 {
+                    _lastLoadFailed = false;
                     string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
                     string settingsFolder = Path.Combine(baseDirectory, SETTINGS_FOLDER);
                     string settingsFilePath = Path.Combine(settingsFolder, SETTINGS_FILE);
@@ -103,6 +106,8 @@ namespace BrivaNex
                 }
                 catch (Exception)
                 {
+                    // The file could not be read, so saves are held back until a load succeeds.
+                    _lastLoadFailed = true;
                     return CreateDefaultSettings();
                 }
             }
@@ -117,6 +122,14 @@ namespace BrivaNex
             {
                 try
                 {
+                    _lastSaveFailed = false;
+                    // Settings built after an unreadable load must not replace the file.
+                    if (_lastLoadFailed)
+                    {
+                        _lastSaveFailed = true;
+                        return;
+                    }
+
                     // Validate settings before saving
                     if (!ValidateSettingsForSave(settings))
                     {
@@ -165,14 +178,17 @@ namespace BrivaNex
                 {
                     // Restore from backup if available
                     RestoreFromBackupIfAvailable();
+                    _lastSaveFailed = true;
                     // Don't rethrow - settings save failures shouldn't crash the app
                 }
                 catch (IOException ioEx)
                 {
+                    _lastSaveFailed = true;
                     // Don't rethrow - settings save failures shouldn't crash the app
                 }
                 catch (Exception ex)
                 {
+                    _lastSaveFailed = true;
                     // Don't rethrow - settings save failures shouldn't crash the app
                 }
             }
@@ -240,7 +256,14 @@ namespace BrivaNex
                     settings.LastUsedTheme = themeName;
                 }
                 
-                SaveSettings(settings);
+                lock (_lockObject)
+                {
+                    SaveSettings(settings);
+                    if (_lastSaveFailed)
+                    {
+                        throw new IOException("Settings could not be saved");
+                    }
+                }
             }
             catch (Exception ex)
             {

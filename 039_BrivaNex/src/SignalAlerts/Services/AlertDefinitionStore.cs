@@ -20,14 +20,21 @@ namespace BrivaNex.SignalAlerts.Services
         /// </summary>
         public List<AlertDefinition> Load()
         {
+            TryLoad(out var alerts);
+            return alerts;
+        }
+
+        private bool TryLoad(out List<AlertDefinition> alerts)
+        {
+            alerts = new List<AlertDefinition>();
             try
             {
                 if (File.Exists(FilePath))
-                    return JsonConvert.DeserializeObject<List<AlertDefinition>>(File.ReadAllText(FilePath))
+                    alerts = JsonConvert.DeserializeObject<List<AlertDefinition>>(File.ReadAllText(FilePath))
                         ?? new List<AlertDefinition>();
+                return true;
             }
-            catch (Exception) { }
-            return new List<AlertDefinition>();
+            catch (Exception) { return false; }
         }
 
         /// <summary>
@@ -48,7 +55,8 @@ namespace BrivaNex.SignalAlerts.Services
 
         public void AddOrUpdate(AlertDefinition alert)
         {
-            var alerts = Load();
+            if (!TryLoad(out var alerts))
+                return;
             var existing = alerts.FindIndex(a => a.Id == alert.Id);
             if (existing >= 0)
             {
@@ -66,7 +74,8 @@ namespace BrivaNex.SignalAlerts.Services
 
         public void Delete(Guid alertId)
         {
-            var alerts = Load();
+            if (!TryLoad(out var alerts))
+                return;
             alerts.RemoveAll(a => a.Id == alertId);
             Save(alerts);
         }

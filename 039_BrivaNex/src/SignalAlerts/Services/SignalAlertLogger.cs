@@ -38,8 +38,8 @@ namespace BrivaNex.SignalAlerts.Services
         /// <summary>
         /// Drops entries older than 30 days: loading on the 31st keeps entries from the 1st at the
         /// same time of day onward. The file is rewritten only when something was dropped. If the
-        /// read or parse fails, the log starts empty, and the next save overwrites the file with
-        /// only the new entries.
+        /// read or parse fails, the log starts empty, the file is first copied aside to a
+        /// timestamped .bak file, and the next save overwrites the file with only the new entries.
         /// </summary>
         public void Load()
         {
@@ -61,6 +61,12 @@ namespace BrivaNex.SignalAlerts.Services
             catch (Exception)
             {
                 _entries = new List<SignalLogEntry>();
+                try
+                {
+                    if (File.Exists(FilePath))
+                        File.Copy(FilePath, FilePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak");
+                }
+                catch (Exception) { }
             }
         }
 

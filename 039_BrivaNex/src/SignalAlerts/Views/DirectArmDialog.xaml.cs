@@ -157,9 +157,10 @@ namespace BrivaNex.SignalAlerts.Views
             _selectedPresetKey = presetKey;
             _selectedIsOverlay = isOverlay;
 
-            // Matches on both key and overlay flag, because a sub-pane indicator and an overlay
+            // Matches on key, overlay flag and selected indicator name, because several indicators
             // can carry the same preset key. A default tuple with a null Preset means no match.
-            var candidate = _allCandidates.FirstOrDefault(c => c.PresetKey == presetKey && c.IsOverlay == isOverlay);
+            string selectedIndicator = cmbIndicator.SelectedItem as string;
+            var candidate = _allCandidates.FirstOrDefault(c => c.PresetKey == presetKey && c.IsOverlay == isOverlay && c.IndicatorName == selectedIndicator);
             if (candidate.Preset == null) return;
 
             var preset = candidate.Preset;
@@ -260,9 +261,10 @@ namespace BrivaNex.SignalAlerts.Views
         private void Arm_Click(object sender, RoutedEventArgs e)
         {
             // The candidate is looked up again at click time, using the key and overlay flag
-            // stored by OnPresetChanged.
+            // stored by OnPresetChanged and the selected indicator name.
+            string selectedIndicator = cmbIndicator.SelectedItem as string;
             var candidate = !string.IsNullOrWhiteSpace(_selectedPresetKey)
-                ? _allCandidates.FirstOrDefault(c => c.PresetKey == _selectedPresetKey && c.IsOverlay == _selectedIsOverlay)
+                ? _allCandidates.FirstOrDefault(c => c.PresetKey == _selectedPresetKey && c.IsOverlay == _selectedIsOverlay && c.IndicatorName == selectedIndicator)
                 : default;
             if (candidate.Preset == null)
             {

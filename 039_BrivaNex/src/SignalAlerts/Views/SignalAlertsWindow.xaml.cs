@@ -486,7 +486,15 @@ namespace BrivaNex.SignalAlerts.Views
             if (dialog.ShowDialog() == true)
             {
                 // An existing file at the chosen path is overwritten.
-                System.IO.File.WriteAllText(dialog.FileName, csv);
+                try
+                {
+                    System.IO.File.WriteAllText(dialog.FileName, csv);
+                }
+                catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
+                {
+                    MessageBox.Show($"Could not export to {dialog.FileName}:\n\n{ex.Message}", "Export Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 MessageBox.Show($"Exported to {dialog.FileName}", "Export Complete", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }

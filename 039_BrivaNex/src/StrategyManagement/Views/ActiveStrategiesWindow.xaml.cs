@@ -927,7 +927,10 @@ namespace BrivaNex.StrategyManagement.Views
                             // ConfigureAPI_Click applies.
                             viewModel.TargetBroker = strategyConfig.APIConfiguration.TargetBroker ?? "ConsoleLogger";
                             
-                            // Update configuration ID to match the runtime strategy ID
+                            // Update configuration ID to match the runtime strategy ID; the
+                            // portfolio quantity saved under the old ID moves with it
+                            if (Session.Settings.PortfolioQuantities != null && Session.Settings.PortfolioQuantities.Remove(strategyConfig.Id, out int quantity))
+                                Session.Settings.PortfolioQuantities[registeredStrategy.Id] = quantity;
                             strategyConfig.Id = registeredStrategy.Id;
                             
                             // strategyConfig.Id now equals the runtime id; ConfigureAPI_Click's

@@ -78,11 +78,13 @@ namespace BrivaNex.StrategyManagement.Services
                 if (trade.ExitTime.HasValue)
                 {
                     // The exit type is inferred by rechecking the exit price. Stop-loss wins if
-                    // both checks match. Any other exit is Sell, even for short positions. A
+                    // both checks match. Any other exit is Sell for long and Buy for short positions. A
                     // missing ExitPrice is treated as 0.
                     var exitSignalType = trade.CheckStopLoss(trade.ExitPrice ?? 0) ? SignalType.StopLoss :
                                         trade.CheckTakeProfit(trade.ExitPrice ?? 0) ? SignalType.TakeProfit :
-                                        SignalType.Sell; // Default to Sell for regular exits
+                                        trade.PositionType == Backtest.PositionType.Long
+                                            ? SignalType.Sell
+                                            : SignalType.Buy; // Regular exits close the position opposite to entry
 
                     signals.Add(new SignalResult(
                         trade.ExitTime.Value, 

@@ -76,8 +76,8 @@ namespace BrivaNex.StrategyManagement.Services
                     if (_symbolSessionReferences[symbolKey].Count == 1)
                     {
                         // Only the first reference registers the symbol with the timer. If the
-                        // file check inside returns early, the reference recorded above stays in
-                        // place.
+                        // file check inside returns early, the tracking for this key is removed
+                        // again.
                         PerformInitialSymbolRegistration(symbol, compressionMinutes, lookbackBars, dataSource, actualSessionId);
                     }
                     else
@@ -192,6 +192,9 @@ namespace BrivaNex.StrategyManagement.Services
             // the file-existence check. Any other missing file stops setup here.
             if (!(filePath.StartsWith("Web", StringComparison.OrdinalIgnoreCase) && filePath.Contains(":")) && !System.IO.File.Exists(filePath))
             {
+                var symbolKey = GetSymbolKey(symbol, compressionMinutes, dataSource);
+                _symbolSessionReferences.Remove(symbolKey);
+                _symbolRegistrations.Remove(symbolKey);
                 return;
             }
 

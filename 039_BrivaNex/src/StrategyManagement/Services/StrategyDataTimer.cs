@@ -348,7 +348,7 @@ public class StrategyDataTimer
                 }
                 
                 // Check configurable interval
-                int refreshIntervalMinutes = ChartDisplayConfig.DataRefreshIntervalSeconds / 60;
+                int refreshIntervalMinutes = Math.Max(1, ChartDisplayConfig.DataRefreshIntervalSeconds / 60);
                 // Whole minutes only, so 90 seconds counts as 1 and 300 as 5. A refresh fires only
                 // on a minute that is a multiple of that value, during its first 30 seconds. With
                 // 5 minutes, 10:15:12 refreshes while 10:15:40 and 10:16:05 do not. Every timer

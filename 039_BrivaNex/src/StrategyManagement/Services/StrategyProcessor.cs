@@ -165,8 +165,12 @@ namespace BrivaNex.StrategyManagement.Services
         public List<SignalResult> ProcessBar(Guid strategyId, List<MarketData> history, MarketData currentBar, Guid? sessionId = null)
         {
             // Strategies that were never initialized produce no signals.
-            if (!_runtimeStrategies.TryGetValue(strategyId, out var strategyInstance))
-                return new List<SignalResult>();
+            StrategyBase? strategyInstance;
+            lock (_lockObject)
+            {
+                if (!_runtimeStrategies.TryGetValue(strategyId, out strategyInstance))
+                    return new List<SignalResult>();
+            }
 
             var signals = new List<SignalResult>();
 
@@ -186,8 +190,8 @@ namespace BrivaNex.StrategyManagement.Services
                     // Already processed this bar - skip without regenerating signals
                     return signals;
                 }
-            }
 
+            // The lock is held from the check above until the bar is marked.
             try
             {
                 // At least two bars are required. An early return here leaves the bar unmarked.
@@ -373,6 +377,7 @@ namespace BrivaNex.StrategyManagement.Services
             catch (Exception)
             {
                 // Error processing strategy
+            }
             }
 
             return signals;

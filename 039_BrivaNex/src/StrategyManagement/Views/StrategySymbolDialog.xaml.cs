@@ -104,6 +104,12 @@ namespace BrivaNex.StrategyManagement.Views
             {
                 TimeframeComboBox.SelectedItem = preselected;
             }
+            var preselectedSource = DataSourceComboBox.Items.Cast<string>()
+                .FirstOrDefault(d => string.Equals(d, PreselectedDataSource, StringComparison.OrdinalIgnoreCase));
+            if (preselectedSource != null)
+            {
+                DataSourceComboBox.SelectedItem = preselectedSource;
+            }
         }
 
         private void LoadAvailableSymbols()
@@ -214,7 +220,16 @@ namespace BrivaNex.StrategyManagement.Views
             if (symbolSelector.ShowDialog() == true)
             {
                 // Extract just the symbol name from the full path
-                SymbolComboBox.Text = System.IO.Path.GetFileNameWithoutExtension(symbolSelector.SelectedFilePath);
+                var selectedPath = symbolSelector.SelectedFilePath;
+                if (selectedPath.Contains(":") && selectedPath.StartsWith("Web", StringComparison.OrdinalIgnoreCase))
+                {
+                    var parts = selectedPath.Split(':');
+                    SymbolComboBox.Text = parts.Length > 1 ? parts[1] : parts[0];
+                }
+                else
+                {
+                    SymbolComboBox.Text = System.IO.Path.GetFileNameWithoutExtension(selectedPath);
+                }
                 
                 // Also apply the timeframe chosen in the selector
                 var mainTimeframe = symbolSelector.CompressionInterval;

@@ -70,11 +70,11 @@ namespace BrivaNex
             // Settings load once per process into static fields. If loading failed earlier, the
             // static map is still null and the next window tries again.
             if (cachedSymbolMap == null) { LoadSettingsAndSymbols(); }
-            // These fields reference the static dictionaries, not copies. Edits to config in one
-            // window are visible to every later window.
-            this.symbolMap = cachedSymbolMap;
+            // When loading succeeded, these fields reference the static dictionaries, not copies.
+            // Edits to config in one window are visible to every later window.
+            this.symbolMap = cachedSymbolMap ?? new Dictionary<string, List<string>>();
             this.sourcePathMap = cachedSourcePathMap;
-            this.config = cachedConfig;
+            this.config = cachedConfig ?? new Dictionary<string, object>();
 
             SourceComboBox.ItemsSource = ChartDataSourceProvider.GetDataSources();
             // Order matters here. The source must be known before InitializeCompressionOptions,
@@ -102,9 +102,9 @@ namespace BrivaNex
             this.EndDatePicker.Language = XmlLanguage.GetLanguage("en-GB");
 
             if (cachedSymbolMap == null) { LoadSettingsAndSymbols(); }
-            this.symbolMap = cachedSymbolMap;
+            this.symbolMap = cachedSymbolMap ?? new Dictionary<string, List<string>>();
             this.sourcePathMap = cachedSourcePathMap;
-            this.config = cachedConfig;
+            this.config = cachedConfig ?? new Dictionary<string, object>();
 
             SourceComboBox.ItemsSource = ChartDataSourceProvider.GetDataSources();
             ApplyLastUsedSettings();

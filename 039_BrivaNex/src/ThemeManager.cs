@@ -173,15 +173,18 @@ namespace BrivaNex
 
                 // Track the active theme in the dashboard scope entry.
                 var themeName = Instance._activeThemes[ThemeScope.Dashboard];
-                // The stored dashboard name is replaced by the enum name only when it is empty,
-                // "Light" or "Dark". Names such as "Light Mode", "Dark Mode", "HighContrast" or a
-                // custom theme are kept. The title bar and ThemeChanged both read this stored
-                // name, so they follow it rather than the theme argument. For example, with "Dark
-                // Mode" stored, ApplyTheme(ThemeType.Light) repaints the resources light while the
-                // title bar stays dark.
+                // The stored dashboard name is replaced by the enum name when it is empty,
+                // "Light" or "Dark", and by "Light Mode" or "Dark Mode" when it is one of those.
+                // Names such as "HighContrast" or a custom theme are kept. The title bar and
+                // ThemeChanged both read this stored name, so they follow it rather than the
+                // theme argument for kept names.
                 if (string.IsNullOrWhiteSpace(themeName) || themeName == "Light" || themeName == "Dark")
                 {
                     Instance._activeThemes[ThemeScope.Dashboard] = theme.ToString();
+                }
+                else if (themeName == "Light Mode" || themeName == "Dark Mode")
+                {
+                    Instance._activeThemes[ThemeScope.Dashboard] = theme == ThemeType.Dark ? "Dark Mode" : "Light Mode";
                 }
 
                 // Title bar follows the dashboard theme. Run over all open
@@ -1421,12 +1424,14 @@ namespace BrivaNex
                 case "CandleDownFill": return new SolidColorBrush(settings.FilledCandleDownColor);
                 case "CandleUpWick": return new SolidColorBrush(settings.OHLCUpColor);
                 case "CandleDownWick": return new SolidColorBrush(settings.OHLCDownColor);
+                case "OHLCUpStroke": return new SolidColorBrush(settings.OHLCUpColor);
+                case "OHLCDownStroke": return new SolidColorBrush(settings.OHLCDownColor);
                 // This key is "Line", not the "LineChart" key used by the built-in palettes. When
                 // settings resolve, "LineChart" gets the contrast default.
                 case "Line": return new SolidColorBrush(settings.LineChartColor);
                 default:
                     // Keys with no case above fall back to black or white, chosen against the
-                    // background. These include "CandleUpStroke", "OHLCUpStroke", "ChartTitle",
+                    // background. These include "CandleUpStroke", "ChartTitle",
                     // "LineChart" and the IndicatorLine keys. Example: a background of (30, 30,
                     // 30) gives a brightness of about 0.118, which is not above 0.5, so the result
                     // is white.

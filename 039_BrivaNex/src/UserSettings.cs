@@ -265,6 +265,8 @@ namespace BrivaNex
                 if (oldestTheme != null)
                 {
                     CustomThemes.Remove(oldestTheme);
+                    // Rebuild so the freed slot is not reused and new entries stay last in order.
+                    CustomThemes = new Dictionary<string, ChartSettings>(CustomThemes, CustomThemes.Comparer);
                 }
             }
 

@@ -41,7 +41,8 @@ namespace BrivaNex.Utils
             // Get PR zip files from temp folder only
             var prFiles = Directory.GetFiles(tempDir, "PR*.zip")
                           .Select(Path.GetFileName)
-                          .OrderBy(f => f)
+                          .OrderBy(f => f.Length >= 8 && DateTime.TryParseExact(f.Substring(2, 6), "ddMMyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime d) ? d : DateTime.MinValue)
+                          .ThenBy(f => f)
                           .ToList();
             
             if (!prFiles.Any())
@@ -102,8 +103,8 @@ namespace BrivaNex.Utils
             
             if (result != MessageBoxResult.Yes) return;
             
-            // The list is already sorted by file name. Names hold ddMMyy, so this order is by day
-            // first, not by date, and dates can arrive out of sequence across months.
+            // The list is already sorted by the ddMMyy date in each file name, so archives are
+            // merged in date order.
             MergeDownloads(tempDir, filesToProcess, hasEodFile);
             
             var processedMsg = $"Processing completed.\n\nProcessed files ({filesToProcess.Count}):\n{string.Join("\n", filesToProcess)}";
@@ -171,7 +172,7 @@ namespace BrivaNex.Utils
                         // An archive with no PD*.csv entry is skipped without any message.
                         if (csvEntry == null) continue;
                         
-                        int totalEQ = 0, processed = 0;
+                        int totalEQ = 0, processed = 0, failed = 0;
                         
                         using (var entryStream = csvEntry.Open())
                         using (var reader = new StreamReader(entryStream))
@@ -271,13 +272,20 @@ namespace BrivaNex.Utils
                                 }
                                 catch (Exception)
                                 {
+                                    failed++;
                                 }
                             }
                         }
+                        
+                        if (failed > 0)
+                        {
+                            MessageBox.Show($"{failed} row(s) from {file} could not be written.", "Bhav Copy", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageBox.Show($"{file} could not be processed:\n{ex.Message}", "Bhav Copy", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }

@@ -22,6 +22,8 @@ namespace BrivaNex.WatchlistManagement
         private System.Collections.ObjectModel.ObservableCollection<string> _filteredSymbols;
         private DataSourceType _currentDataSource;
         private bool _lockDataSource;
+        private int _loadVersion;
+        private bool _isLoading;
 
         // Cache symbols by data source to avoid repeated loading
         private static Dictionary<DataSourceType, List<string>> _symbolCache = new Dictionary<DataSourceType, List<string>>();
@@ -66,8 +68,8 @@ namespace BrivaNex.WatchlistManagement
             {
                 // Use the passed-in data source and hide the combo box
                 _currentDataSource = initialDataSource;
-                // Selecting the item raises SelectionChanged. That sets _currentDataSource from
-                // the item's tag, records it in _lastSelectedDataSource, and starts a load.
+                // Selecting the item raises SelectionChanged, which is ignored while the source
+                // is locked. The load starts once the window has rendered.
                 SelectComboItemForDataSource(initialDataSource);
                 var parent = DataSourceComboBox.Parent;
                 while (parent != null && !(parent is GroupBox))
@@ -88,6 +90,8 @@ namespace BrivaNex.WatchlistManagement
 
         private void DataSourceComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (_lockDataSource)
+                return;
             if (DataSourceComboBox.SelectedItem is ComboBoxItem selectedItem &&
                 selectedItem.Tag is string tagValue)
             {
@@ -141,6 +145,7 @@ namespace BrivaNex.WatchlistManagement
         /// </summary>
         private async void LoadSymbolsForDataSource()
         {
+            int loadVersion = ++_loadVersion;
             try
             {                
                 // Check cache first
@@ -148,6 +153,7 @@ namespace BrivaNex.WatchlistManagement
                 {
                     // On a cache hit _allSymbols is the cached list itself, and it is not
                     // re-sorted.
+                    _isLoading = false;
                     _allSymbols = _symbolCache[_currentDataSource];
                     ApplyFilter();
                     UpdateStatus();
@@ -159,6 +165,7 @@ namespace BrivaNex.WatchlistManagement
                 {
                     // The placeholder is put in both lists so the status and the list agree while
                     // the fetch runs.
+                    _isLoading = true;
                     _allSymbols = new List<string> { "Loading symbols..." };
                     _filteredSymbols.Clear();
                     _filteredSymbols.Add("Loading symbols...");
@@ -166,24 +173,29 @@ namespace BrivaNex.WatchlistManagement
                 }
                 
                 // Load symbols based on data source type
+                List<string> symbols;
                 if (_currentDataSource == DataSourceType.WebEOD)
                 {
-                    _allSymbols = await BrivaNex.Services.WebDataProvider.WebEODMasterDataService.Instance.GetSymbolNamesAsync();
+                    symbols = await BrivaNex.Services.WebDataProvider.WebEODMasterDataService.Instance.GetSymbolNamesAsync();
                 }
                 else if (_currentDataSource == DataSourceType.Web30Min)
                 {
-                    _allSymbols = await BrivaNex.Services.WebDataProvider.Web30mMasterDataService.Instance.GetSymbolNamesAsync();
+                    symbols = await BrivaNex.Services.WebDataProvider.Web30mMasterDataService.Instance.GetSymbolNamesAsync();
                 }
                 else if (_currentDataSource == DataSourceType.Web5Min)
                 {
-                    _allSymbols = await BrivaNex.Services.WebDataProvider.Web5mMasterDataService.Instance.GetSymbolNamesAsync();
+                    symbols = await BrivaNex.Services.WebDataProvider.Web5mMasterDataService.Instance.GetSymbolNamesAsync();
                 }
                 else
                 {
                     // Use factory method for file-based data
                     string folderName = GetFolderNameForDataSource(_currentDataSource);
-                    _allSymbols = Services.DataSourceManager.GetAvailableSymbols(folderName);
+                    symbols = Services.DataSourceManager.GetAvailableSymbols(folderName);
                 }
+                if (loadVersion != _loadVersion)
+                    return;
+                _isLoading = false;
+                _allSymbols = symbols;
                 // Sorted in place with the default comparer, so every cache entry is sorted.
                 _allSymbols.Sort();
                 
@@ -197,6 +209,9 @@ namespace BrivaNex.WatchlistManagement
             {
                 // Nothing is cached on failure, so the next selection of this source fetches
                 // again.
+                if (loadVersion != _loadVersion)
+                    return;
+                _isLoading = false;
                 MessageBox.Show($"Error loading symbols: {ex.Message}", "Error", 
                               MessageBoxButton.OK, MessageBoxImage.Error);
                 _allSymbols = new List<string>();
@@ -228,7 +243,7 @@ namespace BrivaNex.WatchlistManagement
         /// </summary>
         private void SearchTextBox_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Enter && !_isLoading)
             {
                 // If there is exactly one item and nothing is selected, select it first
                 if (_filteredSymbols.Count == 1 && SymbolListBox.SelectedItems.Count == 0)

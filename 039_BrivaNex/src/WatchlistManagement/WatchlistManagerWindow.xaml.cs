@@ -289,8 +289,8 @@ namespace BrivaNex.WatchlistManagement
 
                             // Remove from the manager's watchlists if it has a collection
                             var watchlistToRemove = WatchlistManager.Instance.Watchlists
-                                .FirstOrDefault(x => x.FilePath == item.FilePath || x.Name == item.Name);
-                            // Matches by path or by name, and only the first match is removed.
+                                .FirstOrDefault(x => x == item.WatchlistCollection);
+                            // Matches the exact collection object this display item refers to.
                             if (watchlistToRemove != null)
                             {
                                 WatchlistManager.Instance.Watchlists.Remove(watchlistToRemove);
@@ -528,6 +528,13 @@ namespace BrivaNex.WatchlistManagement
                 // Check if this is a new item (file path is empty)
                 bool isNewItem = string.IsNullOrEmpty(_currentEditingItem.FilePath);
 
+                // When a saved watchlist is renamed, its previous file is removed
+                var oldFilePath = _currentEditingItem.FilePath;
+                if (!isNewItem && !string.Equals(Path.GetFullPath(oldFilePath), Path.GetFullPath(filePath), StringComparison.OrdinalIgnoreCase) && File.Exists(oldFilePath))
+                {
+                    File.Delete(oldFilePath);
+                }
+
                 // Update the display item properties
                 _currentEditingItem.Name = newName;
                 // isNewItem was read above, before this line overwrites FilePath; reading it after
@@ -548,7 +555,7 @@ namespace BrivaNex.WatchlistManagement
                     WatchlistManager.Instance.Watchlists.Add(_currentEditingItem.WatchlistCollection);
                 }
 
-                // Refresh display - this will reload and sort alphabetically
+                // Refresh display - this will re-sort alphabetically
                 RefreshWatchlistDisplay();
 
                 var message = isNewItem ? "created" : "updated";
@@ -590,15 +597,20 @@ namespace BrivaNex.WatchlistManagement
         {
             var selectedItem = WatchlistListView.SelectedItem as WatchlistDisplayItem;
 
-            // Reload all watchlists - this will sort them alphabetically
-            LoadWatchlists();
+            // Re-sort the existing items alphabetically, keeping unsaved watchlists and edits
+            var sortedItems = _watchlistItems.OrderBy(x => x.Name).ToList();
+            _watchlistItems.Clear();
+            foreach (var item in sortedItems)
+            {
+                _watchlistItems.Add(item);
+            }
 
             // Restore selection if there was one
             if (selectedItem != null)
             {
                 // Matching is by exact, case-sensitive Name. The editing item was renamed before
                 // this call, so a renamed watchlist is found under its new name. Selecting it
-                // raises SelectionChanged, which makes the reloaded item the one being edited.
+                // raises SelectionChanged, which makes the restored item the one being edited.
                 var restoredItem = _watchlistItems.FirstOrDefault(x => x.Name == selectedItem.Name);
                 if (restoredItem != null)
                 {

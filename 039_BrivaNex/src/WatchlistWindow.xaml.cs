@@ -35,6 +35,9 @@ namespace BrivaNex
         private string _currentScanName = string.Empty;
         private ScanManager scanManager = new ScanManager();
         private int _currentCompressionInterval = 0; // 0 = Raw, positive = minutes, negative for special intervals
+        // Watchlist and source that the running live polling reads; a later StartLivePolling call switches it
+        private BrivaNex.Models.WatchlistCollection _pollingWatchlist;
+        private string _pollingDataSource;
         private bool _isInitializing = true; // Track if we're still initializing
         private bool _isKeyboardNavigation = false; // Track if we just did keyboard navigation
         private bool _isLoaded = false; // Track if window has finished loading
@@ -381,6 +384,24 @@ namespace BrivaNex
                             }
                         }
 
+                        // Apply the active compression in place, as RunScan_Click does
+                        if (_currentCompressionInterval != 0)
+                        {
+                            foreach (var item in filteredWatchlist.Items)
+                            {
+                                var rawData = BrivaNex.Managers.RawDataCacheManager.GetRawBars(item.Symbol);
+                                if (rawData.Count > 0)
+                                {
+                                    var compressedData = BrivaNex.StrategyManagement.Services.StrategyDataBridge.Instance
+                                        .CompressMarketData(rawData, _currentCompressionInterval);
+                                    if (compressedData != null && compressedData.Count > 0)
+                                    {
+                                        BrivaNex.Managers.RawDataCacheManager.SetAllRawBars(item.Symbol, compressedData);
+                                    }
+                                }
+                            }
+                        }
+
                         // Apply the scan to the symbols that have data
                         ScanIndicatorEngine.ApplyLiveUpdateToWatchlist(
                             unifiedScan,
@@ -390,6 +411,9 @@ namespace BrivaNex
                             scanManager,
                             isLiveUpdate: true
                         );
+
+                        // Poll the new watchlist from now on
+                        StartLivePolling(filteredWatchlist, _currentCompressionInterval);
                     }
                 }
             }
@@ -3034,13 +3058,15 @@ namespace BrivaNex
             }
 
             int intervalMs = PollingSettings.GetBarIntervalForDataSource(_currentDataSource);
+            _pollingWatchlist = filteredWatchlist;
+            _pollingDataSource = _currentDataSource;
 
             LivePollingManager.Start(
                 getNewBarsFunc: async () =>
                 {
                     // Read latest bars from WatchlistManager - not RawDataCacheManager
                     var bars = await BrivaNex.Services.WatchlistManager.Instance.ReadLatestBarsAsync(
-                        filteredWatchlist, _currentDataSource);
+                        _pollingWatchlist, _pollingDataSource);
 
                     // Flatten to List<MarketData> for ApplyLiveBars
                     var freshBars = new List<BrivaNex.Models.MarketData>();
@@ -3094,8 +3120,8 @@ namespace BrivaNex
                         // _selectedScan is read afresh on every tick.
                         ScanIndicatorEngine.ApplyLiveUpdateToWatchlist(
                             _selectedScan,
-                            filteredWatchlist,
-                            _currentDataSource,
+                            _pollingWatchlist,
+                            _pollingDataSource,
                             SymbolsDataGrid,
                             scanManager,
                             isLiveUpdate: true);
@@ -3115,12 +3141,13 @@ namespace BrivaNex
                 return;
 
             int intervalMs = PollingSettings.GetBarIntervalForDataSource(_currentDataSource);
+            string pollingDataSource = _currentDataSource;
 
             LivePollingManager.Start(
                 getNewBarsFunc: async () =>
                 {
                     var bars = await BrivaNex.Services.WatchlistManager.Instance.ReadLatestBarsAsync(
-                        filteredWatchlist, _currentDataSource);
+                        filteredWatchlist, pollingDataSource);
 
                     var freshBars = new List<BrivaNex.Models.MarketData>();
                     foreach (var symbolBars in bars.Values)

@@ -44,6 +44,25 @@ public class BrokerOrderTests : IClassFixture<VelnoVexServerProcess>
     }
 
     [Fact]
+    public async Task VelnoVexAdapterPlacesNoBuyOrderForAnExitAll()
+    {
+        // A stop loss or take profit reaches the broker as ExitAll; with the strategy's BUY signal configured it
+        // must not open a long.
+        var config = new APITradingConfiguration { ApiToken = "token-velnovex-02" };
+        config.BuySignal.InstrumentConfig = new InstrumentConfiguration
+            { InstrumentType = "EQUITY", Exchange = "NSE", Segment = "CASH", Symbol = "RELIANCE" };
+        var router = new SignalRouter(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+        router.RegisterAdapter(new VelnoVexAdapter());
+        router.SetActiveAdapter("VelnoVex");
+        var signal = new SignalData { Symbol = "RELIANCE", Action = SignalAction.ExitAll, Quantity = 1, OrderType = OrderType.Market };
+        signal.CustomParameters["APIConfiguration"] = config;
+
+        await router.RouteSignalAsync(signal);
+
+        Assert.DoesNotContain("\"callType\":\"BUY\"", _server.Get("getcallhistory?token=token-velnovex-02"));
+    }
+
+    [Fact]
     public async Task VelnoVexAdapterRefusesConfigurationWithoutToken()
     {
         var adapter = new VelnoVexAdapter();

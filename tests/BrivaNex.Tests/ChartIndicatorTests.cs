@@ -160,6 +160,19 @@ public class ChartIndicatorTests
     }
 
     [Fact]
+    public void CompressingToOneMinuteKeepsEveryBarOfTheSession()
+    {
+        // One session of 1-minute bars from 09:16 to 15:30, compressed to 1 minute with the default market times.
+        var day = new DateTime(2024, 1, 4);
+        var bars = Enumerable.Range(0, 375).Select(k => new MarketData { DateTime = day.AddHours(9).AddMinutes(16 + k),
+            Open = 100 + k, High = 101 + k, Low = 99 + k, Close = 100.5 + k, Volume = 10 + k, Symbol = "T" }).ToList();
+
+        var compressed = new DataCompressor().CompressData(bars, day, day, "0900", "2330", 1);
+
+        Assert.Equal(bars.Select(b => (b.DateTime, b.Close)), compressed.Select(b => (b.DateTime, b.Close)));
+    }
+
+    [Fact]
     public void IchimokuShiftsTheSpansForwardAndTheCloseBackAndProjects26Bars()
     {
         var bars = Bars.Take(60).ToList();

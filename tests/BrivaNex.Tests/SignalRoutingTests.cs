@@ -49,6 +49,35 @@ public class SignalRoutingTests
     }
 
     [Fact]
+    public async Task FileAdapterWritesLimitPriceWithAPointUnderACommaCulture()
+    {
+        var router = new SignalRouter(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+        var file = new FileWriterAdapter();
+        router.RegisterAdapter(file);
+        router.SetActiveAdapter("FileWriter");
+        var bridge = new SignalBridge(router);
+        var config = new StrategyConfiguration { Name = "Limit", Symbol = "TCS", APITradingEnabled = true };
+        config.APIConfiguration.ApiToken = "token-02";
+        bridge.RegisterStrategy(config);
+        var signal = new StrategySignalEventArgs { Symbol = "TCS", Action = SignalAction.BuyLong, Quantity = 1, Price = 3501.456m,
+            OrderType = OrderType.Limit, Timestamp = new DateTime(2025, 3, 4, 9, 15, 0) };
+        string csv = Path.Combine("Logs", $"signals_{DateTime.Now:yyyyMMdd}.csv");
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        try
+        {
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            await bridge.OnStrategySignalAsync(config.Id, signal);
+
+            Assert.EndsWith(",TCS,BuyLong,1,Limit,3501.46,,0", File.ReadAllLines(csv).Last());
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+            File.Delete(csv);
+        }
+    }
+
+    [Fact]
     public async Task RouterRefusesWhenTheActiveBrokerCannotTakeTheSignal()
     {
         var router = new SignalRouter();

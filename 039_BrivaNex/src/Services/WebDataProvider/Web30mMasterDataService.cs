@@ -324,7 +324,7 @@ namespace BrivaNex.Services.WebDataProvider
                 _cachedMasterData = new List<MasterDataInfo>();
                 _cachedExchanges = new List<ExchangeData>();
                 _cachedSegments = new List<SegmentData>();
-                _isLoaded = true; // Mark as loaded even if empty to prevent repeated attempts
+                _isLoaded = false;
             }
         }
 
@@ -333,8 +333,7 @@ namespace BrivaNex.Services.WebDataProvider
         /// </summary>
         public async Task RefreshMasterDataAsync()
         {
-            // LoadMasterDataAsync always sets _isLoaded back to true, including on failure, so a
-            // refresh never leaves the service unloaded.
+            // A failed reload leaves _isLoaded false, so the next call retries the load.
             _isLoaded = false; // Force reload
             await LoadMasterDataAsync();
         }

@@ -39,6 +39,24 @@ public class LiveSignalAlertTests
     }
 
     [Fact]
+    public void AlertStoreLeavesAnUnreadableFileAsItIsOnAdd()
+    {
+        var file = Path.Combine(ProgData, "signal-alerts.json");
+        // A file cut off in the middle of a write.
+        const string cut = "[{\"Name\": \"RSI cross\", \"Symbol\": \"NIFTY\"";
+        File.WriteAllText(file, cut);
+        try
+        {
+            new AlertDefinitionStore().AddOrUpdate(new AlertDefinition { Name = "MACD", Symbol = "BANKNIFTY" });
+            Assert.Equal(cut, File.ReadAllText(file));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
     public void AlertLogKeepsEntriesOfThirtyDaysAndFiltersThem()
     {
         var file = Path.Combine(ProgData, "signal-alert-log.json");

@@ -60,6 +60,24 @@ public class ScanTests
     }
 
     [Fact]
+    public void MagicLevelsLeavesTheDayTypeBlankWhenTheLatestSessionIsBeforeToday()
+    {
+        // The latest session is yesterday's: it feeds today's levels and is not classified against them.
+        var bars = FlatDays(DateTime.Today.AddDays(-5), 4).Concat(Session(DateTime.Today.AddDays(-1), 10, i => 120)).ToList();
+        var table = Execute("ID-MagicLevels", new() { ["HIT"] = bars });
+        Assert.Equal("", Cell(table, "HIT", "DayType"));
+    }
+
+    [Fact]
+    public void ScanKeepsARowForASymbolWithoutDataAfterTypedColumns()
+    {
+        // SHORT has too few bars for a pattern but fixes the typed layout; NODATA comes after it with no bars.
+        var table = Execute("ML Bullish HS", new() { ["SHORT"] = Session(DateTime.Today, 10, i => 100), ["NODATA"] = new() });
+        Assert.Equal("NA", Cell(table, "NODATA", "PatternDate"));
+        Assert.Equal("", Cell(table, "NODATA", "Strict85"));
+    }
+
+    [Fact]
     public void MagicLevelsStatsAreGeneratedPerDayStoredAndShownByTheViewer()
     {
         var day = new DateTime(2024, 3, 4);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using BrivaNex.Backtest;
 using BrivaNex.Backtest.WalkForward;
 using BrivaNex.Backtest.WFO.Rules;
@@ -41,6 +42,36 @@ public class BacktestTests
         Assert.Equal(exitPrice - 13.5, result.TotalProfitInQuote, 6);
     }
 
+    [Fact]
+    public void EarlierResultKeepsItsTradesWhenTheEngineRunsOnNewData()
+    {
+        var engine = new BacktestEngine(new Crossover(StopLossType.None, false), Bars());
+        var first = engine.RunWithResult();
+
+        // The four flat bars make no cross, so the new run has no trade.
+        engine.UpdateData(Bars().Take(4).ToList());
+        engine.Run();
+
+        Assert.Empty(engine.Trades);
+        Assert.Equal(13.5, Assert.Single(first.SpotTrades).EntryPrice);
+    }
+
+    [Fact]
+    public void UniversalWfoRunsWhenTheMomentumLagReachesPastTheInSampleWindow()
+    {
+        // Five days of 5-minute bars from 09:15 to 15:30 on a slow sine. Mult 5 x MaxLength 45 looks
+        // back 225 bars, more than InSample 100 + MaxLength 45 + 7.
+        var bars = Enumerable.Range(0, 5).SelectMany(d => Enumerable.Range(0, 76).Select(k =>
+        {
+            var c = 100 + 5 * Math.Sin((76 * d + k) / 7.0);
+            return new MarketData { DateTime = new DateTime(2024, 1, 1 + d, 9, 15, 0).AddMinutes(5 * k), Open = c, High = c + 0.5, Low = c - 0.5, Close = c };
+        })).ToList();
+
+        var engine = new BacktestEngine(new UniversalWfoStrategy(25, 45, 5, 100, 0, "09:30", "15:00"), bars);
+
+        Assert.Null(Record.Exception(engine.Run));
+    }
+
     [Theory]
     [InlineData(ComparisonOperator.GreaterThan, 0)]
     public void RsiFilterDecidesTheEntry(ComparisonOperator op, int expectedTrades)
@@ -76,6 +107,30 @@ public class BacktestTests
             Assert.StartsWith("1,Long,2024-01-01 11:15:00,13.5,2024-01-02 12:00:00,8.5,1,", rows[0]);
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void CsvExportKeepsTradeColumnsUnderACommaDecimalCulture()
+    {
+        var result = new BacktestEngine(new Crossover(StopLossType.None, false), Bars()).RunWithResult();
+        var path = Path.Combine(Path.GetTempPath(), $"bt_{Guid.NewGuid():N}.csv");
+        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        culture.NumberFormat.NumberDecimalSeparator = ",";
+        var previous = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = culture;
+            EnhancedExportHelper.ExportToExcel(result, "TEST", "15m", path);
+
+            var row = File.ReadAllLines(path).SkipWhile(l => l != "DETAILED TRADES").Skip(2).First();
+            Assert.StartsWith("1,Long,2024-01-01 11:15:00,13.5,2024-01-02 12:00:00,8.5,1,₹-5.00,", row);
+            Assert.Equal(11, row.Split(',').Length);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previous;
+            File.Delete(path);
+        }
     }
 
     [Fact]

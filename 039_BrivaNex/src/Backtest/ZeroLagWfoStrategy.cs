@@ -212,33 +212,33 @@ namespace BrivaNex.Backtest
                 if (double.IsNaN(v0) || double.IsNaN(v1) || double.IsNaN(s0) || double.IsNaN(s1))
                     continue;
 
-                // Fills and pnl use the bar's open, in price points. An exit and a new entry never
-                // happen on the same bar.
+                // Fills and pnl use the close of the bar whose values made the signal, as live
+                // trades do, in price points. An exit and a new entry never happen on the same bar.
                 if (position == 0)
                 {
                     // Enter long on Voss crossover Zero-Lag (upward)
                     if (s1 < v1 && s0 > v0)
                     {
                         position = 1;
-                        entry = bar.Open;
+                        entry = bar.Close;
                     }
                     // Enter short on Voss crossunder Zero-Lag (downward)
                     else if (s1 > v1 && s0 < v0)
                     {
                         position = -1;
-                        entry = bar.Open;
+                        entry = bar.Close;
                     }
                 }
                 else if (position == 1 && s1 > v1 && s0 < v0)
                 {
                     // Exit long on Voss crossdown
-                    pnl += bar.Open - entry;
+                    pnl += bar.Close - entry;
                     position = 0;
                 }
                 else if (position == -1 && s1 < v1 && s0 > v0)
                 {
                     // Exit short on Voss crossup
-                    pnl += entry - bar.Open;
+                    pnl += entry - bar.Close;
                     position = 0;
                 }
             }

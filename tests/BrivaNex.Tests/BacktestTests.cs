@@ -161,6 +161,18 @@ public class BacktestTests
     }
 
     [Fact]
+    public void RsiRuleGivesWildersRsiLinedUpWithItsBar()
+    {
+        // Changes +1, -1, +2 with length 2: the first average (gains 0.5, losses 0.5) gives 50 at bar 2,
+        // then Wilder smoothing with +2 gives gains 1.25, losses 0.25, so 100 - 100/6 at bar 3.
+        var bars = new[] { 10.0, 11, 10, 12 }.Select((c, i) => new MarketData { DateTime = new DateTime(2024, 1, 1).AddDays(i), Open = c, High = c, Low = c, Close = c }).ToList();
+
+        var rsi = new RSIIndicatorRule().CalculateIndicatorsForFullDataset(bars, new() { ["rsi_length"] = 2 })["RSI"];
+
+        Assert.Equal(new double?[] { null, null, 50, 100 - 100 / 6.0 }, rsi);
+    }
+
+    [Fact]
     public void RobustnessRanksThePlateauAboveTheIsolatedPeak()
     {
         // One parameter from 1 to 5, step 1: profit 100 on a plateau and a spike of 1000 at 5.

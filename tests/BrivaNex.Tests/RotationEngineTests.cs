@@ -220,10 +220,13 @@ public class RotationEngineTests
             NumDays = 10
         };
 
-        var results = await new WatchlistScanner(config, new HashBasedOffsetCalculator(), provider, provider).ScanAllWatchlistsAsync();
+        var scanner = new WatchlistScanner(config, new HashBasedOffsetCalculator(), provider, provider);
+        await scanner.ScanAllWatchlistsAsync();
+        // A second scan on the same scanner reports only its own results
+        var results = await scanner.ScanAllWatchlistsAsync();
         WatchlistScanner.ExportResultsToCSV(results, Path.Combine(folder, "scan.csv"));
 
-        Assert.Equal(2, results.SuccessfulScans);
+        Assert.Equal((2, 2), (results.SuccessfulScans, results.Results.Count));
         Assert.Equal(new[] { "Strong", "Weak" }, results.GetTopPerformers().Select(r => r.WatchlistName));
         var csv = File.ReadAllLines(Path.Combine(folder, "scan.csv"));
         Assert.Equal(new[] { "Strong", "Watchlist", "Weak" }, csv.Select(l => l.Split(',')[0]).OrderBy(n => n));

@@ -281,6 +281,14 @@ namespace BrivaNex.Strategies.NiftyTrendLong
                 // intraday bars ending at that bar, not over daily bars. It then stays fixed for
                 // the day and scales the stop, gap, range and pyramid triggers.
                 _dailyATR = CalculateATR(history, currentIndex, _atrLength);
+
+                // A long still open from the prior day (session ended before the configured end
+                // time) is closed on the first bar of the new day.
+                if (openTrade != null && openTrade.PositionType == PositionType.Long)
+                {
+                    packet.LongExit = true;
+                    packet.LongExitReason = "EOD exit";
+                }
             }
             
             // Track day high

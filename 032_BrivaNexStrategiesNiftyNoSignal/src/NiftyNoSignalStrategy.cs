@@ -285,6 +285,19 @@ namespace BrivaNex.Strategies.NiftyNoSignal
                 // ATR is taken over intraday bars ending at the day's first bar, so it is a
                 // bar-level ATR, not a daily one.
                 _dailyATR = CalculateATR(history, n, _atrLength);
+
+                // A position still open from the prior day (session ended before the configured
+                // end time) is closed on the first bar of the new day.
+                if (openTrade != null && openTrade.PositionType == PositionType.Long)
+                {
+                    signals.LongExit = true;
+                    signals.LongExitReason = "EOD exit";
+                }
+                else if (openTrade != null && openTrade.PositionType == PositionType.Short)
+                {
+                    signals.ShortExit = true;
+                    signals.ShortExitReason = "EOD exit";
+                }
             }
 
             if (currentBar.High > _dayHigh) _dayHigh = currentBar.High;

@@ -627,6 +627,19 @@ public class NiftyNoTrendAdaptiveStrategy : StrategyBase
 
             _dailyATR = CalculateATR(history, currentIndex, _atrLength);
 
+            // A position still open from the prior day (session ended before the configured end
+            // time) is closed on the first bar of the new day.
+            if (openTrade != null && openTrade.PositionType == PositionType.Long)
+            {
+                signals.LongExit = true;
+                signals.LongExitReason = "EOD exit";
+            }
+            else if (openTrade != null && openTrade.PositionType == PositionType.Short)
+            {
+                signals.ShortExit = true;
+                signals.ShortExitReason = "EOD exit";
+            }
+
             // Re-tuning runs at most once per calendar date, on the first bar of the day, using
             // only bars dated before today.
             if (_mlCalculatedForDate != _currentDate)

@@ -57,6 +57,7 @@ namespace BrivaNex.AlgoSetup.Methods
                 // A NaN on either compared bar skips the whole bar, including the stop/target
                 // checks, so warm-up bars never act.
                 if (double.IsNaN(mainLine[i-1]) || double.IsNaN(mainLine[i]) ||
+                    double.IsNaN(upper[i-1])    || double.IsNaN(lower[i-1])   ||
                     double.IsNaN(upper[i])      || double.IsNaN(lower[i]))      continue;
 
                 /* ---------- first: risk exits (stop / target) ---------- */
@@ -76,23 +77,25 @@ namespace BrivaNex.AlgoSetup.Methods
                 /* ---------- entry / trend-flip reversal ---------- */
                 double lowerB = lower[i];   // long trigger
                 double upperB = upper[i];   // short trigger
+                double prevLowerB = lower[i-1];
+                double prevUpperB = upper[i-1];
 
                 if (_tradeLong)
                 {
                     // A cross needs the previous value at or below the band and the current value
                     // strictly above it. For example, 19 then 21 across a band at 20 counts, but
                     // 19 then 20 does not.
-                    if (longPos == null && mainLine[i-1] <= lowerB && mainLine[i] > lowerB)
+                    if (longPos == null && mainLine[i-1] <= prevLowerB && mainLine[i] > lowerB)
                         longPos = OpenTrade(bars[i], PositionType.Long);
-                    else if (longPos != null && mainLine[i-1] >= upperB && mainLine[i] < upperB)
+                    else if (longPos != null && mainLine[i-1] >= prevUpperB && mainLine[i] < upperB)
                     { CloseTrade(longPos, bars[i], trades); longPos = null; }
                 }
 
                 if (_tradeShort)
                 {
-                    if (shortPos == null && mainLine[i-1] >= upperB && mainLine[i] < upperB)
+                    if (shortPos == null && mainLine[i-1] >= prevUpperB && mainLine[i] < upperB)
                         shortPos = OpenTrade(bars[i], PositionType.Short);
-                    else if (shortPos != null && mainLine[i-1] <= lowerB && mainLine[i] > lowerB)
+                    else if (shortPos != null && mainLine[i-1] <= prevLowerB && mainLine[i] > lowerB)
                     { CloseTrade(shortPos, bars[i], trades); shortPos = null; }
                 }
             }

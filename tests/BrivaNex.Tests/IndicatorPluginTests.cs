@@ -112,6 +112,19 @@ public class IndicatorPluginTests
     }
 
     [Fact]
+    public void KnnWinRateUsesOnlyOutcomesKnownAtEachBar()
+    {
+        // A steady rise, whose nearest patterns are the latest ones; then the same bars falling after bar 200.
+        const string knn = "BrivaNex.Indicator.KnnPatternMatcher.KnnPatternMatcherIndicator";
+        List<MarketData> Rise(Func<int, double> close) => Enumerable.Range(0, 300).Select(i => new MarketData { Close = close(i), High = close(i) + 1, Low = close(i) - 1 }).ToList();
+        var before = ((Dictionary<string, List<double>>)Calculate(knn, "Close,High,Low", "10|5|10|500", Rise(i => 100 + i)))["WinRate"];
+        var after = ((Dictionary<string, List<double>>)Calculate(knn, "Close,High,Low", "10|5|10|500", Rise(i => i > 200 ? 300 - i : 100 + i)))["WinRate"];
+
+        // Closes after bar 200 change no win rate up to bar 200.
+        Assert.Equal(before.Take(201), after.Take(201));
+    }
+
+    [Fact]
     public void BullishHSScanLoadsThePluginByNameAndScansTheBars()
     {
         _ = PluginDir;

@@ -70,6 +70,7 @@ public class StrategyPluginTests
     [Theory]
     [InlineData("bollinger_mean_reversion_plugin", "riseThenDrop", PositionType.Long, 152, 168)] // close 150 below the lower band while mid > SMA(100); back above mid
     [InlineData("evleto_plugin", "stepDown", PositionType.Long, 61, -1)]                          // close 60 below the lower band
+    [InlineData("evleto_plugin", "stepUp", PositionType.Short, 61, -1)]                           // close 60 above the upper band
     [InlineData("cci_smoothed_direction", "stepUp", PositionType.Long, 61, 64)]                   // smoothed CCI rises at the step, falls three bars on
     [InlineData("dual_ma_crossover_plugin", "stepUp", PositionType.Long, 61, -1)]                 // EMA(10) crosses EMA(20) at the step
     [InlineData("moving_average_direction_plugin", "stepUp", PositionType.Long, 61, -1)]          // EMA turns up at the step

@@ -59,6 +59,7 @@ public class StrategyPluginTests
         ["stepDown"] = Daily(120, i => i < 60 ? 100 : 90),
         ["dipRebound"] = Daily(160, i => i < 130 ? 100 + (i % 2) * 0.2 : i < 142 ? 229 - i : 90),
         ["orBreaks"] = Intraday(3, OrBreaks),
+        ["earlyClose"] = Intraday(4, OrBreaks).Where(b => b.DateTime.Date != new DateTime(2024, 1, 9) || b.DateTime.Hour < 14).ToList(),
     };
 
     /// <summary>Friday zigzags; Monday's opening range closes at 75% of it and the 09:40 bar breaks its high; Tuesday mirrors it down.</summary>
@@ -80,6 +81,7 @@ public class StrategyPluginTests
     [InlineData("schaff_trend_cycle_plugin", "riseThenDrop", PositionType.Long, 19, 24)]
     [InlineData("nifty_trend_long", "orBreaks", PositionType.Long, 81, 150)]                      // Monday score 75, 09:40 breaks the OR high; EOD exit at 15:25
     [InlineData("nifty_trend_short", "orBreaks", PositionType.Short, 156, -1)]                    // Tuesday score 75, 09:40 breaks the OR low
+    [InlineData("nifty_trend_short", "earlyClose", PositionType.Short, 156, 208)]                 // Tuesday ends at 13:55; closed on Wednesday's first bar
     [InlineData("nifty_trend_short_ml", "orBreaks", PositionType.Short, 156, -1)]
     [InlineData("nifty_no_signal", "orBreaks", PositionType.Long, 16, 75)]                        // entry at 10:30, EOD exit at 15:25
     [InlineData("nifty_notrend_ml", "orBreaks", PositionType.Short, 16, 18)]                      // entry at 10:30, stopped out

@@ -185,12 +185,10 @@ namespace BrivaNex.Backtest.WFO
         /// </summary>
         public static WfoConfiguration ForSwingStrategy(int inSampleBars = 1000)
         {
-            // Spacing counts calendar days. First trading days 28 or 29 days apart, as from
-            // February to March, fall under 30, so the later one is dropped.
             return new WfoConfiguration(WfoAnchorType.Monthly, inSampleBars)
             {
                 MonthlyAnchor = MonthlyAnchorDay.FirstTradingDay,
-                MinDaysBetweenReoptimization = 30, // Minimum 1 month
+                MinDaysBetweenReoptimization = 20, // Minimum 1 month
                 AlignToCalendarBoundaries = true
             };
         }

@@ -52,7 +52,7 @@ public sealed class ParameterOptimizer          // <- only sole‑responsibility
             /* 5) score */
             double score = metric(trades);
             /* 6) keep if best */
-            if (best is null || score > best.MetricValue)
+            if (best is null || score > best.MetricValue || (double.IsNaN(best.MetricValue) && !double.IsNaN(score)))
                 best = new Result(new(pars), score, trades);
         }
 
@@ -91,7 +91,7 @@ public sealed class ParameterOptimizer          // <- only sole‑responsibility
             // Store for top-N
             evaluation.Add((new(pars), score, tradeCount, netProfit));
 
-            if (best is null || score > best.MetricValue )
+            if (best is null || score > best.MetricValue || (double.IsNaN(best.MetricValue) && !double.IsNaN(score)))
                 best = new Result(new(pars), score, trades);
         }
 

@@ -38,8 +38,8 @@ public class RSISignalMethod : IWfoIndicatorRule
 
     /// <summary>
     /// The length is unboxed with a direct cast, so it must be a boxed int; a long or double throws
-    /// InvalidCastException. An empty data list throws from First(). Datasets sharing bar count and
-    /// first and last minute share one cache entry, and entries are never removed.
+    /// InvalidCastException. An empty data list throws from First(). Datasets are keyed by bar count,
+    /// first and last minute and a hash of the closes, and entries are never removed.
     /// </summary>
     public Dictionary<string, List<double?>> CalculateIndicators(List<MarketData> data, Dictionary<string, object> parameters)
     {
@@ -47,7 +47,7 @@ public class RSISignalMethod : IWfoIndicatorRule
         int rsiLength = (int)parameters["rsi_length"];
 
         // Create a unique dataset identifier
-        string datasetKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}";
+        string datasetKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
             
         // Check if we've already pre-computed all RSI combinations for this dataset
         if (!_rsiCache.ContainsKey(datasetKey))

@@ -44,7 +44,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             int period = (int)parameters["Period"];
 
             // Create cache key
-            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}";
+            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
 
             // Check if we have cached results
             if (!_cciCache.ContainsKey(cacheKey))
@@ -89,8 +89,8 @@ namespace BrivaNex.Backtest.WFO.Rules
                     periodCache[p] = cciValues;
                 }
 
-                // The key is only the bar count plus the first and last timestamps, so two series
-                // with equal length and endpoints share one entry even if their prices differ.
+                // The key is the bar count, the first and last timestamps and a hash of the closes,
+                // so two series with equal length and endpoints but different prices get separate entries.
                 _cciCache[cacheKey] = periodCache;
             }
 

@@ -47,7 +47,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             var midline = Convert.ToDouble(parameters["midline"]);
             
             // Create cache key for current data set
-            var cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}";
+            var cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
             
             // Check if we already calculated all indicators for this dataset
             if (!_trendFlexCache.ContainsKey(cacheKey))
@@ -80,9 +80,8 @@ namespace BrivaNex.Backtest.WFO.Rules
                     allTrendFlexValues[length] = trendFlexList;
                 }
                 
-                // The dataset key holds only bar count and the first and last timestamps to the
-                // minute; prices are not part of it. Entries are never removed while the instance
-                // lives.
+                // The dataset key holds bar count, the first and last timestamps to the minute and a
+                // hash of the closes. Entries are never removed while the instance lives.
                 _trendFlexCache[cacheKey] = allTrendFlexValues;
             }
             

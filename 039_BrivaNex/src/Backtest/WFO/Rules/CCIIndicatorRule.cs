@@ -10,8 +10,8 @@ namespace BrivaNex.Backtest.WFO.Rules
     public class CCIIndicatorRule : IWfoIndicatorRule
     {
         /// <summary>
-        /// Outer key identifies a dataset by bar count and first/last timestamps; inner key is the
-        /// CCI period. Two datasets with equal count and equal end minutes share an entry.
+        /// Outer key identifies a dataset by bar count, first/last timestamps and a hash of the
+        /// closes; inner key is the CCI period.
         /// </summary>
         private readonly Dictionary<string, Dictionary<int, List<double?>>> _cciCache = new();
 
@@ -32,7 +32,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             int period = (int)parameters["Period"];
             // Minute-precision timestamps: bars differing only in seconds at the ends map to the
             // same key.
-            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}";
+            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
             
             // Pre-cache all CCI periods for this dataset
             if (!_cciCache.ContainsKey(cacheKey))

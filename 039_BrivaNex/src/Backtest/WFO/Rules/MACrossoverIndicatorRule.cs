@@ -45,8 +45,8 @@ public class MACrossoverIndicatorRule : IWfoIndicatorRule
     /// <summary>
     /// Returns FastMA and SlowMA series for the requested combination, each data.Count long. The
     /// first call for a dataset builds every grid combination, and later calls are lookups.
-    /// Datasets are told apart only by bar count and first and last timestamps to the minute, so
-    /// two lists sharing those share one cache entry. Entries are never removed. An empty data list
+    /// Datasets are told apart by bar count, first and last timestamps to the minute and a hash of
+    /// the closes. Entries are never removed. An empty data list
     /// throws from First() while the key is built. The returned lists are the cached instances, so
     /// a caller that changes one changes every later lookup.
     /// </summary>
@@ -66,7 +66,7 @@ public class MACrossoverIndicatorRule : IWfoIndicatorRule
         }
 
         // Create a unique dataset identifier
-        string datasetKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}";
+        string datasetKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
             
         // **CRITICAL: SINGLE COMPREHENSIVE CALCULATION ON FIRST CALL** 
         // The first call precomputes indicators for ALL possible optimization combinations

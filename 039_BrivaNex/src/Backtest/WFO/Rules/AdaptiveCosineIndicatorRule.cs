@@ -39,10 +39,9 @@ namespace BrivaNex.Backtest.WFO.Rules
             var estDelta = (int)parameters["est_delta"];
 
             // CACHE KEY: data signature + parameter values
-            var dataKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}";
+            var dataKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
             // data must be non-empty, because First() throws on an empty list. The data key uses
-            // only the bar count and the first and last timestamps to the minute, so two series
-            // with the same count and span share cached results whatever their prices.
+            // the bar count, the first and last timestamps to the minute and a hash of the closes.
             var paramKey = $"{barsInCycle}_{estDelta}";
 
             // CACHE HIT: Return cached results

@@ -160,6 +160,14 @@ namespace BrivaNex.Backtest.WFO.Rules
         public double SimulateProfitLoss(List<Models.MarketData> data, Dictionary<string, List<double?>> indicators, 
                                        Dictionary<string, object> parameters, TimeSpan entryTime, TimeSpan exitTime)
         {
+            return SimulateProfitLossCore(data, indicators, parameters, true, out _, out _);
+        }
+
+        private double SimulateProfitLossCore(List<Models.MarketData> data, Dictionary<string, List<double?>> indicators,
+                                              Dictionary<string, object> parameters, bool closeAtEnd, out int finalPosition, out double finalPrice)
+        {
+            finalPosition = 0;
+            finalPrice = 0.0;
             // Initialize trading state
             double totalProfitLoss = 0.0;
             int currentPosition = 0; // 0: flat, 1: long, -1: short
@@ -249,7 +257,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             }
             
             // Close any remaining position at the end of data
-            if (currentPosition != 0 && data.Count > 0)
+            if (closeAtEnd && currentPosition != 0 && data.Count > 0)
             {
                 // If a reversal happened on the last bar, that position opened at this same close,
                 // so closing it adds 0.
@@ -261,6 +269,8 @@ namespace BrivaNex.Backtest.WFO.Rules
                 tradeProfitLosses.Add(finalTradePL);
             }
             
+            finalPosition = currentPosition;
+            finalPrice = currentPosition != 0 ? entryPrice : 0.0;
             return totalProfitLoss;
         }
 
@@ -275,19 +285,17 @@ namespace BrivaNex.Backtest.WFO.Rules
         }
         
         /// <summary>
-        /// Simulates profit/loss and reports a flat final position state.
+        /// Simulates profit/loss without closing an open position at the end, and reports that
+        /// position as the final state so it can be carried forward.
         /// </summary>
         public ProfitLossResult SimulateProfitLossWithoutFinalClose(List<Models.MarketData> data, Dictionary<string, List<double?>> indicators,
                                                                     Dictionary<string, object> parameters, TimeSpan entryTime, TimeSpan exitTime)
         {
-            // For TrendFlex indicator, call the regular method (open positions are closed at the end of data)
-            var profitLoss = SimulateProfitLoss(data, indicators, parameters, entryTime, exitTime);
-            // Always flat because SimulateProfitLoss has already closed any open position at the
-            // last bar; nothing carries into the next period.
+            var profitLoss = SimulateProfitLossCore(data, indicators, parameters, false, out int finalPosition, out double finalPrice);
             return new ProfitLossResult
             {
                 ProfitLoss = profitLoss,
-                FinalPositionState = new PositionState { Position = 0, EntryPrice = 0.0 }
+                FinalPositionState = new PositionState { Position = finalPosition, EntryPrice = finalPrice }
             };
         }
     }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using BrivaNex.Backtest;
 using BrivaNex.Backtest.WalkForward;
+using BrivaNex.Backtest.WFO;
 using BrivaNex.Backtest.WFO.Rules;
 using BrivaNex.Models;
 using BrivaNex.Models.Filters;
@@ -158,6 +159,44 @@ public class BacktestTests
         Assert.True(first.AllTrainResults.Select(r => r.Score).Distinct().Count() > 5, "scores vary");
         Assert.Equal(first.AllTrainResults.Max(r => r.Score), first.TrainScore);
         Assert.Equal(first.AllTrainResults.First(r => r.Score == first.TrainScore).Parameters, first.BestParameters);
+    }
+
+    [Theory]
+    [InlineData("CCI")]
+    [InlineData("CMO")]
+    public void OscillatorRuleGoesLongOnTheRiseOutOfOversold(string name)
+    {
+        // The line rises from -120 through the oversold -50 to -40, then falls from 60 through the overbought 50 to 40.
+        IWfoIndicatorRule rule = name == "CCI" ? new CCISignalMethod() : new CMOIndicatorRule();
+        var bars = Enumerable.Range(0, 4).Select(i => new MarketData { DateTime = new DateTime(2024, 1, 1).AddDays(i), Close = 100 }).ToList();
+        var line = new Dictionary<string, List<double?>> { [name] = new List<double?> { -120, -40, 60, 40 } };
+        var levels = new Dictionary<string, object> { ["Oversold"] = -50, ["Overbought"] = 50 };
+
+        var up = rule.GenerateSignals(bars, line, levels, 1);
+        var down = rule.GenerateSignals(bars, line, levels, 3);
+
+        Assert.Equal((true, false), (up.EnterLong, up.EnterShort));
+        Assert.Equal((false, true), (down.EnterLong, down.EnterShort));
+    }
+
+    [Theory]
+    [InlineData("RSI")]
+    [InlineData("CCI")]
+    public void WfoRuleCarriesTheOpenTradeAtItsEntryPrice(string name)
+    {
+        // The line crosses below oversold at bar 1 (close 100) and stays there; the last close is 110.
+        var (rule, line, levels) = name == "RSI"
+            ? ((IWfoIndicatorRule)new RSIIndicatorRule(), new List<double?> { 50, 20, 25, 25 },
+               new Dictionary<string, object> { ["oversold_threshold"] = 30, ["overbought_threshold"] = 70 })
+            : (new CCIIndicatorRule(), new List<double?> { 0, -110, -105, -105 },
+               new Dictionary<string, object> { ["Oversold"] = -100, ["Overbought"] = 100 });
+        var bars = new[] { 100.0, 100, 104, 110 }.Select((c, i) => new MarketData { DateTime = new DateTime(2024, 1, 1).AddDays(i), Close = c }).ToList();
+        var indicators = new Dictionary<string, List<double?>> { [name] = line };
+
+        var open = rule.SimulateProfitLossWithoutFinalClose(bars, indicators, levels, TimeSpan.Zero, TimeSpan.Zero);
+
+        Assert.Equal((1, 100.0, 0.0), (open.FinalPositionState.Position, open.FinalPositionState.EntryPrice, open.ProfitLoss));
+        Assert.Equal(10.0, rule.SimulateProfitLoss(bars, indicators, levels, TimeSpan.Zero, TimeSpan.Zero));
     }
 
     [Fact]

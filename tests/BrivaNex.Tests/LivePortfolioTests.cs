@@ -32,4 +32,12 @@ public class LivePortfolioTests
         fade.Quantity = 0;
         Assert.False(PortfolioCalculator.ValidateStrategies(strategies).isValid);
     }
+
+    [Fact]
+    public void BacktestTradesBecomeAnEntrySignalAndAnOppositeExitSignal()
+    {
+        var signals = StrategyBridge.ConvertBacktestTradesToSignals(new List<Trade> { Closed(1, PositionType.Long, 100, 110), Closed(2, PositionType.Short, 50, 40) });
+
+        Assert.Equal(new[] { SignalType.Buy, SignalType.Sell, SignalType.Sell, SignalType.Buy }, signals.Select(s => s.Type));
+    }
 }

@@ -1,7 +1,0 @@
-using System.Windows;
-using BrivaNex.Charts;
-using BrivaNex.Models;
-
-namespace BrivaNex.Charts
-{
-} 

@@ -23,7 +23,7 @@ namespace BrivaNex.Strategy.SchaffTrendCycle
 
         public double TFWB_SmartCycle(List<MarketData> fullData, int currentIndex, double winMult, ref double signalNNoise, double prevDCPeriod, int myWinSize = -1)
         {
-            double onetwo = 1.0 / 3.0;
+            double oneThird = 1.0 / 3.0;
 
             // 1. Update Filtered Series (Inline Butterworth Update)
             while (_filteredSeries.Count <= currentIndex)
@@ -31,7 +31,7 @@ namespace BrivaNex.Strategy.SchaffTrendCycle
                 // Filters every bar from the last processed one up to currentIndex, so skipping
                 // ahead still fills all earlier bars in order.
                 int idx = _filteredSeries.Count;
-                double value = (fullData[idx].High + fullData[idx].Low + fullData[idx].Close) * onetwo;
+                double value = (fullData[idx].High + fullData[idx].Low + fullData[idx].Close) * oneThird;
 
                 double val_metric = 0.432 * value;
 
@@ -127,8 +127,8 @@ namespace BrivaNex.Strategy.SchaffTrendCycle
                     }
                     else
                     {
-                        double val = (fullData[k].High + fullData[k].Low + fullData[k].Close) * onetwo;
-                        double prevVal = (fullData[k - 1].High + fullData[k - 1].Low + fullData[k - 1].Close) * onetwo;
+                        double val = (fullData[k].High + fullData[k].Low + fullData[k].Close) * oneThird;
+                        double prevVal = (fullData[k - 1].High + fullData[k - 1].Low + fullData[k - 1].Close) * oneThird;
                         subsetMetric.Add(val - prevVal);
                     }
                 }

@@ -8,7 +8,7 @@ namespace BrivaNex
     /// Console self-checks for chart settings, themes and display configuration. Each check prints
     /// one PASSED or FAILED line. Any exception ends that check silently, with no result line.
     /// </summary>
-    public static class Module1Test
+    public static class ChartSettingsSelfTest
     {
         /// <summary>
         /// Round-trips a settings object with every colour set to a distinct value. This way a
@@ -535,7 +535,7 @@ namespace BrivaNex
             }
         }
 
-        public static void RunModule2Tests()
+        public static void RunSerializationTests()
         {
             System.Console.WriteLine("🚀 Starting Module 2 Tests (Enhanced Serialization)...");
 
@@ -544,9 +544,9 @@ namespace BrivaNex
         }
 
         /// <summary>
-        /// The first group of checks. RunAllModuleTests runs this group before the module groups.
+        /// The first group of checks. RunAllGroups runs this group before the other groups.
         /// </summary>
-        public static void RunAllTests()
+        public static void RunChartSettingsTests()
         {
             TestChartSettingsSerialization();
             TestUserSettings();
@@ -793,7 +793,7 @@ namespace BrivaNex
             }
         }
 
-        public static void RunModule3Tests()
+        public static void RunThemePersistenceTests()
         {
             System.Console.WriteLine("🚀 Starting Module 3 Tests (Theme Persistence)...");
 
@@ -962,7 +962,7 @@ namespace BrivaNex
             }
         }
 
-        public static void RunModule5Tests()
+        public static void RunConfigurationConsolidationTests()
         {
             System.Console.WriteLine("🚀 Starting Module 5 Tests (Configuration Consolidation)...");
 
@@ -973,15 +973,15 @@ namespace BrivaNex
         /// Order matters because the groups share the same settings store and each depends on the
         /// restores done by the previous one.
         /// </summary>
-        public static void RunAllModuleTests()
+        public static void RunAllGroups()
         {
             // Run existing tests
-            RunAllTests();
+            RunChartSettingsTests();
 
-            // Run module tests directly in batches
-            RunModule2Tests();
-            RunModule3Tests();
-            RunModule5Tests();
+            // Then the other groups, in order
+            RunSerializationTests();
+            RunThemePersistenceTests();
+            RunConfigurationConsolidationTests();
         }
     }
 }

@@ -8,8 +8,6 @@ namespace BrivaNex.Indicator.KnnPatternMatcher
     /// <summary>
     /// KNN-based pattern matching indicator that finds historical price patterns
     /// similar to the current pattern and reports how they resolved.
-    /// P5: File location = Indicator/KnnPatternMatcher.cs
-    /// P6: Namespace = BrivaNex.Indicator.KnnPatternMatcher
     /// </summary>
     public class KnnPatternMatcherIndicator
     {
@@ -63,7 +61,7 @@ namespace BrivaNex.Indicator.KnnPatternMatcher
             definition.CalcOptions = new List<string> { "Close", "High", "Low" };
             definition.UsesLibrary = false;
 
-            // P11: Pane separation - all plots share one pane, no overlay
+            // Pane separation - all plots share one pane, no overlay
             definition.Plots = new List<IndicatorFinalPlot>();
 
             // Plot 0: Win Rate % (single pane, win rate scale)
@@ -130,12 +128,12 @@ namespace BrivaNex.Indicator.KnnPatternMatcher
             var bullishLine = new List<double>();
             var bearishLine = new List<double>();
 
-            // P14: Parameter validation
+            // Parameter validation
             if (patternLength < 3) patternLength = 3;
             if (lookahead < 1) lookahead = 1;
             if (kValue < 3) kValue = 3;
 
-            // P13: Minimum bars check
+            // Minimum bars check
             int minBars = patternLength + lookahead + kValue + Math.Max(AtrPeriod, RsiPeriod);
             if (n < minBars)
             {
@@ -215,7 +213,7 @@ namespace BrivaNex.Indicator.KnnPatternMatcher
                 }
 
                 // Find K nearest neighbors
-                // P8: Pass the first bar whose outcome is not yet known at bar i, so neighbors'
+                // Pass the first bar whose outcome is not yet known at bar i, so neighbors'
                 // lookahead windows end no later than bar i
                 var neighbors = FindKNearestNeighbors(
                     currentFeatures,
@@ -278,7 +276,7 @@ namespace BrivaNex.Indicator.KnnPatternMatcher
             // Percentage returns between consecutive closes
             for (int i = barIndex - patternLength + 2; i <= barIndex; i++)
             {
-                if (closes[i - 1] == 0) // P12: Avoid division by zero
+                if (closes[i - 1] == 0) // Avoid division by zero
                     features[idx] = 0;
                 else
                 {
@@ -321,7 +319,7 @@ namespace BrivaNex.Indicator.KnnPatternMatcher
 
         /// <summary>
         /// Find K nearest neighbors based on Euclidean distance
-        /// P8: currentBarIndex ensures only past patterns are used
+        /// currentBarIndex ensures only past patterns are used
         /// </summary>
         private static List<MatchDetail> FindKNearestNeighbors(
             double[] currentFeatures,
@@ -339,7 +337,7 @@ namespace BrivaNex.Indicator.KnnPatternMatcher
             {
                 int patternBar = patternBars[i];
 
-                // P8: Strict causal constraints:
+                // Strict causal constraints:
                 // 1. Pattern must end BEFORE current bar (no same-bar, no future)
                 // 2. Pattern must be within historyDepth
                 // 3. Pattern end must be in the past

@@ -12,7 +12,7 @@ using BrivaNex.Common;
 namespace BrivaNex.Controls
 {
     /// <summary>
-    /// Floating, collapsible chart info panel (STEP 8.17)
+    /// Floating, collapsible chart info panel
     /// Shows chart symbol/data source/compression and overlay summary
     /// </summary>
     public partial class FloatingInfoPanel : UserControl
@@ -43,10 +43,10 @@ namespace BrivaNex.Controls
             // Load and apply saved font size
             LoadFontSize();
 
-            // STEP 8.17: Apply current theme
+            // Apply current theme
             ApplyCurrentTheme();
 
-            // STEP 8.17: Subscribe to theme changes
+            // Subscribe to theme changes
             try
             {
                 // ThemeManager.Instance outlives the panel, so this handler keeps the panel
@@ -65,7 +65,7 @@ namespace BrivaNex.Controls
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
-            // STEP 8.17: Unsubscribe from theme changes
+            // Unsubscribe from theme changes
             try
             {
                 if (ThemeManager.Instance != null)
@@ -108,11 +108,11 @@ namespace BrivaNex.Controls
                 System.Diagnostics.Debug.WriteLine("[STEP8.17-INFO-PANEL] Panel expanded");
             }
 
-            // STEP 8.17: Save collapse state
+            // Save collapse state
             SaveSettings();
         }
 
-        // STEP 8.17: Font size controls
+        // Font size controls
         private void FontSizeDown_Click(object sender, RoutedEventArgs e)
         {
             ChangeFontSize(-1);
@@ -191,7 +191,7 @@ namespace BrivaNex.Controls
 
         /// <summary>
         /// Update chart information display
-        /// STEP 7: Simplified to show actual overlay results instead of placeholder settings
+        /// Shows the actual overlay results
         /// Called by ChartDisplayManager when updating overlays
         /// </summary>
         public void UpdateChartInfo(string symbol, string source, string compression, 
@@ -202,7 +202,7 @@ namespace BrivaNex.Controls
             // overlays.
             try
             {
-                // STEP 8.17 FIX #3: Hide panel if no overlays present (no point showing empty panel)
+                // Hide panel if no overlays present (no point showing empty panel)
                 if (overlays == null || overlays.Count == 0)
                 {
                     this.Visibility = Visibility.Collapsed;
@@ -229,7 +229,7 @@ namespace BrivaNex.Controls
         }
 
         /// <summary>
-        /// STEP 9 ENHANCED: Update overlay information with actual overlay names and user parameters
+        /// Update overlay information with actual overlay names and user parameters
         /// Shows what's actually rendered on the chart (user's choice), not external configuration
         /// </summary>
         private void UpdateOverlayInfo(List<OverlayData>? overlays)
@@ -275,7 +275,7 @@ namespace BrivaNex.Controls
         }
 
         /// <summary>
-        /// STEP 8.17: Update last bar data (high-frequency updates from chart hover)
+        /// Update last bar data (high-frequency updates from chart hover)
         /// Updates DateTimeText without touching overlay text
         /// </summary>
         public void UpdateLastBarOnly(BrivaNex.Models.MarketData? lastBar)
@@ -323,7 +323,7 @@ namespace BrivaNex.Controls
                     ToggleCollapse();
                 }
                 
-                // STEP 8.17: Load font size
+                // Load font size
                 _currentFontSize = settings.FloatingPanelFontSize;
                 ApplyFontSize();
                 
@@ -338,7 +338,7 @@ namespace BrivaNex.Controls
         }
 
         /// <summary>
-        /// STEP 8.17: Handle theme changes
+        /// Handle theme changes
         /// </summary>
         private void OnThemeChanged(object? sender, ThemeChangedEventArgs e)
         {
@@ -352,7 +352,7 @@ namespace BrivaNex.Controls
         }
 
         /// <summary>
-        /// STEP 8.17: Public method to refresh theme (called from MainWindow)
+        /// Public method to refresh theme (called from MainWindow)
         /// </summary>
         public void RefreshTheme()
         {
@@ -361,7 +361,7 @@ namespace BrivaNex.Controls
         }
 
         /// <summary>
-        /// STEP 8.17: Apply current theme from SettingsManager
+        /// Apply current theme from SettingsManager
         /// </summary>
         private void ApplyCurrentTheme()
         {
@@ -434,7 +434,7 @@ namespace BrivaNex.Controls
         }
 
         /// <summary>
-        /// STEP 8.17: Apply light theme colors
+        /// Apply light theme colors
         /// </summary>
         private void ApplyLightTheme()
         {
@@ -460,7 +460,7 @@ namespace BrivaNex.Controls
         }
 
         /// <summary>
-        /// STEP 8.17: Update drag handle dot colors
+        /// Update drag handle dot colors
         /// The drag handle is defined in the layout without names,
         /// so we need to find and update the Ellipse elements
         /// </summary>

@@ -22,7 +22,7 @@ namespace BrivaNex.Controls
         public LoadingDialog(string message = "Processing...")
         {
             InitializeComponent();
-            // STEP FIX-9f: prevent focus steal on Owner close — see WindowActivationFix.
+            // Prevent focus steal on Owner close; see WindowExtensions.AttachOwnerActivationFix.
             Services.WindowExtensions.AttachOwnerActivationFix(this);
             LoadingText.Text = message;
 

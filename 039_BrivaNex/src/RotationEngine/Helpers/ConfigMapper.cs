@@ -58,7 +58,7 @@ namespace BrivaNex.RotationEngine.Helpers
                 // Set defaults for standard backtest
                 OffsetDays = 0,
 
-                // Phase 2 Risk & Safety Features
+                // Risk & Safety Features
                 StopLossPercent = config.StopLossPercent,
                 TakeProfitPercent = config.TakeProfitPercent,
                 StockFilterConfig = config.StockFilterConfig,
@@ -127,7 +127,7 @@ namespace BrivaNex.RotationEngine.Helpers
                 RegimeConfig = firstActiveWatchlist.RegimeConfig,
                 ApplyRegimeFilter = firstActiveWatchlist.ApplyRegimeFilter,
 
-                // Phase 2 Risk & Safety Features
+                // Risk & Safety Features
                 StopLossPercent = firstActiveWatchlist.StopLossPercent,
                 TakeProfitPercent = firstActiveWatchlist.TakeProfitPercent,
                 TransactionCostPercent = firstActiveWatchlist.TransactionCostPercent,

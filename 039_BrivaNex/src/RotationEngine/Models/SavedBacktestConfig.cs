@@ -96,7 +96,7 @@ namespace BrivaNex.RotationEngine.Models
         public string WatchlistName { get; set; } = string.Empty;
 
         // ========================================================================
-        // Risk Management and Safety Features (Phase 1)
+        // Risk Management and Safety Features
         // ========================================================================
 
         /// <summary>

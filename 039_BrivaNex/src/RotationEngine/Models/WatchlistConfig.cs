@@ -66,7 +66,7 @@ namespace BrivaNex.RotationEngine.Models
         public bool UseOffset { get; set; } = true;
 
         // ========================================================================
-        // Risk Management and Safety Features (Phase 1)
+        // Risk Management and Safety Features
         // ========================================================================
 
         /// <summary>

@@ -409,7 +409,7 @@ namespace BrivaNex.Indicator.AdaptiveTrendSignals
             List<double> result = new List<double>(source.Count);
             
             // Calculate gaussian weights (sigma = length / 6)
-            double sigma = (double)length / 6.0;
+            double sigma = length / 6.0;
             double[] weights = new double[length];
             double sumWeights = 0.0;
             
@@ -417,7 +417,7 @@ namespace BrivaNex.Indicator.AdaptiveTrendSignals
             {
                 // The weights are one-sided: index 0 is the current bar and has the largest
                 // weight. This keeps the filter from using future bars.
-                double relativePos = (double)i;
+                double relativePos = i;
                 weights[i] = Math.Exp(-Math.Pow(relativePos, 2) / (2 * Math.Pow(sigma, 2)));
                 sumWeights += weights[i];
             }

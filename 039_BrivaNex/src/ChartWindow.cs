@@ -280,7 +280,7 @@ namespace BrivaNex
                 if (mainChartXAxis != null)
                 {
                     int newMax = dataCount - 1;
-                    int newMin = (int)(newMax - barsToDisplay);
+                    int newMin = newMax - barsToDisplay;
                     // With 500 bars and BarsToDisplay 100, the range is 399..502: 101 bars plus
                     // three empty slots on the right.
                     mainChartXAxis.VisibleRange = new IndexRange(newMin, newMax + 3);

@@ -441,13 +441,13 @@ namespace BrivaNex
                     // value exactly on a level gets no fill and its pair stays NaN.
                     if (cci > resistanceLevel)
                     {
-                        cciFillLower[i] = (double)resistanceLevel;
+                        cciFillLower[i] = resistanceLevel;
                         cciFillUpper[i] = cci;
                     }
                     if (cci < supportLevel)
                     {
                         cciSupportFillLower[i] = cci;
-                        cciSupportFillUpper[i] = (double)supportLevel;
+                        cciSupportFillUpper[i] = supportLevel;
                     }
                 }
                 
@@ -464,27 +464,27 @@ namespace BrivaNex
                     // 상방 돌파: prev <= resistance < cci
                     if (prev <= resistanceLevel && cci > resistanceLevel)
                     {
-                        cciFillLower[i - 1] = (double)resistanceLevel;
-                        cciFillUpper[i - 1] = (double)resistanceLevel;
+                        cciFillLower[i - 1] = resistanceLevel;
+                        cciFillUpper[i - 1] = resistanceLevel;
                     }
                     // 상방 이탈: prev > resistance >= cci
                     if (prev > resistanceLevel && cci <= resistanceLevel)
                     {
-                        cciFillLower[i] = (double)resistanceLevel;
-                        cciFillUpper[i] = (double)resistanceLevel;
+                        cciFillLower[i] = resistanceLevel;
+                        cciFillUpper[i] = resistanceLevel;
                     }
                     
                     // 지지선 하방 돌파: prev >= support > cci
                     if (prev >= supportLevel && cci < supportLevel)
                     {
-                        cciSupportFillLower[i - 1] = (double)supportLevel;
-                        cciSupportFillUpper[i - 1] = (double)supportLevel;
+                        cciSupportFillLower[i - 1] = supportLevel;
+                        cciSupportFillUpper[i - 1] = supportLevel;
                     }
                     // 지지선 상방 이탈: prev < support <= cci
                     if (prev < supportLevel && cci >= supportLevel)
                     {
-                        cciSupportFillLower[i] = (double)supportLevel;
-                        cciSupportFillUpper[i] = (double)supportLevel;
+                        cciSupportFillLower[i] = supportLevel;
+                        cciSupportFillUpper[i] = supportLevel;
                     }
                 }
 
@@ -533,9 +533,9 @@ namespace BrivaNex
                 // AreaFillHelper로 채우기 영역 생성
                 var levelValues = new Dictionary<string, double>
                 {
-                    { "Support", (double)supportLevel },
-                    { "Resistance", (double)resistanceLevel },
-                    { "Midline", (double)midlineLevel }
+                    { "Support", supportLevel },
+                    { "Resistance", resistanceLevel },
+                    { "Midline", midlineLevel }
                 };
 
                 // Level and fill series come from AreaFillHelper, one entry per CCI value.
@@ -619,13 +619,13 @@ namespace BrivaNex
                     double cmo = cmoValues[i];
                     if (cmo > resistanceLevel)
                     {
-                        cmoFillLower[i] = (double)resistanceLevel;
+                        cmoFillLower[i] = resistanceLevel;
                         cmoFillUpper[i] = cmo;
                     }
                     if (cmo < supportLevel)
                     {
                         cmoSupportFillLower[i] = cmo;
-                        cmoSupportFillUpper[i] = (double)supportLevel;
+                        cmoSupportFillUpper[i] = supportLevel;
                     }
                 }
                 
@@ -638,27 +638,27 @@ namespace BrivaNex
                     // 상방 돌파: prev <= resistance < cmo
                     if (prev <= resistanceLevel && cmo > resistanceLevel)
                     {
-                        cmoFillLower[i - 1] = (double)resistanceLevel;
-                        cmoFillUpper[i - 1] = (double)resistanceLevel;
+                        cmoFillLower[i - 1] = resistanceLevel;
+                        cmoFillUpper[i - 1] = resistanceLevel;
                     }
                     // 상방 이탈: prev > resistance >= cmo
                     if (prev > resistanceLevel && cmo <= resistanceLevel)
                     {
-                        cmoFillLower[i] = (double)resistanceLevel;
-                        cmoFillUpper[i] = (double)resistanceLevel;
+                        cmoFillLower[i] = resistanceLevel;
+                        cmoFillUpper[i] = resistanceLevel;
                     }
                     
                     // 지지선 하방 돌파: prev >= support > cmo
                     if (prev >= supportLevel && cmo < supportLevel)
                     {
-                        cmoSupportFillLower[i - 1] = (double)supportLevel;
-                        cmoSupportFillUpper[i - 1] = (double)supportLevel;
+                        cmoSupportFillLower[i - 1] = supportLevel;
+                        cmoSupportFillUpper[i - 1] = supportLevel;
                     }
                     // 지지선 상방 이탈: prev < support <= cmo
                     if (prev < supportLevel && cmo >= supportLevel)
                     {
-                        cmoSupportFillLower[i] = (double)supportLevel;
-                        cmoSupportFillUpper[i] = (double)supportLevel;
+                        cmoSupportFillLower[i] = supportLevel;
+                        cmoSupportFillUpper[i] = supportLevel;
                     }
                 }
 
@@ -708,9 +708,9 @@ namespace BrivaNex
                 // AreaFillHelper로 채우기 영역 생성
                 var levelValues = new Dictionary<string, double>
                 {
-                    { "Support", (double)supportLevel },
-                    { "Resistance", (double)resistanceLevel },
-                    { "Midline", (double)midlineLevel }
+                    { "Support", supportLevel },
+                    { "Resistance", resistanceLevel },
+                    { "Midline", midlineLevel }
                 };
 
                 var fillSeries = AreaFillHelper.CreateLevelSeries(levelValues, length);

@@ -405,13 +405,13 @@ namespace BrivaNex
                     // NaN RSI values fail every comparison, so warm-up bars get no fill.
                     if (rsi > resistanceLevel)
                     {
-                        rsiFillLower[i] = (double)resistanceLevel;
+                        rsiFillLower[i] = resistanceLevel;
                         rsiFillUpper[i] = rsi;
                     }
                     if (rsi < supportLevel)
                     {
                         rsiSupportFillLower[i] = rsi;
-                        rsiSupportFillUpper[i] = (double)supportLevel;
+                        rsiSupportFillUpper[i] = supportLevel;
                     }
                 }
                 // Handle transition points (crossing the lines) for both fills
@@ -659,7 +659,7 @@ namespace BrivaNex
             var fastLength = 5;  // Fast EMA
             var slowLength = 8;  // Slow EMA
             var stcStoch = 16;   // Stochastic period
-            double adaptivePeriod = (double)length; // Cache smoothed adaptive period
+            double adaptivePeriod = length; // Cache smoothed adaptive period
 
             // The period is updated only on the first bar of each calendar date. On intraday data,
             // every bar of that date uses the same lengths.

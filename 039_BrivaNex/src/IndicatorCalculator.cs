@@ -195,9 +195,9 @@ namespace BrivaNex
                     if (i > 0)
                     {
                         // Recompute the fast MAs on each bar (MQ5 behavior)
-                        double smaoPeriod = (double)MINPER_current + 1.0;
+                        double smaoPeriod = MINPER_current + 1.0;
 
-                        double masoPeriod = (double)SCPER_current + 1.0;
+                        double masoPeriod = SCPER_current + 1.0;
 
                         // Calculate the EMA multipliers exactly like MQ5
                         double alpha = 2.0 / smaoPeriod;

@@ -120,7 +120,7 @@ namespace BrivaNex.Analysis
         private double CalculateConfidenceScore(TechnicalClusterAnalyzer.TechnicalProfile techProfile, List<MarketData> marketData)
         {
             // Data quality factor (0-1): More data = higher confidence
-            var dataFactor = Math.Min(1.0, Math.Max(0.3, (double)marketData.Count / 80.0));
+            var dataFactor = Math.Min(1.0, Math.Max(0.3, marketData.Count / 80.0));
 
             // Volatility clarity factor: Clear volatility signal = higher confidence
             var volatilityClarity = techProfile.Volatility switch

@@ -2195,7 +2195,7 @@ namespace BrivaNex.Backtest
                 {
                     // A backtest with null or empty Parameters is refused before any session is
                     // looked up.
-                    var result1 = MessageBox.Show(
+                    MessageBox.Show(
                         "This backtest doesn't have parameters information.\n" +
                         "Cannot add to session without strategy parameters.",
                         "No Parameters",

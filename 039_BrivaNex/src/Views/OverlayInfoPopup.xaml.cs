@@ -36,7 +36,7 @@ namespace BrivaNex.Views
                 // The italic grey styling is set only here, so a real description keeps the
                 // default look.
                 DescriptionText.FontStyle = FontStyles.Italic;
-                DescriptionText.Foreground = (System.Windows.Media.Brush)System.Windows.Media.Brushes.Gray;
+                DescriptionText.Foreground = System.Windows.Media.Brushes.Gray;
             }
         }
 

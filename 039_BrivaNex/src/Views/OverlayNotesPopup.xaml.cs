@@ -42,7 +42,7 @@ namespace BrivaNex.Views
         private void ShowPlaceholder()
         {
             NotesTextBox.Text = GetPlaceholderText();
-            NotesTextBox.Foreground = (System.Windows.Media.Brush)System.Windows.Media.Brushes.Gray;
+            NotesTextBox.Foreground = System.Windows.Media.Brushes.Gray;
             NotesTextBox.FontStyle = FontStyles.Italic;
         }
 
@@ -52,7 +52,7 @@ namespace BrivaNex.Views
             if (NotesTextBox.Text == GetPlaceholderText())
             {
                 NotesTextBox.Text = "";
-                NotesTextBox.Foreground = (System.Windows.Media.Brush)System.Windows.Media.Brushes.Black;
+                NotesTextBox.Foreground = System.Windows.Media.Brushes.Black;
                 NotesTextBox.FontStyle = FontStyles.Normal;
             }
         }

@@ -230,7 +230,7 @@ namespace BrivaNex.RotationEngine.Services
             if (results.DaysFromLastTradeToDataEnd.HasValue && config.NumDays > 0)
             {
                 // The cast truncates, so NumDays 20 with 5.7 days gives 20 - 5 = 15.
-                int daysSinceLastTrade = (int)results.DaysFromLastTradeToDataEnd.Value;
+                int daysSinceLastTrade = results.DaysFromLastTradeToDataEnd.Value;
                 int calculatedDays = config.NumDays - daysSinceLastTrade;
                 config.DaysToNextRebalance = calculatedDays;
 

@@ -155,7 +155,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             double weightSum = 0;
             for (int i = 0; i < len; i++)
             {
-                double offset = (double)(i + 1);
+                double offset = i + 1;
                 // Weights are symmetric and all positive for len >= 1. Example len 3: offsets 1,
                 // 2, 3 over 4 give 1, 2, 1, sum 4. Symmetry means the direction Pass 2 applies
                 // them in makes no difference.

@@ -14,6 +14,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using BrivaNex.Common;
 using BrivaNex.Models;
 using SciChart.Charting;
 using SciChart.Charting.ChartModifiers;
@@ -748,13 +749,13 @@ namespace BrivaNex
 				List<MarketData> compressed;
 				switch (compressionInterval)
 				{
-					case -1:
+					case Compression.Daily:
 						compressed = compressor.CompressToDaily(data, startDate, endDate);
 						break;
-					case -2:
+					case Compression.Weekly:
 						compressed = compressor.CompressToWeekly(data, startDate, endDate);
 						break;
-					case -3:
+					case Compression.Monthly:
 						compressed = compressor.CompressToMonthly(data, startDate, endDate);
 						break;
 					default:
@@ -920,7 +921,7 @@ namespace BrivaNex
 			UpdateRawDataWithNewBars(newBars);
 
 			// Step 2: Determine which data source to use for display
-			if (isUsingCompressedData && (compressionInterval > 0 || compressionInterval == -1 || compressionInterval == -2 || compressionInterval == -3))
+			if (isUsingCompressedData && (compressionInterval > 0 || compressionInterval == Compression.Daily || compressionInterval == Compression.Weekly || compressionInterval == Compression.Monthly))
 			{
 				// Time-based compression: -1=Daily, -2=Weekly, -3=Monthly, >0=minutes
 				// For compressed data, recompress the updated marketDataList

@@ -20,6 +20,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using BrivaNex.Common;
 using BrivaNex.Models.Common;
 using System.Windows.Threading;
 using BrivaNex.Models;
@@ -520,9 +521,9 @@ namespace BrivaNex
             // Last fallback to compressionInterval
             return compressionInterval switch
             {
-                -1 => "Daily",
-                -2 => "Weekly",
-                -3 => "Monthly",
+                Compression.Daily => "Daily",
+                Compression.Weekly => "Weekly",
+                Compression.Monthly => "Monthly",
                 > 0 => $"{compressionInterval}M",
                 _ => "Unknown"
             };

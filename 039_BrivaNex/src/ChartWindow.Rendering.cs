@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using BrivaNex.Backtest;
+using BrivaNex.Common;
 using BrivaNex.Controls;
 using BrivaNex.Helpers;
 using BrivaNex.Models;
@@ -145,7 +146,7 @@ namespace BrivaNex
             marketDataList = marketDataList.OrderBy(bar => bar.DateTime).ToList();
             
             // 圧縮データの場合は再圧縮
-            if (isUsingCompressedData && (compressionInterval > 0 || compressionInterval == -1 || compressionInterval == -2 || compressionInterval == -3))
+            if (isUsingCompressedData && (compressionInterval > 0 || compressionInterval == Compression.Daily || compressionInterval == Compression.Weekly || compressionInterval == Compression.Monthly))
             {
                 // The whole sorted raw list is compressed again each time, so an in-place update
                 // also reaches its compressed bar. This branch runs for any positive interval and
@@ -747,7 +748,7 @@ namespace BrivaNex
         {
             // This is the same interval rule as in the live update path. Zero or unlisted negative
             // intervals show raw bars.
-            if (isUsingCompressedData && (compressionInterval > 0 || compressionInterval == -1 || compressionInterval == -2 || compressionInterval == -3))
+            if (isUsingCompressedData && (compressionInterval > 0 || compressionInterval == Compression.Daily || compressionInterval == Compression.Weekly || compressionInterval == Compression.Monthly))
             {
                 try
                 {

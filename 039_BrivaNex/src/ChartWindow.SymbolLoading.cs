@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using BrivaNex.Backtest;
 using BrivaNex.Charts;
+using BrivaNex.Common;
 using BrivaNex.Helpers;
 using BrivaNex.Indicators;
 using BrivaNex.Models;
@@ -412,9 +413,9 @@ namespace BrivaNex
                 ("NIFTY", "Web30m", 0, "Web30m original data"),
                 ("NIFTY", "WebEOD", 0, "WebEOD original data"),
                 ("NIFTY", "Web30m", 15, "Web30m compressed to 15min"),
-                ("NIFTY", "WebEOD", -1, "WebEOD compressed to daily"),
-                ("NIFTY", "WebEOD", -2, "WebEOD compressed to weekly"),
-                ("NIFTY", "WebEOD", -3, "WebEOD compressed to monthly"),
+                ("NIFTY", "WebEOD", Compression.Daily, "WebEOD compressed to daily"),
+                ("NIFTY", "WebEOD", Compression.Weekly, "WebEOD compressed to weekly"),
+                ("NIFTY", "WebEOD", Compression.Monthly, "WebEOD compressed to monthly"),
                 ("BANKNIFTY", "Web5m", 5, "Web5m compressed to 5min (same)"),
                 ("RELIANCE", "Web30m", 60, "Web30m compressed to 60min"),
             };
@@ -540,9 +541,9 @@ namespace BrivaNex
             return compressionInterval switch
             {
                 > 0 => $"{compressionInterval}min",
-                -1 => "Daily",
-                -2 => "Weekly",
-                -3 => "Monthly",
+                Compression.Daily => "Daily",
+                Compression.Weekly => "Weekly",
+                Compression.Monthly => "Monthly",
                 _ => ""
             };
         }
@@ -571,9 +572,9 @@ namespace BrivaNex
             // format as "-4min".
             return compressionInterval switch
             {
-                -1 => "Daily",                 // -1 means daily compression
-                -2 => "Weekly",                // -2 means weekly compression  
-                -3 => "Monthly",               // -3 means monthly compression
+                Compression.Daily => "Daily",                 // -1 means daily compression
+                Compression.Weekly => "Weekly",                // -2 means weekly compression  
+                Compression.Monthly => "Monthly",               // -3 means monthly compression
                 _ => $"{compressionInterval}min", // Positive values are minutes
             };
         }

@@ -19,6 +19,7 @@ using SciChart.Charting.Model;
 using Model = BrivaNex.Models;
 using System.Data;
 using SciChart.Charting;
+using BrivaNex.Common;
 using BrivaNex.Services;
 using BrivaNex.Services.WebDataProvider;          // Web5minService
 using Point = System.Windows.Point;
@@ -414,8 +415,8 @@ namespace BrivaNex
                         {
                             // Weekly and monthly are stored as the negative codes -2 and -3.
                             // Positive values are minute intervals.
-                            case "WEEKLY": intervalMinutes = -2; break;
-                            case "MONTHLY": intervalMinutes = -3; break;
+                            case "WEEKLY": intervalMinutes = Compression.Weekly; break;
+                            case "MONTHLY": intervalMinutes = Compression.Monthly; break;
                             // An unknown text, such as "Daily", turns compression off instead of
                             // failing the load.
                             default: intervalMinutes = 0; compressionNeeded = false; break;
@@ -441,13 +442,13 @@ namespace BrivaNex
                     // so that the compressor can give enough compressed bars.
                     if (compressionNeeded && intervalMinutes < 0)
                     {
-                        if (intervalMinutes == -3) // MONTHLY
+                        if (intervalMinutes == Compression.Monthly) // MONTHLY
                         {
                             // A monthly bar spans about 21 daily bars. For example, a preset with
                             // 200 bars loads 4200 daily bars.
                             barsToLoad *= 21; // Magnification factor for monthly
                         }
-                        else if (intervalMinutes == -2) // WEEKLY
+                        else if (intervalMinutes == Compression.Weekly) // WEEKLY
                         {
                             // A weekly bar spans 5 daily bars. For example, 200 bars becomes 1000.
                             barsToLoad *= 5;  // Magnification factor for weekly

@@ -16,6 +16,7 @@ using System.Windows.Controls.Primitives;
 using SciChart.Charting.Visuals.RenderableSeries;
 using BrivaNex.Charts;
 using BrivaNex.Backtest;
+using BrivaNex.Common;
 using BrivaNex.Core;
 using BrivaNex.Backtest.Views;
 using System.Runtime.InteropServices;
@@ -1928,10 +1929,10 @@ namespace BrivaNex
                     // Estimate bigger count for higher timeframes
                     switch (selector.CompressionInterval)
                     {
-                        case -2:
+                        case Compression.Weekly:
                             barCountToUse = selector.RequestedBarCount * 5;
                             break;
-                        case -3:
+                        case Compression.Monthly:
                             barCountToUse = selector.RequestedBarCount * 21;
                             break;
                     }
@@ -1991,9 +1992,9 @@ namespace BrivaNex
             return compressionInterval switch
             {
                 // Negative values represent calendar-based compressions (EOD only)
-                -1 => "Daily",
-                -2 => "Weekly",
-                -3 => "Monthly",
+                Compression.Daily => "Daily",
+                Compression.Weekly => "Weekly",
+                Compression.Monthly => "Monthly",
                 // Positive values represent minute-based compression
                 _ when compressionInterval > 0 => $"{compressionInterval}min",
                 _ => "Original Data" // Default case if no compression
@@ -2786,9 +2787,9 @@ namespace BrivaNex
                             
                             string compressionText = chartRequest.CompressionInterval > 0 
                                 ? $" - {chartRequest.CompressionInterval}min" 
-                                : chartRequest.CompressionInterval == -1 ? " - Daily"
-                                : chartRequest.CompressionInterval == -2 ? " - Weekly"
-                                : chartRequest.CompressionInterval == -3 ? " - Monthly"
+                                : chartRequest.CompressionInterval == Compression.Daily ? " - Daily"
+                                : chartRequest.CompressionInterval == Compression.Weekly ? " - Weekly"
+                                : chartRequest.CompressionInterval == Compression.Monthly ? " - Monthly"
                                 : $" - Custom({chartRequest.CompressionInterval})";
                                 
                             newChart.Title = $"{chartRequest.Symbol} ({chartRequest.Timeframe}){compressionText} - {chartRequest.RequestSource}";

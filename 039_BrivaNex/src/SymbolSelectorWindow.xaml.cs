@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Markup;
+using BrivaNex.Common;
 using BrivaNex.Services;
 using WebDataProvider = BrivaNex.Services.WebDataProvider;
 
@@ -308,9 +309,9 @@ namespace BrivaNex
 
             options.AddRange(new[]
             {
-                new CompressionOption { DisplayName = "Daily", Interval = -1 },
-                new CompressionOption { DisplayName = "Weekly", Interval = -2 },
-                new CompressionOption { DisplayName = "Monthly", Interval = -3 }
+                new CompressionOption { DisplayName = "Daily", Interval = Compression.Daily },
+                new CompressionOption { DisplayName = "Weekly", Interval = Compression.Weekly },
+                new CompressionOption { DisplayName = "Monthly", Interval = Compression.Monthly }
             });
 
             CompressionComboBox.ItemsSource = options;
@@ -456,11 +457,11 @@ namespace BrivaNex
                     // Fallback just in case the internal state variable drifted during a quick preset toolbar action
                     if (CompressionInterval == 0)
                         compressionText = "Original Data";
-                    else if (CompressionInterval == -1)
+                    else if (CompressionInterval == Compression.Daily)
                         compressionText = "Daily";
-                    else if (CompressionInterval == -2)
+                    else if (CompressionInterval == Compression.Weekly)
                         compressionText = "Weekly";
-                    else if (CompressionInterval == -3)
+                    else if (CompressionInterval == Compression.Monthly)
                         compressionText = "Monthly";
                     else
                         compressionText = $"{CompressionInterval} Minutes";
@@ -471,11 +472,11 @@ namespace BrivaNex
                 // If the dropdown selected item is null but compression variable has a value
                 if (CompressionInterval > 0)
                 {
-                    if (CompressionInterval == -1)
+                    if (CompressionInterval == Compression.Daily)
                         compressionText = "Daily";
-                    else if (CompressionInterval == -2)
+                    else if (CompressionInterval == Compression.Weekly)
                         compressionText = "Weekly";
-                    else if (CompressionInterval == -3)
+                    else if (CompressionInterval == Compression.Monthly)
                         compressionText = "Monthly";
                     else
                         compressionText = $"{CompressionInterval} Minutes";
@@ -538,9 +539,9 @@ namespace BrivaNex
                     case "15M": minutes = 15; break;
                     case "30M": minutes = 30; break;
                     case "60M": minutes = 60; break;
-                    case "1D": minutes = -1; break;
-                    case "1W": minutes = -2; break;
-                    case "1M": minutes = -3; break;
+                    case "1D": minutes = Compression.Daily; break;
+                    case "1W": minutes = Compression.Weekly; break;
+                    case "1M": minutes = Compression.Monthly; break;
                 }
 
                 foreach (CompressionOption option in CompressionComboBox.Items)
@@ -617,9 +618,9 @@ namespace BrivaNex
                 int compressionValue = 0;
                 switch (tag)
                 {
-                    case "DAILY": compressionValue = -1; break;
-                    case "WEEKLY": compressionValue = -2; break;
-                    case "MONTHLY": compressionValue = -3; break;
+                    case "DAILY": compressionValue = Compression.Daily; break;
+                    case "WEEKLY": compressionValue = Compression.Weekly; break;
+                    case "MONTHLY": compressionValue = Compression.Monthly; break;
                 }
                 foreach (CompressionOption option in CompressionComboBox.Items)
                 {

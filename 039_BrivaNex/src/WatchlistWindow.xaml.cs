@@ -14,6 +14,7 @@ using Newtonsoft.Json;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.IO;
+using BrivaNex.Common;
 using BrivaNex.Services;
 using BrivaNex.Models;
 using BrivaNex.Managers;
@@ -885,9 +886,9 @@ namespace BrivaNex
                 string compressionDesc = selectedInterval switch
                 {
                     > 0 => $"{selectedInterval}-min",
-                    -1 => "Daily",
-                    -2 => "Weekly",
-                    -3 => "Monthly",
+                    Compression.Daily => "Daily",
+                    Compression.Weekly => "Weekly",
+                    Compression.Monthly => "Monthly",
                     _ => "Custom"
                 };
                 compressionInfo = $" | Compression: {compressionDesc}";
@@ -1730,7 +1731,7 @@ namespace BrivaNex
                 // Web30m and Web5m the preload asks the service for daily bars instead, so
                 // barsRequired stays a count of daily bars and is turned straight into calendar
                 // days there. WebEOD gets no special handling for this code.
-                bool isDailyCompression = (compressionInterval == -4);
+                bool isDailyCompression = (compressionInterval == Compression.DailyServer);
 
                 // Use the scan's bar requirement, at least the configured bars to load.
                 int barsRequired = selectedBarsToLoad;
@@ -1793,7 +1794,7 @@ namespace BrivaNex
                                 // This check has to agree with isDailyCompression above. Under -4
                                 // the bars already arrive daily from the preload, so they are
                                 // scanned as fetched.
-                                if (compressionIntervalLocal != 0 && compressionIntervalLocal != -4)
+                                if (compressionIntervalLocal != 0 && compressionIntervalLocal != Compression.DailyServer)
                                 {
                                     var compressedData = BrivaNex.StrategyManagement.Services.StrategyDataBridge.Instance.CompressMarketData(rawData, compressionIntervalLocal);
                                     if (compressedData != null && compressedData.Count > 0)

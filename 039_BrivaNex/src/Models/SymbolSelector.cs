@@ -1,6 +1,7 @@
 using BrivaNex;
 using System;
 using System.Windows;
+using BrivaNex.Common;
 
 namespace BrivaNex.Models
 {
@@ -46,8 +47,8 @@ namespace BrivaNex.Models
 
                 return CompressionInterval switch
                 {
-                    -2 => RequestedBarCount * 5,   // Weekly
-                    -3 => RequestedBarCount * 21,  // Monthly
+                    Compression.Weekly => RequestedBarCount * 5,   // Weekly
+                    Compression.Monthly => RequestedBarCount * 21,  // Monthly
                     _ => RequestedBarCount
                 };
             }
@@ -70,9 +71,9 @@ namespace BrivaNex.Models
 
                 return CompressionInterval switch
                 {
-                    -1 => "Daily",
-                    -2 => "Weekly",
-                    -3 => "Monthly",
+                    Compression.Daily => "Daily",
+                    Compression.Weekly => "Weekly",
+                    Compression.Monthly => "Monthly",
                     _ => "Unknown"
                 };
             }

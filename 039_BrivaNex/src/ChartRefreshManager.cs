@@ -5,6 +5,7 @@ using System.Windows.Threading;
 using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.RenderableSeries;
 using SciChart.Charting.Visuals.Axes;
+using BrivaNex.Common;
 using BrivaNex.Core;
 using BrivaNex.Models;
 using BrivaNex.Services.WebDataProvider;
@@ -565,9 +566,9 @@ namespace BrivaNex
             return compressionInterval switch
             {
                 0 => defaultTimeFrame, // No compression
-                -1 => "1D", // Daily bars
-                -2 => "1W", // Weekly bars
-                -3 => "1M", // Monthly bars
+                Compression.Daily => "1D", // Daily bars
+                Compression.Weekly => "1W", // Weekly bars
+                Compression.Monthly => "1M", // Monthly bars
                 _ when compressionInterval > 0 => compressionInterval.ToString(), // Minutes
                 _ => defaultTimeFrame
             };

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using BrivaNex.Common;
 using BrivaNex.Models;
 
 namespace BrivaNex.Services.WebDataProvider
@@ -425,9 +426,9 @@ namespace BrivaNex.Services.WebDataProvider
             // Handle both positive and negative compression values (from custom interval controls)
             string timeFrame = compressionInterval switch
             {
-                -1 => "1D", // CUSTOM_DAYS interval (multiplier = 1)
-                -2 => "1W", // CUSTOM_WEEKS interval (multiplier = 1)
-                -3 => "1M", // CUSTOM_MONTHS interval (multiplier = 1)
+                Compression.Daily => "1D", // CUSTOM_DAYS interval (multiplier = 1)
+                Compression.Weekly => "1W", // CUSTOM_WEEKS interval (multiplier = 1)
+                Compression.Monthly => "1M", // CUSTOM_MONTHS interval (multiplier = 1)
                 0 => defaultTimeFrame, // No compression - use default
                 5 => "5", // 5 minutes
                 10 => "10", // 10 minutes

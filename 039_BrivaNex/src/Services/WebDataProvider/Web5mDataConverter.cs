@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using BrivaNex.Common;
 using BrivaNex.Models;
 using BrivaNex.Core;
 
@@ -319,13 +320,13 @@ namespace BrivaNex.Services.WebDataProvider
             // give "1" to "4". Other negatives, e.g. -5, get the default.
             switch (compressionInterval)
             {
-                case -4: // Daily
+                case Compression.DailyServer: // Daily
                     return "1D";
-                case -3: // Monthly
+                case Compression.Monthly: // Monthly
                     return "1M";
-                case -2: // Weekly
+                case Compression.Weekly: // Weekly
                     return "1W";
-                case -1: // Daily
+                case Compression.Daily: // Daily
                     return "1D";
                 case 0:
                     return defaultTimeFrame;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using BrivaNex.Common;
 using BrivaNex.Models;
 using BrivaNex.ScanEngine;
 
@@ -243,9 +244,9 @@ namespace BrivaNex.Services.WebDataProvider
             return compressionInterval switch
             {
                 0 => defaultTimeFrame, // Use provided default
-                -1 => "1D", // Daily
-                -2 => "1W", // Weekly  
-                -3 => "1M", // Monthly
+                Compression.Daily => "1D", // Daily
+                Compression.Weekly => "1W", // Weekly  
+                Compression.Monthly => "1M", // Monthly
                 _ => defaultTimeFrame // Fallback to default
             };
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using BrivaNex.Backtest;
 using Newtonsoft.Json;
+using BrivaNex.Common;
 using BrivaNex.Models.Filters;
 
 namespace BrivaNex.StrategyManagement.Models
@@ -117,9 +118,9 @@ namespace BrivaNex.StrategyManagement.Models
                 case 60: return "60m";
                 case 120: return "120m";
                 case 240: return "240m";
-                case -1: return "Daily";
-                case -2: return "Weekly";
-                case -3: return "Monthly";
+                case Compression.Daily: return "Daily";
+                case Compression.Weekly: return "Weekly";
+                case Compression.Monthly: return "Monthly";
                 default: return $"{compression}m"; // Default to minutes representation
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BrivaNex.Common;
 
 namespace BrivaNex.StrategyManagement.Services
 {
@@ -35,7 +36,7 @@ namespace BrivaNex.StrategyManagement.Services
             }
             
             // Handle daily bars (-1 represents daily)
-            if (targetMinutes == -1)
+            if (targetMinutes == Compression.Daily)
             {
                 // Codes -1, -2 and -3 select daily, weekly and monthly. Those checks return false
                 // on the first bar for a key and only record its period.
@@ -43,13 +44,13 @@ namespace BrivaNex.StrategyManagement.Services
             }
             
             // Handle weekly bars (-2 represents weekly)
-            if (targetMinutes == -2)
+            if (targetMinutes == Compression.Weekly)
             {
                 return IsWeeklyBarComplete(key, newBarTime);
             }
             
             // Handle monthly bars (-3 represents monthly)
-            if (targetMinutes == -3)
+            if (targetMinutes == Compression.Monthly)
             {
                 return IsMonthlyBarComplete(key, newBarTime);
             }
@@ -236,7 +237,7 @@ namespace BrivaNex.StrategyManagement.Services
                 }
                 
                 // For daily compressions, any bar at or after session end is the final bar
-                if (compressionMinutes == -1) // Daily
+                if (compressionMinutes == Compression.Daily) // Daily
                 {
                     return barTimeOfDay >= sessionEndTime;
                 }

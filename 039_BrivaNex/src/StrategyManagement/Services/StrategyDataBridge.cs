@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BrivaNex.Common;
 using BrivaNex.Models;
 using BrivaNex.Helpers;
 using BrivaNex.Services;
@@ -315,7 +316,7 @@ namespace BrivaNex.StrategyManagement.Services
                 return desiredCompressedBars;
             }
             
-            if (targetCompressionMinutes == -4) // EOD
+            if (targetCompressionMinutes == Compression.DailyServer) // EOD
             {
                 return desiredCompressedBars;
             }
@@ -342,7 +343,7 @@ namespace BrivaNex.StrategyManagement.Services
                 // The buffer increases with the compression ratio
                 sourceBarsNeeded += targetCompressionMinutes / sourceCompressionMinutes;
             }
-            else if (IsIntraday(sourceCompressionMinutes) && targetCompressionMinutes == -1) // Daily
+            else if (IsIntraday(sourceCompressionMinutes) && targetCompressionMinutes == Compression.Daily) // Daily
             {
                 // Intraday to Daily: need many source bars per daily bar
                 var tradingMinutesPerDay = GetTradingMinutesPerDay();
@@ -355,7 +356,7 @@ namespace BrivaNex.StrategyManagement.Services
                 // Add small buffer for day boundaries
                 sourceBarsNeeded += sourceBarsPerDay;
             }
-            else if (IsIntraday(sourceCompressionMinutes) && targetCompressionMinutes == -2) // Weekly
+            else if (IsIntraday(sourceCompressionMinutes) && targetCompressionMinutes == Compression.Weekly) // Weekly
             {
                 // Intraday to Weekly: need many source bars per weekly bar
                 var tradingMinutesPerDay = GetTradingMinutesPerDay();
@@ -368,7 +369,7 @@ namespace BrivaNex.StrategyManagement.Services
                 // Add buffer for week boundaries
                 sourceBarsNeeded += sourceBarsPerWeek;
             }
-            else if (IsIntraday(sourceCompressionMinutes) && targetCompressionMinutes == -3) // Monthly
+            else if (IsIntraday(sourceCompressionMinutes) && targetCompressionMinutes == Compression.Monthly) // Monthly
             {
                 // Intraday to Monthly: need many source bars per monthly bar
                 var tradingMinutesPerDay = GetTradingMinutesPerDay();
@@ -380,20 +381,20 @@ namespace BrivaNex.StrategyManagement.Services
                 // Add buffer for month boundaries
                 sourceBarsNeeded += sourceBarsPerMonth;
             }
-            else if (sourceCompressionMinutes == -1 && targetCompressionMinutes == -2) // Daily to Weekly
+            else if (sourceCompressionMinutes == Compression.Daily && targetCompressionMinutes == Compression.Weekly) // Daily to Weekly
             {
                 // Daily to Weekly: need 5 daily bars per weekly bar
                 var tradingDaysPerWeek = 5;
                 // 10 weekly bars need 10 × 5 + 5 = 55 daily bars, which the margin makes 66.
                 sourceBarsNeeded = desiredCompressedBars * tradingDaysPerWeek + tradingDaysPerWeek;
             }
-            else if (sourceCompressionMinutes == -1 && targetCompressionMinutes == -3) // Daily to Monthly
+            else if (sourceCompressionMinutes == Compression.Daily && targetCompressionMinutes == Compression.Monthly) // Daily to Monthly
             {
                 // Daily to Monthly: need ~22 daily bars per monthly bar
                 var tradingDaysPerMonth = 22;
                 sourceBarsNeeded = desiredCompressedBars * tradingDaysPerMonth + tradingDaysPerMonth;
             }
-            else if (sourceCompressionMinutes == -2 && targetCompressionMinutes == -3) // Weekly to Monthly
+            else if (sourceCompressionMinutes == Compression.Weekly && targetCompressionMinutes == Compression.Monthly) // Weekly to Monthly
             {
                 // Weekly to Monthly: need ~4.33 weekly bars per monthly bar  
                 var weeksPerMonth = 4.33;
@@ -511,7 +512,7 @@ namespace BrivaNex.StrategyManagement.Services
                 }
                 
                 // For EOD data with -1 compression, no further compression needed
-                if (dataSource == "EOD" && compressionMinutes == -1)
+                if (dataSource == "EOD" && compressionMinutes == Compression.Daily)
                 {
                     return allData;
                 }
@@ -560,13 +561,13 @@ namespace BrivaNex.StrategyManagement.Services
                 {
                     // Daily, weekly and monthly ignore the session times. Only the default branch
                     // uses the ChartDisplayConfig start and end times.
-                    case -1: // Daily
+                    case Compression.Daily: // Daily
                         compressed = compressor.CompressToDaily(data, fromDate, toDate);
                         break;
-                    case -2: // Weekly
+                    case Compression.Weekly: // Weekly
                         compressed = compressor.CompressToWeekly(data, fromDate, toDate);
                         break;
-                    case -3: // Monthly
+                    case Compression.Monthly: // Monthly
                         compressed = compressor.CompressToMonthly(data, fromDate, toDate);
                         break;
                     default:
@@ -619,8 +620,8 @@ namespace BrivaNex.StrategyManagement.Services
                 "web5m" => 5,
                 "30min" => 30,
                 "web30m" => 30,
-                "eod" => -1,
-                "webeod" => -1,
+                "eod" => Compression.Daily,
+                "webeod" => Compression.Daily,
                 _ => 1 // Default to 1 minute
             };
         }

@@ -14,6 +14,7 @@ using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using Skender.Stock.Indicators;
+using BrivaNex.Common;
 using BrivaNex.StrategyManagement.Models;
 using BrivaNex.StrategyManagement.Services;
 using BrivaNex.Views;
@@ -3048,13 +3049,13 @@ namespace BrivaNex.StrategyManagement.Views
             string sourceLower = dataSource.ToLower();
             if (sourceLower.Contains("web5m") || sourceLower.Contains("5m")) return 5;
             if (sourceLower.Contains("web30m") || sourceLower.Contains("30m")) return 30;
-            if (sourceLower.Contains("webeod") || sourceLower.Contains("eod")) return -1;
+            if (sourceLower.Contains("webeod") || sourceLower.Contains("eod")) return Compression.Daily;
             return sourceLower switch
             {
                 "1min" => 1,
                 "5min" => 5,
                 "30min" => 30,
-                "eod" => -1, // EOD data
+                "eod" => Compression.Daily, // EOD data
                 _ => 5
             };
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using BrivaNex.Common;
 using BrivaNex.StrategyManagement.Models;
 using BrivaNex.StrategyManagement.Services;
 
@@ -74,9 +75,9 @@ namespace BrivaNex.StrategyManagement.Views
                 new TimeframeOption("30 Minutes", 30),
                 new TimeframeOption("1 Hour", 60),
                 new TimeframeOption("4 Hours", 240),
-                new TimeframeOption("Daily", -1),
-                new TimeframeOption("Weekly", -2),
-                new TimeframeOption("Monthly", -3)
+                new TimeframeOption("Daily", Compression.Daily),
+                new TimeframeOption("Weekly", Compression.Weekly),
+                new TimeframeOption("Monthly", Compression.Monthly)
             };
 
             TimeframeComboBox.ItemsSource = timeframeOptions;

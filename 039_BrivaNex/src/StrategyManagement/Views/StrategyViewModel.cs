@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
+using BrivaNex.Common;
 using BrivaNex.Models;
 using BrivaNex.Models.Filters;
 using BrivaNex.StrategyManagement.Models;
@@ -103,15 +104,15 @@ namespace BrivaNex.StrategyManagement.Views
                     LastTradedPrice = currentBar.Close.ToString("F2");
 
                     int compressionMinutes = _strategy.GetCompressionMinutes();
-                    if (compressionMinutes == -1)
+                    if (compressionMinutes == Compression.Daily)
                     {
                         LastTradedDateTime = currentBar.DateTime.ToString("yyyy-MM-dd");
                     }
-                    else if (compressionMinutes == -2)
+                    else if (compressionMinutes == Compression.Weekly)
                     {
                         LastTradedDateTime = currentBar.DateTime.ToString("yyyy-MM-dd") + " (Week)";
                     }
-                    else if (compressionMinutes == -3)
+                    else if (compressionMinutes == Compression.Monthly)
                     {
                         LastTradedDateTime = currentBar.DateTime.ToString("yyyy-MM") + " (Month)";
                     }

@@ -12,6 +12,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using BrivaNex.Backtest.WalkForward;
 using BrivaNex.Charts;
+using BrivaNex.Common;
 using BrivaNex.Models;
 using BrivaNex.Services;
 using BrivaNex.Services.WebDataProvider;
@@ -699,7 +700,7 @@ namespace BrivaNex.Backtest.Views
                         {
                             switch (CompressionInterval)
                             {
-                                case -1: // Daily
+                                case Compression.Daily: // Daily
                                     if (SelectedSource != "WebEOD") // Skip for already-daily data
                                     {
                                         // Source bars per day at each base resolution: 24 × 60 =
@@ -715,10 +716,10 @@ namespace BrivaNex.Backtest.Views
                                 // Weekly and monthly multiply the count by a fixed 5 or 21
                                 // whatever the base resolution. Example: 1000 weekly bars request
                                 // 5000.
-                                case -2: // Weekly
+                                case Compression.Weekly: // Weekly
                                     actualRequestedFiles *= 5; // Approximation
                                     break;
-                                case -3: // Monthly
+                                case Compression.Monthly: // Monthly
                                     actualRequestedFiles *= 21; // Approximation
                                     break;
                             }
@@ -1466,9 +1467,9 @@ namespace BrivaNex.Backtest.Views
                                 // Update title to show compression
                                 string compressionText = CompressionInterval > 0 ?
                                     $" - {CompressionInterval}min" :
-                                    CompressionInterval == -1 ? " - Daily" :
-                                    CompressionInterval == -2 ? " - Weekly" :
-                                    CompressionInterval == -3 ? " - Monthly" :
+                                    CompressionInterval == Compression.Daily ? " - Daily" :
+                                    CompressionInterval == Compression.Weekly ? " - Weekly" :
+                                    CompressionInterval == Compression.Monthly ? " - Monthly" :
                                     $" - Custom({CompressionInterval})";
 
                                 newChart.Title = $"{symbol} ({source}){compressionText} - Backtest Results";
@@ -1527,9 +1528,9 @@ namespace BrivaNex.Backtest.Views
             // Determine what compression was applied
             string compressionText = CompressionApplied && CompressionInterval != 0 ?
                 (CompressionInterval > 0 ? $" {CompressionInterval}-minute compression" :
-                 CompressionInterval == -1 ? " Daily compression" :
-                 CompressionInterval == -2 ? " Weekly compression" :
-                 CompressionInterval == -3 ? " Monthly compression" :
+                 CompressionInterval == Compression.Daily ? " Daily compression" :
+                 CompressionInterval == Compression.Weekly ? " Weekly compression" :
+                 CompressionInterval == Compression.Monthly ? " Monthly compression" :
                  $" Custom compression ({CompressionInterval})") : "";
 
             // Show a message explaining what to do
@@ -1792,9 +1793,9 @@ namespace BrivaNex.Backtest.Views
                 {
                     compressionText = CompressionInterval switch
                     {
-                        -1 => "Daily",
-                        -2 => "Weekly",
-                        -3 => "Monthly",
+                        Compression.Daily => "Daily",
+                        Compression.Weekly => "Weekly",
+                        Compression.Monthly => "Monthly",
                         _ => $"Custom ({CompressionInterval})"
                     };
                 }

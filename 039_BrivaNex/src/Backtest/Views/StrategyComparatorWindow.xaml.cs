@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using BrivaNex.Common;
 using BrivaNex.Models;
 using BrivaNex.Services;
 using WebDataProvider = BrivaNex.Services.WebDataProvider;
@@ -348,9 +349,9 @@ namespace BrivaNex.Backtest.Views
                                 15 => 2,   // 15min
                                 30 => 3,   // 30min
                                 60 => 4,   // 1hour
-                                -1 => 5,   // Daily
-                                -2 => 6,   // Weekly
-                                -3 => 7,   // Monthly
+                                Compression.Daily => 5,   // Daily
+                                Compression.Weekly => 6,   // Weekly
+                                Compression.Monthly => 7,   // Monthly
                                 _ => 0     // Default to original
                             };
                         }
@@ -364,8 +365,8 @@ namespace BrivaNex.Backtest.Views
                         string compressionText = _compressionApplied ? $", {_compressionInterval switch 
                         {
                             > 0 => $"{_compressionInterval}min",
-                            -1 => "Daily",
-                            -2 => "Weekly", 
+                            Compression.Daily => "Daily",
+                            Compression.Weekly => "Weekly", 
                             _ => "Monthly"
                         }}" : "";
                         

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Threading.Tasks;
 using BrivaNex.Backtest.WFO;
+using BrivaNex.Common;
 using BrivaNex.Models;
 using BrivaNex.Backtest;
 using SciChart.Charting.Visuals;
@@ -736,15 +737,15 @@ namespace BrivaNex.Backtest.WalkForward
                 {
                     return $"{context.CompressionInterval} Min";
                 }
-                else if (context.CompressionInterval == -1)
+                else if (context.CompressionInterval == Compression.Daily)
                 {
                     return "Daily";
                 }
-                else if (context.CompressionInterval == -2)
+                else if (context.CompressionInterval == Compression.Weekly)
                 {
                     return "Weekly";
                 }
-                else if (context.CompressionInterval == -3)
+                else if (context.CompressionInterval == Compression.Monthly)
                 {
                     return "Monthly";
                 }

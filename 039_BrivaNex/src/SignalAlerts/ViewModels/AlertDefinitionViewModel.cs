@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using BrivaNex.AlgoSetup.Models;
 using BrivaNex.AlgoSetup;
+using BrivaNex.Common;
 
 namespace BrivaNex.SignalAlerts.ViewModels
 {
@@ -98,9 +99,9 @@ namespace BrivaNex.SignalAlerts.ViewModels
         /// </summary>
         private static string FormatTimeframe(int compression, string dataSource)
         {
-            if (compression == -1) return "Daily";
-            if (compression == -2) return "Weekly";
-            if (compression == -3) return "Monthly";
+            if (compression == Compression.Daily) return "Daily";
+            if (compression == Compression.Weekly) return "Weekly";
+            if (compression == Compression.Monthly) return "Monthly";
             if (compression > 0) return $"{compression}m";
 
             return dataSource?.ToLower() switch

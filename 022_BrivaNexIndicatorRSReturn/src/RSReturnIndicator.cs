@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BrivaNex.Common;
 using BrivaNex.Helpers;
 using BrivaNex.Models;
 
@@ -174,11 +175,11 @@ namespace BrivaNex.Indicator.RSReturn
                     // Negative compression codes select calendar compression. -1 is daily, -2
                     // weekly and -3 monthly. Only positive values take the intraday path, which
                     // uses the chart's session start and end times.
-                    if (compression == -1)
+                    if (compression == Compression.Daily)
                         indexData = compressor.CompressToDaily(indexData, startDate, endDate);
-                    else if (compression == -2)
+                    else if (compression == Compression.Weekly)
                         indexData = compressor.CompressToWeekly(indexData, startDate, endDate);
-                    else if (compression == -3)
+                    else if (compression == Compression.Monthly)
                         indexData = compressor.CompressToMonthly(indexData, startDate, endDate);
                     else
                         indexData = compressor.CompressData(indexData, startDate, endDate, startTime, endTime, compression);

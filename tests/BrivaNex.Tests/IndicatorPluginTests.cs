@@ -21,7 +21,7 @@ public class IndicatorPluginTests
         var bin = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory));
         var root = bin;
         while (!File.Exists(Path.Combine(root.FullName, "BrivaNex.sln"))) root = root.Parent;
-        string source = Path.Combine(root.FullName, "039_BrivaNex", "bin", bin.Parent.Name, bin.Name, "Plugins", "Indicators");
+        string source = Path.Combine(root.FullName, "BrivaNex", "bin", bin.Parent.Name, bin.Name, "Plugins", "Indicators");
         string target = Path.Combine(bin.FullName, "Plugins", "Indicators");
         Directory.CreateDirectory(target);
         foreach (var dll in Directory.GetFiles(source, "*.dll"))

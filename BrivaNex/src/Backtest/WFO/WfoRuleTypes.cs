@@ -139,4 +139,14 @@ namespace BrivaNex.Backtest.WFO
         public double ProfitLoss { get; set; }
         public PositionState FinalPositionState { get; set; }
     }
+
+    /// <summary>
+    /// Cache key of a data series for the WFO rules: the bar count, the first and last timestamps
+    /// to the minute and a hash of the closes. An empty list throws at First().
+    /// </summary>
+    public static class WfoDataKey
+    {
+        public static string For(List<MarketData> data) =>
+            $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
+    }
 }

@@ -38,7 +38,7 @@ namespace BrivaNex.Backtest.WalkForward
             int rsiPeriod = (int)parameters["rsi_length"];
             
             // PreviousWindowsと現在のウィンドウが重複する可能性があるため、キャッシュキーにデータの先頭と末尾を含める
-            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
+            string cacheKey = WfoDataKey.For(data);
             
             // このデータセットのRSIキャッシュがなければ初期化
             if (!_rsiCache.ContainsKey(cacheKey))

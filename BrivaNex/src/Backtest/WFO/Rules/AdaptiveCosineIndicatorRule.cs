@@ -39,7 +39,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             var estDelta = (int)parameters["est_delta"];
 
             // CACHE KEY: data signature + parameter values
-            var dataKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
+            var dataKey = WfoDataKey.For(data);
             // data must be non-empty, because First() throws on an empty list. The data key uses
             // the bar count, the first and last timestamps to the minute and a hash of the closes.
             var paramKey = $"{barsInCycle}_{estDelta}";

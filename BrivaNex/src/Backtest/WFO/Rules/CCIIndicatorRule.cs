@@ -32,7 +32,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             int period = (int)parameters["Period"];
             // Minute-precision timestamps: bars differing only in seconds at the ends map to the
             // same key.
-            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
+            string cacheKey = WfoDataKey.For(data);
             
             // Pre-cache all CCI periods for this dataset
             if (!_cciCache.ContainsKey(cacheKey))

@@ -44,7 +44,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             int period = (int)parameters["Period"];
 
             // Create cache key
-            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
+            string cacheKey = WfoDataKey.For(data);
 
             // Check if we have cached results
             if (!_cciCache.ContainsKey(cacheKey))

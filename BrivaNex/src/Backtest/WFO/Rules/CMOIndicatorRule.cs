@@ -43,12 +43,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             int period = (int)parameters["Period"];
 
             // Create cache key
-            int closeHash = 17;
-            foreach (var d in data)
-            {
-                closeHash = unchecked(closeHash * 31 + d.Close.GetHashCode());
-            }
-            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{closeHash}";
+            string cacheKey = WfoDataKey.For(data);
 
             // Check if we have cached results
             if (!_cmoCache.ContainsKey(cacheKey))

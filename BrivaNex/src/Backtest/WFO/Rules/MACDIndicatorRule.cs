@@ -56,7 +56,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             }
 
             // Create a unique key for the cache, data count, first date, last date, and fast and slow periods
-            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}_{fastPeriod}_{slowPeriod}_{signalPeriod}";
+            string cacheKey = $"{WfoDataKey.For(data)}_{fastPeriod}_{slowPeriod}_{signalPeriod}";
 
             // Check if we have cached results first
             if (_macdCache.ContainsKey(cacheKey))

@@ -66,7 +66,7 @@ public class MACrossoverIndicatorRule : IWfoIndicatorRule
         }
 
         // Create a unique dataset identifier
-        string datasetKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
+        string datasetKey = WfoDataKey.For(data);
             
         // **CRITICAL: SINGLE COMPREHENSIVE CALCULATION ON FIRST CALL** 
         // The first call precomputes indicators for ALL possible optimization combinations

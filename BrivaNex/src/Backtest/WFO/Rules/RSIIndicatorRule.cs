@@ -28,7 +28,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             int rsiLength = (int)parameters["rsi_length"];
             
             // Use a unique key for this dataset instance
-            string cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
+            string cacheKey = WfoDataKey.For(data);
             
             // Pre-calculate and cache RSI for all possible lengths
             if (!_rsiCache.ContainsKey(cacheKey))

@@ -47,7 +47,7 @@ public class RSISignalMethod : IWfoIndicatorRule
         int rsiLength = (int)parameters["rsi_length"];
 
         // Create a unique dataset identifier
-        string datasetKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
+        string datasetKey = WfoDataKey.For(data);
             
         // Check if we've already pre-computed all RSI combinations for this dataset
         if (!_rsiCache.ContainsKey(datasetKey))

@@ -47,7 +47,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             var midline = Convert.ToDouble(parameters["midline"]);
             
             // Create cache key for current data set
-            var cacheKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
+            var cacheKey = WfoDataKey.For(data);
             
             // Check if we already calculated all indicators for this dataset
             if (!_trendFlexCache.ContainsKey(cacheKey))

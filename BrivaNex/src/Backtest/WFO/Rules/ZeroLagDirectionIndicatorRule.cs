@@ -47,7 +47,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             var lead = (int)parameters["lead"];
             
             // Create cache key for current data set
-            var dataKey = $"{data.Count}_{data.First().DateTime:yyyyMMddHHmm}_{data.Last().DateTime:yyyyMMddHHmm}_{data.Aggregate(17, (h, d) => unchecked(h * 31 + d.Close.GetHashCode()))}";
+            var dataKey = WfoDataKey.For(data);
             // Example: length 20 and lead 3 give "20_3". The dataset key holds bar count,
             // first and last timestamps to the minute and a hash of the closes.
             var paramKey = $"{length}_{lead}";

@@ -189,6 +189,19 @@ namespace BrivaNex.Backtest.WalkForward
             TimeSpan entryTime,
             TimeSpan exitTime)
         {
+            return SimulateProfitLossCore(data, indicators, parameters, true, out _, out _);
+        }
+
+        private double SimulateProfitLossCore(
+            List<MarketData> data,
+            Dictionary<string, List<double?>> indicators,
+            Dictionary<string, object> parameters,
+            bool closeAtEnd,
+            out int finalPosition,
+            out double finalPrice)
+        {
+            finalPosition = 0;
+            finalPrice = 0;
             // Returns the summed close-to-close price difference of long trades, one unit per
             // trade, with no costs. For example, entry at 100 and exit at 104 adds 4.
             double profitLoss = 0;
@@ -241,7 +254,7 @@ namespace BrivaNex.Backtest.WalkForward
             }
             
             // 最後のポジションが未決済の場合に処理
-            if (position == 1 && data.Count > 0)
+            if (closeAtEnd && position == 1 && data.Count > 0)
             {
                 // 最後の価格でクローズする単純な実装
                 double trade = data.Last().Close - entryPrice;
@@ -251,6 +264,8 @@ namespace BrivaNex.Backtest.WalkForward
                 tradeReturns.Add(trade);
             }
             
+            finalPosition = position;
+            finalPrice = entryPrice;
             return profitLoss;
         }
         
@@ -279,25 +294,8 @@ namespace BrivaNex.Backtest.WalkForward
         {
             // The profit counts closed trades only. A position still open at the end is reported
             // in the returned state with its entry price.
-            double profitLoss = 0;
-            int position = 0;
-            double entryPrice = 0;
-            for (int barIndex = 1; barIndex < data.Count; barIndex++)
-            {
-                var bar = data[barIndex];
-                SignalResult signal = GenerateSignals(data, indicators, parameters, barIndex);
-                if (position == 0 && signal.EnterLong)
-                {
-                    position = 1;
-                    entryPrice = bar.Close;
-                }
-                else if (position == 1 && signal.ExitLong)
-                {
-                    profitLoss += bar.Close - entryPrice;
-                    position = 0;
-                }
-            }
-            
+            double profitLoss = SimulateProfitLossCore(data, indicators, parameters, false, out int position, out double entryPrice);
+
             return new ProfitLossResult
             {
                 ProfitLoss = profitLoss,

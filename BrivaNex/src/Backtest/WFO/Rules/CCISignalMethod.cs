@@ -163,6 +163,19 @@ namespace BrivaNex.Backtest.WFO.Rules
             TimeSpan entryTime,
             TimeSpan exitTime)
         {
+            return SimulateProfitLossCore(data, indicators, parameters, true, out _, out _);
+        }
+
+        private double SimulateProfitLossCore(
+            List<MarketData> data,
+            Dictionary<string, List<double?>> indicators,
+            Dictionary<string, object> parameters,
+            bool closeAtEnd,
+            out int finalPosition,
+            out double finalPrice)
+        {
+            finalPosition = 0;
+            finalPrice = 0;
             double totalProfitLoss = 0;
             int position = 0; // 0 = no position, 1 = long, -1 = short
             double entryPrice = 0;
@@ -250,7 +263,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             }
 
             // Close any open position at the end
-            if (position != 0 && data.Count > 0)
+            if (closeAtEnd && position != 0 && data.Count > 0)
             {
                 // A position still open after the loop is marked to the last close and counted in
                 // the total.
@@ -271,6 +284,8 @@ namespace BrivaNex.Backtest.WFO.Rules
             }
 
 
+            finalPosition = position;
+            finalPrice = position != 0 ? entryPrice : 0;
             return totalProfitLoss;
         }
 
@@ -293,38 +308,8 @@ namespace BrivaNex.Backtest.WFO.Rules
             TimeSpan entryTime,
             TimeSpan exitTime)
         {
-            // Use the existing SimulateProfitLoss logic to calculate main P&L
-            double mainPL = SimulateProfitLoss(data, indicators, parameters, entryTime, exitTime);
-
-            // Replay the signals to recover the position still open at the end of the window
-            int position = 0;
-            double entryPrice = 0;
-            if (indicators.ContainsKey("CCI") &&
-                parameters.ContainsKey("Oversold") && parameters.ContainsKey("Overbought"))
-            {
-                for (int i = 1; i < data.Count; i++)
-                {
-                    var signal = GenerateSignals(data, indicators, parameters, i);
-                    double close = data[i].Close;
-                    if (position == 0 && (signal.EnterLong || signal.EnterShort))
-                    {
-                        position = signal.EnterLong ? 1 : -1;
-                        entryPrice = close;
-                    }
-                    else if ((position == 1 && (signal.ExitLong || signal.EnterShort)) ||
-                             (position == -1 && (signal.ExitShort || signal.EnterLong)))
-                    {
-                        position = position == 1 ? (signal.EnterShort ? -1 : 0) : (signal.EnterLong ? 1 : 0);
-                        entryPrice = close;
-                    }
-                }
-            }
-
-            // SimulateProfitLoss marks an open position to the last close; take that mark back out
-            if (position != 0)
-            {
-                mainPL -= position * (data.Last().Close - entryPrice);
-            }
+            // Runs the simulation without a final close and reports the open position
+            double mainPL = SimulateProfitLossCore(data, indicators, parameters, false, out int position, out double entryPrice);
 
             return new ProfitLossResult
             {
@@ -332,7 +317,7 @@ namespace BrivaNex.Backtest.WFO.Rules
                 FinalPositionState = new PositionState
                 {
                     Position = position,
-                    EntryPrice = position != 0 ? entryPrice : 0
+                    EntryPrice = entryPrice
                 }
             };
         }

@@ -162,6 +162,19 @@ namespace BrivaNex.Backtest.WFO.Rules
             TimeSpan entryTime,
             TimeSpan exitTime)
         {
+            return SimulateProfitLossCore(data, indicators, parameters, true, out _, out _);
+        }
+
+        private double SimulateProfitLossCore(
+            List<MarketData> data,
+            Dictionary<string, List<double?>> indicators,
+            Dictionary<string, object> parameters,
+            bool closeAtEnd,
+            out int finalPosition,
+            out double finalPrice)
+        {
+            finalPosition = 0;
+            finalPrice = 0;
             double totalProfitLoss = 0;
             int position = 0;
             double entryPrice = 0;
@@ -249,7 +262,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             }
 
             // Close any open position at the end
-            if (position != 0 && data.Count > 0)
+            if (closeAtEnd && position != 0 && data.Count > 0)
             {
                 // Whatever is still open is marked to the final close and included in the total.
                 var lastBar = data.Last();
@@ -268,6 +281,8 @@ namespace BrivaNex.Backtest.WFO.Rules
                 tradeResults.Add(finalTradeResult);
             }
 
+            finalPosition = position;
+            finalPrice = position != 0 ? entryPrice : 0;
             return totalProfitLoss;
         }
 
@@ -289,42 +304,8 @@ namespace BrivaNex.Backtest.WFO.Rules
             TimeSpan entryTime,
             TimeSpan exitTime)
         {
-            // Use the existing SimulateProfitLoss logic to calculate main P&L
-            double mainPL = SimulateProfitLoss(data, indicators, parameters, entryTime, exitTime);
-
-            // Replay the position path to find what is still open and take out its final close
-            int position = 0;
-            double entryPrice = 0;
-            if (indicators.ContainsKey("CMO") &&
-                parameters.ContainsKey("Oversold") && parameters.ContainsKey("Overbought"))
-            {
-                for (int i = 1; i < data.Count; i++)
-                {
-                    var signal = GenerateSignals(data, indicators, parameters, i);
-                    double close = data[i].Close;
-
-                    if (position == 0)
-                    {
-                        if (signal.EnterLong) { position = 1; entryPrice = close; }
-                        else if (signal.EnterShort) { position = -1; entryPrice = close; }
-                    }
-                    else if (position == 1 && (signal.ExitLong || signal.EnterShort))
-                    {
-                        position = signal.EnterShort ? -1 : 0;
-                        entryPrice = position != 0 ? close : 0;
-                    }
-                    else if (position == -1 && (signal.ExitShort || signal.EnterLong))
-                    {
-                        position = signal.EnterLong ? 1 : 0;
-                        entryPrice = position != 0 ? close : 0;
-                    }
-                }
-
-                if (position != 0)
-                {
-                    mainPL -= position * (data.Last().Close - entryPrice);
-                }
-            }
+            // Runs the simulation without a final close and reports the open position
+            double mainPL = SimulateProfitLossCore(data, indicators, parameters, false, out int position, out double entryPrice);
 
             return new ProfitLossResult
             {

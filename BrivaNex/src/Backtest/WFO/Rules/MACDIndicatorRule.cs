@@ -209,6 +209,19 @@ namespace BrivaNex.Backtest.WFO.Rules
             TimeSpan entryTime,
             TimeSpan exitTime)
         {
+            return SimulateProfitLossCore(data, indicators, parameters, true, out _, out _);
+        }
+
+        private double SimulateProfitLossCore(
+            List<MarketData> data,
+            Dictionary<string, List<double?>> indicators,
+            Dictionary<string, object> parameters,
+            bool closeAtEnd,
+            out int finalPosition,
+            out double finalPrice)
+        {
+            finalPosition = 0;
+            finalPrice = 0;
             double totalProfitLoss = 0;
             int position = 0; // 0 = no position, 1 = long, -1 = short
             double entryPrice = 0;
@@ -274,7 +287,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             }
 
             // Close any open position at the end of the data
-            if (position != 0 && data.Count > 0)
+            if (closeAtEnd && position != 0 && data.Count > 0)
             {
                 // An open position is marked to the last close and added to the total.
                 var lastBar = data.Last();
@@ -293,6 +306,8 @@ namespace BrivaNex.Backtest.WFO.Rules
                 tradeResults.Add(finalTradeResult);
             }
 
+            finalPosition = position;
+            finalPrice = position != 0 ? entryPrice : 0;
             return totalProfitLoss;
         }
 
@@ -316,29 +331,7 @@ namespace BrivaNex.Backtest.WFO.Rules
             TimeSpan exitTime)
         {
             // Same trading logic as SimulateProfitLoss, but an open position is carried, not closed
-            double mainPL = 0;
-            int position = 0;
-            double entryPrice = 0;
-
-            if (indicators.ContainsKey("MACD") && indicators.ContainsKey("Signal") && indicators.ContainsKey("Histogram"))
-            {
-                for (int i = 1; i < data.Count; i++)
-                {
-                    var signal = GenerateSignals(data, indicators, parameters, i);
-                    double close = data[i].Close;
-
-                    if (position == 0)
-                    {
-                        if (signal.EnterLong) { position = 1; entryPrice = close; }
-                        else if (signal.EnterShort) { position = -1; entryPrice = close; }
-                    }
-                    else if ((position == 1 && signal.ExitLong) || (position == -1 && signal.ExitShort))
-                    {
-                        mainPL += position == 1 ? (close - entryPrice) : (entryPrice - close);
-                        position = 0;
-                    }
-                }
-            }
+            double mainPL = SimulateProfitLossCore(data, indicators, parameters, false, out int position, out double entryPrice);
 
             return new ProfitLossResult
             {
@@ -346,7 +339,7 @@ namespace BrivaNex.Backtest.WFO.Rules
                 FinalPositionState = new PositionState
                 {
                     Position = position,
-                    EntryPrice = position != 0 ? entryPrice : 0
+                    EntryPrice = entryPrice
                 }
             };
         }

@@ -18,18 +18,7 @@ namespace BrivaNex.AlgoSetup.Services
         {
             // A missing, unreadable or malformed file, or a JSON null document, gives an empty
             // list, so callers never receive null.
-            if (!File.Exists(FilePath))
-                return new List<AlgoSetupProfile>();
-
-            try
-            {
-                var json = File.ReadAllText(FilePath);
-                return JsonConvert.DeserializeObject<List<AlgoSetupProfile>>(json) ?? new List<AlgoSetupProfile>();
-            }
-            catch
-            {
-                return new List<AlgoSetupProfile>();
-            }
+            return LoadForWrite() ?? new List<AlgoSetupProfile>();
         }
 
         private List<AlgoSetupProfile> LoadForWrite()

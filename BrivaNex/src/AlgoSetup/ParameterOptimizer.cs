@@ -124,18 +124,18 @@ public sealed class ParameterOptimizer          // <- only sole‑responsibility
 
 
     /// <summary>
-    /// Creates a cache key for indicator data based on indicator name and parameters.
+    /// Creates a cache key for indicator data based on indicator name, parameters and the bars.
     /// </summary>
-    private static string CreateIndicatorCacheKey(string indicatorName, Dictionary<string, object> indParams)
+    private static string CreateIndicatorCacheKey(string indicatorName, Dictionary<string, object> indParams, List<MarketData> bars)
     {
         // Sorting makes the key independent of insertion order: MACD with Fast 12, Slow 26 and
         // Signal 9 gives "MACD|Fast=12|Signal=9|Slow=26". Key case is kept, so "period" and
         // "Period" make different keys even though GetAllowed matches both.
         var sortedParams = indParams.OrderBy(kv => kv.Key).Select(kv => $"{kv.Key}={kv.Value}");
-        return $"{indicatorName}|{string.Join("|", sortedParams)}";
+        return $"{indicatorName}|{string.Join("|", sortedParams)}" + CreateBarsCacheKey(bars);
     }
 
-    // Digest of the bars an indicator series was computed from, appended to its cache key.
+    // Digest of the bars an indicator series was computed from, the last part of its cache key.
     private static string CreateBarsCacheKey(List<MarketData> bars)
     {
         var hash = new HashCode();
@@ -290,7 +290,7 @@ public sealed class ParameterOptimizer          // <- only sole‑responsibility
                         .ToDictionary(kv => kv.Key, kv => (object)kv.Value);
 
         // Create cache key and get/compute indicator data
-        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams) + CreateBarsCacheKey(bars);
+        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams, bars);
         // The key holds the indicator name, the filtered parameters and a digest of the bars, so a
         // hit returns the series computed for matching bars. The
         // returned dictionary is the cached instance itself.
@@ -352,7 +352,7 @@ public sealed class ParameterOptimizer          // <- only sole‑responsibility
                         .ToDictionary(kv => kv.Key, kv => kv.Value);
 
         // Create cache key and get/compute indicator data
-        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams) + CreateBarsCacheKey(bars);
+        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams, bars);
         var allSeries = _indicatorCache.GetOrAdd(cacheKey, key =>
             IndicatorCalculator.EvaluateIndicator(indicatorName, bars, indParams));
 
@@ -392,7 +392,7 @@ public sealed class ParameterOptimizer          // <- only sole‑responsibility
             .Where(kv => allowed.Contains(kv.Key))
             .ToDictionary(kv => kv.Key, kv => kv.Value);
 
-        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams) + CreateBarsCacheKey(bars);
+        var cacheKey = CreateIndicatorCacheKey(indicatorName, indParams, bars);
         var allSeries = _indicatorCache.GetOrAdd(cacheKey, key =>
             IndicatorCalculator.EvaluateIndicator(indicatorName, bars, indParams));
 

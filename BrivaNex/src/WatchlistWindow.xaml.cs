@@ -386,22 +386,7 @@ namespace BrivaNex
                         }
 
                         // Apply the active compression in place, as RunScan_Click does
-                        if (_currentCompressionInterval != 0)
-                        {
-                            foreach (var item in filteredWatchlist.Items)
-                            {
-                                var rawData = BrivaNex.Managers.RawDataCacheManager.GetRawBars(item.Symbol);
-                                if (rawData.Count > 0)
-                                {
-                                    var compressedData = BrivaNex.StrategyManagement.Services.StrategyDataBridge.Instance
-                                        .CompressMarketData(rawData, _currentCompressionInterval);
-                                    if (compressedData != null && compressedData.Count > 0)
-                                    {
-                                        BrivaNex.Managers.RawDataCacheManager.SetAllRawBars(item.Symbol, compressedData);
-                                    }
-                                }
-                            }
-                        }
+                        CompressCachedBarsInPlace(filteredWatchlist, _currentCompressionInterval);
 
                         // Apply the scan to the symbols that have data
                         ScanIndicatorEngine.ApplyLiveUpdateToWatchlist(
@@ -669,6 +654,30 @@ namespace BrivaNex
             selectScanDialog.ShowDialog();
         }
 
+        private void CompressCachedBarsInPlace(BrivaNex.Models.WatchlistCollection filteredWatchlist, int compressionInterval)
+        {
+            if (compressionInterval != 0)
+            {
+                // SetAllRawBars swaps each symbol's cached raw bars for the compressed series.
+                // Everything that reads RawDataCacheManager afterwards, live polling included,
+                // sees compressed bars. If compression yields nothing, the raw bars stay.
+                foreach (var item in filteredWatchlist.Items)
+                {
+                    // Replace raw cache with compressed data (source already primed by InitializeRawCache)
+                    var rawData = BrivaNex.Managers.RawDataCacheManager.GetRawBars(item.Symbol);
+                    if (rawData.Count > 0)
+                    {
+                        var compressedData = BrivaNex.StrategyManagement.Services.StrategyDataBridge.Instance
+                            .CompressMarketData(rawData, compressionInterval);
+                        if (compressedData != null && compressedData.Count > 0)
+                        {
+                            BrivaNex.Managers.RawDataCacheManager.SetAllRawBars(item.Symbol, compressedData);
+                        }
+                    }
+                }
+            }
+        }
+
         private async void RunScan_Click(object sender, RoutedEventArgs e)
         {
             // Validate selections
@@ -758,26 +767,7 @@ namespace BrivaNex
                 }
 
                 // Apply compression AFTER loading (compress in-place without clearing/reloading)
-                if (compressionInterval != 0)
-                {
-                    // SetAllRawBars swaps each symbol's cached raw bars for the compressed series.
-                    // Everything that reads RawDataCacheManager afterwards, live polling included,
-                    // sees compressed bars. If compression yields nothing, the raw bars stay.
-                    foreach (var item in filteredWatchlist.Items)
-                    {
-                        // Replace raw cache with compressed data (source already primed by InitializeRawCache)
-                        var rawData = BrivaNex.Managers.RawDataCacheManager.GetRawBars(item.Symbol);
-                        if (rawData.Count > 0)
-                        {
-                            var compressedData = BrivaNex.StrategyManagement.Services.StrategyDataBridge.Instance
-                                .CompressMarketData(rawData, compressionInterval);
-                            if (compressedData != null && compressedData.Count > 0)
-                            {
-                                BrivaNex.Managers.RawDataCacheManager.SetAllRawBars(item.Symbol, compressedData);
-                            }
-                        }
-                    }
-                }
+                CompressCachedBarsInPlace(filteredWatchlist, compressionInterval);
                 // Results go to SymbolsDataGrid on the default tab, not to a session tab.
                 ScanIndicatorEngine.ApplyLiveUpdateToWatchlist(
                     _selectedScan,

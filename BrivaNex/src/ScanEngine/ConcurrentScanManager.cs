@@ -234,9 +234,7 @@ public class ConcurrentScanManager
             {
                 // Thrown by the per-symbol delay in ExecuteScanAsync when the session token is
                 // cancelled.
-                session.UpdateStatus(ScanStatus.Cancelled);
-                session.EndTime = DateTime.Now;
-                SessionCancelled?.Invoke(this, new ScanSessionEventArgs(session));
+                MarkCancelled(session);
             }
             catch (Exception ex)
             {
@@ -248,13 +246,7 @@ public class ConcurrentScanManager
             finally
             {
                 if (!awaitingClusters)
-                {
-                    _resourceManager.ReleaseResources(session.Id);
-                    lock (_lock)
-                    {
-                        _activeSessions.Remove(session.Id);
-                    }
-                }
+                    ReleaseSession(session);
             }
         });
         
@@ -415,6 +407,22 @@ public class ConcurrentScanManager
         }
     }
 
+    private void MarkCancelled(ScanSession session)
+    {
+        session.UpdateStatus(ScanStatus.Cancelled);
+        session.EndTime = DateTime.Now;
+        SessionCancelled?.Invoke(this, new ScanSessionEventArgs(session));
+    }
+
+    private void ReleaseSession(ScanSession session)
+    {
+        _resourceManager.ReleaseResources(session.Id);
+        lock (_lock)
+        {
+            _activeSessions.Remove(session.Id);
+        }
+    }
+
     /// <summary>
     /// Schedule a status check for clustered scans until clustering completes
     /// </summary>
@@ -429,9 +437,7 @@ public class ConcurrentScanManager
             {
                 if (t.IsCanceled || session.CancellationTokenSource.Token.IsCancellationRequested)
                 {
-                    session.UpdateStatus(ScanStatus.Cancelled);
-                    session.EndTime = DateTime.Now;
-                    SessionCancelled?.Invoke(this, new ScanSessionEventArgs(session));
+                    MarkCancelled(session);
                     return;
                 }
 
@@ -450,9 +456,7 @@ public class ConcurrentScanManager
                     }
                     catch (OperationCanceledException)
                     {
-                        session.UpdateStatus(ScanStatus.Cancelled);
-                        session.EndTime = DateTime.Now;
-                        SessionCancelled?.Invoke(this, new ScanSessionEventArgs(session));
+                        MarkCancelled(session);
                         return;
                     }
                     catch (Exception)
@@ -478,13 +482,7 @@ public class ConcurrentScanManager
             finally
             {
                 if (finished)
-                {
-                    _resourceManager.ReleaseResources(session.Id);
-                    lock (_lock)
-                    {
-                        _activeSessions.Remove(session.Id);
-                    }
-                }
+                    ReleaseSession(session);
             }
         });
     }

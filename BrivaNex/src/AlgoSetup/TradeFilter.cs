@@ -63,7 +63,7 @@ public static class TradeFilter
     /// day from entry day → exit day. Optionally re-enters at session-start on each
     /// subsequent day with a new "Carry-over entry" TradeEntry marker.
     ///
-    /// Track 14 (2026-05-09): we now emit one output trade per day covered by the
+    /// One output trade is emitted per day covered by the
     /// original holding interval. E.g. a trade entered at 09:30 on Wednesday and
     /// truncating to 15:45 on Friday becomes:
     ///   • Wednesday  : 09:30 → 15:45 (entry-day segment)
@@ -104,7 +104,7 @@ public static class TradeFilter
                 continue;
             }
 
-            // Track 14 (2026-05-09): emit one trade per trading day covered by the
+            // Emit one trade per trading day covered by the
             // original holding interval. The TradeExit marker on day N's bar tells
             // the chart "this trade is closing on this bar," and the next day's
             // synthetic TradeEntry tells the chart "a carry-over position is open."
@@ -551,7 +551,7 @@ public static class TradeFilter
             EntryThreshold = source.EntryThreshold,
             EntryRSIPeriod = source.EntryRSIPeriod,
             HoldingBars = source.HoldingBars,
-            // Track 14: ChainIndex / IsTruncatedAtSessionEnd / ChartEntryTime
+            // ChainIndex / IsTruncatedAtSessionEnd / ChartEntryTime
             // are NOT cloned by default — they only appear on derived segment
             // trades (carry-over splits in ApplyIntraday). Treat the source's
             // values as a starting point only if explicitly assigned by the

@@ -30,6 +30,8 @@ public class LiveOrderPipelineTests
             await pipeline.UpdateOrdersAsync(session, strategy, new SignalResult(new DateTime(2024, 3, 1, 9, 25, 0), 110m, SignalType.Sell));
             var closed = JsonConvert.DeserializeObject<OrderPipelineData>(File.ReadAllText(active));
             Assert.Null(closed.Position);
+            var trade = Assert.Single(closed.ClosedTrades);
+            Assert.Equal((110m, new DateTime(2024, 3, 1, 9, 25, 0), 250m), (trade.ExitPrice, trade.ExitTime, trade.RealizedPnL));
             Assert.Equal(new[] { "Buy", "Sell" }, closed.Signals.Select(s => s.Type));
             // With no position open the state is also archived under history/yyyy/MM/dd.
             var archived = Directory.GetFiles(Path.Combine(root, "history"), "Morning_Dual_MA_*.json", SearchOption.AllDirectories);

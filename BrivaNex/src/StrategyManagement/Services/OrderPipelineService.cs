@@ -175,7 +175,8 @@ public class OrderPipelineService : IDisposable
 
     /// <summary>
     /// Only long positions are modeled. A Buy while a position is open is ignored, and a Sell with
-    /// no open position changes nothing.
+    /// no open position changes nothing. A Sell that closes a long moves it, with its exit and
+    /// realized PnL, to ClosedTrades.
     /// </summary>
     private void UpdatePosition(OrderPipelineData data, SignalResult signal, Strategy strategy)
     {
@@ -202,6 +203,7 @@ public class OrderPipelineService : IDisposable
                 data.Position.ExitTime = signal.TimeStamp;
                 // Entry 10.00, exit 12.50 and quantity 100 give 250.00.
                 data.Position.RealizedPnL = (signal.Price - data.Position.EntryPrice) * data.Position.Quantity;
+                data.ClosedTrades.Add(data.Position);
                 data.Position = null; // Close position
             }
         }
@@ -367,6 +369,7 @@ public class OrderPipelineData
     public DateTime LastUpdate { get; set; }
     public PositionInfo Position { get; set; }
     public List<OrderInfo> Signals { get; set; } = new List<OrderInfo>();
+    public List<PositionInfo> ClosedTrades { get; set; } = new List<PositionInfo>();
 }
 
 public class PipelineSessionInfo

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using BrivaNex.Models;
 using BrivaNex.StrategyManagement.Models;
 using BrivaNex.StrategyManagement.Services;
 using Newtonsoft.Json;
@@ -44,5 +45,17 @@ public class LiveOrderPipelineTests
         {
             Directory.Delete(root, true);
         }
+    }
+
+    [Fact]
+    public void FeedMergesAnUpdateOfTheLastBarKeepingItsOpen()
+    {
+        var feed = new SymbolDataFeed("NIFTY", 5);
+        var t = new DateTime(2024, 3, 1, 9, 15, 0);
+        feed.AddBar(new MarketData { DateTime = t, Open = 100, High = 102, Low = 99, Close = 101, Volume = 10 });
+        feed.AddBar(new MarketData { DateTime = t, Open = 101, High = 104, Low = 100, Close = 103, Volume = 5 });
+
+        var bar = Assert.Single(feed.Bars);
+        Assert.Equal((100d, 104d, 99d, 103d, 15L), (bar.Open, bar.High, bar.Low, bar.Close, bar.Volume));
     }
 }

@@ -39,8 +39,7 @@ namespace BrivaNex.StrategyManagement.Services
                 // appended as a new bar.
                 if (lastBar.DateTime == bar.DateTime)
                 {
-                    // Update existing bar with OHLC merge logic
-                    lastBar.Open = bar.Open;
+                    // Update existing bar with OHLC merge logic; the bar keeps its first Open
                     lastBar.High = Math.Max(lastBar.High, bar.High);
                     lastBar.Low = Math.Min(lastBar.Low, bar.Low);
                     lastBar.Close = bar.Close; // Always update to latest close

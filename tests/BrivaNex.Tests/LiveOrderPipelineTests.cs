@@ -58,4 +58,16 @@ public class LiveOrderPipelineTests
         var bar = Assert.Single(feed.Bars);
         Assert.Equal((100d, 104d, 99d, 103d, 15L), (bar.Open, bar.High, bar.Low, bar.Close, bar.Volume));
     }
+
+    [Fact]
+    public void MissingBarTimesEndForASizeOfZero()
+    {
+        var tracker = CompressionCompletionTracker.Instance;
+        // A size of 0 stores the bar time itself; 20:00 lies outside the 09:00-15:30 session.
+        tracker.IsCompressedBarComplete("GAPS", 1, 0, new DateTime(2024, 3, 1, 20, 0, 0));
+        var run = Task.Run(() => tracker.GetMissingBarTimes("GAPS", 0, new DateTime(2024, 3, 4, 10, 0, 0)));
+
+        Assert.True(run.Wait(TimeSpan.FromSeconds(5)));
+        Assert.Empty(run.Result);
+    }
 }

@@ -201,11 +201,12 @@ namespace BrivaNex.StrategyManagement.Services
             var currentCompletionTime = AlignToCompressionBoundary(newBarTime, targetMinutes, startTime, endTime);
             // Steps from the stored boundary by targetMinutes up to, but not including, the
             // current boundary, and keeps only in-session times. Last 10:00, current 13:00, size
-            // 60: yields 11:00 and 12:00. Nothing stored is updated here.
+            // 60: yields 11:00 and 12:00. Nothing stored is updated here. A zero, daily, weekly
+            // or monthly size has no minute step, so its list stays empty.
             var nextExpectedTime = lastCompletedTime.AddMinutes(targetMinutes);
             
             // Generate missing bar times between last completed and current
-            while (nextExpectedTime < currentCompletionTime)
+            while (targetMinutes > 0 && nextExpectedTime < currentCompletionTime)
             {
                 // Only add if it's a valid trading time
                 if (IsWithinTradingSession(nextExpectedTime, startTime, endTime))

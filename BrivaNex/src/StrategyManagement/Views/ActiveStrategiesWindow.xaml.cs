@@ -1926,7 +1926,11 @@ namespace BrivaNex.StrategyManagement.Views
                 // Diagnostic: Check timer state after starting
                 StrategyDataTimer.Instance.DiagnosticCheckTimerState();
 
-                // Subscribe to timer events for UI updates
+                // Subscribe to timer events for UI updates. Each handler is removed first, so a
+                // second start keeps one set and StopDataUpdates removes them all.
+                StrategyDataTimer.Instance.DataRefreshStarted -= OnDataRefreshStarted;
+                StrategyDataTimer.Instance.DataRefreshCompleted -= OnDataRefreshCompleted;
+                StrategyDataTimer.Instance.TimerStatusChanged -= OnTimerStatusChanged;
                 StrategyDataTimer.Instance.DataRefreshStarted += OnDataRefreshStarted;
                 StrategyDataTimer.Instance.DataRefreshCompleted += OnDataRefreshCompleted;
                 StrategyDataTimer.Instance.TimerStatusChanged += OnTimerStatusChanged;

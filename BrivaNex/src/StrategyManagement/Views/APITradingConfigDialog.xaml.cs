@@ -410,7 +410,8 @@ namespace BrivaNex.StrategyManagement.Views
         }
 
         /// <summary>
-        /// Sends one test BuyLong order through the router. The whole body sits in try/catch
+        /// Sends one test BuyLong order straight to the VelnoVex adapter, so the router's active
+        /// broker, which live signals use, stays as configured. The whole body sits in try/catch
         /// because an exception escaping an async void handler is raised on the dispatcher.
         /// </summary>
         private async void ApiBuy_Click(object sender, RoutedEventArgs e)
@@ -448,9 +449,6 @@ namespace BrivaNex.StrategyManagement.Views
                         return;
                     }
                 }
-
-                // The adapter must be registered before it can be made active by name.
-                router.SetActiveAdapter("VelnoVex");
 
                 // Connects with the token already in _config. A token typed but not yet saved is
                 // not used.
@@ -499,7 +497,7 @@ namespace BrivaNex.StrategyManagement.Views
 
                 // The await resumes on the UI thread, so the message boxes and the finally block
                 // can touch controls.
-                var result = await router.RouteSignalAsync(signal, RoutingMode.ExclusiveActive);
+                var result = await velnoVexAdapter.SendSignalAsync(signal);
 
                 if (result.Success)
                 {
@@ -572,8 +570,6 @@ namespace BrivaNex.StrategyManagement.Views
                     }
                 }
 
-                router.SetActiveAdapter("VelnoVex");
-
                 if (!velnoVexAdapter.IsConnected)
                 {
                     var brokerConfig = new BrokerConfig
@@ -615,7 +611,7 @@ namespace BrivaNex.StrategyManagement.Views
                 // Add APIConfiguration to CustomParameters for adapter to use
                 signal.CustomParameters["APIConfiguration"] = _config.APIConfiguration;
 
-                var result = await router.RouteSignalAsync(signal, RoutingMode.ExclusiveActive);
+                var result = await velnoVexAdapter.SendSignalAsync(signal);
 
                 if (result.Success)
                 {
@@ -685,8 +681,6 @@ namespace BrivaNex.StrategyManagement.Views
                     }
                 }
 
-                router.SetActiveAdapter("VelnoVex");
-
                 if (!velnoVexAdapter.IsConnected)
                 {
                     var brokerConfig = new BrokerConfig
@@ -728,7 +722,7 @@ namespace BrivaNex.StrategyManagement.Views
                 // Add APIConfiguration to CustomParameters for adapter to use
                 signal.CustomParameters["APIConfiguration"] = _config.APIConfiguration;
 
-                var result = await router.RouteSignalAsync(signal, RoutingMode.ExclusiveActive);
+                var result = await velnoVexAdapter.SendSignalAsync(signal);
 
                 if (result.Success)
                 {
@@ -798,8 +792,6 @@ namespace BrivaNex.StrategyManagement.Views
                     }
                 }
 
-                router.SetActiveAdapter("VelnoVex");
-
                 if (!velnoVexAdapter.IsConnected)
                 {
                     var brokerConfig = new BrokerConfig
@@ -841,7 +833,7 @@ namespace BrivaNex.StrategyManagement.Views
                 // Add APIConfiguration to CustomParameters for adapter to use
                 signal.CustomParameters["APIConfiguration"] = _config.APIConfiguration;
 
-                var result = await router.RouteSignalAsync(signal, RoutingMode.ExclusiveActive);
+                var result = await velnoVexAdapter.SendSignalAsync(signal);
 
                 if (result.Success)
                 {

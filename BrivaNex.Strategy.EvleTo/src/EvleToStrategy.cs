@@ -244,6 +244,11 @@ namespace BrivaNex.Strategy.EvleTo
                     packet.LongEntry = true;
                     packet.LongEntryReason = $"Width ({widthC:F2}%) contracted below threshold ({_widthPcnt:F2}%)";
                 }
+                else if (widthC < _widthPcnt && _lsb != 1)
+                {
+                    packet.ShortEntry = true;
+                    packet.ShortEntryReason = $"Width ({widthC:F2}%) contracted below threshold ({_widthPcnt:F2}%)";
+                }
             }
         }
 

@@ -23,9 +23,10 @@ public class StrategyPluginTests
     }
 
     /// <summary>As StrategyFactory.CreateStrategy binds the definition's default values (it shows a MessageBox on failure).</summary>
-    private static StrategyBase Create(StrategyDefinition d)
+    private static StrategyBase Create(StrategyDefinition d, string set = null)
     {
         var inputs = d.Parameters.ToDictionary(p => p.Name, p => p.DefaultValue, StringComparer.OrdinalIgnoreCase);
+        foreach (var kv in (set ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)) inputs[kv.Split('=')[0]] = kv.Split('=')[1];
         var ctor = d.StrategyClass.GetConstructors().OrderByDescending(c => c.GetParameters().Length)
             .First(c => c.GetParameters().All(p => inputs.ContainsKey(p.Name) || p.HasDefaultValue));
         return (StrategyBase)ctor.Invoke(ctor.GetParameters()
@@ -72,6 +73,7 @@ public class StrategyPluginTests
     [InlineData("bollinger_mean_reversion_plugin", "riseThenDrop", PositionType.Long, 152, 168)] // close 150 below the lower band while mid > SMA(100); back above mid
     [InlineData("evleto_plugin", "stepDown", PositionType.Long, 61, -1)]                          // close 60 below the lower band
     [InlineData("evleto_plugin", "stepUp", PositionType.Short, 61, -1)]                           // close 60 above the upper band
+    [InlineData("evleto_plugin", "stepUp", PositionType.Short, 31, -1, "Style=3,LSB=-1")]         // width under 10% once the ATR(30) bands exist at bar 30
     [InlineData("cci_smoothed_direction", "stepUp", PositionType.Long, 61, 64)]                   // smoothed CCI rises at the step, falls three bars on
     [InlineData("dual_ma_crossover_plugin", "stepUp", PositionType.Long, 61, -1)]                 // EMA(10) crosses EMA(20) at the step
     [InlineData("moving_average_direction_plugin", "stepUp", PositionType.Long, 61, -1)]          // EMA turns up at the step
@@ -85,9 +87,9 @@ public class StrategyPluginTests
     [InlineData("nifty_trend_short_ml", "orBreaks", PositionType.Short, 156, -1)]
     [InlineData("nifty_no_signal", "orBreaks", PositionType.Long, 16, 75)]                        // entry at 10:30, EOD exit at 15:25
     [InlineData("nifty_notrend_ml", "orBreaks", PositionType.Short, 16, 18)]                      // entry at 10:30, stopped out
-    public void PluginStrategyTradesWhereItsRuleSays(string key, string scenario, PositionType side, int entryBar, int exitBar)
+    public void PluginStrategyTradesWhereItsRuleSays(string key, string scenario, PositionType side, int entryBar, int exitBar, string set = null)
     {
-        var engine = new BacktestEngine(Create(StrategyPlugins().Single(d => d.StrategyKey == key)), Scenarios[scenario]);
+        var engine = new BacktestEngine(Create(StrategyPlugins().Single(d => d.StrategyKey == key), set), Scenarios[scenario]);
         engine.Run();
         var first = engine.Trades.First();
         Assert.Equal((side, entryBar), (first.PositionType, first.EntryIndex));

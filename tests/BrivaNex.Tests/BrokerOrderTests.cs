@@ -63,6 +63,23 @@ public class BrokerOrderTests : IClassFixture<VelnoVexServerProcess>
     }
 
     [Fact]
+    public async Task VelnoVexAdapterPlacesNoMarketOrderForALimitSignal()
+    {
+        // The broker's order calls carry no price: a limit buy must fail rather than go out at market.
+        var config = new APITradingConfiguration { ApiToken = "token-velnovex-03" };
+        config.BuySignal.InstrumentConfig = new InstrumentConfiguration
+            { InstrumentType = "EQUITY", Exchange = "NSE", Segment = "CASH", Symbol = "RELIANCE" };
+        var router = new SignalRouter(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+        router.RegisterAdapter(new VelnoVexAdapter());
+        router.SetActiveAdapter("VelnoVex");
+        var signal = new SignalData { Symbol = "RELIANCE", Action = SignalAction.BuyLong, Quantity = 1, OrderType = OrderType.Limit, LimitPrice = 2400m };
+        signal.CustomParameters["APIConfiguration"] = config;
+
+        Assert.False((await router.RouteSignalAsync(signal)).Success);
+        Assert.DoesNotContain("\"callType\":\"BUY\"", _server.Get("getcallhistory?token=token-velnovex-03"));
+    }
+
+    [Fact]
     public async Task VelnoVexAdapterRefusesConfigurationWithoutToken()
     {
         var adapter = new VelnoVexAdapter();

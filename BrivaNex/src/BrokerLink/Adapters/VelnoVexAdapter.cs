@@ -96,6 +96,12 @@ namespace BrivaNex.BrokerLink.Adapters
             // through to the legacy free-form parameters.
             try
             {
+                // The order calls carry no price, so a limit or stop order would go out at market.
+                if (GetSignalPrice(signal) > 0)
+                {
+                    return Task.FromResult(SignalResult.CreateFailure($"VelnoVex places market orders only: {signal.OrderType} order not sent"));
+                }
+
                 // Check for APIConfiguration first
                 if (signal.CustomParameters.TryGetValue("APIConfiguration", out object? apiConfigObj) &&
                     apiConfigObj is APITradingConfiguration apiConfig)
@@ -490,8 +496,7 @@ namespace BrivaNex.BrokerLink.Adapters
                 SupportedExchanges = new List<string> { "NSE", "BSE", "MCX", "NFO" },
                 SupportedOrderTypes = new List<OrderType>
                 {
-                    OrderType.Market,
-                    OrderType.Limit
+                    OrderType.Market
                 },
                 SupportsShortSelling = true,
                 SupportsOptions = true,

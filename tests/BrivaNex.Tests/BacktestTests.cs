@@ -220,8 +220,9 @@ public class BacktestTests
 
         var ranked = new RobustnessAnalyzer(results, new() { ["Period"] = (1, 5, 1) }).AnalyzeRobustness();
 
-        // 40% neighbour quality + 30% plateau (10 a neighbour within 10%) + 30% stability; a set is its own neighbour.
-        // Period 2: quality 100, plateau 3, spread 0 -> 79; period 5: quality 55, plateau 1, CV 81.8% -> 30.5.
-        Assert.Equal(new[] { (2.0, 79.0), (3, 79), (1, 76), (5, 30.5), (4, 6) }, ranked.Select(r => (r.Parameters["Period"], r.RobustnessScore)));
+        // 40% neighbour quality + 30% plateau (10 a neighbour within 10%) + 30% stability; a set is not its own neighbour.
+        // Period 2: quality 100, plateau 2, spread 0 -> 76; period 1: one neighbour, so stability 0 -> 43;
+        // period 4: quality 0, plateau 1, CV 81.8% -> 8.5; period 5: quality 10, plateau 0, one neighbour -> 4.
+        Assert.Equal(new[] { (2.0, 76.0), (3, 76), (1, 43), (4, 8.5), (5, 4) }, ranked.Select(r => (r.Parameters["Period"], r.RobustnessScore)));
     }
 }

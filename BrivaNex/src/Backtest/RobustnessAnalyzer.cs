@@ -31,8 +31,8 @@ namespace BrivaNex.Backtest
 
             foreach (var (parameters, result) in _allResults)
             {
-                // A set passes the neighbour test against itself because nothing differs, so it is
-                // always in its own neighbour list.
+                // A set fails the neighbour test against itself because no parameter differs, so it
+                // is never in its own neighbour list.
                 var neighbors = FindNeighbors(parameters);
                 var neighborQuality = CalculateNeighborQuality(result.TotalProfit, neighbors);
                 var plateauSize = CalculatePlateauSize(result.TotalProfit, neighbors);
@@ -104,8 +104,8 @@ namespace BrivaNex.Backtest
                 }
             }
 
-            // Neighbor if at most one parameter differs by one step, others are exact matches
-            return differingParams <= 1 && exactMatches >= target.Keys.Count - 1;
+            // Neighbor if exactly one parameter differs by one step, others are exact matches
+            return differingParams == 1 && exactMatches >= target.Keys.Count - 1;
         }
 
         private double CalculateNeighborQuality(double currentProfit, List<BacktestResult> neighbors)
@@ -136,7 +136,7 @@ namespace BrivaNex.Backtest
 
         private double CalculateSensitivity(double currentProfit, List<BacktestResult> neighbors)
         {
-            // A count below 2 means no set besides itself lies one step away.
+            // A count below 2 means at most one set lies one step away.
             if (neighbors.Count < 2) return 100; // Maximum sensitivity/risk
 
             var neighborProfits = neighbors.Select(n => n.TotalProfit).ToList();

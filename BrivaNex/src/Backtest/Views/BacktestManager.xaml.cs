@@ -275,10 +275,12 @@ namespace BrivaNex.Backtest.Views
             set
             {
                 _selectedSource = value;
-                // Unlike the SelectedSymbol setter, this one does not raise HasSymbolSelected or
-                // the button properties. Bindings see a source change only when SelectedSymbol is
-                // also set.
+                // Like the SelectedSymbol setter, this one raises HasSymbolSelected and the button
+                // properties, so the symbol and the source may be set in either order.
                 OnPropertyChanged(nameof(SelectedSource));
+                OnPropertyChanged(nameof(HasSymbolSelected));
+                OnPropertyChanged(nameof(RunButtonEnabled));
+                OnPropertyChanged(nameof(OptimizationButtonEnabled));
 
                 // Update display whenever the source changes
                 UpdateSymbolDisplay();
@@ -828,9 +830,8 @@ namespace BrivaNex.Backtest.Views
             // Handle closing to process results
             symbolSelector.Closed += (s, args) =>
             {
-                // On confirm, the source is assigned before the symbol. Only the symbol setter
-                // announces RunButtonEnabled, so it must run last for the button state to reflect
-                // both. Clearing _preloadedBars makes the next load read from the source.
+                // On confirm, the source is assigned before the symbol. Clearing _preloadedBars
+                // makes the next load read from the source.
                 if (symbolSelector.CustomDialogResult == true)
                 {
                     // Clear preloaded data since user explicitly selected a file

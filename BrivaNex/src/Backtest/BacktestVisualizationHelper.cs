@@ -497,8 +497,8 @@ namespace BrivaNex.Backtest
         /// <param name="value">Metric value</param>
         /// <param name="subtitle">Additional info</param>
         /// <param name="backgroundColor">Background color</param>
-        /// <returns>StackPanel with styled metric card</returns>
-        public static StackPanel CreatePerformanceCard(string title, string value, string subtitle = "", Color? backgroundColor = null)
+        /// <returns>Border holding the styled metric card</returns>
+        public static Border CreatePerformanceCard(string title, string value, string subtitle = "", Color? backgroundColor = null)
         {
             var card = new StackPanel
             {
@@ -555,7 +555,7 @@ namespace BrivaNex.Backtest
             card.Children.Add(titleBlock);
             card.Children.Add(valueBlock);
 
-            return card;
+            return border;
         }
 
         #region Private Methods

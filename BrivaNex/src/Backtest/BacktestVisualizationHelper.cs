@@ -367,6 +367,8 @@ namespace BrivaNex.Backtest
 
             // Create gauge background
             var backgroundSeries = new XyDataSeries<double, double>();
+            // The filled part of the arc, from the start angle up to the value's angle
+            var valueSeries = new XyDataSeries<double, double>();
             int segments = 100;
             double startAngle = -140;
             double angleRange = 140 - startAngle;
@@ -383,9 +385,8 @@ namespace BrivaNex.Backtest
                 double x = Math.Cos(angle * Math.PI / 180);
                 double y = Math.Sin(angle * Math.PI / 180);
                 
-                Color segmentColor = angle <= currentAngle ? 
-                    GetGaugeColor(value) : 
-                    ChartTheme.GridColor;
+                if (angle <= currentAngle)
+                    valueSeries.Append(x, y);
                 
                 backgroundSeries.Append(x, y);
             }
@@ -393,11 +394,17 @@ namespace BrivaNex.Backtest
             var gaugeLine = new FastLineRenderableSeries
             {
                 DataSeries = backgroundSeries,
-                Stroke = GetGaugeColor(value),
+                Stroke = ChartTheme.GridColor,
                 StrokeThickness = 8
             };
 
             chart.RenderableSeries.Add(gaugeLine);
+            chart.RenderableSeries.Add(new FastLineRenderableSeries
+            {
+                DataSeries = valueSeries,
+                Stroke = GetGaugeColor(value),
+                StrokeThickness = 8
+            });
 
             return chart;
         }

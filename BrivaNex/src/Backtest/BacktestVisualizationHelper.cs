@@ -367,6 +367,8 @@ namespace BrivaNex.Backtest
 
             // Create gauge background
             var backgroundSeries = new XyDataSeries<double, double>();
+            // The filled part of the arc, from the start angle up to the value's angle
+            var valueSeries = new XyDataSeries<double, double>();
             int segments = 100;
             double startAngle = -140;
             double angleRange = 140 - startAngle;
@@ -383,9 +385,8 @@ namespace BrivaNex.Backtest
                 double x = Math.Cos(angle * Math.PI / 180);
                 double y = Math.Sin(angle * Math.PI / 180);
                 
-                Color segmentColor = angle <= currentAngle ? 
-                    GetGaugeColor(value) : 
-                    ChartTheme.GridColor;
+                if (angle <= currentAngle)
+                    valueSeries.Append(x, y);
                 
                 backgroundSeries.Append(x, y);
             }
@@ -393,11 +394,17 @@ namespace BrivaNex.Backtest
             var gaugeLine = new FastLineRenderableSeries
             {
                 DataSeries = backgroundSeries,
-                Stroke = GetGaugeColor(value),
+                Stroke = ChartTheme.GridColor,
                 StrokeThickness = 8
             };
 
             chart.RenderableSeries.Add(gaugeLine);
+            chart.RenderableSeries.Add(new FastLineRenderableSeries
+            {
+                DataSeries = valueSeries,
+                Stroke = GetGaugeColor(value),
+                StrokeThickness = 8
+            });
 
             return chart;
         }
@@ -497,8 +504,8 @@ namespace BrivaNex.Backtest
         /// <param name="value">Metric value</param>
         /// <param name="subtitle">Additional info</param>
         /// <param name="backgroundColor">Background color</param>
-        /// <returns>StackPanel with styled metric card</returns>
-        public static StackPanel CreatePerformanceCard(string title, string value, string subtitle = "", Color? backgroundColor = null)
+        /// <returns>Border holding the styled metric card</returns>
+        public static Border CreatePerformanceCard(string title, string value, string subtitle = "", Color? backgroundColor = null)
         {
             var card = new StackPanel
             {
@@ -555,7 +562,7 @@ namespace BrivaNex.Backtest
             card.Children.Add(titleBlock);
             card.Children.Add(valueBlock);
 
-            return card;
+            return border;
         }
 
         #region Private Methods

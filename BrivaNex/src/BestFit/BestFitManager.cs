@@ -566,15 +566,15 @@ namespace BrivaNex.BestFit
             string key, string baseIndicator, BestFitPreset preset, string ruleName, IIndicatorRule rule, List<MarketData> bars,
             Dictionary<string, object> userInputs)
         {
-            // User inputs are combined with the preset's fixed values, and which one wins on a
-            // shared key is decided by BuildPackMixed.
-            var intInputParams = userInputs.ToDictionary(kv => kv.Key, kv => Convert.ToInt32(kv.Value));
-            var fullParams = ParameterPackBuilder.BuildPackMixed(preset.Fixed, intInputParams);
+            // User inputs go into the pack as set (text, fractions), over the preset's fixed
+            // values on a shared key; the indicator reads them unchanged.
+            var fullParams = new Dictionary<string, object>(preset.Fixed);
+            foreach (var kv in userInputs) fullParams[kv.Key] = kv.Value;
 
             var (_, trades) = BestFitOptimizer.RunViaRuleWithCacheMixed(baseIndicator, bars, rule, fullParams, preset.MainSeriesPlot, preset.CombinePlots);
             var sqn = Metric.Sqn(trades);
 
-            var paramText = string.Join(", ", intInputParams.Select(kv => $"{kv.Key}={kv.Value}"));
+            var paramText = string.Join(", ", userInputs.Select(kv => $"{kv.Key}={kv.Value}"));
             var resultText = $"[{baseIndicator}] {key}({preset.StyleHint})/{rule.Name} ? {paramText}  " +
                            $"(SQN {sqn:0.0000})";
 
@@ -585,14 +585,14 @@ namespace BrivaNex.BestFit
             string key, string baseIndicator, BestFitPreset preset, string ruleName,
             IIndicatorRuleMultiSeries rule, List<MarketData> bars, Dictionary<string, object> userInputs)
         {
-            var intInputParams = userInputs.ToDictionary(kv => kv.Key, kv => Convert.ToInt32(kv.Value));
-            var fullParams = ParameterPackBuilder.BuildPackMixed(preset.Fixed, intInputParams);
+            var fullParams = new Dictionary<string, object>(preset.Fixed);
+            foreach (var kv in userInputs) fullParams[kv.Key] = kv.Value;
 
             var (_, trades) = BestFitOptimizer.RunViaRuleMultiSeriesMixed(
                 baseIndicator, bars, rule, fullParams, preset.MainPlot, preset.UpperBandPlot, preset.LowerBandPlot);
             var sqn = Metric.Sqn(trades);
 
-            var paramText = string.Join(", ", intInputParams.Select(kv => $"{kv.Key}={kv.Value}"));
+            var paramText = string.Join(", ", userInputs.Select(kv => $"{kv.Key}={kv.Value}"));
             var resultText = $"[{baseIndicator}] {key}({preset.StyleHint})/{rule.Name} ? {paramText}  " +
                              $"(SQN {sqn:0.0000})";
 

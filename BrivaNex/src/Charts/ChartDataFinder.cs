@@ -16,8 +16,7 @@ namespace BrivaNex.Charts
             {
                 foreach (Window window in System.Windows.Application.Current.Windows)
                 {
-                    // GetChartDataProvider does not compare chartId, so the first window
-                    // implementing IChartDataProvider is taken and registered under chartId.
+                    // Only a chart window whose own id is chartId is taken and registered.
                     var provider = GetChartDataProvider(window, chartId);
                     if (provider != null)
                     {
@@ -38,7 +37,7 @@ namespace BrivaNex.Charts
 
         private static IChartDataProvider GetChartDataProvider(Window window, Guid chartId)
         {
-            if (window is IChartDataProvider provider)
+            if (window is IChartDataProvider provider && (window as ChartWindow)?.ChartId == chartId.ToString())
             {
                 return provider;
             }

@@ -432,12 +432,18 @@ namespace BrivaNex
 
             if (result == MessageBoxResult.Yes)
             {
-                // LoadThemes below reselects the active theme, and its handler replaces this
-                // default instance again.
+                // LoadThemes below reselects the active theme, now the default one, and its
+                // handler replaces this instance with that theme's defaults.
                 Settings = new ChartSettings();
-                // Reloading from disk discards any unsaved changes to themes and advanced
-                // settings.
+                // Reloading from disk discards any unsaved changes; the saved custom themes stay
+                // listed, while the active theme and advanced settings take their defaults.
                 _userSettings = SettingsManager.LoadSettings();
+                var defaults = new UserSettings();
+                _userSettings.ActiveThemeName = defaults.ActiveThemeName;
+                _userSettings.BarsToLoad = defaults.BarsToLoad;
+                _userSettings.BarsToDisplay = defaults.BarsToDisplay;
+                _userSettings.RestoreThemeOnStartup = defaults.RestoreThemeOnStartup;
+                _userSettings.AutoSaveThemeChanges = defaults.AutoSaveThemeChanges;
                 LoadThemes();
                 LoadAdvancedSettings();
                 UpdateUIFromSettings();

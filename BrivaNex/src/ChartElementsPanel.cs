@@ -310,6 +310,23 @@ namespace BrivaNex
                     });
                 }
             }
+
+            // Each row's Visible checkbox shows or hides its element on the chart.
+            foreach (var element in indicators.Concat(overlays))
+                element.PropertyChanged += Element_VisibilityChanged;
+        }
+
+        private void Element_VisibilityChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName != nameof(ChartElementViewModel.IsVisible) || !(sender is ChartElementViewModel element)) return;
+
+            // An indicator's panel holds only its own series; an overlay's series on the price
+            // chart carry its "iid:" tag.
+            var series = element.Element is IndicatorFinalObject indicator
+                ? indicator.AssociatedSubchart?.RenderableSeries.ToList()
+                : _chartWindow?.sciChart.RenderableSeries.Where(s => (s.DataSeries?.Tag?.ToString() ?? "").StartsWith($"iid:{((OverlayData)element.Element).Id:N}|")).ToList();
+            if (series == null) return;
+            foreach (var s in series) s.IsVisible = element.IsVisible;
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
@@ -737,7 +754,16 @@ namespace BrivaNex
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(KeyParameters)));
             }
         }
-        public bool IsVisible { get; set; }
+        private bool _isVisible;
+        public bool IsVisible
+        {
+            get => _isVisible;
+            set
+            {
+                _isVisible = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsVisible)));
+            }
+        }
         public string Status { get; set; }
         public object Element { get; set; } // Store reference to original element
         public string UniqueKey { get; set; } // Store the unique key for proper identification

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Reflection;
 using BrivaNex.Models;
 using BrivaNex.ScanEngine;
 using Xunit;
@@ -99,21 +100,51 @@ public class ScanTests
             shown.Rows.Cast<DataRow>().Select(r => string.Join(",", r.ItemArray)));
     }
 
+    /// <summary>HIT climbs for 200 bars then drops hard; MISS is its mirror (overbought at the end).</summary>
+    private static Dictionary<string, List<MarketData>> TurningTrends() => new()
+    {
+        ["HIT"] = Enumerable.Range(0, 210).Select(i => i < 200 ? 100.0 + i : 300 - 6 * (i - 199))
+            .Select((c, i) => Bar(new DateTime(2023, 1, 1).AddDays(i), c, c + 1, c - 1, c)).ToList(),
+        ["MISS"] = Enumerable.Range(0, 210).Select(i => i < 200 ? 300.0 - i : 101 + 6 * (i - 199))
+            .Select((c, i) => Bar(new DateTime(2023, 1, 1).AddDays(i), c, c + 1, c - 1, c)).ToList(),
+    };
+
     [Fact]
     public void ClusteredOversoldScanClustersTheWatchlistThenFlagsTheOversoldSymbol()
     {
-        // HIT climbs for 200 bars then drops hard; MISS is its mirror (overbought at the end).
-        var data = new Dictionary<string, List<MarketData>>
-        {
-            ["HIT"] = Enumerable.Range(0, 210).Select(i => i < 200 ? 100.0 + i : 300 - 6 * (i - 199))
-                .Select((c, i) => Bar(new DateTime(2023, 1, 1).AddDays(i), c, c + 1, c - 1, c)).ToList(),
-            ["MISS"] = Enumerable.Range(0, 210).Select(i => i < 200 ? 300.0 - i : 101 + 6 * (i - 199))
-                .Select((c, i) => Bar(new DateTime(2023, 1, 1).AddDays(i), c, c + 1, c - 1, c)).ToList(),
-        };
+        var data = TurningTrends();
         ClusteredIftScan.SetExpectedSymbolCount(data.Count);
 
         var table = Execute("IFT Clustered Oversold", data);
         Assert.Equal("Strong Buy", Cell(table, "HIT", "Signal"));
         Assert.Equal("Strong Sell", Cell(table, "MISS", "Signal"));
+    }
+
+    [Fact]
+    public void ClusteredScanRunWithoutAnExpectedCountClustersASmallWatchlistOnALaterPass()
+    {
+        // Run Scan and its live updates call ExecuteScan pass after pass with no expected count set.
+        var scan = new ClusteredIftOversoldScan(); // a new instance clears the shared clustering state
+        var data = TurningTrends();
+        var watchlist = new WatchlistCollection("W");
+        foreach (var symbol in data.Keys) watchlist.Items.Add(new WatchlistItem(symbol));
+        var scanManager = ConcurrentScanManager.Instance.GetScanManager();
+        try
+        {
+            Assert.Equal("Collecting", Cell(scanManager.ExecuteScan(scan, watchlist, data), "HIT", "Signal"));
+            // The collection timeout has passed by the next pass.
+            typeof(ClusteredIftScan).GetField("_collectionStartTime", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, DateTime.Now.AddSeconds(-9));
+            scanManager.ExecuteScan(scan, watchlist, data);
+            Assert.True(SpinWait.SpinUntil(ClusteredIftScan.IsScanComplete, TimeSpan.FromSeconds(30)));
+
+            var table = scanManager.ExecuteScan(scan, watchlist, data);
+            Assert.Equal("Strong Buy", Cell(table, "HIT", "Signal"));
+            Assert.Equal("Strong Sell", Cell(table, "MISS", "Signal"));
+        }
+        finally
+        {
+            new ClusteredIftOversoldScan(); // the other clustered test starts from cleared state
+        }
     }
 }

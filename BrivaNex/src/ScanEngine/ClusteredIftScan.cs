@@ -44,7 +44,7 @@ namespace BrivaNex.ScanEngine
         private static readonly Dictionary<string, SymbolCluster> _universalClusters = new();
         /// <summary>
         /// Zero means no count was given. Collection then waits for 223 symbols, or for the 8
-        /// second and 50 symbol fallback.
+        /// second fallback.
         /// </summary>
         private static int _expectedSymbolCount = 0; // Set by SetSymbolCount
 
@@ -378,7 +378,7 @@ namespace BrivaNex.ScanEngine
                     var elapsedTime = DateTime.Now - _collectionStartTime;
                     // Example: with an expected count of 200, the 200th distinct symbol triggers
                     // clustering. With no count set, the 223rd does. Otherwise, once 8 seconds
-                    // have passed, the first call with at least 50 symbols collected does. The
+                    // have passed, the next call does, however few symbols are collected. The
                     // timeout is only checked when a call arrives.
                     bool shouldTransition = false;
 
@@ -393,7 +393,7 @@ namespace BrivaNex.ScanEngine
                         // Default case - assume 223 symbols (known universe size)
                         shouldTransition = true;
                     }
-                    else if (elapsedTime.TotalSeconds >= 8 && _allSymbols.Count >= 50)
+                    else if (elapsedTime.TotalSeconds >= 8)
                     {
                         // Timeout-based transition as fallback
                         shouldTransition = true;

@@ -1,5 +1,7 @@
 using System.Globalization;
 using System.Reflection;
+using BrivaNex.Helpers;
+using BrivaNex.Models;
 using BrivaNex.Services.WebDataProvider;
 using Xunit;
 
@@ -80,5 +82,19 @@ public class MarketDataTests : IClassFixture<MarketDataTests.Server>
             .SetValue(provider, DateTime.Now.AddMinutes(-1));
         Assert.Single(await provider.GetExchangesWithDataAsync());
         Assert.True(provider.TokenExpiry > DateTime.Now.AddHours(14));
+    }
+
+    [Fact]
+    public void IntradayCompressionThatFailsPartWayReportsTheFailure()
+    {
+        var day = new DateTime(2025, 3, 27);
+        var bars = Enumerable.Range(0, 12).Select(i => new MarketData
+            { DateTime = day.AddMinutes(555 + 5 * i), Open = 100, High = 101, Low = 99, Close = 100, Volume = 10 }).ToList();
+        var compressor = new DataCompressor();
+        Assert.Equal(4, compressor.CompressData(bars, day, day, "0915", "1530", 15).Count);
+
+        // A session start not in "HHmm" form, and a bar listed twice, stop the compression with an error.
+        Assert.Throws<FormatException>(() => compressor.CompressData(bars, day, day, "09:15", "1530", 15));
+        Assert.Throws<ArgumentException>(() => compressor.CompressData(bars.Append(bars[0]).ToList(), day, day, "0915", "1530", 15));
     }
 }

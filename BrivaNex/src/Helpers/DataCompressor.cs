@@ -94,7 +94,8 @@ namespace BrivaNex.Helpers
             }
             catch (Exception)
             {
-                // 捕获并忽略异常，但继续返回已处理的数据
+                // A failure part-way reaches the caller instead of a partial list of bars.
+                throw;
             }
             
             return result;

@@ -277,7 +277,9 @@ namespace BrivaNex.Services
                     continue;
                 }
 
-                var marketData = MarketDataLoader.ReadMarketData(filePath, barsToLoad);
+                // With compression, enough source bars are read to give barsToLoad compressed bars.
+                var marketData = MarketDataLoader.ReadMarketData(filePath, Math.Max(barsToLoad,
+                    StrategyManagement.Services.StrategyDataBridge.Instance.CalculateSourceBarsNeeded(barsToLoad, folderName, compressionInterval)));
 
                 // Compress if compressionInterval > 0 and differs from source
                 if (compressionInterval != 0 && compressionInterval != sourceInterval && marketData.Count > 0)

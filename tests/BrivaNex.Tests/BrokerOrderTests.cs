@@ -48,16 +48,8 @@ public class BrokerOrderTests : IClassFixture<VelnoVexServerProcess>
     {
         // A stop loss or take profit reaches the broker as ExitAll; with the strategy's BUY signal configured it
         // must not open a long.
-        var config = new APITradingConfiguration { ApiToken = "token-velnovex-02" };
-        config.BuySignal.InstrumentConfig = new InstrumentConfiguration
-            { InstrumentType = "EQUITY", Exchange = "NSE", Segment = "CASH", Symbol = "RELIANCE" };
-        var router = new SignalRouter(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
-        router.RegisterAdapter(new VelnoVexAdapter());
-        router.SetActiveAdapter("VelnoVex");
-        var signal = new SignalData { Symbol = "RELIANCE", Action = SignalAction.ExitAll, Quantity = 1, OrderType = OrderType.Market };
-        signal.CustomParameters["APIConfiguration"] = config;
-
-        await router.RouteSignalAsync(signal);
+        await RouteRelianceSignalAsync("token-velnovex-02",
+            new SignalData { Symbol = "RELIANCE", Action = SignalAction.ExitAll, Quantity = 1, OrderType = OrderType.Market });
 
         Assert.DoesNotContain("\"callType\":\"BUY\"", _server.Get("getcallhistory?token=token-velnovex-02"));
     }
@@ -66,17 +58,22 @@ public class BrokerOrderTests : IClassFixture<VelnoVexServerProcess>
     public async Task VelnoVexAdapterPlacesNoMarketOrderForALimitSignal()
     {
         // The broker's order calls carry no price: a limit buy must fail rather than go out at market.
-        var config = new APITradingConfiguration { ApiToken = "token-velnovex-03" };
+        Assert.False((await RouteRelianceSignalAsync("token-velnovex-03",
+            new SignalData { Symbol = "RELIANCE", Action = SignalAction.BuyLong, Quantity = 1, OrderType = OrderType.Limit, LimitPrice = 2400m })).Success);
+        Assert.DoesNotContain("\"callType\":\"BUY\"", _server.Get("getcallhistory?token=token-velnovex-03"));
+    }
+
+    /// <summary>Routes the signal to VelnoVex, made active, under a configuration whose BUY signal is RELIANCE cash equity.</summary>
+    private static Task<SignalResult> RouteRelianceSignalAsync(string token, SignalData signal)
+    {
+        var config = new APITradingConfiguration { ApiToken = token };
         config.BuySignal.InstrumentConfig = new InstrumentConfiguration
             { InstrumentType = "EQUITY", Exchange = "NSE", Segment = "CASH", Symbol = "RELIANCE" };
         var router = new SignalRouter(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
         router.RegisterAdapter(new VelnoVexAdapter());
         router.SetActiveAdapter("VelnoVex");
-        var signal = new SignalData { Symbol = "RELIANCE", Action = SignalAction.BuyLong, Quantity = 1, OrderType = OrderType.Limit, LimitPrice = 2400m };
         signal.CustomParameters["APIConfiguration"] = config;
-
-        Assert.False((await router.RouteSignalAsync(signal)).Success);
-        Assert.DoesNotContain("\"callType\":\"BUY\"", _server.Get("getcallhistory?token=token-velnovex-03"));
+        return router.RouteSignalAsync(signal);
     }
 
     [Fact]
